@@ -1,0 +1,6 @@
+namespace Bisturi.Nucleo.Interfaz;
+
+/// <summary>
+/// Severity of a notice shown to the user.
+/// </summary>
+public enum NivelAviso { Exito, Advertencia, Error }

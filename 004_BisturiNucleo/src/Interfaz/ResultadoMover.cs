@@ -1,0 +1,6 @@
+namespace Bisturi.Nucleo.Interfaz;
+
+/// <summary>
+/// Outcome of a move request.
+/// </summary>
+public enum ResultadoMover { Preparado, SinCambio, NecesitaConfirmar, OfertaPro }

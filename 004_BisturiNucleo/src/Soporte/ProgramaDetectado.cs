@@ -1,0 +1,4 @@
+namespace Bisturi.Nucleo.Soporte;
+
+/// <summary>Programa detectado por catálogo o desinstalable.</summary>
+public sealed record ProgramaDetectado(string Id, string Nombre);
