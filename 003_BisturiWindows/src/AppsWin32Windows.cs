@@ -85,7 +85,7 @@ public sealed class AppsWin32Windows : IAppsWin32
         if (!argv.Contains("/uninstall")) argv.Add("/uninstall");
         if (ins.TodosLosUsuarios && !argv.Contains("/allusers")) argv.Add("/allusers");
         // A nonzero exit code is only logged; the removal is not read back here.
-        var r = _c.Procesos.Ejecutar(exe, argv, 300, espiar: false, tiempoCancelarMs: 5000);
+        var r = _c.Procesos.Ejecutar(exe, argv, 300, false, 5000);
         if (r.ExitCode != 0) _c.Log.Aviso($"El desinstalador de OneDrive devolvió {r.ExitCode}");
     }
 
@@ -99,14 +99,14 @@ public sealed class AppsWin32Windows : IAppsWin32
             if (!File.Exists(exe)) continue;
             var a = new List<string> { "/silent" };
             if (todosLosUsuarios) a.Add("/allusers");
-            var r = _c.Procesos.Ejecutar(exe, a, 300, espiar: false, tiempoCancelarMs: 5000);
+            var r = _c.Procesos.Ejecutar(exe, a, 300, false, 5000);
             if (LeerOneDrive().Instalado) return true;
             _c.Log.Aviso($"OneDriveSetup.exe devolvió {r.ExitCode}");
         }
         // winget is reached only when no setup copy left OneDrive installed.
         if (WingetWindows.Ruta() != null)
         {
-            var r = WingetWindows.Instalar(_c.Procesos, "Microsoft.OneDrive");
+            var r = WingetWindows.Instalar(_c.Procesos, "Microsoft.OneDrive", "winget", 600);
             if (LeerOneDrive().Instalado) return true;
             _c.Log.Aviso("winget Microsoft.OneDrive: " + r.Texto);
         }
@@ -220,7 +220,7 @@ public sealed class AppsWin32Windows : IAppsWin32
             var argv = args.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Where(x => x != "--delete-profile").ToList();
             if (!argv.Contains("--force-uninstall")) argv.Add("--force-uninstall");
             if (!argv.Contains("--system-level")) argv.Add("--system-level");
-            var r = _c.Procesos.Ejecutar(exe, argv, 300, espiar: false, tiempoCancelarMs: 5000);
+            var r = _c.Procesos.Ejecutar(exe, argv, 300, false, 5000);
             _c.Log.Info($"Desinstalador de Edge: código {r.ExitCode}");
         }
         finally

@@ -1,4 +1,4 @@
-using System.Collections;
+using System.Collections.Concurrent;
 using System.Management;
 
 namespace Bisturi.Windows;
@@ -13,11 +13,15 @@ internal static class Cim
     public static string Texto(string valor) => valor.Replace("\\", "\\\\", StringComparison.Ordinal)
                                                     .Replace("'", "\\'", StringComparison.Ordinal);
 
-    public static List<ManagementObject> Consultar(string wql)
+    public static List<ManagementObject> Consultar(string wql) => Consultar(wql, EspacioRed);
+
+    /// <summary>La misma consulta en otro espacio de nombres (<c>root\cimv2</c>, <c>root\Microsoft\Windows\Storage</c>…).</summary>
+    public static List<ManagementObject> Consultar(string wql, string espacio)
     {
-        // Connects on the first query and reuses the connection afterwards.
-        if (!Ambito.IsConnected) Ambito.Connect();
-        using var buscador = new ManagementObjectSearcher(Ambito, new ObjectQuery(wql));
+        // Connects on the first query of each namespace and reuses the connection afterwards.
+        var ambito = Ambitos.GetOrAdd(espacio, e => new ManagementScope(@"\\.\" + e));
+        if (!ambito.IsConnected) ambito.Connect();
+        using var buscador = new ManagementObjectSearcher(ambito, new ObjectQuery(wql));
         using var objetos = buscador.Get();
         var r = new List<ManagementObject>();
         // The caller owns the returned objects and must hand them to Liberar.
@@ -35,5 +39,22 @@ internal static class Cim
     public static string Cad(ManagementBaseObject o, string nombre)
         => Prop(o, nombre)?.ToString() ?? "";
 
-    private static readonly ManagementScope Ambito = new(@"\\.\root\StandardCimv2");
+    public static long? Num(ManagementBaseObject o, string nombre)
+        => Prop(o, nombre) is { } v ? Convert.ToInt64(v, System.Globalization.CultureInfo.InvariantCulture) : null;
+
+    public static bool? Bool(ManagementBaseObject o, string nombre)
+        => Prop(o, nombre) is { } v ? Convert.ToBoolean(v, System.Globalization.CultureInfo.InvariantCulture) : null;
+
+    /// <summary>Consulta, pasa cada instancia por <paramref name="leer"/> y las libera.</summary>
+    public static List<T> Leer<T>(string espacio, string wql, Func<ManagementObject, T> leer)
+    {
+        var objetos = Consultar(wql, espacio);
+        try { return objetos.Select(leer).ToList(); }
+        finally { Liberar(objetos); }
+    }
+
+    public const string EspacioRed = @"root\StandardCimv2";
+    public const string EspacioCimv2 = @"root\cimv2";
+
+    private static readonly ConcurrentDictionary<string, ManagementScope> Ambitos = new(StringComparer.OrdinalIgnoreCase);
 }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using Bisturi.Nucleo.Herramientas.Programas;
 using Bisturi.Nucleo.Sistema;
-using Bisturi.Nucleo.Textos;
 
 namespace Bisturi.Windows;
 
@@ -74,12 +73,30 @@ internal static class WingetWindows
             "--disable-interactivity", "--accept-source-agreements",
             "--accept-package-agreements", "--source", fuente
         };
-        ResultadoProceso resultado = procesos.Ejecutar(ruta, argumentos, tiempoSeg, tiempoReal: false);
+        ResultadoProceso resultado = procesos.Ejecutar(ruta, argumentos, tiempoSeg, false, 5000);
         // Exit codes missing from the known table are shown both in decimal and as eight hex
         // digits, for example -1978335212 becomes 0x8A150014.
         string significado = ServicioProgramas.WingetCodigos.TryGetValue(resultado.ExitCode, out string? s)
             ? s
             : string.Create(CultureInfo.InvariantCulture, $"código {resultado.ExitCode} (0x{resultado.ExitCode:X8})");
         return new ResultadoWinget(ServicioProgramas.WingetOk(resultado.ExitCode), resultado.ExitCode, significado);
+    }
+}
+
+/// <summary>
+/// Qué winget.exe se puede correr. Dentro del perfil del usuario solo vale el alias de
+/// <c>WindowsApps</c> que pone Windows (un punto de reparse): cualquier otra copia ahí la pudo dejar
+/// cualquiera. Fuera del perfil, la que esté en el PATH o en Program Files.
+/// </summary>
+internal static class RutaWinget
+{
+    public static bool Confiable(string ruta, string? perfil, string? datosLocales, bool esReparse)
+    {
+        string completa = Path.GetFullPath(ruta);
+        bool Dentro(string? carpeta) => !string.IsNullOrEmpty(carpeta)
+            && completa.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(carpeta)) + "\\", StringComparison.OrdinalIgnoreCase);
+        if (!Dentro(perfil) && !Dentro(datosLocales)) return true;
+        return esReparse && !string.IsNullOrEmpty(datosLocales)
+            && completa.Equals(Path.GetFullPath(Path.Combine(datosLocales, @"Microsoft\WindowsApps\winget.exe")), StringComparison.OrdinalIgnoreCase);
     }
 }

@@ -1,3 +1,7 @@
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text;
 using Bisturi.Licencia;
@@ -38,5 +42,148 @@ public class LicenciaTests
         using var propia = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var datos = Encoding.UTF8.GetBytes("licencia");
         Assert.False(Firma.VerificarConConfiables(datos, Firma.Firmar(propia, datos)));
+    }
+
+    private static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+    /// <summary>prefijo + base64url(JSON) + "." + base64url(firma) con una llave propia (no de confianza).</summary>
+    private static string FirmadoPropio(object datos, string prefijo = "")
+    {
+        using var ms = new MemoryStream();
+        new DataContractJsonSerializer(datos.GetType()).WriteObject(ms, datos);
+        using var propia = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        return prefijo + B64(ms.ToArray()) + "." + B64(Firma.Firmar(propia, ms.ToArray()));
+    }
+
+    [Fact]
+    public void Licencia_FirmadaConOtraLlave_NoEsPro_NiSeGuarda()
+    {
+        var carpeta = Directory.CreateTempSubdirectory().FullName;
+        // Todo lo demás en regla: es de esta PC, no vence y trae una llave Pro envuelta para esta PC.
+        var llavePc = Sobre.Derivar(Encoding.UTF8.GetBytes(Licencias.CodigoDeEstaPc()), "kpro");
+        var texto = FirmadoPropio(new DatosLicencia
+        {
+            Version = 1, Id = "L-1", Nombre = "Ana", Plan = "pro", Emitida = "2020-01-01T00:00:00Z",
+            PcIds = [Licencias.CodigoDeEstaPc()],
+            ProductKeys = [new Envoltura { Code = B64(Sobre.Cerrar(llavePc, RandomNumberGenerator.GetBytes(32))) }],
+        }, "BISTURI-LIC-");
+
+        var e = Licencias.Activar(carpeta, texto);
+        Assert.False(e.Pro);
+        Assert.Equal("invalida", e.Codigo);
+        Assert.False(Licencias.HayLlavePro);
+        Assert.False(File.Exists(Path.Combine(carpeta, "licencia.txt")));
+
+        File.WriteAllText(Path.Combine(carpeta, "licencia.txt"), texto);
+        Assert.False(Licencias.Cargar(carpeta).Pro);
+        Assert.False(Licencias.HayLlavePro);
+        Assert.ThrowsAny<InvalidOperationException>(() => Licencias.Descifrar("xyz"));
+    }
+
+    [Fact]
+    public void ActivarConClave_SinServidor_NoEsPro()
+    {
+        Environment.SetEnvironmentVariable("BISTURI_LICENCIAS_URL", "http://127.0.0.1:9/activar");
+        try
+        {
+            var e = Licencias.ActivarConClave(Directory.CreateTempSubdirectory().FullName, "BIS-AB12-CD34-EF56", "1.0", 5);
+            Assert.False(e.Pro);
+            Assert.Equal("sin-conexion", e.Codigo);
+            Assert.False(string.IsNullOrEmpty(e.Detalle));
+        }
+        finally { Environment.SetEnvironmentVariable("BISTURI_LICENCIAS_URL", null); }
+    }
+
+    [Fact]
+    public void Actualizaciones_ManifiestoSinFirmaDeConfianza_NoHayNiSeBaja()
+    {
+        // Un servidor de prueba en loopback: el canal estable trae un manifiesto firmado con una
+        // llave propia; cualquier otro canal no existe (404).
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var puerto = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        var instalador = RandomNumberGenerator.GetBytes(1000);
+        var manifiesto = FirmadoPropio(new Manifiesto
+        {
+            V = 1, Canal = "estable", Version = "99.0", Url = $"http://127.0.0.1:{puerto}/Bisturi-Setup-99.0.exe",
+            Sha256 = Convert.ToHexString(SHA256.HashData(instalador)), Tamano = instalador.Length,
+        });
+        using var servidor = new HttpListener();
+        servidor.Prefixes.Add($"http://127.0.0.1:{puerto}/");
+        servidor.Start();
+        _ = Task.Run(async () =>
+        {
+            while (servidor.IsListening)
+            {
+                var c = await servidor.GetContextAsync();
+                var cuerpo = c.Request.Url!.AbsolutePath switch
+                {
+                    "/estable.txt" => Encoding.UTF8.GetBytes(manifiesto),
+                    "/Bisturi-Setup-99.0.exe" => instalador,
+                    _ => null,
+                };
+                c.Response.StatusCode = cuerpo is null ? 404 : 200;
+                if (cuerpo is not null) c.Response.OutputStream.Write(cuerpo);
+                c.Response.Close();
+            }
+        });
+        Environment.SetEnvironmentVariable("BISTURI_ACTUALIZACIONES_URL", $"http://127.0.0.1:{puerto}/{{0}}.txt");
+        try
+        {
+            var a = Actualizaciones.Buscar("estable", "1.0", 5);
+            Assert.False(a.Hay);
+            Assert.Equal("verificacion", a.TipoError);
+            Assert.Equal("sin-publicar", Actualizaciones.Buscar("beta", "1.0", 5).TipoError);
+
+            // Una ficha armada a mano con lo que dice el manifiesto tampoco se baja.
+            var carpeta = Directory.CreateTempSubdirectory().FullName;
+            var ficha = new Actualizacion
+            {
+                Hay = true, Canal = "estable", Version = "99.0", Url = $"http://127.0.0.1:{puerto}/Bisturi-Setup-99.0.exe",
+                Sha256 = Convert.ToHexString(SHA256.HashData(instalador)), Tamano = instalador.Length,
+            };
+            var ex = Assert.ThrowsAny<Exception>(() => Actualizaciones.Descargar(ficha, carpeta, 5, null, null, 30));
+            Assert.Equal("verificacion", Actualizaciones.TipoDeFallo(ex));
+            Assert.Empty(Directory.GetFiles(carpeta));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("BISTURI_ACTUALIZACIONES_URL", null);
+            servidor.Stop();
+        }
+    }
+
+    [Fact]
+    public void Actualizaciones_OrdenDeVersiones_YTiposDeFallo()
+    {
+        Assert.True(Actualizaciones.EsMasNueva("2.10", "2.9"));
+        Assert.True(Actualizaciones.EsMasNueva("v2.1.1", "2.1"));
+        Assert.True(Actualizaciones.EsMasNueva("2.1", "2.1-beta.3"));
+        Assert.True(Actualizaciones.EsMasNueva("2.1-beta.10", "2.1-beta.9"));
+        Assert.False(Actualizaciones.EsMasNueva("2.1.0", "2.1"));
+        Assert.False(Actualizaciones.EsMasNueva("2.0", "2.1-beta.1"));
+
+        Assert.Equal("tardo", Actualizaciones.TipoDeFallo(new TaskCanceledException("t", new TimeoutException())));
+        Assert.Equal("cancelado", Actualizaciones.TipoDeFallo(new OperationCanceledException()));
+        Assert.Equal("no-esta", Actualizaciones.TipoDeFallo(new HttpRequestException("x", null, HttpStatusCode.NotFound)));
+        Assert.Equal("servidor-caido", Actualizaciones.TipoDeFallo(new HttpRequestException("x", null, HttpStatusCode.BadGateway)));
+        Assert.Equal("sin-conexion", Actualizaciones.TipoDeFallo(new HttpRequestException(HttpRequestError.NameResolutionError)));
+        Assert.Equal("bloqueado", Actualizaciones.TipoDeFallo(new HttpRequestException(HttpRequestError.SecureConnectionError)));
+        Assert.Equal("sin-permiso", Actualizaciones.TipoDeFallo(new UnauthorizedAccessException()));
+        Assert.Equal("verificacion", Actualizaciones.TipoDeFallo(new CryptographicException()));
+        Assert.Equal("otro", Actualizaciones.TipoDeFallo(new InvalidOperationException()));
+    }
+
+    /// <summary>La misma forma en el cable que UpdateManifest (interno de la biblioteca).</summary>
+    [System.Runtime.Serialization.DataContract]
+    private sealed class Manifiesto
+    {
+        [System.Runtime.Serialization.DataMember(Name = "v", Order = 1)] public int V { get; set; }
+        [System.Runtime.Serialization.DataMember(Name = "canal", Order = 2)] public string? Canal { get; set; }
+        [System.Runtime.Serialization.DataMember(Name = "version", Order = 3)] public string? Version { get; set; }
+        [System.Runtime.Serialization.DataMember(Name = "url", Order = 5)] public string? Url { get; set; }
+        [System.Runtime.Serialization.DataMember(Name = "sha256", Order = 6)] public string? Sha256 { get; set; }
+        [System.Runtime.Serialization.DataMember(Name = "tamano", Order = 7)] public long Tamano { get; set; }
     }
 }

@@ -319,6 +319,16 @@ public static class Ui
     }
 
     /// <summary>
+    /// Botón de Bisturí PRO (comprar, renovar): el de siempre con el estilo BotonPro.
+    /// </summary>
+    public static Button BotonPro(string id, string texto, System.Action? alClic = null)
+    {
+        var b = Boton(id, texto, alClic);
+        b.Style = Estilo("BotonPro");
+        return b;
+    }
+
+    /// <summary>
     /// Barra de aviso ya abierta. <paramref name="cerrable"/>: si el usuario puede descartarla.
     /// </summary>
     public static InfoBar Aviso(string titulo, string mensaje,

@@ -16,7 +16,7 @@ internal sealed record LineaUi(int Glifo, string Texto, string Detalle, string T
     /// Active changes get one glyph and every other change type gets the other. The tone is
     /// converted to its display form here, so the row builder only ever receives the display tone.
     /// </summary>
-    public static LineaUi De(LineaCambio l) => new(l.Tipo == TipoCambio.Activo ? 0xE710 : 0xE738, l.Texto, l.Detalle, Etiquetas.DeTono(l.Tono), l.Id);
+    public static LineaUi De(LineaCambio l) => new(l.Tipo == TipoCambio.Activar ? 0xE710 : 0xE738, l.Texto, l.Detalle, Etiquetas.DeTono(l.Tono), l.Id);
 }
 
 /// <summary>La caja que muestra una lista de cosas a cambiar o instalar, y el

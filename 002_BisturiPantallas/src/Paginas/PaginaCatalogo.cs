@@ -56,7 +56,7 @@ public sealed class PaginaCatalogo : PaginaBase, IPaginaConFilas
         // that, filter positions are not fixed, so lookups go by Tag and never by index.
         if (Sv.Estado.Orden.Any(v => v.Pagina == Pagina.Id && v.Nuevo)) filtros.Add((FiltroEstado.Nuevos, "nuevos", Tx.T("filtro.nuevos", "Nuevos")));
         // "No aplican" is always added last, after the optional "Nuevos" filter.
-        filtros.Add((FiltroEstado.NoAplican, "na", Tx.T("filtro.na", "No aplican")));
+        filtros.Add((FiltroEstado.Na, "na", Tx.T("filtro.na", "No aplican")));
         _selector = Ui.Id(new SelectorBar(), $"Filtro-{Pagina.Id}");
         foreach (var (f, id, nombre) in filtros)
             _selector.Items.Add(Ui.Id(new SelectorBarItem { Text = nombre, Tag = f }, $"Filtro-{Pagina.Id}-{id}"));

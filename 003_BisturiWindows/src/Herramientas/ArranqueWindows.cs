@@ -9,7 +9,6 @@ using System.Xml;
 using System.Xml.Linq;
 using Bisturi.Nucleo;
 using Bisturi.Nucleo.Sistema;
-using Bisturi.Nucleo.Textos;
 using Microsoft.Win32;
 
 namespace Bisturi.Windows.Herramientas;
@@ -199,7 +198,7 @@ public sealed class ArranqueWindows(Sesiones contexto) : IArranqueSistema
         // first, /c caps them at maximo, and the call times out after 60 seconds.
         ResultadoProceso resultado = ed.Procesos.Ejecutar(wevtutil,
             new[] { "qe", "Microsoft-Windows-Diagnostics-Performance/Operational", "/q:*[System[(EventID=100)]]", "/c:" + maximo.ToString(CultureInfo.InvariantCulture), "/rd:true", "/f:xml" },
-            60, tiempoReal: false);
+            60, false, 5000);
 
         if (resultado.ExitCode != 0 || string.IsNullOrWhiteSpace(resultado.Salida))
             return Array.Empty<EventoArranque>();

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using Bisturi.Nucleo.Catalogo;
 using Bisturi.Nucleo.Motor;
-using Json = Bisturi.Nucleo.Catalogo.Json;
+using Json = Bisturi.Nucleo.Json;
 
 namespace Bisturi.Nucleo.Corridas;
 
@@ -487,7 +487,7 @@ public sealed class ComandosBisturi
             if (!o.SinSalud)
             {
                 saludAntes = Corridas.Medir<IReadOnlyList<JsonObject>>("salud antes", () =>
-                    Dependencias.Salud.Leer(ctx, marcaAlcance: "salud"));
+                    Dependencias.Salud.Leer(ctx, fase: "salud"));
                 ResumenSalud(saludAntes, "Salud ANTES");
             }
 
@@ -554,7 +554,7 @@ public sealed class ComandosBisturi
                 if (cbsPendiente && TocaComponentes(it))
                 {
                     resultados.Add(new ResultadoItem(p.Id, p.Titulo, "omitido",
-                        new[] { new ResultadoAccion(null, "omitido", "Windows tiene un cambio de componentes esperando reinicio: esto se aplica después de reiniciar.") }));
+                        new[] { new ResultadoAccion(null, "omitido", "Windows tiene un cambio de componentes esperando reinicio: esto se aplica después de reiniciar.") }, false, "ninguno"));
                     Log.Aviso($"omitido: Windows tiene un cambio de componentes esperando reinicio (se aplica después de reiniciar).");
                     continue;
                 }
@@ -562,7 +562,7 @@ public sealed class ComandosBisturi
                 // A failure on one item is recorded as its error and the loop goes on to the rest.
                 try { r = Motor.AplicarItem(it, p, ctx, orig, aplicados, Corridas.Actual!.Id); }
                 catch (Exception ex) when (ex is not OutOfMemoryException)
-                { r = new ResultadoItem(p.Id, p.Titulo, "error", new[] { new ResultadoAccion(null, "error", ex.Message) }); }
+                { r = new ResultadoItem(p.Id, p.Titulo, "error", new[] { new ResultadoAccion(null, "error", ex.Message) }, false, "ninguno"); }
                 foreach (var res in r.Resultados)
                 {
                     NivelLog lvl = res.Resultado switch { "ok" => NivelLog.Ok, "ya-estaba" or "na" => NivelLog.Detalle, "error" or "bloqueado" => NivelLog.Error, _ => NivelLog.Info };
@@ -601,7 +601,7 @@ public sealed class ComandosBisturi
             {
                 Log.Info("Revisando la salud del sistema (para compararla con la de antes)…");
                 saludDesp = Corridas.Medir("salud después", () =>
-                    Dependencias.Salud.Leer(ContextoNuevo(ignorarEdicion: ctx.IgnorarEdicion), marcaAlcance: "salud"));
+                    Dependencias.Salud.Leer(ContextoNuevo(ignorarEdicion: ctx.IgnorarEdicion), fase: "salud"));
                 ResumenSalud(saludDesp, "Salud DESPUÉS");
                 comparacion = Dependencias.Salud.Comparar(saludAntes, saludDesp);
             }
@@ -614,7 +614,7 @@ public sealed class ComandosBisturi
             var itemsInforme = Informes.ItemsInforme(plan2, items, resultados);
             var informe = Corridas.NuevoInforme(ctx, itemsInforme,
                 Informes.ResumenPlan(plan2), Informes.SaludInforme(saludAntes, saludDesp, comparacion),
-                puntoRestauracion: new JsonObject
+                respaldos: new JsonObject
                 { ["carpeta"] = dirResp, ["puntoRestauracion"] = new JsonObject
                   { ["estado"] = puntoCorrida.Estado, ["detalle"] = puntoCorrida.Detalle } });
 
@@ -935,7 +935,7 @@ public sealed class ComandosBisturi
                 _sesion.Emitir(new EventoProgreso("fabrica", n, items.Count, it.Id, it.Id));
                 // The backup is rewritten after each item through the callback, so an interrupted
                 // run still leaves data for undoing what was done.
-                var r = Fabrica.LlevarItem(it, ctx, respaldo, orig, guardarProgreso: () =>
+                var r = Fabrica.LlevarItem(it, ctx, respaldo, orig, persistirRespaldo: () =>
                     Json.EscribirArchivo(rutaResp, RespaldoJson(respaldo)));
                 if (r.Estado is "fabrica" or "parcial" or "error")
                     Log.Escribir(r.Estado == "fabrica" ? NivelLog.Ok : NivelLog.Aviso, $"{it.Id}: {string.Join(" · ", r.Resultados.Select(x => x.Resultado + " (" + x.Detalle + ")"))}");

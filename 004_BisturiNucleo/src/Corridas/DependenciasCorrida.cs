@@ -125,7 +125,7 @@ public sealed class DirectivasCorridaReales : IDirectivasCorrida
     /// <summary>
     /// Refreshes policy without the forced mode.
     /// </summary>
-    public bool GpUpdate(string ambito) => _locales.GpUpdate(ambito, reforzar: false);
+    public bool GpUpdate(string ambito) => _locales.GpUpdate(ambito, esperar: false);
     public bool FiguraEnDirectiva(object estado) =>
         estado is EstadoPolitica { Pol.Efectivo.Configurada: true };
 }

@@ -31,7 +31,7 @@ public sealed class GestorCorridas
     /// The log file and the current run are set before pruning, so warnings from Retencion go to
     /// this run's log.
     /// </summary>
-    public CorridaActual Iniciar(string modo, string perfil)
+    public CorridaActual Iniciar(string modo, string? perfil = null)
     {
         Sesion.Rutas.Crear();
         var stamp = Reloj.Sello();

@@ -139,10 +139,11 @@ public static class Informes
         })]),
     };
 
-    public static JsonObject SaludInforme(IEnumerable<JsonObject> antes, IEnumerable<JsonObject> despues,
-        IEnumerable<string> regresiones) => new()
+    /// <summary>Sin "después" (una auditoría, una verificación) solo van las mediciones de antes.</summary>
+    public static JsonObject SaludInforme(IEnumerable<JsonObject> antes, IEnumerable<JsonObject>? despues = null,
+        IEnumerable<string>? regresiones = null) => new()
     {
-        ["antes"] = Lista(antes), ["despues"] = Lista(despues), ["regresiones"] = Lista(regresiones),
+        ["antes"] = Lista(antes), ["despues"] = Lista(despues ?? []), ["regresiones"] = Lista(regresiones ?? []),
     };
 
     /// <summary>El Markdown del informe.</summary>

@@ -1,8 +1,6 @@
 using System.Text.Json;
 using Bisturi.Licencia;
 using Bisturi.Nucleo.Catalogo;
-using Bisturi.Nucleo.Comun;
-using Bisturi.Nucleo.Evidencia;
 using Bisturi.Nucleo.Motor;
 
 namespace Bisturi.Nucleo.Corridas;

@@ -72,7 +72,7 @@ public static class ArmadoApp
         var programas = new ServicioProgramas(sesion.Sistema, herramientas.Programas, catalogoProgramas, sesion.Log);
         var actualizProgramas = new ActualizacionProgramas(herramientas.Programas, programas, sesion.Log);
         var debloat = DebloatNiveles.Cargar(raiz);
-        var arreglos = new ServicioArreglos(sesion.Sistema, herramientas.Arreglos, sesion.Rutas, sesion.Log, null, null, 1.0);
+        var arreglos = new ServicioArreglos(sesion.Sistema, herramientas.Arreglos, sesion.Rutas, sesion.Log);
 
         var salud = new SaludBisturi(sesion, puentes.Salud);
         var previos = new PreviosBisturi(sesion, puentes.Salud);

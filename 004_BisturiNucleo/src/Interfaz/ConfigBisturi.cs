@@ -1,5 +1,5 @@
 using System.Text.Json.Nodes;
-using Bisturi.Nucleo.Servicios;
+using Servicios = Bisturi.Nucleo;
 
 namespace Bisturi.Nucleo.Interfaz;
 

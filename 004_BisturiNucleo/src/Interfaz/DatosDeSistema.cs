@@ -1,4 +1,3 @@
-using Bisturi.Nucleo.Biblioteca;
 
 namespace Bisturi.Nucleo.Interfaz;
 

@@ -55,8 +55,8 @@ public static class Destinos
     /// <summary>Si una página de este tipo sabe abrir con ese filtro.</summary>
     public static bool SoportaFiltro(string tipoDePagina, FiltroEstado filtro) => tipoDePagina switch
     {
-        "catalogo" => filtro is FiltroEstado.Todos or FiltroEstado.Aplicados or FiltroEstado.SinAplicar or FiltroEstado.Advertencia or FiltroEstado.Recomendados,
-        "apps" => filtro is FiltroEstado.Todos or FiltroEstado.Aplicados or FiltroEstado.Aplicables,
+        "catalogo" => filtro is FiltroEstado.Todos or FiltroEstado.Activos or FiltroEstado.Inactivos or FiltroEstado.Na or FiltroEstado.Recomendados,
+        "apps" => filtro is FiltroEstado.Todos or FiltroEstado.Activos or FiltroEstado.Aplicables,
         _ => false
     };
 

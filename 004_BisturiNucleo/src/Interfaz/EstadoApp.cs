@@ -81,8 +81,8 @@ public sealed class EstadoApp
         Datos = new Bisturi.Nucleo.Interfaz.Asistente.DatosAsistente(Sesion.Raiz);
         Config = ConfigApp.Cargar(Sesion.Rutas, Sesion.Log);
         Modelo = new ModeloApp(Textos, Paginas,
-            getEsPro: () => comandos.Dependencias.Licencia.EsPro,
-            getRevalidando: () => _revalidando);
+            proActivo: () => comandos.Dependencias.Licencia.EsPro,
+            revalidando: () => _revalidando);
         Cache = new CacheEstado(Sesion);
         Navegacion = Navegacion.Cargar(dirApp, Textos.Idioma);
         AntesDespues = new Bisturi.Nucleo.Interfaz.AntesDespues.AntesDespuesApp(Textos, Config, Deps.Arranque);
@@ -517,7 +517,7 @@ public sealed class EstadoApp
             if (resto.Count > 0)
             {
                 var datosResto = new JsonObject { ["id"] = "resto", ["icono"] = "E712" };
-                Agregar(new Subgrupo("resto", datosResto, resto), Textos.T("grupo.mas", "Más ajustes"), Textos.T("grupo.masd", "Lo que todavía no tiene un grupo propio."));
+                Agregar(new Subgrupo("resto", datosResto, resto, false, false), Textos.T("grupo.mas", "Más ajustes"), Textos.T("grupo.masd", "Lo que todavía no tiene un grupo propio."));
             }
             return grupos;
         }
@@ -533,7 +533,7 @@ public sealed class EstadoApp
         {
             if (items.Count == 0) continue;
             var datos = new JsonObject { ["id"] = cat, ["icono"] = icono };
-            Agregar(new Subgrupo(cat, datos, [.. items.OrderBy(v => Modelo.Orden(v), StringComparer.Ordinal).Select(v => v.Id)]),
+            Agregar(new Subgrupo(cat, datos, [.. items.OrderBy(v => Modelo.Orden(v), StringComparer.Ordinal).Select(v => v.Id)], false, false),
                 Paginas.NombreCategoria(cat, Textos), "");
         }
         return grupos;

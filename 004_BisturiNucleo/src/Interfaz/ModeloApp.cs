@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json.Nodes;
 using Bisturi.Nucleo.Catalogo;
-using Bisturi.Nucleo.Estado;
 
 namespace Bisturi.Nucleo.Interfaz;
 
@@ -49,7 +48,7 @@ public sealed class ModeloApp(Textos textos, CatalogoApp? catalogo = null,
         var solo = miembros[0].est;
         // If any part is still loading, the whole package shows as loading and cannot be touched,
         // even if the rest is known.
-        if (miembros.Any(x => x.v.Estado == "cargando")) return new EstadoInterruptor(false, false, T("estado.cargando", "Leyendo…"), Tono.Suave);
+        if (miembros.Any(x => x.v.Estado == "cargando")) return new EstadoInterruptor(false, false, T("estado.cargando", "Leyendo…"), Tono.Suave, false, false);
         var marcados = miembros.Where(x => x.est.Encendido || x.est.Habilitado).ToList();
         /// Sin pago, lo bloqueado por pago no cuenta (salvo lo que ya aplicó Bisturí), si queda algo más.
         if (!ProActivo) { var aplicables = marcados.Where(x => x.v.Estado != "pro" || x.v.AplicadoPorBisturi).ToList(); if (aplicables.Count > 0) marcados = aplicables; }

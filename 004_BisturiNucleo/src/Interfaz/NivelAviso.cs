@@ -3,4 +3,4 @@ namespace Bisturi.Nucleo.Interfaz;
 /// <summary>
 /// Severity of a notice shown to the user.
 /// </summary>
-public enum NivelAviso { Exito, Advertencia, Error }
+public enum NivelAviso { Informacion, Advertencia, Error }

@@ -1,4 +1,4 @@
-using Bitacora = Bisturi.Nucleo.Interfaz.Bitacora;
+using Bitacora = Bisturi.Nucleo.Bitacora;
 using Bisturi.Nucleo.Licencia;
 using Bisturi.Nucleo.Interfaz;
 using System.Text.Json;

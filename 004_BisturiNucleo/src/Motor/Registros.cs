@@ -221,22 +221,22 @@ public sealed class Almacen(Sesion sesion)
     /// <summary>Cierra la modalidad: ningún registro vive en memoria.</summary>
     public void TerminarTanda() { try { SincronizarTanda(); } finally { _tanda = null; CapturadosTanda = new(StringComparer.OrdinalIgnoreCase); } }
 
-    public void GuardarOriginales(OriginalesArchivo originales, bool ya = false)
+    public void GuardarOriginales(OriginalesArchivo originales, bool inmediato = false)
     {
         var t = _tanda;
         // While a batch is open, saving only replaces the in-memory copy; the disk is written when
-        // 3 s or more have passed since the last flush. ya=true forces an immediate write.
-        if (t != null && !ya) { t.Originales = originales; if (t.Reloj.Elapsed.TotalSeconds >= 3) SincronizarTanda(); return; }
+        // 3 s or more have passed since the last flush. inmediato=true forces an immediate write.
+        if (t != null && !inmediato) { t.Originales = originales; if (t.Reloj.Elapsed.TotalSeconds >= 3) SincronizarTanda(); return; }
         // The pending copy is dropped because the direct write below already covers it, and a
         // later flush must not write an older copy.
         if (t != null) t.Originales = null;
         EscribirOriginales(originales);
     }
 
-    public void GuardarAplicados(AplicadosArchivo aplicados, bool ya = false)
+    public void GuardarAplicados(AplicadosArchivo aplicados, bool inmediato = false)
     {
         var t = _tanda;
-        if (t != null && !ya) { t.Aplicados = aplicados; if (t.Reloj.Elapsed.TotalSeconds >= 3) SincronizarTanda(); return; }
+        if (t != null && !inmediato) { t.Aplicados = aplicados; if (t.Reloj.Elapsed.TotalSeconds >= 3) SincronizarTanda(); return; }
         if (t != null) t.Aplicados = null;
         EscribirAplicados(aplicados);
     }

@@ -206,7 +206,7 @@ public sealed class ProveedorPolitica : ProveedorBase<EstadoPolitica>
     public override IReadOnlyList<Estrategia> Estrategias(Accion a)
     {
         Estrategia soloRegistro = new(SoloRegistro, (x, _) =>
-            new ResultadoEstrategia(EscribirRegistro(x), PerdioElevacion: false, SoloRegistro: true));
+            new ResultadoEstrategia(EscribirRegistro(x), SinDirectiva: true));
 
         // Home editions get only the registry strategy.
         if (Ediciones.Familia(Detector.InfoSo(R).EditionID) == "home")

@@ -65,7 +65,7 @@ public sealed class ClasificadorRed
         foreach (var e in _endpoints)
             if (DominioCoincide(dominio, e.Patron))
                 return new CategoriaDominio(e.Categoria, e.Area, e.Detalle, e.Patron, e.AdGuard);
-        return new CategoriaDominio("otro", null, null, null, Adguard: false);
+        return new CategoriaDominio("otro", null, null, null, AdGuard: false);
     }
 
     // ---------- Resumen por categoría de una lista de consultas ----------

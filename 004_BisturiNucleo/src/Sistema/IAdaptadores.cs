@@ -10,11 +10,11 @@ namespace Bisturi.Nucleo.Sistema
         IReadOnlyList<PlacaRed> PlacasFisicas();
         IReadOnlyDictionary<string, string> PropiedadesAvanzadas(string nombrePlaca);
         /// <summary>
-        /// sinReiniciar asks that the adapter not be restarted when the value is applied.
+        /// Con verificar, después de escribir se relee el valor y se lanza si no quedó el pedido.
         /// </summary>
-        void FijarPropiedadAvanzada(string nombrePlaca, string palabra, string valor, bool sinReiniciar);
+        void FijarPropiedadAvanzada(string nombrePlaca, string palabra, string valor, bool verificar);
         IReadOnlyDictionary<string, string> Energia(string nombrePlaca);
-        void FijarEnergia(string nombrePlaca, string propiedad, string valor, bool sinReiniciar);
+        void FijarEnergia(string nombrePlaca, string propiedad, string valor, bool verificar);
         /// <summary>
         /// Nullable, so an unknown binding is told apart from a disabled one.
         /// </summary>

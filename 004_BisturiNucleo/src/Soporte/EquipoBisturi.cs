@@ -81,7 +81,7 @@ public sealed partial class EquipoBisturi
                 gpu.Add("intel");
             }
         }
-        var impresora = raw.Impresoras == null
+        bool? impresora = raw.Impresoras == null
             ? null
             : raw.Impresoras.Any(i => !ImpresoraVirtual().IsMatch(i.Puerto) && !ImpresoraVirtual().IsMatch(i.Nombre)
                 && !ImpresoraVirtual().IsMatch(i.Driver));

@@ -675,13 +675,11 @@ public sealed class VigilanciaBisturi
             Informes.ItemsInforme(fin, items, resultadosOrden),
             Informes.ResumenPlan(fin),
             Informes.SaludInforme(saludAntes, saludDespues, regresiones),
-            reversion: null, detecciones: null,
-            puntoRestauracion: new JsonObject
+            respaldos: new JsonObject
             {
                 ["carpeta"] = respaldo,
                 ["puntoRestauracion"] = new JsonObject { ["estado"] = "omitido", ["detalle"] = "vigilancia: reaplicación automática, sin punto de restauración" },
-            },
-            pendientes: null, cambios: null);
+            });
         _cmd.Corridas.AgregarHistorial(informe);
         o["reporte"] = _cmd.Corridas.Guardar(informe, copiarA);
         o["regresiones"] = Informes.Lista(regresiones);
@@ -792,7 +790,7 @@ public sealed class VigilanciaBisturi
             return Resultado("error", anterior, ctx.BuildCompleto, drift: [], wu: wu, aviso: (JsonObject?)ev["aviso"], evento: ev);
         }
 
-        JsonObject nuevaCorrida = reporte.Nodo("bisturi");
+        JsonObject nuevaCorrida = reporte.Nodo("bisturi")!.AsObject();
         string carpeta = Path.Combine(Sesion.Rutas.Reportes, nuevaCorrida.Cad("corrida", "") + "-" + nuevaCorrida.Cad("modo", ""));
         ev["auditoria"] = new JsonObject
         {

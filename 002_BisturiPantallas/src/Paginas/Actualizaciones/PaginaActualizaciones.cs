@@ -3,7 +3,6 @@ using Bisturi.Nucleo;
 using Bisturi.Nucleo.Actualizaciones;
 using Bisturi.Nucleo.Interfaz;
 using Bisturi.Pantallas.Base;
-using Bisturi.Pantallas.Items;
 using Bisturi.Pantallas.Paginas.Ajustes;
 using Bisturi.Pantallas.Paginas.Filas;
 using Microsoft.UI.Xaml;

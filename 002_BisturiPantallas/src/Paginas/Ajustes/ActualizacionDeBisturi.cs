@@ -241,14 +241,14 @@ namespace Bisturi.Pantallas.Paginas.Ajustes
 
             // El ayudante recibe lo que se anunció: el hash y la versión esperados.
             Volatile.Write(ref _pendiente, new OpcionesInstalacion(
-                Zip: zip,
-                Padre: Environment.ProcessId,
-                Esperar: true,
-                Sha256Esperado: ficha.Sha256,
-                VersionEsperada: ficha.Version,
-                Regreso: Environment.ProcessPath ?? "",
-                ProbadorCerrado: ActualizacionesApp.RutaResultadoDe(sv.Sesion.Rutas),
-                TimeoutEspera: 120));
+                Ruta: zip,
+                EsperarPid: Environment.ProcessId,
+                Reabrir: true,
+                Sha256: ficha.Sha256,
+                Version: ficha.Version,
+                Exe: Environment.ProcessPath ?? "",
+                Resultado: ActualizacionesApp.RutaResultadoDe(sv.Sesion.Rutas),
+                EsperarSeg: 120));
 
             // Los cambios pendientes se pierden a propósito (avisado arriba).
             sv.Estado.LimpiarCambios();

@@ -793,7 +793,7 @@ public sealed class PaginaAsistente : PaginaBase
             filas.Children.Clear();
             foreach (LineaCambio l in lc.Lineas)
             {
-                (string glifo, string tono) = l.Tipo == TipoCambio.SoloEstado ? ("E7A7", "Aviso")
+                (string glifo, string tono) = l.Tipo != TipoCambio.Activar ? ("E7A7", "Aviso")
                     : ("E73E", l.Tono == Tono.Aviso ? "Aviso" : "Exito");
                 string id = l.Id;
                 filas.Children.Add(FilaQuitable(new FilaLista(l.Texto, glifo, tono, l.Detalle), id,

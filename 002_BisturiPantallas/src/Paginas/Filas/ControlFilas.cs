@@ -1,6 +1,5 @@
 using Bisturi.Nucleo.Catalogo;
 using Bisturi.Nucleo.Interfaz;
-using Bisturi.Nucleo.Ops;
 using Bisturi.Pantallas.Base;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
@@ -227,13 +226,13 @@ internal sealed class ControlFilas
             // The first attempt is made without forcing. Forcing happens only after the user
             // accepts the risk dialog.
             MovimientoFila r = this.Estado.Mover(v, deseado);
-            if (r.Resultado == ResultadoMover.Confirmar && r.Confirmar is PedidoConfirmacion pedido)
+            if (r.Resultado == ResultadoMover.NecesitaConfirmar && r.Confirmar is PedidoConfirmacion pedido)
             {
                 // The row is redrawn from the state before the dialog is awaited, so while the
                 // question is open it shows the state's value rather than the user's tap.
                 this.Actualizar(v);
                 if (await this.ConfirmarRiesgo(pedido))
-                    r = this.Estado.Mover(v, deseado, forzar: true);
+                    r = this.Estado.Mover(v, deseado, confirmado: true);
             }
         }
         finally
@@ -251,11 +250,11 @@ internal sealed class ControlFilas
         try
         {
             MovimientoFila r = this.Estado.ElegirOpcion(v, opcion);
-            if (r.Resultado == ResultadoMover.Confirmar && r.Confirmar is PedidoConfirmacion pedido)
+            if (r.Resultado == ResultadoMover.NecesitaConfirmar && r.Confirmar is PedidoConfirmacion pedido)
             {
                 this.Actualizar(v);
                 if (await this.ConfirmarRiesgo(pedido))
-                    r = this.Estado.ElegirOpcion(v, opcion, forzar: true);
+                    r = this.Estado.ElegirOpcion(v, opcion, confirmado: true);
             }
         }
         finally
@@ -366,17 +365,17 @@ internal sealed class ControlFilas
         if (v is null)
             return Task.CompletedTask;
 
-        // Only TipoCambio.Ninguno leads to preparing the change. Any other result, including null,
+        // Only TipoCambio.Activar leads to preparing the change. Any other result, including null,
         // falls through to the "already uninstalled" or "not possible" notices.
         TipoCambio? preparado = this.Modelo.CambioVista(v, true);
-        if (preparado == TipoCambio.Ninguno)
-            this.Estado.PrepararCambio(idDebloat, TipoCambio.Ninguno);
+        if (preparado == TipoCambio.Activar)
+            this.Estado.PrepararCambio(idDebloat, TipoCambio.Activar);
 
         // Navigation happens after preparing, so the row it lands on already shows the prepared
         // change.
         bool llego = this.Host.IrADestino(new Destino(v.Pagina, idDebloat));
 
-        if (preparado == TipoCambio.Ninguno)
+        if (preparado == TipoCambio.Activar)
         {
             string titulo = this.Modelo.TextoItem(v.Item, "titulo");
             // If navigation failed, the change stays prepared and the user is told to reach it via

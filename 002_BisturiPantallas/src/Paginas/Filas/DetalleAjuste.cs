@@ -9,7 +9,6 @@ using Microsoft.UI.Xaml.Media;
 using Bisturi.Nucleo;
 using Bisturi.Nucleo.Catalogo;
 using Bisturi.Nucleo.Interfaz;
-using Bisturi.Nucleo.Ops;
 using Bisturi.Pantallas.Base;
 
 namespace Bisturi.Pantallas.Paginas.Filas;

@@ -62,5 +62,17 @@ internal static class Etiquetas
         icono.VerticalAlignment = VerticalAlignment.Center;
         return icono;
     }
+
+    /// <summary>
+    /// La estrella que marca lo de Bisturí PRO, con el estilo de ícono que se pida.
+    /// </summary>
+    public static FontIcon EstrellaPro(double tamanio, string estilo)
+    {
+        // 0xE735 is the filled star glyph of Segoe Fluent Icons.
+        FontIcon estrella = Ui.Icono(0xE735, tamanio);
+        estrella.Style = Ui.Estilo(estilo);
+        estrella.VerticalAlignment = VerticalAlignment.Center;
+        return estrella;
+    }
     #endregion
 }

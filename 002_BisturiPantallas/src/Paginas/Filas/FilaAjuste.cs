@@ -139,7 +139,7 @@ internal sealed class FilaAjuste
         }
         else
         {
-            _interruptor = Ui.Interruptor("Interruptor-" + vista.Id);
+            _interruptor = Ui.Interruptor("Interruptor-" + vista.Id, false); // Actualizar() lo pone como está
             _interruptor.VerticalAlignment = VerticalAlignment.Center;
             AutomationProperties.SetName(_interruptor, control.Modelo.TextoItem(item, "titulo"));
             _interruptor.Toggled += (_, _) =>

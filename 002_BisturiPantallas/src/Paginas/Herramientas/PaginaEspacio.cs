@@ -108,7 +108,7 @@ public sealed partial class PaginaEspacio : PaginaBase
         Redibujar();
     }
 
-    private static string Texto(Textos tx, UnidadFija u) =>
+    private static string Texto(Bisturi.Nucleo.Interfaz.Textos tx, UnidadFija u) =>
         tx.T("esp.unidadop", "{0}:  {1} libres de {2}",
             u.Letra, Tamanos.Formato(u.Libre), Tamanos.Formato(u.Tamano));
 
@@ -768,6 +768,13 @@ public sealed partial class PaginaEspacio : PaginaBase
     /// <summary>Resultado de una revisión y el camino que se está mirando dentro de él.</summary>
     private sealed partial class Revision
     {
+        /// <summary>Una revisión nueva mira desde la raíz de la unidad.</summary>
+        public Revision(ResultadoEspacio res)
+        {
+            Res = res;
+            Camino = [res.Raiz];
+        }
+
         public ResultadoEspacio Res { get; }
 
         public List<NodoEspacio> Camino { get; set; }

@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Bisturi.Nucleo.Herramientas.Juegos;
 using Bisturi.Nucleo.Interfaz;
-using Bisturi.Nucleo.Shared;
 using Bisturi.Pantallas.Base;
 using Bisturi.Pantallas.Paginas.Filas;
 using Bisturi.Pantallas.Paginas.Inicio;

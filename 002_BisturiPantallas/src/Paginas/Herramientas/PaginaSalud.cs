@@ -21,7 +21,7 @@ using Bisturi.Pantallas.Paginas.Filas;
 namespace Bisturi.Pantallas.Paginas.Herramientas;
 
 /// <summary>Salud del sistema: el chequeo de Windows, los discos, lo que arranca con la PC y las tareas programadas de terceros.</summary>
-public sealed class PaginaSalud : PaginaBase, Base.IPaginaConSecciones
+public sealed class PaginaSalud : PaginaBase, IPaginaConSecciones
 {
     private readonly StackPanel _discos;
     private readonly StackPanel _arranque;

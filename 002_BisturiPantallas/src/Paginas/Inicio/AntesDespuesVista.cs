@@ -120,7 +120,7 @@ internal sealed class AntesDespuesVista
                 await Dialogos.Avisar(origen, Tx.T("ad.compartirtit", "Compartir el antes y después"), texto);
             else if (tono == Tono.Error)
                 host.AvisoError(texto);
-            else if (tono == Tono.Advertencia)
+            else if (tono == Tono.Aviso)
                 host.AvisoAdvertencia(texto);
             else
                 host.AvisoBreve(texto);
@@ -147,7 +147,7 @@ internal sealed class AntesDespuesVista
             return true;
 
         await Avisa(Tx.T("ad.compartirportapapeles",
-            "La tarjeta quedó copiada al portapapeles: pegala (Ctrl + V) en el correo, el chat o donde quieras."), Tono.Info);
+            "La tarjeta quedó copiada al portapapeles: pegala (Ctrl + V) en el correo, el chat o donde quieras."), Tono.Suave);
         // False also covers the clipboard case, so callers cannot tell it apart from a failed
         // image build.
         return false;

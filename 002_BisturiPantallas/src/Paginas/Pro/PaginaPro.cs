@@ -53,7 +53,7 @@ public sealed class PaginaPro : PaginaBase
             if (aviso.Length > 0) _contenido.Children.Add(Ui.Aviso("", aviso, InfoBarSeverity.Warning, cerrable: false));
             if (lic.HayQueRevisar)
                 _contenido.Children.Add(Ui.Aviso("", Tx.T("lic.revisar", "Conectate a internet para que Bisturí revise tu licencia (te quedan {0} días).", lic.DiasDeGracia), InfoBarSeverity.Warning, cerrable: false));
-            var acciones = Ui.Hilera();
+            var acciones = Ui.Hilera(8);
             // Renew is offered to an active license only when it has expiry text. A license
             // without expiry gets no renew button.
             if (venc.Length > 0) acciones.Children.Add(Ui.BotonPro("pro_renovar2", Tx.T("lic.renovar", "Renovar"), () => Lanzar(() => ProUi.Renovar(this, Host), "PRO: renovar")));
@@ -70,7 +70,7 @@ public sealed class PaginaPro : PaginaBase
             // "sin-licencia" and "sin-modulo" are plain free-edition states and add nothing.
             if (lic.Codigo.Length > 0 && lic.Codigo != "sin-licencia" && lic.Codigo != "sin-modulo")
                 _contenido.Children.Add(Ui.Aviso("", lic.Texto(new TextoApp(Tx.T)), InfoBarSeverity.Error, cerrable: false));
-            var acciones = Ui.Hilera();
+            var acciones = Ui.Hilera(8);
             // An expired license gets Renew in place of Buy. Activate and account buttons are
             // added in every free-edition case.
             if (lic.Codigo == "vencida")

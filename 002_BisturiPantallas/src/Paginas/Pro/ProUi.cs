@@ -1,6 +1,5 @@
 using Bisturi.Nucleo.Interfaz;
 using Bisturi.Nucleo.Licencia;
-using Bisturi.Nucleo.Windows;
 using Bisturi.Pantallas.Base;
 using Bisturi.Pantallas.Paginas.Ajustes;
 using Bisturi.Pantallas.Paginas.Filas;

@@ -46,7 +46,7 @@ public sealed partial class ActualizacionesApp(Rutas rutas, string version)
     {
         // Beta is looked up first. For any channel other than "beta", that single lookup is the
         // whole answer, so an unknown channel name goes to the library unchanged.
-        var elegida = FichaActualizacion.De(Licencia.Actualizaciones.Buscar(canal, version, segundos));
+        var elegida = FichaActualizacion.De(Bisturi.Licencia.Actualizaciones.Buscar(canal, version, segundos));
         if (canal != "beta")
         {
             return elegida;
@@ -54,7 +54,7 @@ public sealed partial class ActualizacionesApp(Rutas rutas, string version)
 
         // A beta user also gets a stable release that is newer than the latest beta, so the stable
         // channel is always looked up as well.
-        var esta = FichaActualizacion.De(Licencia.Actualizaciones.Buscar("estable", version, segundos));
+        var esta = FichaActualizacion.De(Bisturi.Licencia.Actualizaciones.Buscar("estable", version, segundos));
         return ElegirLaMasNueva(elegida, esta);
     }
 
@@ -87,7 +87,7 @@ public sealed partial class ActualizacionesApp(Rutas rutas, string version)
         // so a tie in versions goes to beta. For example, with beta 2.1 and stable 2.0 both
         // available, beta wins. When neither has anything, beta's empty card is returned.
         return !estable.Hay ||
-            (beta.Hay && !Licencia.Actualizaciones.EsMasNueva(estable.Version, beta.Version))
+            (beta.Hay && !Bisturi.Licencia.Actualizaciones.EsMasNueva(estable.Version, beta.Version))
             ? beta
             : estable;
     }
@@ -149,7 +149,7 @@ public sealed partial class ActualizacionesApp(Rutas rutas, string version)
         this.LimpiarInstaladores();
         try
         {
-            return Licencia.Actualizaciones.Descargar(ficha.ALib(),
+            return Bisturi.Licencia.Actualizaciones.Descargar(ficha.ALib(),
                 this.CarpetaDescargas, segundos, progreso, cancelado, maxSegundos);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)

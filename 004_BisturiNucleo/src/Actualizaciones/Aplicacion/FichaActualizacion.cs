@@ -14,7 +14,7 @@ public sealed record FichaActualizacion(
     /// <summary>
     /// La misma ficha en el tipo de la biblioteca de licencias.
     /// </summary>
-    internal Licencia.Actualizacion ALib() => new()
+    internal Bisturi.Licencia.Actualizacion ALib() => new()
     {
         Hay = Hay, Canal = Canal, Version = Version, Fecha = Fecha, Notas = Notas,
         NotasEn = NotasEn, Url = Url, Sha256 = Sha256, Tamano = Tamano, Error = Error,
@@ -25,7 +25,7 @@ public sealed record FichaActualizacion(
     /// Null text fields from the library become empty strings, so callers can test Length without
     /// checking for null. Error and TipoError pass through unchanged.
     /// </summary>
-    internal static FichaActualizacion De(Licencia.Actualizacion a) => new(
+    internal static FichaActualizacion De(Bisturi.Licencia.Actualizacion a) => new(
         a.Hay, a.Canal ?? "", a.Version ?? "", a.Fecha ?? "", a.Notas ?? "",
         a.NotasEn ?? "", a.Url ?? "", a.Sha256 ?? "", a.Tamano, a.Error, a.TipoError);
 

@@ -7,7 +7,7 @@ namespace Bisturi.Nucleo.Herramientas.Arranque;
 /// </summary>
 public sealed record InformeArranque(
     IReadOnlyList<EntradaArranque> Entradas,
-    TiempoArranque Tiempo,
+    TiempoArranque? Tiempo,
     IReadOnlyList<ApagadoPorBisturi> Propios);
 
 /// <summary>

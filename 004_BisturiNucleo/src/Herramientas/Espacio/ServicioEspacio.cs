@@ -293,7 +293,7 @@ public sealed class ServicioEspacio
             // make later files look too big.
             acumulado[u] = mochila + tamano;       // sin lo mandado no crece la tanda
             _log.Info($"A la Papelera: {ruta} ({Tamanos.Formato(tamano)})");
-            return new ResultadoPapelera(ruta, true, tamano);
+            return new ResultadoPapelera(ruta, true, tamano, "");
         }
         catch (Exception ex) when (ex is not OutOfMemoryException and not OperationCanceledException)
         {
@@ -310,11 +310,11 @@ public sealed class ServicioEspacio
 
         // Cada carpeta hija es una fila; los archivos sueltos de esta carpeta, otra.
         foreach (var h in nodo.Hijos)
-            d.Add(new FilaEspacio(h.Nombre, h.Ruta, h.Bytes, h, true, false));
+            d.Add(new FilaEspacio(h.Nombre, h.Ruta, h.Bytes, h, true, false, "", "", ""));
         // Loose files become a single row, with no node and the folder's own path, and only when
         // they add up to more than zero.
         if (nodo.BytesSueltos > 0)
-            d.Add(new FilaEspacio(_t("esp.sueltos", "Archivos sueltos en esta carpeta"), nodo.Ruta, nodo.BytesSueltos, null, false, true));
+            d.Add(new FilaEspacio(_t("esp.sueltos", "Archivos sueltos en esta carpeta"), nodo.Ruta, nodo.BytesSueltos, null, false, true, "", "", ""));
 
         if (esRaiz)
         {

@@ -1,19 +1,6 @@
 namespace Bisturi.Nucleo.Herramientas.Juegos;
 
 /// <summary>
-/// Politica de prioridad de CPU que se puede aplicar a un juego.
-/// </summary>
-public enum PrioridadJuego
-{
-    /// <summary>
-    /// Default value; leaves the process priority unchanged.
-    /// </summary>
-    SinTocar,
-    AboveNormal,
-    Realtime
-}
-
-/// <summary>
 /// Perfil de optimizacion de un juego/lanzador. Es un registro inmutable.
 /// </summary>
 public sealed record PerfilJuego(
@@ -27,8 +14,8 @@ public sealed record PerfilJuego(
 {
     /// <summary>
     /// True when at least one tweak applies; Personalizado, Origen and paths never count, so a
-    /// profile with only SinTocar and both flags false has nothing to apply.
+    /// profile with only Normal and both flags false has nothing to apply.
     /// </summary>
     public bool TieneOptimizaciones =>
-        GpuAlta || SinPowerThrottling || PrioridadCpu != PrioridadJuego.SinTocar;
+        GpuAlta || SinPowerThrottling || PrioridadCpu != PrioridadJuego.Normal;
 }

@@ -612,6 +612,33 @@ public sealed partial class ServicioJuegos
         }
     }
 
+    // Procesos del sistema que no son apps: no se cuentan como pesados.
+    private static readonly HashSet<string> NoSonApps = new(StringComparer.OrdinalIgnoreCase) { "Idle", "System", "Registry", "Memory Compression" };
+
+    /// <summary>
+    /// Las tres apps que más memoria usan ahora, si pasan de 512 MB: cada app suma todos sus
+    /// procesos (un navegador abre decenas).
+    /// </summary>
+    private static List<(string Nombre, long Bytes)> TopProcesosPesados()
+    {
+        var porNombre = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
+        foreach (var p in System.Diagnostics.Process.GetProcesses())
+        {
+            using (p)
+            {
+                try
+                {
+                    if (!NoSonApps.Contains(p.ProcessName))
+                        porNombre[p.ProcessName] = porNombre.GetValueOrDefault(p.ProcessName) + p.WorkingSet64;
+                }
+                // A process that ended while being read is skipped.
+                catch (Exception ex) when (ex is InvalidOperationException || ex is Win32Exception) { }
+            }
+        }
+        return porNombre.Where(x => x.Value >= 512L * 1024 * 1024)
+            .OrderByDescending(x => x.Value).Take(3).Select(x => (x.Key, x.Value)).ToList();
+    }
+
     // ---------------- Detección de juegos instalados (Steam/Epic/Riot) ----------------
 
     private List<(string Nombre, string Exe, string Origen)> DetectarJuegosInstalados()

@@ -45,7 +45,7 @@ public sealed class CategoriaLimpieza
     /// <summary>Carga las categorías de data/limpieza.json.</summary>
     public static IReadOnlyList<CategoriaLimpieza> Cargar(string raiz)
     {
-        JsonObject raizJson = Json.LeerArchivo(System.IO.Path.Combine(raiz, "data", "limpieza.json"));
+        JsonObject raizJson = Json.LeerArchivo(System.IO.Path.Combine(raiz, "data", "limpieza.json"))!.AsObject();
         // Entries of "categorias" that are not JSON objects are skipped silently rather than
         // failing the load.
         return raizJson.Lista("categorias").OfType<JsonObject>().Select(o => new CategoriaLimpieza(o)).ToList();

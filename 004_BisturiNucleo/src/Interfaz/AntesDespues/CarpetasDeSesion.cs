@@ -32,7 +32,7 @@ public static class CarpetasDeSesion
         {
             LecturaRegistro l = registro.Leer("HKCU", ShellFolders, valor);
             //Los shell folders del usuario suelen ser REG_EXPAND_SZ, así que el valor se convierte con ATexto en vez de leerlo con “as string”
-            string ruta = l.ExisteValor ? Bisturi.Nucleo.Herramientas.Valores.ATexto(l.Valor) : "";
+            string ruta = l.ExisteValor ? Bisturi.Nucleo.Valores.ATexto(l.Valor) : "";
             // A path that does not exist on disk is treated as unknown, so the caller falls back
             // to the current user's folder.
             if (ruta.Length > 0 && Directory.Exists(ruta))

@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Bisturi.Nucleo.Catalogo;
 using Bisturi.Nucleo.Interfaz.AntesDespues;
-using Bisturi.Nucleo.Sistema;
 
 namespace Bisturi.Nucleo.Interfaz.Asistente;
 

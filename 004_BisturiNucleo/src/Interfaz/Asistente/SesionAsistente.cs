@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Text.Json.Nodes;
-using Bisturi.Nucleo.Optimizacion;
 
 #pragma warning disable CA1416, CA1812
 namespace Bisturi.Nucleo.Interfaz.Asistente;
