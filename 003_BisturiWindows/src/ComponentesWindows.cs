@@ -46,7 +46,11 @@ public sealed class ComponentesWindows : IComponentes
         catch (UnauthorizedAccessException) { paquetes = pm.FindPackagesForUser("").ToList(); }
         var instalados = paquetes.Select(p => new PaqueteInstalado(p.Id.Name, p.Id.FullName, Ubicacion(p),
             p.SignatureKind == PackageSignatureKind.System)).ToList();
-        return _indice = new IndiceAppx(instalados, _listas.Provisionados());
+        IReadOnlyList<(string, string)> provisionados = [];
+        // DISM needs administrator rights; without them the provisioned side reads as empty.
+        try { provisionados = _listas.Provisionados(); }
+        catch (InvalidOperationException e) { _c.Log.Detalle("No se pudieron leer las apps aprovisionadas: " + e.Message); }
+        return _indice = new IndiceAppx(instalados, provisionados);
     }
 
     /// <summary>Un paquete a medio instalar no tiene carpeta: queda vacía.</summary>

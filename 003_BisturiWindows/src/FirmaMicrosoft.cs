@@ -64,7 +64,8 @@ internal static class FirmaMicrosoft
     {
         using (cert)
             return cert.SubjectName.EnumerateRelativeDistinguishedNames()
-                .Any(n => n.GetSingleElementType().Value == "2.5.4.10" && n.GetSingleElementValue() == "Microsoft Corporation");
+                .Any(n => !n.HasMultipleElements && n.GetSingleElementType().Value == "2.5.4.10"
+                          && n.GetSingleElementValue() == "Microsoft Corporation");
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

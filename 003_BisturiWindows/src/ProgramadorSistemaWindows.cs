@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using Bisturi.Nucleo;
 using Bisturi.Nucleo.Sistema;
 
@@ -26,7 +25,7 @@ public sealed class ProgramadorSistemaWindows(Bitacora log, string rutaMotor) : 
     {
         dynamic svc = ComTareas.Conectar();
         try { return svc.GetFolder(CarpetaTareas); }
-        catch (COMException) { return svc.GetFolder("\\").CreateFolder(CarpetaTareas.TrimStart('\\'), null); }
+        catch (Exception e) when (ComTareas.NoExiste(e)) { return svc.GetFolder("\\").CreateFolder(CarpetaTareas.TrimStart('\\'), null); }
     }
 
     public void Registrar(string nombre, string archivoTrabajo)
@@ -37,7 +36,7 @@ public sealed class ProgramadorSistemaWindows(Bitacora log, string rutaMotor) : 
         def.RegistrationInfo.Author = "Bisturí";
         def.RegistrationInfo.Description = "Cambio de Bisturí como SYSTEM (se borra al terminar).";
         // Service-account logon (5) as SYSTEM with the highest run level (1).
-        def.Principal.UserId = "S-1-5-18";
+        def.Principal.UserId = "SYSTEM";
         def.Principal.LogonType = 5;
         def.Principal.RunLevel = 1;
         dynamic s = def.Settings;
@@ -53,7 +52,7 @@ public sealed class ProgramadorSistemaWindows(Bitacora log, string rutaMotor) : 
         accion.Arguments = "\"" + archivoTrabajo + "\"";
         accion.WorkingDirectory = Path.GetDirectoryName(rutaMotor);
         // 6 = create or update; 5 = service account, with no password.
-        Carpeta().RegisterTaskDefinition(nombre, def, 6, "S-1-5-18", null, 5, null);
+        Carpeta().RegisterTaskDefinition(nombre, def, 6, "SYSTEM", null, 5, null);
         log.Detalle("Tarea de SYSTEM registrada: " + nombre);
     }
 
@@ -69,7 +68,7 @@ public sealed class ProgramadorSistemaWindows(Bitacora log, string rutaMotor) : 
         dynamic carpeta;
         // No folder means no task was ever left behind.
         try { carpeta = svc.GetFolder(CarpetaTareas); }
-        catch (COMException) { return []; }
+        catch (Exception e) when (ComTareas.NoExiste(e)) { return []; }
         var nombres = new List<string>();
         foreach (dynamic t in carpeta.GetTasks(1))
         {

@@ -26,7 +26,7 @@ public sealed class ServiciosWindows(IProcesos procesos) : IServicios
             estado = sc.Status.ToString();
         }
         // The SCM answers "not found" with InvalidOperationException: the service does not exist.
-        catch (InvalidOperationException) { return null!; }
+        catch (Exception e) when (e is InvalidOperationException or ArgumentException) { return null!; }
         using var k = Hklm.OpenSubKey(RutaServicios + nombre);
         int codigo = k?.GetValue("Start") is int c ? c : -1;
         bool diferido = codigo == 2 && k?.GetValue("DelayedAutostart") is int d && d == 1;

@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using Bisturi.Nucleo.Sistema;
 
 namespace Bisturi.Windows;
@@ -9,9 +8,6 @@ namespace Bisturi.Windows;
 /// </summary>
 public sealed class TareasWindows(IProcesos procesos) : ITareas
 {
-    /// <summary>HRESULT de "no existe" del Programador (archivo y ruta no encontrados).</summary>
-    private static bool NoExiste(COMException e) => e.HResult is unchecked((int)0x80070002) or unchecked((int)0x80070003);
-
     /// <summary>Los estados de IRegisteredTask.State con los nombres que da PowerShell.</summary>
     private static string Estado(int estado) => estado switch
     { 1 => "Disabled", 2 => "Queued", 3 => "Ready", 4 => "Running", _ => "Unknown" };
@@ -19,7 +15,7 @@ public sealed class TareasWindows(IProcesos procesos) : ITareas
     private static dynamic? Tarea(string ruta, string nombre)
     {
         try { return ComTareas.Obtener(ruta, nombre); }
-        catch (COMException e) when (NoExiste(e)) { return null; }
+        catch (Exception e) when (ComTareas.NoExiste(e)) { return null; }
     }
 
     public EstadoTareaRaw? Leer(string ruta, string nombre)

@@ -45,6 +45,14 @@ internal static class ComTareas
 		Carpeta(Conectar(), ruta).GetTask(nombre);
 
 	/// <summary>
+	/// El "no existe" del Programador (tarea o carpeta): 0x80070002 y 0x80070003, que .NET entrega
+	/// como <see cref="FileNotFoundException"/> y <see cref="DirectoryNotFoundException"/>.
+	/// </summary>
+	public static bool NoExiste(Exception e) =>
+		e is FileNotFoundException or DirectoryNotFoundException ||
+		e.HResult is unchecked((int)0x80070002) or unchecked((int)0x80070003);
+
+	/// <summary>
 	/// Reconoce los errores del Programador: además de <see cref="COMException"/>,
 	/// <i>IOException</i>, <i>UnauthorizedAccessException</i> y el
 	/// <see cref="Microsoft.CSharp.RuntimeBinder.RuntimeBinderException"/>

@@ -11,14 +11,17 @@ public sealed class SistemaWindows
     public required ITareas Tareas { get; init; }
     public required IProcesos Procesos { get; init; }
     public required IEquipo Equipo { get; init; }
-    public required IComponentes Componentes { get; init; }
-    public required IAdaptadores Adaptadores { get; init; }
-    public required IEnergia Energia { get; init; }
     public required IDirectivas Directivas { get; init; }
-    public required IDnsSistema Dns { get; init; }
-    public required IMemoriaSistema Memoria { get; init; }
-    public required IAvisos Avisos { get; init; }
-    public required IAppsWin32 AppsWin32 { get; init; }
     /// <summary>Lo que el administrador no puede hacer y se hace como SYSTEM.</summary>
     public required IComoSistema ComoSistema { get; init; }
+
+    // Las partes que sólo usan la app y las herramientas: Windows las da todas; el equipo
+    // simulado, que sólo corre los modos del catálogo, no las tiene.
+    public IComponentes Componentes { get; init; } = null!;
+    public IAdaptadores Adaptadores { get; init; } = null!;
+    public IEnergia Energia { get; init; } = null!;
+    public IDnsSistema Dns { get; init; } = null!;
+    public IMemoriaSistema Memoria { get; init; } = null!;
+    public IAvisos Avisos { get; init; } = null!;
+    public IAppsWin32 AppsWin32 { get; init; } = null!;
 }

@@ -146,6 +146,8 @@ public sealed class ServicioArreglos
                 return new ResultadoArreglo(false, "No se pudo respaldar cómo se ven las carpetas; no se tocó nada.");
 
         var cierre = await Cerrar(["explorer"], TimeSpan.FromSeconds(5), ct);
+        if (!cierre.Murieron)
+            return new ResultadoArreglo(false, "El Explorador no se cerró a tiempo; no se tocó nada.");
         try
         {
             _arreglos.BorrarArbolRegistro("HKCU", Shell + "\\Bags");
