@@ -815,6 +815,22 @@ public sealed partial class Cascara : UserControl, IHost
         return false;
     }
 
+    /// <summary>Un intento: la prueba de conexión de Windows contesta con éxito.</summary>
+    static async Task<bool> UnIntentoDeInternetAsync()
+    {
+        try
+        {
+            using var respuesta = await Internet.GetAsync("http://www.msftconnecttest.com/connecttest.txt", HttpCompletionOption.ResponseHeadersRead);
+            return respuesta.IsSuccessStatusCode;
+        }
+        // The 5 s timeout of the client ends as a TaskCanceledException: no answer in time counts
+        // as no connection.
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+        {
+            return false;
+        }
+    }
+
     public async Task<bool> ReiniciarExploradorAsync()
     {
         MostrarBloqueo(Textos.T("res.explorerreiniciando", "Reiniciando el Explorador…"), "", null, true);
@@ -1024,6 +1040,34 @@ public sealed partial class Cascara : UserControl, IHost
     public void Bloquear(string titulo)
     {
         MostrarBloqueo(titulo, Estado.Ocupado ? Textos.T("encola", "Se hace apenas termine lo que está haciendo.") : "", null, false);
+    }
+
+    /// <summary>
+    /// Lo que decide la ventana antes de cerrarse: true si se puede cerrar ya. Mientras se aplica o
+    /// se deshace no se cierra: queda pedido y <see cref="CierrePendiente"/> avisa al terminar. Con
+    /// cambios preparados sin aplicar, pregunta si cerrar igual.
+    /// </summary>
+    public async Task<bool> ConfirmarCierreAsync()
+    {
+        // Only the apply or undo overlay holds the close back. Closing during a plain read loses
+        // nothing, and a read never calls Desbloquear with the overlay up, so it could not close.
+        if (_bloqueado && !_bloqueoCarga)
+        {
+            _cerrarAlTerminar = true;
+            AvisoBreve(Textos.T("cierre.alterminar", "Bisturí se cierra solo apenas termine lo que está haciendo."), InfoBarSeverity.Warning);
+            return false;
+        }
+
+        var n = Estado.CantidadDeCambios;
+        if (n == 0)
+        {
+            return true;
+        }
+
+        return await Dialogos.Confirmar(this,
+            Textos.TN("cierre.titulo", n, "Tenés {0} cambio sin aplicar", "Tenés {0} cambios sin aplicar"),
+            Textos.T("cierre.msj", "Si cerrás ahora, lo que preparaste se pierde. No se tocó nada de tu Windows."),
+            Textos.T("cierre.cerrar", "Cerrar igual"));
     }
 
     /// <summary>Mientras no se suelte, el resultado de aplicar lo muestra quien lo pidió.</summary>
@@ -1737,6 +1781,47 @@ public sealed partial class Cascara : UserControl, IHost
                 TimeSpan.FromSeconds(severidad == InfoBarSeverity.Warning ? 12 : 5),
                 () => _avisoBreve.IsOpen = false);
         });
+    }
+
+    // Compartir -----------------------------------------------------------------
+
+    /// <summary>
+    /// Abre la hoja de compartir de Windows con la imagen (guardada antes como archivo temporal). Si
+    /// Windows no la ofrece o falla, la imagen va al portapapeles y devuelve false.
+    /// </summary>
+    public async Task<bool> CompartirPngAsync(string nombre, string titulo, string texto, byte[] png)
+    {
+        var hwnd = VentanaHwnd;
+        if (hwnd != 0 && Windows.ApplicationModel.DataTransfer.DataTransferManager.IsSupported())
+        {
+            try
+            {
+                var ruta = Path.Combine(Path.GetTempPath(), nombre + ".png");
+                await File.WriteAllBytesAsync(ruta, png);
+                var archivo = await Windows.Storage.StorageFile.GetFileFromPathAsync(ruta);
+                var gestor = Windows.ApplicationModel.DataTransfer.DataTransferManagerInterop.GetForWindow(hwnd);
+                // The handler removes itself on the first request, so sharing again does not pile
+                // up handlers that would each fill the package.
+                void AlPedir(Windows.ApplicationModel.DataTransfer.DataTransferManager m, Windows.ApplicationModel.DataTransfer.DataRequestedEventArgs a)
+                {
+                    m.DataRequested -= AlPedir;
+                    a.Request.Data.Properties.Title = titulo;
+                    a.Request.Data.Properties.Description = texto;
+                    a.Request.Data.SetText(texto);
+                    a.Request.Data.SetStorageItems([archivo]);
+                }
+                gestor.DataRequested += AlPedir;
+                Windows.ApplicationModel.DataTransfer.DataTransferManagerInterop.ShowShareUIForWindow(hwnd);
+                return true;
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException or System.Runtime.InteropServices.COMException)
+            {
+                ErroresApp.Registrar(Servicios.Sesion.Rutas, "Compartir la imagen", e);
+            }
+        }
+
+        await ImagenAntesDespues.CopiarAlPortapapelesAsync(png);
+        return false;
     }
 
     // Tema ----------------------------------------------------------------------

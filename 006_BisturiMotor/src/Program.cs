@@ -37,21 +37,26 @@ public static class Program
         }
         // Lo que pasa en la corrida se ve en la consola; el detalle queda sólo en el log.
         log.AlEscribir += (nivel, mensaje, _) => { if (nivel != NivelLog.Detalle) Console.Error.WriteLine($"[{nivel}] {mensaje}"); };
-        var sesion = new Sesion(raiz, Plataforma(raiz, rutas, log), log, rutas);
-        var comandos = new ComandosBisturi(sesion, new DependenciasCorrida
-        {
-            Licencia = LicenciaMotor.Produccion(rutas, new ReglasPro(raiz), sesion.Version, log: log),
-            Directivas = new DirectivasCorridaReales(sesion),
-        });
         try
         {
-            return ModosBisturi.Ejecutar(modo, new ArgumentosCli(args[1..]), comandos, Console.Out, Confirmar);
+            return ModosBisturi.Ejecutar(modo, new ArgumentosCli(args[1..]), Armar(raiz, rutas, log), Console.Out, Confirmar);
         }
         catch (Exception e) when (e is not OutOfMemoryException)
         {
             log.Error(e.Message);
             return 1;
         }
+    }
+
+    /// <summary>La sesión sobre la plataforma de este equipo y los comandos de los modos.</summary>
+    public static ComandosBisturi Armar(string raiz, Rutas rutas, Bitacora log)
+    {
+        var sesion = new Sesion(raiz, Plataforma(raiz, rutas, log), log, rutas);
+        return new ComandosBisturi(sesion, new DependenciasCorrida
+        {
+            Licencia = LicenciaMotor.Produccion(rutas, new ReglasPro(raiz), sesion.Version, log: log),
+            Directivas = new DirectivasCorridaReales(sesion),
+        });
     }
 
     /// <summary>

@@ -64,4 +64,10 @@ public interface IHost
 
     /// <summary>Aplica todo lo pendiente.</summary>
     System.Threading.Tasks.Task AplicarCambiosAsync();
+
+    /// <summary>
+    /// Comparte una imagen PNG con la hoja de compartir de Windows. True si la hoja la tomó; false si
+    /// Windows no la ofrece, y entonces la imagen queda en el portapapeles.
+    /// </summary>
+    System.Threading.Tasks.Task<bool> CompartirPngAsync(string nombre, string titulo, string texto, byte[] png);
 }

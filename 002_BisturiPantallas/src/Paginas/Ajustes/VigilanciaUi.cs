@@ -98,8 +98,8 @@ public static class VigilanciaUi {
     host.Bloquear(t.T("vig.trabajando", "Configurando la vigilancia…"));
     try {
       Estado = (await Task.Run(() => {
-        if (activar) sv.Vigilancia.Activar(aplicarReputacion: true);
-        else sv.Vigilancia.Desactivar(quitarReputacion: true, deshacerReputacion: false);
+        if (activar) sv.Vigilancia.Activar(si: true);
+        else sv.Vigilancia.Desactivar(si: true);
         return sv.Vigilancia.LeerEstadoParaApp();
       })).Estado;
       ErrorLectura = null;

@@ -854,7 +854,7 @@ public sealed class PaginaAsistente : PaginaBase
         var filas = S.LineasDeAjustes(ra).Select(l => new FilaLista(l.Texto, l.Glifo, l.Tono, l.Detalle)).ToList();
         if (await DialogoLista.Mostrar(this, Tx.T("res.regresion", "La salud del sistema empeoró"),
                 Tx.T("res.regresionmsj", "Después de aplicar, estos chequeos pasaron de bien a mal: {0}. Lo más seguro es deshacer esta corrida.", string.Join(", ", ra.Regresiones.Select(Tx.Motor))), filas,
-                primario: Tx.T("res.deshacer", "Deshacer esta corrida"), secundario: Tx.T("res.dejar", "Dejar así")) == ContentDialogResult.Primary
+                primario: Tx.T("res.deshacer", "Deshacer esta corrida"), cerrar: Tx.T("res.dejar", "Dejar así")) == ContentDialogResult.Primary
             && !string.IsNullOrEmpty(ra.Corrida))
         {
             Host.Bloquear(Tx.T("bloqueo.deshaciendo", "Deshaciendo cambios"));
@@ -876,8 +876,8 @@ public sealed class PaginaAsistente : PaginaBase
             // desde acá se comparte lo recién aplicado y el diálogo vuelve a abrirse.
             ContentDialogResult r = await DialogoLista.Mostrar(this, titulo, null, filas,
                 primario: resumen.Reiniciar ? Tx.T("res.reiniciarahora", "Reiniciar la PC ahora") : null,
-                secundario: resumen.Reiniciar ? Tx.T("res.mastarde", "Más tarde") : Tx.T("boton.aceptar", "Aceptar"),
-                terciario: resumen.HayAntesDespues ? Tx.T("ad.compartirbtn", "Compartir el antes y después") : null, true);
+                cerrar: resumen.Reiniciar ? Tx.T("res.mastarde", "Más tarde") : Tx.T("boton.aceptar", "Aceptar"),
+                secundario: resumen.HayAntesDespues ? Tx.T("ad.compartirbtn", "Compartir el antes y después") : null, porDefectoCerrar: true);
             // Every result except Secondary ends the loop, and a reboot starts only for Primary
             // when a restart is needed. Secondary shares the before-and-after and then shows the
             // dialog again.
@@ -1023,7 +1023,7 @@ public sealed class PaginaAsistente : PaginaBase
                     filas.Add(sep > 0 ? new FilaLista(titulo + ": " + Tx.Motor(linea[(sep + 2)..]), "E783", "Error", "") : new FilaLista(linea, "E783", "Error", ""));
                 }
                 await DialogoLista.Mostrar(this, Tx.T("rev.parcial", "Se deshizo, con algunos problemas"), Tx.T("rev.parcialmsj", "Lo que no se pudo deshacer sigue como estaba y se puede volver a intentar desde Historial."), filas,
-                    primario: null, secundario: Tx.T("boton.entendido", "Entendido"));
+                    primario: null, cerrar: Tx.T("boton.entendido", "Entendido"));
             }
             Redibujar();
         }, "asistente: volver a fábrica");

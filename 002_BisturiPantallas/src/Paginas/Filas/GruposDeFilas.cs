@@ -4,6 +4,7 @@ using System.Linq;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Windows.Foundation;
+using Bisturi.Nucleo;
 using Bisturi.Nucleo.Interfaz;
 using Bisturi.Pantallas.Base;
 

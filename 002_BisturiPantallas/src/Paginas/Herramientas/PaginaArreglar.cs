@@ -36,7 +36,7 @@ public sealed class PaginaArreglar : PaginaBase
     public PaginaArreglar(IHost host, PaginaApp pagina)
         : base(host, pagina)
     {
-        _sinAdmin = Ui.Aviso(Tx.T("arreglar.sinadmin", "Abrí Bisturí como administrador para usar los arreglos."));
+        _sinAdmin = Ui.Aviso("", Tx.T("arreglar.sinadmin", "Abrí Bisturí como administrador para usar los arreglos."));
         Ui.Id(_tabs, "arreglar_tabs");
         var tabSol = Ui.Id(new SelectorBarItem { Text = Tx.T("arreglar.tab.sol", "Soluciones en 1 clic"), Tag = "sol" }, "tab_arreglar_sol");
         var tabPan = Ui.Id(new SelectorBarItem { Text = Tx.T("arreglar.tab.pan", "Paneles de Windows"), Tag = "pan" }, "tab_arreglar_pan");
@@ -80,7 +80,7 @@ public sealed class PaginaArreglar : PaginaBase
                         ? ic
                         : 0xE90F,
                     "info",
-                    size: 16),
+                    tamanio: 16),
                 Ui.Fuerte(Tx.DeIdioma(categoria.Titulo)),
             ]);
             cat.Margin = new Thickness(0, 8, 0, 2);

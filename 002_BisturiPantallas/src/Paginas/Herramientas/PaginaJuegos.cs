@@ -276,7 +276,7 @@ public sealed class PaginaJuegos : PaginaBase
     private void AgregarEjecutable()
     {
         var carpeta = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-        var ruta = CuadrosArchivo.Abrir(Host.VentanaHwnd, (Tx.T("juegos.filtroexe", "Juegos y programas (*.exe)"), "*.exe"), carpeta);
+        var ruta = CuadrosArchivo.Abrir(Host.VentanaHwnd, [(Tx.T("juegos.filtroexe", "Juegos y programas (*.exe)"), "*.exe")], carpeta);
         // A cancelled dialog or a path that no longer exists does nothing.
         if (string.IsNullOrWhiteSpace(ruta) || !File.Exists(ruta)) return;
         // The display name is the file name without ".exe"; for example "C:\Games\foo.exe" becomes

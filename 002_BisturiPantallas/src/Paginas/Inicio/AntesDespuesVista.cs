@@ -131,7 +131,8 @@ internal sealed class AntesDespuesVista
         {
             // Only InvalidOperationException is handled while building the image. Other exceptions
             // reach the caller.
-            datos = host.Servicios.Sesion.AntesDespuesTarjeta.PngBytes();
+            var medicion = Logica.Medicion;
+            datos = await ImagenAntesDespues.PngAsync(origen, Logica.Filas(medicion), Logica.TextosImagen(medicion));
         }
         catch (InvalidOperationException ex)
         {

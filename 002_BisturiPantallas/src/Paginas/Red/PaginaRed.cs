@@ -228,6 +228,44 @@ public sealed class PaginaRed : PaginaBase, IPaginaConFilas
             "Más rápido no siempre es mejor: los que bloquean malware o publicidad tardan apenas más y te protegen. Las pruebas cambian según la hora y tu conexión.")));
     }
 
+    /// <summary>
+    /// Una fila de la prueba: el nombre con sus etiquetas, cuánto tardó con una barra a la escala
+    /// de <paramref name="mejor"/> y el botón para usarlo (sólo los del catálogo se pueden elegir).
+    /// </summary>
+    private UIElement FilaDns(FilaPruebaDns f, double mejor)
+    {
+        var nombre = Ui.Hilera(8, Ui.Fuerte(f.Nombre));
+        if (f.EsMejor) nombre.Children.Add(Etiqueta(Tx.T("dns.mejor", "El más rápido")));
+        if (f.EsActual) nombre.Children.Add(Etiqueta(Tx.T("dns.actual", "El de hoy")));
+        if (f.EsProveedor && f.Id == _elegidoId) nombre.Children.Add(Etiqueta(Tx.T("dns.elegido", "Elegido")));
+        var textos = Ui.Pila(2, nombre, Ui.Secundario(Ips(f.Ipv4, f.Ipv6)));
+        textos.VerticalAlignment = VerticalAlignment.Center;
+
+        var tiempo = Ui.Secundario(f.MedianaMs is double ms
+            ? Tx.T("dns.ms", "{0} ms", Math.Round(ms))
+            : Tx.T("dns.nocontesta", "No contestó"));
+        var barra = new ProgressBar { Minimum = 0, Maximum = mejor, Value = f.MedianaMs ?? 0, Width = 120, VerticalAlignment = VerticalAlignment.Center };
+        var medida = Ui.Hilera(8, barra, tiempo);
+        medida.VerticalAlignment = VerticalAlignment.Center;
+
+        var usar = Ui.Boton("dns_usar_" + f.Id, Tx.T("dns.usar", "Usar este"), () => Lanzar(() => Usar(f), "Usar DNS"));
+        usar.VerticalAlignment = VerticalAlignment.Center;
+        // A row that did not answer, the one already chosen, and the current server that is not in
+        // the catalogue cannot be picked.
+        usar.IsEnabled = f.EsProveedor && f.Ok && f.Id != _elegidoId;
+
+        var fila = new Grid { ColumnSpacing = 16 };
+        fila.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        fila.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        fila.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        fila.Children.Add(textos);
+        Grid.SetColumn(medida, 1);
+        fila.Children.Add(medida);
+        Grid.SetColumn(usar, 2);
+        fila.Children.Add(usar);
+        return Ui.Id(Ui.Tarjeta(fila), "dns_fila_" + f.Id);
+    }
+
     private static Border Etiqueta(string texto) => new()
     {
         Style = Ui.Estilo("InsigniaAcento"),
@@ -340,8 +378,8 @@ public sealed class PaginaRed : PaginaBase, IPaginaConFilas
             .Where(v => v is not null)
             .Select(v => v!)
             .ToList();
-        await GruposDeAjustes.Preparar(this, Host, items, elevar: true,
-            nada: Tx.T("placa.nada", "Tu placa de red ya está optimizada (o no tiene estos ajustes)."));
+        await GruposDeAjustes.Preparar(this, Host, items, encender: true,
+            textoNada: Tx.T("placa.nada", "Tu placa de red ya está optimizada (o no tiene estos ajustes)."));
     }
 
     /// <summary>Lee —sin elevar— las placas de red físicas: las virtuales quedan afuera.</summary>

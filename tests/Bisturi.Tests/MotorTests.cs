@@ -1,0 +1,140 @@
+using System.Diagnostics;
+using System.Text.Json.Nodes;
+using Bisturi.Motor;
+using Bisturi.Nucleo;
+using Bisturi.Nucleo.Corridas;
+
+namespace Bisturi.Tests;
+
+/// <summary>
+/// Los modos del programa de consola, armados como los arma BisturiMotor, sobre un equipo simulado
+/// nuevo por prueba. Van en serie: el archivo del equipo se elige con una variable de entorno.
+/// </summary>
+[Collection("Motor")]
+public sealed class MotorTests : IDisposable
+{
+    private const string Servicio = "telemetria.servicio-diagtrack";
+    private const string Tarea = "telemetria.tarea-ceip-consolidator";
+    private readonly string _dir = Directory.CreateTempSubdirectory("bisturi-motor-").FullName;
+    private readonly List<string> _log = [];
+    private readonly ComandosBisturi _cmd;
+
+    public MotorTests()
+    {
+        Environment.SetEnvironmentVariable(Program.VariableEquipo, Path.Combine(_dir, "equipo.json"));
+        var rutas = new Rutas(Path.Combine(_dir, "datos"));
+        var log = new Bitacora(rutas.Log);
+        log.AlEscribir += (_, mensaje, _) => _log.Add(mensaje);
+        _cmd = Program.Armar(AppContext.BaseDirectory, rutas, log);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable(Program.VariableEquipo, null);
+        Directory.Delete(_dir, recursive: true);
+    }
+
+    private (int Codigo, string Salida) Correr(params string[] args)
+    {
+        var salida = new StringWriter();
+        var codigo = ModosBisturi.Ejecutar(args[0], new ArgumentosCli(args[1..]), _cmd, salida, _ => false);
+        return (codigo, salida.ToString());
+    }
+
+    private string? InicioDiagTrack() => _cmd.Sesion.Sistema.Servicios.Leer("DiagTrack").Inicio;
+    private bool ConsolidatorHabilitada() =>
+        _cmd.Sesion.Sistema.Tareas.Leer(@"\Microsoft\Windows\Customer Experience Improvement Program\", "Consolidator")!.Habilitada;
+
+    [Fact]
+    public void List_MuestraCadaItemConEstadoYVeredicto()
+    {
+        var (codigo, salida) = Correr("list");
+        Assert.Equal(0, codigo);
+        var lineas = salida.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal(7, lineas.Length);
+        Assert.Contains(lineas, l => l.StartsWith(Servicio) && l.Contains("pendiente") && l.Contains("seguro"));
+    }
+
+    [Fact]
+    public void Plan_MuestraLasLineasSinCambiarNada()
+    {
+        var (codigo, salida) = Correr("plan", "--todo");
+        Assert.Equal(0, codigo);
+        Assert.Contains($"[->] {Servicio}", salida);
+        Assert.Equal("Automatico", InicioDiagTrack());
+    }
+
+    [Fact]
+    public void Apply_SinSiNoCambiaNada_ConSiCambiaYVerifyLoDaPorAplicado()
+    {
+        Correr("apply", "--ids", $"{Servicio},{Tarea}");
+        Assert.Equal("Automatico", InicioDiagTrack());
+        Assert.True(ConsolidatorHabilitada());
+
+        // La tarea sólo la puede tocar SYSTEM: pasa por el lote que corre el motor aparte.
+        Assert.Equal(0, Correr("apply", "--ids", $"{Servicio},{Tarea}", "--si").Codigo);
+        Assert.Equal("Deshabilitado", InicioDiagTrack());
+        Assert.False(ConsolidatorHabilitada());
+
+        Assert.Equal(0, Correr("verify").Codigo);
+        Assert.Contains(_log, l => l.StartsWith("Verificación OK: 2 aplicados"));
+    }
+
+    [Fact]
+    public void Revert_DevuelveLoAplicado()
+    {
+        Correr("apply", "--ids", $"{Servicio},{Tarea}", "--si");
+        Assert.Equal(0, Correr("revert", "--todo", "--si").Codigo);
+        Assert.Equal("Automatico", InicioDiagTrack());
+        Assert.True(ConsolidatorHabilitada());
+    }
+
+    [Fact]
+    public void Factory_DejaLosValoresDeFabrica()
+    {
+        // Un cambio hecho por fuera de Bisturí: fábrica lo vuelve a como viene Windows.
+        _cmd.Sesion.Sistema.Servicios.InicioRegistro("DiagTrack", "Deshabilitado");
+        Assert.Equal(0, Correr("factory", "--si").Codigo);
+        Assert.Equal("Automatico", InicioDiagTrack());
+    }
+
+    [Fact]
+    public void Audit_EscribeElReporte()
+    {
+        var destino = Path.Combine(_dir, "salida");
+        Assert.Equal(0, Correr("audit", "--salida", destino).Codigo);
+        var reporte = Directory.GetFiles(destino, "reporte.json", SearchOption.AllDirectories).Single();
+        Assert.Equal("audit", JsonNode.Parse(File.ReadAllText(reporte)).Nodo("bisturi").Cad("modo"));
+    }
+
+    [Fact]
+    public void Apply_ConUnIdQueNoExiste_NoCambiaNada()
+    {
+        Assert.Equal(0, Correr("apply", "--ids", "telemetria.no-existe", "--si").Codigo);
+        Assert.Contains("No queda nada para aplicar con lo que elegiste.", _log);
+        Assert.Equal("Automatico", InicioDiagTrack());
+    }
+
+    [Fact]
+    public void ArchivoDeTrabajo_ElMotorHaceCadaOperacionYDejaLasRespuestas()
+    {
+        var trabajo = Path.Combine(_dir, "x.trabajo.json");
+        var respuesta = Path.Combine(_dir, "x.json");
+        File.WriteAllText(trabajo, $$"""
+            {"salida": {{JsonValue.Create(respuesta).ToJsonString()}}, "experto": false, "ops": [
+              {"op": "reg-set", "hive": "HKLM", "ruta": "SOFTWARE\\Policies\\Microsoft\\Windows\\DataCollection", "nombre": "AllowTelemetry", "tipo": "DWord", "valor": 1},
+              {"op": "servicio", "nombre": "WinDefend", "inicio": "Disabled"},
+              {"op": "tarea", "ruta": "\\Microsoft\\Windows\\Customer Experience Improvement Program\\", "nombre": "Consolidator", "habilitada": false}]}
+            """);
+        var psi = new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "BisturiMotor.dll"), trabajo } };
+        psi.Environment[Program.VariableEquipo] = Path.Combine(_dir, "equipo.json");
+        psi.Environment[Rutas.VariableBase] = Path.Combine(_dir, "datos");
+        using (var p = Process.Start(psi)!) { Assert.True(p.WaitForExit(60_000)); Assert.Equal(0, p.ExitCode); }
+
+        var r = JsonNode.Parse(File.ReadAllText(respuesta))!.AsArray();
+        Assert.Equal([true, false, true], r.Select(x => x.Bool("ok")));
+        Assert.Contains("BLOQUEADO por guarda", r[1].Cad("detalle"));
+        Assert.Equal(1, _cmd.Sesion.Sistema.Registro.Leer("HKLM", @"SOFTWARE\Policies\Microsoft\Windows\DataCollection", "AllowTelemetry").Valor);
+        Assert.False(ConsolidatorHabilitada());
+    }
+}
