@@ -47,7 +47,8 @@ public sealed class Sesion
             throw new InvalidOperationException("SYSTEM no pudo hacer el cambio: " + (r.Count == 0 ? "sin resultado" : r[0].Detalle));
     }
 
-    private static string VersionDelPrograma()
+    /// <summary>La versión del programa que corre (la informativa, sin el sufijo de compilación).</summary>
+    public static string VersionDelPrograma()
     {
         var a = Assembly.GetEntryAssembly() ?? typeof(Sesion).Assembly;
         var v = a.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;

@@ -1,5 +1,6 @@
 using System.Text;
 using Bisturi.Nucleo;
+using Bisturi.Nucleo.Actualizaciones.Aplicacion;
 using Bisturi.Nucleo.Catalogo;
 using Bisturi.Nucleo.Corridas;
 using Bisturi.Nucleo.Licencia;
@@ -10,7 +11,9 @@ namespace Bisturi.Motor;
 /// <summary>
 /// BisturiMotor: los modos del catálogo desde la consola (<c>list</c>, <c>audit</c>, <c>plan</c>,
 /// <c>apply</c>, <c>verify</c>, <c>revert</c>, <c>factory</c>) y, con un archivo
-/// <c>*.trabajo.json</c>, el lote que la app le pasa a SYSTEM. En Windows trabaja sobre los
+/// <c>*.trabajo.json</c>, el lote que la app le pasa a SYSTEM; además, la actualización de Bisturí
+/// (<c>--actualizacion buscar|instalar</c>, y <c>--modo instalar-actualizacion</c>, el ayudante que
+/// la app lanza desde una copia fuera de la carpeta del programa). En Windows trabaja sobre los
 /// adaptadores de Bisturi.Windows; fuera de Windows, sobre el equipo simulado.
 /// </summary>
 public static class Program
@@ -27,6 +30,8 @@ public static class Program
 
         if (args.Length == 1 && args[0].EndsWith(".trabajo.json", StringComparison.OrdinalIgnoreCase))
             return CorrerTrabajo(args[0], raiz, rutas, log);
+        if (args.Length > 0 && args[0] is "--modo" or "--actualizacion")
+            return Actualizar(args, rutas, log);
 
         var modo = args.Length > 0 ? args[0] : "";
         if (!ModosBisturi.Conoce(modo))
@@ -57,6 +62,36 @@ public static class Program
             Licencia = LicenciaMotor.Produccion(rutas, new ReglasPro(raiz), sesion.Version, log: log),
             Directivas = new DirectivasCorridaReales(sesion),
         });
+    }
+
+    /// <summary>La actualización de Bisturí: buscar o instalar desde el canal, o correr el instalador ya bajado.</summary>
+    private static int Actualizar(string[] args, Rutas rutas, Bitacora log)
+    {
+        var a = new ArgumentosCli(args);
+        if (!a.Tiene("--silencioso")) log.AlEscribir += (_, mensaje, _) => Console.Error.WriteLine(mensaje);
+        try
+        {
+            if (args[0] == "--modo")
+            {
+                if (a.Valor("--modo") != "instalar-actualizacion") throw new ArgumentException($"Modo desconocido: '{a.Valor("--modo")}'.");
+                var codigo = new InstalacionActualizacion(new EjecutorActualizacion()).Correr(OpcionesInstalacion.Desde(a));
+                return codigo == "0" ? 0 : 1;
+            }
+            var version = Sesion.VersionDelPrograma();
+            new ComandosActualizacion(new ActualizacionesApp(rutas, version), new EjecutorActualizacion(), log, version)
+                .Ejecutar(a.Valor("--actualizacion") ?? "buscar", a.Valor("--canal") ?? "estable");
+            return 0;
+        }
+        catch (ArgumentException e)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 64;
+        }
+        catch (Exception e) when (e is not OutOfMemoryException)
+        {
+            log.Error(e.Message);
+            return 1;
+        }
     }
 
     /// <summary>

@@ -47,7 +47,7 @@ public class LicenciaTests
     private static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     /// <summary>prefijo + base64url(JSON) + "." + base64url(firma) con una llave propia (no de confianza).</summary>
-    private static string FirmadoPropio(object datos, string prefijo = "")
+    internal static string FirmadoPropio(object datos, string prefijo = "")
     {
         using var ms = new MemoryStream();
         new DataContractJsonSerializer(datos.GetType()).WriteObject(ms, datos);
@@ -95,66 +95,6 @@ public class LicenciaTests
     }
 
     [Fact]
-    public void Actualizaciones_ManifiestoSinFirmaDeConfianza_NoHayNiSeBaja()
-    {
-        // Un servidor de prueba en loopback: el canal estable trae un manifiesto firmado con una
-        // llave propia; cualquier otro canal no existe (404).
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var puerto = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        var instalador = RandomNumberGenerator.GetBytes(1000);
-        var manifiesto = FirmadoPropio(new Manifiesto
-        {
-            V = 1, Canal = "estable", Version = "99.0", Url = $"http://127.0.0.1:{puerto}/Bisturi-Setup-99.0.exe",
-            Sha256 = Convert.ToHexString(SHA256.HashData(instalador)), Tamano = instalador.Length,
-        });
-        using var servidor = new HttpListener();
-        servidor.Prefixes.Add($"http://127.0.0.1:{puerto}/");
-        servidor.Start();
-        _ = Task.Run(async () =>
-        {
-            while (servidor.IsListening)
-            {
-                var c = await servidor.GetContextAsync();
-                var cuerpo = c.Request.Url!.AbsolutePath switch
-                {
-                    "/estable.txt" => Encoding.UTF8.GetBytes(manifiesto),
-                    "/Bisturi-Setup-99.0.exe" => instalador,
-                    _ => null,
-                };
-                c.Response.StatusCode = cuerpo is null ? 404 : 200;
-                if (cuerpo is not null) c.Response.OutputStream.Write(cuerpo);
-                c.Response.Close();
-            }
-        });
-        Environment.SetEnvironmentVariable("BISTURI_ACTUALIZACIONES_URL", $"http://127.0.0.1:{puerto}/{{0}}.txt");
-        try
-        {
-            var a = Actualizaciones.Buscar("estable", "1.0", 5);
-            Assert.False(a.Hay);
-            Assert.Equal("verificacion", a.TipoError);
-            Assert.Equal("sin-publicar", Actualizaciones.Buscar("beta", "1.0", 5).TipoError);
-
-            // Una ficha armada a mano con lo que dice el manifiesto tampoco se baja.
-            var carpeta = Directory.CreateTempSubdirectory().FullName;
-            var ficha = new Actualizacion
-            {
-                Hay = true, Canal = "estable", Version = "99.0", Url = $"http://127.0.0.1:{puerto}/Bisturi-Setup-99.0.exe",
-                Sha256 = Convert.ToHexString(SHA256.HashData(instalador)), Tamano = instalador.Length,
-            };
-            var ex = Assert.ThrowsAny<Exception>(() => Actualizaciones.Descargar(ficha, carpeta, 5, null, null, 30));
-            Assert.Equal("verificacion", Actualizaciones.TipoDeFallo(ex));
-            Assert.Empty(Directory.GetFiles(carpeta));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("BISTURI_ACTUALIZACIONES_URL", null);
-            servidor.Stop();
-        }
-    }
-
-    [Fact]
     public void Actualizaciones_OrdenDeVersiones_YTiposDeFallo()
     {
         Assert.True(Actualizaciones.EsMasNueva("2.10", "2.9"));
@@ -177,7 +117,7 @@ public class LicenciaTests
 
     /// <summary>La misma forma en el cable que UpdateManifest (interno de la biblioteca).</summary>
     [System.Runtime.Serialization.DataContract]
-    private sealed class Manifiesto
+    internal sealed class Manifiesto
     {
         [System.Runtime.Serialization.DataMember(Name = "v", Order = 1)] public int V { get; set; }
         [System.Runtime.Serialization.DataMember(Name = "canal", Order = 2)] public string? Canal { get; set; }

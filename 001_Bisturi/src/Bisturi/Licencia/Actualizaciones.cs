@@ -30,7 +30,8 @@ public sealed class Actualizacion
 /// <summary>
 /// Buscar y bajar actualizaciones. El manifiesto de cada canal es un texto
 /// base64url(JSON de UpdateManifest) + "." + base64url(firma P-256 de ese JSON), en
-/// string.Format(dirección, canal); solo se cree si la firma es de una llave de confianza.
+/// string.Format(dirección, canal). Buscar sólo lo lee para contar qué versión hay; bajar el
+/// instalador exige que la firma sea de una llave de confianza.
 /// </summary>
 public static class Actualizaciones
 {
@@ -58,14 +59,14 @@ public static class Actualizaciones
     };
 
     /// <summary>
-    /// Mira el manifiesto firmado del canal. No tira: si algo falla vuelve con Hay apagado, Error y
+    /// Mira el manifiesto del canal (sin exigir la firma: sólo informa). No tira: si algo falla vuelve con Hay apagado, Error y
     /// TipoError (un canal sin manifiesto es <c>sin-publicar</c>).
     /// </summary>
     public static Actualizacion Buscar(string canal, string version, int segundos)
     {
         try
         {
-            var m = LeerManifiesto(canal, segundos);
+            var m = LeerManifiesto(canal, segundos, verificar: false);
             return new Actualizacion
             {
                 Hay = EsMasNueva(m.VersionText, version), Canal = canal, Version = m.VersionText, Fecha = m.Date,
@@ -126,7 +127,7 @@ public static class Actualizaciones
         Func<bool>? cancelado, int maxSegundos)
     {
         if (a is not { Hay: true, Url.Length: > 0 }) throw new InvalidOperationException("No hay una actualización para bajar.");
-        var m = LeerManifiesto(a.Canal ?? "estable", Math.Min(segundos, 60));
+        var m = LeerManifiesto(a.Canal ?? "estable", Math.Min(segundos, 60), verificar: true);
         if (m.VersionText != a.Version || m.Url != a.Url || m.Size != a.Tamano
             || !string.Equals(m.Sha256, a.Sha256, StringComparison.OrdinalIgnoreCase))
             throw new CryptographicException("La ficha no coincide con el manifiesto firmado del canal.");
@@ -190,21 +191,22 @@ public static class Actualizaciones
         }
     }
 
-    /// <summary>Lee el manifiesto del canal y lo cree solo si la firma es de una llave de confianza.</summary>
-    private static UpdateManifest LeerManifiesto(string canal, int segundos)
+    /// <summary>Lee el manifiesto del canal; con <paramref name="verificar"/>, lo cree solo si la firma es de una llave de confianza.</summary>
+    private static UpdateManifest LeerManifiesto(string canal, int segundos, bool verificar)
     {
         var url = string.Format(CultureInfo.InvariantCulture, Red.Direccion(VariableUrl, Endpoints.UpdatesUrlFormat), Uri.EscapeDataString(canal));
         using var http = Red.Cliente(segundos);
         using var resp = http.Send(new HttpRequestMessage(HttpMethod.Get, url));
         resp.EnsureSuccessStatusCode();
         using var lector = new StreamReader(resp.Content.ReadAsStream());
-        var datos = Red.AbrirFirmado(lector.ReadToEnd(), "")
+        var texto = lector.ReadToEnd();
+        var datos = (verificar ? Red.AbrirFirmado(texto, "") : Red.Partir(texto, "")?.Datos)
             ?? throw new CryptographicException("El manifiesto de actualizaciones no trae una firma válida de Bisturí.");
         var m = Red.DeJson<UpdateManifest>(datos);
         // Firmado y todo, tiene que ser de este canal y traer qué bajar y cómo comprobarlo.
         if (m is null || m.Channel != canal || string.IsNullOrEmpty(m.VersionText) || string.IsNullOrEmpty(m.Url)
             || m.Sha256 is not { Length: 64 } || m.Size <= 0)
-            throw new InvalidDataException("El manifiesto firmado está incompleto o es de otro canal.");
+            throw new InvalidDataException("El manifiesto está incompleto o es de otro canal.");
         return m;
     }
 

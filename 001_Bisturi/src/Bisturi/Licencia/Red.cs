@@ -39,17 +39,17 @@ internal static class Red
     /// (Firma.VerificarConConfiables sobre los bytes de los datos). Los espacios y saltos de línea
     /// se ignoran (el texto puede llegar pegado en varias líneas). null si no verifica o no se entiende.
     /// </summary>
-    internal static byte[]? AbrirFirmado(string? texto, string prefijo)
+    internal static byte[]? AbrirFirmado(string? texto, string prefijo) =>
+        Partir(texto, prefijo) is var (datos, firma) && Firma.VerificarConConfiables(datos, firma) ? datos : null;
+
+    /// <summary>Los datos y la firma de un texto firmado, sin verificar nada; null si no tiene esa forma.</summary>
+    internal static (byte[] Datos, byte[] Firma)? Partir(string? texto, string prefijo)
     {
         var t = string.Concat((texto ?? "").Where(c => !char.IsWhiteSpace(c)));
         if (!t.StartsWith(prefijo, StringComparison.OrdinalIgnoreCase)) return null;
         var partes = t[prefijo.Length..].Split('.');
         if (partes.Length != 2) return null;
-        try
-        {
-            var datos = Formato.FromBase64Url(partes[0]);
-            return Firma.VerificarConConfiables(datos, Formato.FromBase64Url(partes[1])) ? datos : null;
-        }
+        try { return (Formato.FromBase64Url(partes[0]), Formato.FromBase64Url(partes[1])); }
         catch (FormatException) { return null; }
     }
 }
