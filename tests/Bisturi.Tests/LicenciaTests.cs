@@ -5,9 +5,12 @@ using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text;
 using Bisturi.Licencia;
+using Bisturi.Nucleo;
+using Bisturi.Nucleo.Licencia;
 
 namespace Bisturi.Tests;
 
+[Collection("Licencia")]
 public class LicenciaTests
 {
     [Fact]
@@ -47,6 +50,10 @@ public class LicenciaTests
     private static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     /// <summary>prefijo + base64url(JSON) + "." + base64url(firma) con una llave propia (no de confianza).</summary>
+    /// <summary>El motor de licencias como lo arma el programa, sobre una carpeta de datos propia.</summary>
+    private static LicenciaMotor Motor() => LicenciaMotor.Produccion(
+        new Rutas(Directory.CreateTempSubdirectory().FullName), new ReglasPro(AppContext.BaseDirectory), "1.0");
+
     internal static string FirmadoPropio(object datos, string prefijo = "")
     {
         using var ms = new MemoryStream();
@@ -58,7 +65,8 @@ public class LicenciaTests
     [Fact]
     public void Licencia_FirmadaConOtraLlave_NoEsPro_NiSeGuarda()
     {
-        var carpeta = Directory.CreateTempSubdirectory().FullName;
+        var motor = Motor();
+        var carpeta = motor.Carpeta;
         // Todo lo demás en regla: es de esta PC, no vence y trae una llave Pro envuelta para esta PC.
         var llavePc = Sobre.Derivar(Encoding.UTF8.GetBytes(Licencias.CodigoDeEstaPc()), "kpro");
         var texto = FirmadoPropio(new DatosLicencia
@@ -68,12 +76,13 @@ public class LicenciaTests
             ProductKeys = [new Envoltura { Code = B64(Sobre.Cerrar(llavePc, RandomNumberGenerator.GetBytes(32))) }],
         }, "BISTURI-LIC-");
 
-        var e = Licencias.Activar(carpeta, texto);
-        Assert.False(e.Pro);
-        Assert.Equal("invalida", e.Codigo);
+        var app = motor.Activar(texto);
+        Assert.False(app.Pro);
+        Assert.Equal("invalida", app.Codigo);
         Assert.False(Licencias.HayLlavePro);
         Assert.False(File.Exists(Path.Combine(carpeta, "licencia.txt")));
 
+        Directory.CreateDirectory(carpeta);
         File.WriteAllText(Path.Combine(carpeta, "licencia.txt"), texto);
         Assert.False(Licencias.Cargar(carpeta).Pro);
         Assert.False(Licencias.HayLlavePro);
@@ -86,10 +95,10 @@ public class LicenciaTests
         Environment.SetEnvironmentVariable("BISTURI_LICENCIAS_URL", "http://127.0.0.1:9/activar");
         try
         {
-            var e = Licencias.ActivarConClave(Directory.CreateTempSubdirectory().FullName, "BIS-AB12-CD34-EF56", "1.0", 5);
-            Assert.False(e.Pro);
-            Assert.Equal("sin-conexion", e.Codigo);
-            Assert.False(string.IsNullOrEmpty(e.Detalle));
+            var app = Motor().Activar("Mi clave: BIS-AB12-CD34-EF56", 5);
+            Assert.False(app.Pro);
+            Assert.Equal("sin-conexion", app.Codigo);
+            Assert.False(Licencias.HayLlavePro);
         }
         finally { Environment.SetEnvironmentVariable("BISTURI_LICENCIAS_URL", null); }
     }
