@@ -9,7 +9,7 @@ namespace Bisturi.Pantallas.Paginas.Inicio;
 
 /// <summary>
 /// La tarjeta de antes y después de la página de Inicio: los números y los botones de compartir y de
-/// ocultarla. La orquesta <see cref="InicioPagina"/>, que le pasa el lanzador de tareas.
+/// ocultarla. La orquesta <see cref="Asistente.PaginaAsistente"/> (el Inicio), que le pasa el lanzador de tareas.
 /// </summary>
 internal sealed class AntesDespuesVista
 {
