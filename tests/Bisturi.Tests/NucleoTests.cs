@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Bisturi.Nucleo;
 using Bisturi.Nucleo.Catalogo;
+using Bisturi.Nucleo.Interfaz;
 using Bisturi.Nucleo.Sistema;
 
 namespace Bisturi.Tests;
@@ -102,5 +103,25 @@ public sealed class NucleoTests : IDisposable
         var bloqueada = Assert.Throws<InvalidOperationException>(() => OperacionesSistema.Normalizar(
             new OperacionSistema("servicio", null, null, "WinDefend", null, null, null, "Disabled"), guardas, false));
         Assert.StartsWith("BLOQUEADO por guarda", bloqueada.Message);
+    }
+
+    [Fact]
+    public void TamanoVentana_EscalaRedondeaHaciaArribaYNoPasaDelArea()
+    {
+        Assert.Equal((750, 675), TamanoVentana.MinimoFisico(500, 450, 1.5, 1920, 1040));
+        Assert.Equal((750, 600), TamanoVentana.MinimoFisico(500, 450, 1.5, 1280, 600));
+        Assert.Equal((550, 495), TamanoVentana.MinimoFisico(500, 450, 1.1, 0, 0));
+        Assert.Equal((501, 451), TamanoVentana.MinimoFisico(500, 450, 1.001, 4000, 4000));
+        Assert.Equal((500, 450), TamanoVentana.MinimoFisico(500, 450, double.NaN, 4000, 4000));
+    }
+
+    [Fact]
+    public void ResumenInicio_CuentaSoloLoQueAplica()
+    {
+        JsonObject C(string estado) => new() { ["estado"] = estado };
+        var s = ResumenInicio.Salud([C("ok"), C("ok"), C("falla"), C("aviso"), C("na"), C("error")]);
+        Assert.Equal((2, 5, 40), (s.Ok, s.Total, s.Porcentaje));
+        Assert.Equal(2, s.Fallas.Count);
+        Assert.Equal(100, ResumenInicio.Salud([C("na")]).Porcentaje);
     }
 }
