@@ -30,10 +30,10 @@ public sealed class ActualizacionTests : IDisposable
 
     /// <summary>Publica en el canal estable un manifiesto firmado con una llave propia (no de confianza).</summary>
     private void Publicar(string version) =>
-        File.WriteAllText(Path.Combine(_dir, "servidor", "estable.txt"), LicenciaTests.FirmadoPropio(new LicenciaTests.Manifiesto
+        File.WriteAllText(Path.Combine(_dir, "servidor", "estable.txt"), LicenciaTests.FirmadoPropio(new Services.UpdateManifest
         {
-            V = 1, Canal = "estable", Version = version, Url = _servidor.Base + "Bisturi-Setup-99.0.exe",
-            Sha256 = Convert.ToHexString(SHA256.HashData(_instalador)), Tamano = _instalador.Length,
+            Version = 1, Channel = "estable", VersionText = version, Url = _servidor.Base + "Bisturi-Setup-99.0.exe",
+            Sha256 = Convert.ToHexString(SHA256.HashData(_instalador)), Size = _instalador.Length,
         }));
 
     /// <summary>Corre BisturiMotor como lo corre una persona, con los datos y el servidor de esta prueba.</summary>

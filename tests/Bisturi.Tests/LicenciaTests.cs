@@ -123,16 +123,4 @@ public class LicenciaTests
         Assert.Equal("verificacion", Actualizaciones.TipoDeFallo(new CryptographicException()));
         Assert.Equal("otro", Actualizaciones.TipoDeFallo(new InvalidOperationException()));
     }
-
-    /// <summary>La misma forma en el cable que UpdateManifest (interno de la biblioteca).</summary>
-    [System.Runtime.Serialization.DataContract]
-    internal sealed class Manifiesto
-    {
-        [System.Runtime.Serialization.DataMember(Name = "v", Order = 1)] public int V { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "canal", Order = 2)] public string? Canal { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "version", Order = 3)] public string? Version { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "url", Order = 5)] public string? Url { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "sha256", Order = 6)] public string? Sha256 { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "tamano", Order = 7)] public long Tamano { get; set; }
-    }
 }
