@@ -51,7 +51,7 @@ public sealed class MotorTests : IDisposable
         var (codigo, salida) = Correr("list");
         Assert.Equal(0, codigo);
         var lineas = salida.Split('\n', StringSplitOptions.RemoveEmptyEntries);
-        Assert.Equal(7, lineas.Length);
+        Assert.Equal(_cmd.Catalogo().Count, lineas.Length);
         Assert.Contains(lineas, l => l.StartsWith(Servicio) && l.Contains("pendiente") && l.Contains("seguro"));
     }
 
