@@ -82,20 +82,19 @@ public sealed class TareasWindows(IProcesos procesos) : ITareas
                 // Only exec actions (type 0) have a command line; COM handlers and others are skipped.
                 foreach (dynamic a in def.Actions)
                     if ((int)a.Type == 0) acciones.Add(((string)a.Path + " " + (string?)a.Arguments).Trim());
-                var disparadores = new List<string>();
-                foreach (dynamic d in def.Triggers) disparadores.Add(Disparador((int)d.Type));
+                var tipos = new List<int>();
+                foreach (dynamic d in def.Triggers) tipos.Add((int)d.Type);
                 lista.Add(new TareaProgramadaInfo(ruta, (string)t.Name, (bool)t.Enabled, string.Join(" ; ", acciones),
-                    (string?)def.RegistrationInfo.Author ?? "", string.Join(", ", disparadores.Distinct())));
+                    (string?)def.RegistrationInfo.Author ?? "", Disparador(tipos)));
             }
             catch (Exception e) when (ComTareas.EsErrorDeCom(e)) { /* una tarea ilegible no corta la lista */ }
         }
         foreach (dynamic sub in carpeta.GetFolders(0)) Recorrer(sub, lista);
     }
 
-    private static string Disparador(int tipo) => tipo switch
-    {
-        0 => "Evento", 1 => "Una vez", 2 => "Diaria", 3 => "Semanal", 4 => "Mensual", 5 => "Mensual",
-        6 => "Inactividad", 7 => "Al registrarse", 8 => "Al arrancar", 9 => "Al iniciar sesión",
-        11 => "Cambio de sesión", _ => "Otro",
-    };
+    /// <summary>
+    /// Cuándo arranca la tarea, como lo lee la página de Salud: <c>boot</c> (al arrancar, tipo 8),
+    /// <c>logon</c> (al iniciar sesión, tipo 9) o <c>programada</c> (cualquier otro disparador).
+    /// </summary>
+    private static string Disparador(List<int> tipos) => tipos.Contains(8) ? "boot" : tipos.Contains(9) ? "logon" : "programada";
 }
