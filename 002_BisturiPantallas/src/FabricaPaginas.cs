@@ -3,6 +3,7 @@ using Bisturi.Pantallas.Base;
 using Bisturi.Pantallas.Paginas;
 using Bisturi.Pantallas.Paginas.Actualizaciones;
 using Bisturi.Pantallas.Paginas.Ajustes;
+using Bisturi.Pantallas.Paginas.Apps;
 using Bisturi.Pantallas.Paginas.Asistente;
 using Bisturi.Pantallas.Paginas.Herramientas;
 using Bisturi.Pantallas.Paginas.Inicio;
@@ -27,8 +28,7 @@ public static class FabricaPaginas
             // El Inicio es el asistente: la misma página ("asistente" lleva al inicio en el menú).
             "inicio" => new PaginaAsistente(host, p),
             "asistente" => new PaginaAsistente(host, p),
-            // Las apps son ajustes del catálogo con sus filas y filtros: la página del catálogo las muestra.
-            "apps" => new PaginaCatalogo(host, p),
+            "apps" => new PaginaApps(host, p),
             "red" => new PaginaRed(host, p),
             "actualizaciones" => new PaginaActualizaciones(host, p),
             "ajustes" => new PaginaAjustes(host, p),
