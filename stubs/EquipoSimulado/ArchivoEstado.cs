@@ -1,5 +1,5 @@
 // Parte del equipo simulado: el Windows de reemplazo con el que el núcleo corre en Linux.
-// Aquí está el único archivo de estado (registro, servicios, tareas, equipo) y cómo se lee y se
+// Aquí está el único archivo de estado (registro, servicios, tareas, equipo, paquetes) y cómo se lee y se
 // guarda: se relee antes de cada operación y se guarda después de cada cambio, así que corridas
 // separadas (y el proceso hijo que hace de SYSTEM) ven los cambios de las otras.
 using System.Text.Encodings.Web;
@@ -28,6 +28,12 @@ internal sealed class Estado
 
     /// <summary>Las tareas temporales de SYSTEM que registró el programador simulado.</summary>
     public Dictionary<string, TareaTemporal> Programador { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Los paquetes de apps de la Store en disco, por nombre completo: instalados para el usuario,
+    /// aprovisionados para los usuarios nuevos, o ninguna de las dos (sólo sus archivos).
+    /// </summary>
+    public Dictionary<string, PaqueteAppx> Appx { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 }
 
 internal sealed class DatosEquipo
@@ -87,6 +93,19 @@ internal sealed class Tarea
     public string Autor { get; set; } = "";
     /// <summary>El programa que corre la tarea.</summary>
     public string Accion { get; set; } = "";
+}
+
+internal sealed class PaqueteAppx
+{
+    /// <summary>El nombre del paquete, sin versión ni editor (<c>Microsoft.BingNews</c>).</summary>
+    public string Nombre { get; set; } = "";
+    public bool Instalado { get; set; }
+    public bool Provisionado { get; set; }
+    /// <summary>La carpeta del paquete, con su <c>AppxManifest.xml</c>.</summary>
+    public string Ubicacion { get; set; } = "";
+    /// <summary>Un paquete del sistema, que Windows no deja quitar.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+    public bool SinRemover { get; set; }
 }
 
 internal sealed class TareaTemporal

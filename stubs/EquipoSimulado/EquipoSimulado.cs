@@ -47,6 +47,7 @@ public static class EquipoSimulado
             Equipo = new EquipoLocal(archivo),
             Directivas = new DirectivasEnDisco(junto + ".GroupPolicy"),
             ComoSistema = new EjecutorSistema(programador, () => guardas ??= Guardas.Cargar(raiz, registro), log),
+            Componentes = new ComponentesSimulados(archivo),
         };
     }
 
