@@ -1,7 +1,7 @@
 // Parte del equipo simulado: el Windows de reemplazo con el que el núcleo corre en Linux.
-// Aquí está el único archivo de estado (registro, servicios, tareas, equipo, paquetes) y cómo se lee y se
-// guarda: se relee antes de cada operación y se guarda después de cada cambio, así que corridas
-// separadas (y el proceso hijo que hace de SYSTEM) ven los cambios de las otras.
+// Aquí está el único archivo de estado (registro, servicios, tareas, equipo, componentes, OneDrive y
+// Edge) y cómo se lee y se guarda: se relee antes de cada operación y se guarda después de cada
+// cambio, así que corridas separadas (y el proceso hijo que hace de SYSTEM) ven los cambios de las otras.
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -34,6 +34,17 @@ internal sealed class Estado
     /// aprovisionados para los usuarios nuevos, o ninguna de las dos (sólo sus archivos).
     /// </summary>
     public Dictionary<string, PaqueteAppx> Appx { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>Las capacidades opcionales por nombre completo, con su estado como lo da DISM (<c>Installed</c>, <c>NotPresent</c>).</summary>
+    public Dictionary<string, string> Capacidades { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>Las características de Windows por nombre, con su estado como lo da DISM (<c>Enabled</c>, <c>Disabled</c>).</summary>
+    public Dictionary<string, string> Caracteristicas { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+
+    public ProgramaOneDrive OneDrive { get; set; } = new();
+    public NavegadorEdge Edge { get; set; } = new();
+    /// <summary>Los otros navegadores instalados, por su nombre.</summary>
+    public List<string> Navegadores { get; set; } = [];
 }
 
 internal sealed class DatosEquipo
@@ -106,6 +117,23 @@ internal sealed class PaqueteAppx
     /// <summary>Un paquete del sistema, que Windows no deja quitar.</summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public bool SinRemover { get; set; }
+}
+
+internal sealed class ProgramaOneDrive
+{
+    public bool Instalado { get; set; }
+    public string Version { get; set; } = "";
+    public bool TodosLosUsuarios { get; set; }
+    /// <summary>El correo de la cuenta vinculada; vacío si no hay.</summary>
+    public string Cuenta { get; set; } = "";
+}
+
+internal sealed class NavegadorEdge
+{
+    public bool Instalado { get; set; }
+    /// <summary>La versión instalada, y la que vuelve a poner winget.</summary>
+    public string Version { get; set; } = "";
+    public bool WebView2 { get; set; }
 }
 
 internal sealed class TareaTemporal

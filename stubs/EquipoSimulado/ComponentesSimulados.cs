@@ -1,6 +1,8 @@
 // Parte del equipo simulado: el Windows de reemplazo con el que el núcleo corre en Linux.
-// Los componentes: las apps de la Store (instaladas, aprovisionadas y sus carpetas en disco) en el
-// archivo de estado. Cada lectura relee el estado, así que no hay caché que limpiar.
+// Los componentes: las apps de la Store (instaladas, aprovisionadas y sus carpetas en disco), las
+// capacidades opcionales y las características de Windows, en el archivo de estado. Lo que en Windows
+// es DISM acá cambia el estado directamente. Cada lectura relee el estado: no hay caché que limpiar.
+using Bisturi.Nucleo;
 using Bisturi.Nucleo.Proveedores;
 using Bisturi.Nucleo.Sistema;
 
@@ -33,8 +35,7 @@ public sealed class ComponentesSimulados : IComponentes
 
     private void Quitar(string paquete) => _archivo.Cambiar(e =>
     {
-        if (!EquipoSimulado.EsSistema && !e.Equipo.Admin)
-            throw new UnauthorizedAccessException($"Acceso denegado: quitar {paquete} para todos los usuarios pide ser administrador.");
+        ExigirAdmin(e, "quitar " + paquete + " para todos los usuarios");
         foreach (var completo in Indice(e).Buscar(paquete).SelectMany(a => a.Completos.Concat(a.Provisiones)))
         {
             var p = e.Appx[completo];
@@ -74,15 +75,49 @@ public sealed class ComponentesSimulados : IComponentes
 
     // --- Capacidades y características ---
 
-    public ComponenteRaw LeerCapacidad(string nombre) => throw new NotSupportedException(SinSoporte);
+    /// <summary>Por patrón, como la tabla de DISM; null si no hay ninguna.</summary>
+    public ComponenteRaw LeerCapacidad(string nombre) => _archivo.Leer(e => e.Capacidades
+        .Where(c => Patron.Coincide(c.Key, nombre)).Select(c => new ComponenteRaw(c.Key, c.Value)).FirstOrDefault())!;
+
     public bool CapacidadEnCurso(string nombre) => throw new NotSupportedException(SinSoporte);
-    public void QuitarCapacidad(string nombre) => throw new NotSupportedException(SinSoporte);
-    public void QuitarCapacidadConApi(string nombre) => throw new NotSupportedException(SinSoporte);
-    public void AgregarCapacidad(string nombre) => throw new NotSupportedException(SinSoporte);
-    public void PrecargarCaracteristicas() => throw new NotSupportedException(SinSoporte);
-    public ComponenteRaw LeerCaracteristica(string nombre) => throw new NotSupportedException(SinSoporte);
-    public void PonerCaracteristica(string nombre, bool habilitada) => throw new NotSupportedException(SinSoporte);
-    public void PonerCaracteristicaConApi(string nombre, bool habilitada) => throw new NotSupportedException(SinSoporte);
+
+    // /Remove-Capability y la API nativa terminan en lo mismo.
+    public void QuitarCapacidad(string nombre) => PonerCapacidad(nombre, "NotPresent");
+    public void QuitarCapacidadConApi(string nombre) => PonerCapacidad(nombre, "NotPresent");
+    public void AgregarCapacidad(string nombre) => PonerCapacidad(nombre, "Installed");
+
+    private void PonerCapacidad(string nombre, string estado) => _archivo.Cambiar(e =>
+    {
+        ExigirAdmin(e, "cambiar la capacidad " + nombre);
+        if (!e.Capacidades.ContainsKey(nombre))
+            throw new InvalidOperationException($"DISM no conoce la capacidad {nombre}.");
+        e.Capacidades[nombre] = estado;
+    });
+
+    public void PrecargarCaracteristicas() { }
+
+    /// <summary>Por su nombre exacto; null si esta build no la tiene.</summary>
+    public ComponenteRaw LeerCaracteristica(string nombre) => _archivo.Leer(e =>
+        e.Caracteristicas.Where(c => c.Key.Equals(nombre, StringComparison.OrdinalIgnoreCase))
+            .Select(c => new ComponenteRaw(c.Key, c.Value)).FirstOrDefault())!;
+
+    // /Enable-Feature, /Disable-Feature y la API nativa terminan en lo mismo.
+    public void PonerCaracteristica(string nombre, bool habilitada) => CambiarCaracteristica(nombre, habilitada);
+    public void PonerCaracteristicaConApi(string nombre, bool habilitada) => CambiarCaracteristica(nombre, habilitada);
+
+    private void CambiarCaracteristica(string nombre, bool habilitada) => _archivo.Cambiar(e =>
+    {
+        ExigirAdmin(e, "cambiar la característica " + nombre);
+        if (!e.Caracteristicas.ContainsKey(nombre))
+            throw new InvalidOperationException($"DISM no conoce la característica {nombre} (0x800F080C).");
+        e.Caracteristicas[nombre] = habilitada ? "Enabled" : "Disabled";
+    });
+
+    internal static void ExigirAdmin(Estado e, string que)
+    {
+        if (!EquipoSimulado.EsSistema && !e.Equipo.Admin)
+            throw new UnauthorizedAccessException($"Acceso denegado: {que} pide ser administrador.");
+    }
 
     public DefenderRaw LeerDefender() => throw new NotSupportedException(SinSoporte);
 }

@@ -48,6 +48,7 @@ public static class EquipoSimulado
             Directivas = new DirectivasEnDisco(junto + ".GroupPolicy"),
             ComoSistema = new EjecutorSistema(programador, () => guardas ??= Guardas.Cargar(raiz, registro), log),
             Componentes = new ComponentesSimulados(archivo),
+            AppsWin32 = new AppsWin32Simuladas(archivo),
         };
     }
 
