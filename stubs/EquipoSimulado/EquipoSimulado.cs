@@ -47,6 +47,8 @@ public static class EquipoSimulado
             Equipo = new EquipoLocal(archivo),
             Directivas = new DirectivasEnDisco(junto + ".GroupPolicy"),
             ComoSistema = new EjecutorSistema(programador, () => guardas ??= Guardas.Cargar(raiz, registro), log),
+            Componentes = new ComponentesSimulados(archivo),
+            AppsWin32 = new AppsWin32Simuladas(archivo),
         };
     }
 
