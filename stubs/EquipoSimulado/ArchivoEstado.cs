@@ -1,7 +1,7 @@
 // Parte del equipo simulado: el Windows de reemplazo con el que el núcleo corre en Linux.
-// Aquí está el único archivo de estado (registro, servicios, tareas, equipo) y cómo se lee y se
-// guarda: se relee antes de cada operación y se guarda después de cada cambio, así que corridas
-// separadas (y el proceso hijo que hace de SYSTEM) ven los cambios de las otras.
+// Aquí está el único archivo de estado (registro, servicios, tareas, equipo, energía, placas de red,
+// memoria) y cómo se lee y se guarda: se relee antes de cada operación y se guarda después de cada
+// cambio, así que corridas separadas (y el proceso hijo que hace de SYSTEM) ven los cambios de las otras.
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -28,6 +28,64 @@ internal sealed class Estado
 
     /// <summary>Las tareas temporales de SYSTEM que registró el programador simulado.</summary>
     public Dictionary<string, TareaTemporal> Programador { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>Los planes de energía, el activo y la hibernación.</summary>
+    public DatosEnergia Energia { get; set; } = new();
+
+    /// <summary>Las placas de red por nombre (el alias de Windows), con su DNS.</summary>
+    public Dictionary<string, Placa> Placas { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>El administrador de memoria: cada ajuste de Get-MMAgent, prendido o no.</summary>
+    public Dictionary<string, bool> Memoria { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+}
+
+internal sealed class DatosEnergia
+{
+    /// <summary>El guid del plan activo.</summary>
+    public string Activo { get; set; } = "";
+    /// <summary>null si el equipo no dice si puede hibernar.</summary>
+    public bool? Hibernacion { get; set; }
+    public Dictionary<string, PlanSimulado> Planes { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+}
+
+internal sealed class PlanSimulado
+{
+    public string Nombre { get; set; } = "";
+    public string Descripcion { get; set; } = "";
+    /// <summary>Los valores por <c>subgrupo\ajuste</c> (los dos guids).</summary>
+    public Dictionary<string, ValorAjuste> Valores { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+}
+
+internal sealed class ValorAjuste
+{
+    public long? Ac { get; set; }
+    public long? Dc { get; set; }
+}
+
+internal sealed class Placa
+{
+    /// <summary>El InterfaceGuid, con llaves como lo da Windows.</summary>
+    public string Guid { get; set; } = "";
+    public int Indice { get; set; }
+    public string Descripcion { get; set; } = "";
+    /// <summary>De hardware; las virtuales (Hyper-V, VPN) no.</summary>
+    public bool Fisica { get; set; }
+    public bool Conectada { get; set; }
+    /// <summary>Bits por segundo; 0 si no hay enlace.</summary>
+    public ulong Velocidad { get; set; }
+    public string Driver { get; set; } = "";
+    /// <summary>Las propiedades avanzadas: RegistryKeyword → RegistryValue.</summary>
+    public Dictionary<string, string> Propiedades { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>La administración de energía: Enabled, Disabled o Unsupported.</summary>
+    public Dictionary<string, string> Energia { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Los enlaces por ComponentID (ms_tcpip6 es el de IPv6).</summary>
+    public Dictionary<string, bool> Enlaces { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Los DNS puestos a mano; vacía, la familia usa los que da el DHCP.</summary>
+    public List<string> Dns4 { get; set; } = [];
+    public List<string> Dns6 { get; set; } = [];
+    /// <summary>Los DNS que reparte el DHCP (el router).</summary>
+    public List<string> DnsDhcp4 { get; set; } = [];
+    public List<string> DnsDhcp6 { get; set; } = [];
 }
 
 internal sealed class DatosEquipo

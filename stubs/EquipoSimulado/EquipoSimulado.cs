@@ -46,6 +46,10 @@ public static class EquipoSimulado
             Procesos = new ProcesosLocales(),
             Equipo = new EquipoLocal(archivo),
             Directivas = new DirectivasEnDisco(junto + ".GroupPolicy"),
+            Adaptadores = new AdaptadoresSimulados(archivo),
+            Energia = new EnergiaSimulada(archivo),
+            Dns = new DnsSimulado(archivo),
+            Memoria = new MemoriaSimulada(archivo),
             ComoSistema = new EjecutorSistema(programador, () => guardas ??= Guardas.Cargar(raiz, registro), log),
         };
     }

@@ -15,8 +15,9 @@ public sealed class SistemaWindows
     /// <summary>Lo que el administrador no puede hacer y se hace como SYSTEM.</summary>
     public required IComoSistema ComoSistema { get; init; }
 
-    // Las partes que sólo usan la app y las herramientas: Windows las da todas; el equipo
-    // simulado, que sólo corre los modos del catálogo, no las tiene.
+    // Las partes que usan los proveedores del catálogo, la app y las herramientas: Windows las da
+    // todas; el equipo simulado da las que usan los modos del catálogo (Componentes, AppsWin32,
+    // Adaptadores, Energia, Dns y Memoria), no los avisos.
     public IComponentes Componentes { get; init; } = null!;
     public IAdaptadores Adaptadores { get; init; } = null!;
     public IEnergia Energia { get; init; } = null!;
