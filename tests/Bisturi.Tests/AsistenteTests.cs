@@ -22,14 +22,12 @@ public sealed class AsistenteTests : IDisposable
     {
         var raiz = AppContext.BaseDirectory;
         var estado = new EstadoApp(Program.Armar(raiz, new Rutas(Path.Combine(_dir, "datos")), new Bitacora(_dir)), Path.Combine(raiz, "App"));
-        // El equipo simulado no trae componentes de Windows: el estado se lee por ids, sin la precarga de características.
-        estado.CargarCatalogo();
-        await estado.CargarAsync(soloIds: [.. estado.Orden.Select(v => v.Id)]);
+        await estado.CargarAsync();
         Assert.Empty(estado.Datos.Errores);
         var elegir = new Dictionary<string, string[]>
         {
             ["para-que"] = ["trabajo"], ["prioridad"] = ["privada", "liviana"], ["quienes"] = ["solo"], ["nivel"] = ["afondo"],
-            ["extensiones"] = ["si"], ["busqueda-web"] = ["si"], ["rutas-largas"] = ["si"], ["dns"] = ["sin-bloqueo"],
+            ["extensiones"] = ["si"], ["busqueda-web"] = ["si"], ["rutas-largas"] = ["si"], ["onedrive"] = ["no"], ["edge"] = ["si"], ["dns"] = ["sin-bloqueo"],
             ["programas"] = ["7zip", "vlc"], ["limpiar"] = ["temporales", "windows-anterior", "componentes"],
         };
         var s = estado.Asistente;
@@ -54,6 +52,7 @@ public sealed class AsistenteTests : IDisposable
         Assert.Contains("telemetria.servicio-diagtrack", plan.Ids);
         Assert.Equal("uso", plan.Origen["explorador.mostrar-extensiones"]);
         Assert.Contains("otros.rutas-largas", plan.Ids);
+        Assert.Equal("apps", plan.Origen["apps.onedrive"]);
         Assert.DoesNotContain("busqueda.sugerencias-web", plan.Ids);
         Assert.Equal("sin-bloqueo", plan.Dns);
         Assert.Equal(new[] { "7zip", "vlc" }, plan.Programas);
