@@ -26,8 +26,8 @@ public sealed class AsistenteTests : IDisposable
         Assert.Empty(estado.Datos.Errores);
         var elegir = new Dictionary<string, string[]>
         {
-            ["para-que"] = ["trabajo"], ["prioridad"] = ["privada", "liviana"], ["quienes"] = ["solo"], ["nivel"] = ["afondo"],
-            ["extensiones"] = ["si"], ["busqueda-web"] = ["si"], ["rutas-largas"] = ["si"], ["onedrive"] = ["no"], ["edge"] = ["si"], ["dns"] = ["sin-bloqueo"],
+            ["para-que"] = ["trabajo", "juegos"], ["anticheat"] = ["no"], ["prioridad"] = ["privada", "liviana"], ["quienes"] = ["solo"], ["nivel"] = ["afondo"],
+            ["extensiones"] = ["si"], ["juegos"] = ["si"], ["hags"] = ["si"], ["busqueda-web"] = ["si"], ["rutas-largas"] = ["si"], ["onedrive"] = ["no"], ["edge"] = ["si"], ["dns"] = ["sin-bloqueo"],
             ["programas"] = ["7zip", "vlc"], ["limpiar"] = ["temporales", "windows-anterior", "componentes"],
         };
         var s = estado.Asistente;
@@ -53,6 +53,7 @@ public sealed class AsistenteTests : IDisposable
         Assert.Equal("uso", plan.Origen["explorador.mostrar-extensiones"]);
         Assert.Contains("otros.rutas-largas", plan.Ids);
         Assert.Equal("apps", plan.Origen["apps.onedrive"]);
+        Assert.Equal("activada", plan.Opciones["juegos.hags"]);
         Assert.DoesNotContain("busqueda.sugerencias-web", plan.Ids);
         Assert.Equal("sin-bloqueo", plan.Dns);
         Assert.Equal(new[] { "7zip", "vlc" }, plan.Programas);
