@@ -15,6 +15,18 @@ public sealed class MotorTests : IDisposable
 {
     private const string Servicio = "telemetria.servicio-diagtrack";
     private const string Tarea = "telemetria.tarea-ceip-consolidator";
+    // Un ítem de cada tipo de acción, en este orden: registro, politica, servicio, tarea, appx,
+    // capability, feature, onedrive, edge, energia, plan, memoria, dns, adaptador, adaptador-energia
+    // y adaptador-enlace.
+    private static readonly string[] Ids =
+    [
+        "explorador.mostrar-extensiones", "busqueda.sugerencias-web", "telemetria.servicio-diagtrack",
+        "telemetria.tarea-ceip-consolidator", "apps.solitario", "componentes.grabador-pasos",
+        "componentes.powershell-v2", "apps.onedrive", "edge.desinstalar", "energia.hibernacion-off",
+        "planes.bisturi-rendimiento", "memoria.compresion-off", "red.dns-quad9", "red.nic-ahorro-avanzado",
+        "red.placa-windows-no-la-apaga", "red.sin-protocolos-descubrimiento",
+    ];
+
     private readonly string _dir = Directory.CreateTempSubdirectory("bisturi-motor-").FullName;
     private readonly List<string> _log = [];
     private readonly ComandosBisturi _cmd;
@@ -136,5 +148,42 @@ public sealed class MotorTests : IDisposable
         Assert.Contains("BLOQUEADO por guarda", r[1].Cad("detalle"));
         Assert.Equal(1, _cmd.Sesion.Sistema.Registro.Leer("HKLM", @"SOFTWARE\Policies\Microsoft\Windows\DataCollection", "AllowTelemetry").Valor);
         Assert.False(ConsolidatorHabilitada());
+    }
+
+    /// <summary>Lo que toca cada ítem, leído de la plataforma (las placas, en la conectada).</summary>
+    private object?[] Plataforma()
+    {
+        var s = _cmd.Sesion.Sistema;
+        var placa = s.Adaptadores.PlacasFisicas().First(p => p.Conectada).Nombre;
+        return
+        [
+            s.Registro.Leer("HKCU", @"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "HideFileExt").Valor,
+            s.Registro.Leer("HKCU", @"Software\Policies\Microsoft\Windows\Explorer", "DisableSearchBoxSuggestions").Valor,
+            s.Servicios.Leer("DiagTrack").Inicio,
+            s.Tareas.Leer(@"\Microsoft\Windows\Customer Experience Improvement Program\", "Consolidator")!.Habilitada,
+            s.Componentes.LeerAppx("Microsoft.MicrosoftSolitaireCollection").Count > 0,
+            s.Componentes.LeerCapacidad("App.StepsRecorder~~~~0.0.1.0")?.Estado,
+            s.Componentes.LeerCaracteristica("MicrosoftWindowsPowerShellV2Root")?.Estado,
+            s.AppsWin32.LeerOneDrive().Instalado, s.AppsWin32.LeerEdge().Instalado,
+            s.Energia.Hibernacion(), s.Energia.PlanActivo(), s.Memoria.Leer()["MemoryCompression"],
+            s.Dns.Adaptadores().First(a => a.Alias == placa).Dhcp4, s.Adaptadores.PropiedadesAvanzadas(placa)["*EEE"],
+            s.Adaptadores.Energia(placa)["AllowComputerToTurnOffDevice"], s.Adaptadores.Enlace(placa, "ms_lltdio"),
+        ];
+    }
+
+    [Fact]
+    public void ApplyYRevert_UnItemDeCadaTipoDeAccion()
+    {
+        var antes = Plataforma();
+        Assert.Equal(0, Correr("apply", "--ids", string.Join(',', Ids), "--si").Codigo);
+        var aplicado = Plataforma();
+        Assert.All(Enumerable.Range(0, Ids.Length), i => Assert.True(!Equals(antes[i], aplicado[i]), Ids[i] + " no cambió"));
+
+        Assert.Equal(0, Correr("verify").Codigo);
+        Assert.Contains(_log, l => l.StartsWith($"Verificación OK: {Ids.Length} aplicados"));
+
+        Assert.Equal(0, Correr("revert", "--todo", "--si").Codigo);
+        Assert.Equal(antes, Plataforma());
+        Assert.False(_cmd.Sesion.Sistema.Energia.PlanExiste("b157c0de-0001-4b1a-8d00-000000000001"));
     }
 }
