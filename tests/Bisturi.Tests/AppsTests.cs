@@ -1,6 +1,8 @@
 using Bisturi.Motor;
 using Bisturi.Nucleo;
 using Bisturi.Nucleo.Herramientas.Debloat;
+using Bisturi.Nucleo.Interfaz;
+using Bisturi.Nucleo.Proveedores;
 
 namespace Bisturi.Tests;
 
@@ -38,5 +40,22 @@ public sealed class AppsTests : IDisposable
         var rutas = new Rutas(Path.Combine(_dir, "datos"));
         var ids = Program.Armar(AppContext.BaseDirectory, rutas, new Bitacora(rutas.Log)).Catalogo().Select(i => i.Id).ToHashSet();
         Assert.All(d.Ids("fuerte"), id => Assert.Contains(id, ids));
+    }
+
+    [Fact]
+    public async Task CadaPaqueteQuitadoTieneDeDondeVolver_YLaGrabacionLlevaAQuitarGameBar()
+    {
+        Environment.SetEnvironmentVariable(Program.VariableEquipo, Path.Combine(_dir, "equipo.json"));
+        var raiz = AppContext.BaseDirectory;
+        var rutas = new Rutas(Path.Combine(_dir, "datos"));
+        var cmd = Program.Armar(raiz, rutas, new Bitacora(rutas.Log));
+        var estado = new EstadoApp(cmd, Path.Combine(raiz, "App"));
+        await estado.CargarAsync();
+        var reinstalar = new ReinstalarApps(raiz, new Bitacora(rutas.Log));
+        var paquetes = estado.Orden.SelectMany(v => v.Item.Acciones).Where(a => a.Tipo == "appx").Select(a => a.Cad("paquete")).ToList();
+        Assert.NotEmpty(paquetes);
+        Assert.All(paquetes, p => Assert.True(reinstalar.Buscar(p)?.Cad("store").Length > 0, p));
+        Assert.Equal("apps.xbox-game-bar", estado.DesinstalarDelTodo("juegos.grabacion-game-dvr-apagada"));
+        Assert.Null(estado.DesinstalarDelTodo("juegos.hags"));
     }
 }

@@ -26,7 +26,7 @@ public sealed class AsistenteTests : IDisposable
         Assert.Empty(estado.Datos.Errores);
         var elegir = new Dictionary<string, string[]>
         {
-            ["para-que"] = ["trabajo", "juegos"], ["anticheat"] = ["no"], ["prioridad"] = ["privada", "liviana"], ["quienes"] = ["solo"], ["nivel"] = ["afondo"],
+            ["para-que"] = ["trabajo", "juegos"], ["anticheat"] = ["no"], ["prioridad"] = ["rapida", "privada", "liviana"], ["quienes"] = ["solo"], ["nivel"] = ["afondo"],
             ["extensiones"] = ["si"], ["juegos"] = ["si"], ["hags"] = ["si"], ["busqueda-web"] = ["si"], ["rutas-largas"] = ["si"], ["onedrive"] = ["no"], ["edge"] = ["si"], ["dns"] = ["sin-bloqueo"],
             ["programas"] = ["7zip", "vlc"], ["limpiar"] = ["temporales", "windows-anterior", "componentes"],
         };
@@ -50,6 +50,10 @@ public sealed class AsistenteTests : IDisposable
 
         var plan = s.Plan!;
         Assert.Contains("telemetria.servicio-diagtrack", plan.Ids);
+        // Velocidad: entra lo medido o lo documentado y seguro; lo documentado opcional, no.
+        Assert.Equal("base", plan.Origen["juegos.grabacion-game-dvr-apagada"]);
+        Assert.Equal("base", plan.Origen["juegos.modo-juego-activo"]);
+        Assert.DoesNotContain("energia.hibernacion-off", plan.Ids);
         Assert.Equal("uso", plan.Origen["explorador.mostrar-extensiones"]);
         Assert.Contains("otros.rutas-largas", plan.Ids);
         Assert.Equal("apps", plan.Origen["apps.onedrive"]);
