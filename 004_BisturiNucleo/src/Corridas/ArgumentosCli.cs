@@ -109,7 +109,7 @@ public static class ModosBisturi
                     cmd.Aplicar(new OpcionesAplicar
                     {
                         Perfil = perfil, Ids = ids, Categorias = a.Lista("--categorias"),
-                        Excluir = a.Lista("--excluir"), Todo = a.Tiene("--todo"), Si = a.Tiene("--si"),
+                        Excluir = a.Lista("--excluir"), Si = a.Tiene("--si"),
                         SinPuntoRestauracion = a.Tiene("--sin-punto-restauracion"),
                         IncluirPerfilDefault = a.Tiene("--incluir-perfil-default"),
                         Forzar = a.Tiene("--forzar"), SinSalud = a.Tiene("--sin-salud"),

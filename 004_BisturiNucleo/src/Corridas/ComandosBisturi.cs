@@ -416,7 +416,7 @@ public sealed class ComandosBisturi
             // cleared in finally whatever the outcome.
             Corridas.AplicandoAhora = true;
 
-            var esc = ArmarEscenario(perfil, o.Ids, o.Categorias, o.Excluir, o.Todo, o.IgnorarEdicion, o.DirCatalogo, o.Opciones);
+            var esc = ArmarEscenario(perfil, o.Ids, o.Categorias, o.Excluir, false, o.IgnorarEdicion, o.DirCatalogo, o.Opciones);
             var ctx = esc.Contexto;
             // If the catalogue has any error, the whole run is aborted before anything is changed.
             if (esc.Catalogo.Errores.Count > 0)

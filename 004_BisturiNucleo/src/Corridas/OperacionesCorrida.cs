@@ -16,7 +16,6 @@ public sealed record OpcionesAplicar
     public IReadOnlyList<string> Ids { get; init; } = [];
     public IReadOnlyList<string> Categorias { get; init; } = [];
     public IReadOnlyList<string> Excluir { get; init; } = [];
-    public bool Todo { get; init; }
     public bool Si { get; init; }
     public bool SinPuntoRestauracion { get; init; }
 

@@ -1067,7 +1067,7 @@ public sealed class EstadoApp
                     // An item that did not end up applied counts as an error. Skipped items and
                     // items that do not apply (na) are excluded.
                     foreach (var x in items.Where(x => JsonExtensiones.Cad(x, "resultado", "").Length > 0 && JsonExtensiones.Cad(x, "resultado", "") != "omitido" && JsonExtensiones.Cad(x, "estado", "") is not ("aplicado" or "na")))
-                    { var det = Detalles(x, "error", "bloqueado"); res.Errores.Add(JsonExtensiones.Cad(x, "titulo", "") + ": " + (det.Length > 0 ? det : JsonExtensiones.Cad(x, "motivo", "").Length > 0 ? JsonExtensiones.Cad(x, "motivo", "") : "no quedó como se pidió")); res.Fallidos.Add(JsonExtensiones.Cad(x, "id", "")); }
+                    { var det = Detalles(x, "error", "bloqueado"); res.Errores.Add(JsonExtensiones.Cad(x, "id", "") + ": " + (det.Length > 0 ? det : JsonExtensiones.Cad(x, "motivo", "").Length > 0 ? JsonExtensiones.Cad(x, "motivo", "") : "no quedó como se pidió")); res.Fallidos.Add(JsonExtensiones.Cad(x, "id", "")); }
                     res.Regresiones.AddRange(JsonExtensiones.ListaCad(JsonExtensiones.Nodo(output, "salud"), "regresiones"));
                     res.Reiniciar = items.Any(x => JsonExtensiones.Cad(x, "resultado", "").Length > 0 && JsonExtensiones.Cad(x, "reinicio", "") == "equipo");
                 }
@@ -1147,7 +1147,7 @@ public sealed class EstadoApp
                     {
                         res.Tocados.Add(JsonExtensiones.Cad(it, "id", ""));
                         if (JsonExtensiones.Cad(it, "estado", "") == "fabrica") res.Desactivados.Add(JsonExtensiones.Cad(it, "id", ""));
-                        else res.Errores.Add(JsonExtensiones.Cad(it, "titulo", "") + ": " + (Detalles(it, "error") is var d && d.Length > 0 ? d : "no quedó como viene en Windows"));
+                        else res.Errores.Add(JsonExtensiones.Cad(it, "id", "") + ": " + (Detalles(it, "error") is var d && d.Length > 0 ? d : "no quedó como viene en Windows"));
                     }
                     res.Corrida = JsonExtensiones.Cad(JsonExtensiones.Nodo(output, "bisturi"), "corrida", "");
                 }
