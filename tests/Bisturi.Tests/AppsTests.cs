@@ -48,10 +48,10 @@ public sealed class AppsTests : IDisposable
         Environment.SetEnvironmentVariable(Program.VariableEquipo, Path.Combine(_dir, "equipo.json"));
         var raiz = AppContext.BaseDirectory;
         var rutas = new Rutas(Path.Combine(_dir, "datos"));
-        var cmd = Program.Armar(raiz, rutas, new Bitacora(rutas.Log));
-        var estado = new EstadoApp(cmd, Path.Combine(raiz, "App"));
+        var log = new Bitacora(rutas.Log);
+        var estado = new EstadoApp(Program.Armar(raiz, rutas, log), Path.Combine(raiz, "App"));
         await estado.CargarAsync();
-        var reinstalar = new ReinstalarApps(raiz, new Bitacora(rutas.Log));
+        var reinstalar = new ReinstalarApps(raiz, log);
         var paquetes = estado.Orden.SelectMany(v => v.Item.Acciones).Where(a => a.Tipo == "appx").Select(a => a.Cad("paquete")).ToList();
         Assert.NotEmpty(paquetes);
         Assert.All(paquetes, p => Assert.True(reinstalar.Buscar(p)?.Cad("store").Length > 0, p));
