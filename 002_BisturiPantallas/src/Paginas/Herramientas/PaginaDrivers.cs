@@ -64,6 +64,7 @@ public sealed class PaginaDrivers : PaginaBase
             _marcados.Clear();
             foreach (PaqueteDriver d in informe.Drivers.Where(x => x.EsObsoleto)) _marcados.Add(d.OemInf);
 
+            _ocupado = false;
             PintarHero();
             PintarLista();
         }
