@@ -108,6 +108,16 @@ public sealed class MotorTests : IDisposable
         _cmd.Sesion.Sistema.Servicios.InicioRegistro("DiagTrack", "Deshabilitado");
         Assert.Equal(0, Correr("factory", "--si").Codigo);
         Assert.Equal("Automatico", InicioDiagTrack());
+
+        // Deshacer por su corrida la vuelta a fábrica de un ítem pregunta antes: sin un sí no toca nada.
+        _cmd.Sesion.Sistema.Servicios.InicioRegistro("DiagTrack", "Deshabilitado");
+        Assert.Equal(0, Correr("factory", "--ids", Servicio, "--si").Codigo);
+        var corrida = Path.GetFileName(Path.GetDirectoryName(
+            Directory.GetFiles(_cmd.Sesion.Rutas.Respaldos, "fabrica.json", SearchOption.AllDirectories).Single()))!;
+        Assert.Equal(0, Correr("revert", "--corrida", corrida).Codigo);
+        Assert.Equal("Automatico", InicioDiagTrack());
+        Assert.Equal(0, Correr("revert", "--corrida", corrida, "--si").Codigo);
+        Assert.Equal("Deshabilitado", InicioDiagTrack());
     }
 
     [Fact]

@@ -669,7 +669,12 @@ public sealed class ComandosBisturi
         // Una corrida de Bisturí hecha con vuelta a fábrica se revierte en bloque.
         if (!string.IsNullOrEmpty(o.Corrida) && !o.Todo && o.Ids.Count == 0
             && Fabrica.RespaldoDe(o.Corrida!) != null)
+        {
+            if (o.WhatIf) return new SalidaReversion(null, null);
+            if (!o.Si && !Preguntar(o.Confirmar, "¿Deshacer la vuelta a fábrica " + o.Corrida + "?"))
+            { Log.Aviso("Cancelado."); return new SalidaReversion(null, null); }
             return new SalidaReversion(DeshacerFabricaCorrida(o.Corrida!, o.CopiarA), null);
+        }
         // When called from Aplicar (health got worse), this flag is already true: the caller holds
         // the lock, is admin, and owns the open run, so starting a run, locking, asking or writing
         // a report here would collide with it.
