@@ -235,7 +235,17 @@ public sealed class VigilanciaBisturi
     //estaba habilitada. Resultado == null: no había nada que sacar (o no se pudo intentar).
     public ResultadoTareaVieja? ActualizarTareaVieja()
     {
-        EstadoTareaRaw? tarea = LeerTarea();
+        EstadoTareaRaw? tarea;
+        try
+        {
+            tarea = LeerTarea();
+        }
+        catch (Exception e) when (e is not OutOfMemoryException)
+        {
+            Log.Detalle($"No se pudo mirar si quedó la tarea vieja: {e.Message}");
+            return null;
+        }
+
         // Removal is only tried when the old task exists, the process is admin and the lock is
         // free; any of those failing returns null, the same as "nothing to remove".
         if (tarea is null || !EsAdmin() || !_cmd.Corridas.EntrarBloqueo())
