@@ -10,14 +10,14 @@ using Bisturi.Nucleo.Interfaz;
 using Bisturi.Nucleo.Motor;
 using Bisturi.Pantallas.Base;
 
-// Historial (root/06): lo que aplicó Bisturí — corridas anteriores para deshacer (y reportes) y, sobre todo, el
+// Historial: lo que aplicó Bisturí — corridas anteriores para deshacer (y reportes) y, sobre todo, el
 // "volver todo a fábrica", que es la puerta de salida cuando Windows quedó modificado por afuera.
 // La mayor parte es presentación y vive en Nucleo; esto es el cableado y los botones.
 
 namespace Bisturi.Pantallas.Paginas.Herramientas;
 
 
-/// <summary>Lo que aplicó Bisturí (root/06): corridas para deshacer y el volver todo a fábrica. La
+/// <summary>Lo que aplicó Bisturí: corridas para deshacer y el volver todo a fábrica. La
 /// mayor parte es presentación y vive en <c>Bisturi.Nucleo</c>; esto es el cableado y los botones.</summary>
 public sealed partial class PaginaHistorial : Bisturi.Pantallas.Base.PaginaBase
 {
@@ -101,7 +101,7 @@ public sealed partial class PaginaHistorial : Bisturi.Pantallas.Base.PaginaBase
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException)
         {
-            // root/06: si esto no se lee, no se puede mostrar el historial... pero tampoco se dice "no se aplicó nada"
+            // Si esto no se lee, no se puede mostrar el historial... pero tampoco se dice "no se aplicó nada"
             // como si nada: se avisa, y se registra para el reporte.
             ErroresApp.Registrar(Sv.Sesion.Rutas, "Historial: leer las corridas", ex); errorLeer = MensajesError.Traducir(ex, Tx);
             // The same failure is logged under two labels.
@@ -268,9 +268,9 @@ public sealed partial class PaginaHistorial : Bisturi.Pantallas.Base.PaginaBase
         try
         {
             Redibujar();
-            // Antes de confirmar y de tocar nada se asegura el admin (root/06 P1-8).
+            // Antes de confirmar y de tocar nada se asegura el admin.
             if (!await Comun.PedirAdmin(this, Tx, Sv, null)) return;
-            // La confirmación avisa que primero se deshace todo lo que aplicó Bisturí (root/06 P0-9).
+            // La confirmación avisa que primero se deshace todo lo que aplicó Bisturí.
             if (!await Dialogos.Confirmar(this, Tx.T("fab.titulo", "¿Volver Windows a fábrica?"), Tx.T("fab.msj3", "Primero se deshace todo lo que aplicó Bisturí, y después todos los ajustes que conoce Bisturí vuelven a como vienen en un Windows recién instalado, aunque los haya cambiado otro programa. Las apps y componentes que quitó Bisturí se vuelven a instalar (hace falta internet); los que quitó otro programa, no. Antes se crea un punto de restauración de Windows (por si te arrepentís); el Historial queda limpio. Después, aplicá Bisturí sobre algo limpio."), Tx.T("fab.si", "Volver a fábrica"), Tx.T("boton.cancelar", "Cancelar"))) return;
             Host.Bloquear(Tx.T("fab.bloqueo", "Volviendo Windows a fábrica"));
             bloqueado = true;
@@ -308,7 +308,7 @@ public sealed partial class PaginaHistorial : Bisturi.Pantallas.Base.PaginaBase
         }
         catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException)
         {
-            // root/06: queda registrado y se le avisa.
+            // Queda registrado y se le avisa.
             ErroresApp.Registrar(Sv.Sesion.Rutas, "Historial.Reporte", ex); error = MensajesError.Traducir(ex, Tx);
         }
         finally { Host.Desbloquear(); _trabajando = false; }
