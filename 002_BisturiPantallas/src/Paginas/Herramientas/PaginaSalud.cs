@@ -224,7 +224,7 @@ public sealed class PaginaSalud : PaginaBase, IPaginaConSecciones
         var estado = c.Cad("estado");
         // "falla" and "error" are painted the same way. Any other state that is not ok or aviso
         // gets the neutral info icon.
-        var (glifo, tono) = estado switch { "ok" => (E.Ok, "ok"), "falla" or "error" => (E.Error, "error"), "aviso" => (E.Aviso, "aviso"), _ => (E.Info, "otro") };
+        var (glifo, tono) = estado switch { "ok" => (GlifosChequeo.Ok, "ok"), "falla" or "error" => (GlifosChequeo.Error, "error"), "aviso" => (GlifosChequeo.Aviso, "aviso"), _ => (GlifosChequeo.Info, "otro") };
         var valor = Motor(c.Cad("valor"));
         var esperado = Motor(c.Cad("esperado"));
         // The expected value is shown only next to a state that is not ok. With valor "Off" and
