@@ -15,16 +15,16 @@ public sealed partial class FabricaBisturi
         ["appx", "capability", "feature", "adaptador", "adaptador-energia", "adaptador-enlace",
          "onedrive", "edge", "dns", "plan"];
 
-    private Sesion bsx;
+    private Sesion _sesion;
     private readonly Almacen _almacen;
     private Dictionary<string, JsonObject> _fabrica;
     private Dictionary<string, JsonObject> _equivalentes;
 
     public FabricaBisturi(Sesion sesion, Almacen almacen = null)
     {
-        bsx = sesion;
+        _sesion = sesion;
         // When no store is supplied, one is created over the same session.
-        _almacen = almacen ?? new Almacen(bsx);
+        _almacen = almacen ?? new Almacen(_sesion);
     }
 
     public Dictionary<string, JsonObject> Fabrica
@@ -37,7 +37,7 @@ public sealed partial class FabricaBisturi
 
     public Dictionary<string, JsonObject> Equivalentes
     {
-        get => _equivalentes ??= CargarDestinos(Path.Combine(bsx.Raiz, "data", "fabrica-equivalentes.json"));
+        get => _equivalentes ??= CargarDestinos(Path.Combine(_sesion.Raiz, "data", "fabrica-equivalentes.json"));
         set => _equivalentes = value;
     }
 
@@ -59,13 +59,13 @@ public sealed partial class FabricaBisturi
     /// el de siempre, data/fabrica.json.</summary>
     public string ArchivoFabrica(string edicion = null)
     {
-        var carpeta = Path.Combine(bsx.Raiz, "data");
+        var carpeta = Path.Combine(_sesion.Raiz, "data");
         if (edicion == null)
         {
             // A failure here is logged, not thrown, so choosing the dump never blocks a run.
-            try { edicion = Detector.InfoSo(bsx.Sistema.Registro).EditionID; }
+            try { edicion = Detector.InfoSo(_sesion.Sistema.Registro).EditionID; }
             catch (Exception e) when (e is not OutOfMemoryException)
-            { edicion = ""; bsx.Log.Detalle($"No se pudo leer la edición para elegir el volcado de fábrica: {e.Message}"); }
+            { edicion = ""; _sesion.Log.Detalle($"No se pudo leer la edición para elegir el volcado de fábrica: {e.Message}"); }
         }
         string ruta = Path.Combine(carpeta, "fabrica-pro.json");
         // Enterprise, IoT Enterprise and Education editions, or an unreadable edition (empty
@@ -91,9 +91,9 @@ public sealed partial class FabricaBisturi
             if (TiposSinFabrica.Contains(tipo) || accion.Cad("hive", "").Equals("DEFAULT",
                     StringComparison.OrdinalIgnoreCase))
                 continue;
-            if (bsx.Proveedores.ObtenerOpcional(tipo) is not IProveedor prov)
+            if (_sesion.Proveedores.ObtenerOpcional(tipo) is not IProveedor prov)
             {
-                bsx.Log.Detalle($"{item.Id}: no hay proveedor '{tipo}' para saber cómo viene de fábrica");
+                _sesion.Log.Detalle($"{item.Id}: no hay proveedor '{tipo}' para saber cómo viene de fábrica");
                 continue;
             }
             string destino = prov.Destino(accion);
@@ -120,7 +120,7 @@ public sealed partial class FabricaBisturi
     /// quede donde lo deja Windows cuando éste lo reescribe solo.</summary>
     public bool EnFabrica(ObjetivoFabrica obj, Contexto c, object estado = null)
     {
-        var prov = bsx.Proveedores.Obtener(obj.Tipo);
+        var prov = _sesion.Proveedores.Obtener(obj.Tipo);
         estado ??= prov.LeerEstado(obj.Accion, c);
         if (prov.Restaurado(obj.Accion, obj.Fabrica, estado)) return true;
         // An equivalent counts only as an accepted final state. Restaurar always writes
@@ -135,7 +135,7 @@ public sealed partial class FabricaBisturi
         foreach (var obj in Objetivos(item))
             try { if (!EnFabrica(obj, c)) return true; }
             catch (Exception e) when (e is not OutOfMemoryException)
-            { bsx.Log.Detalle($"No se pudo ver si el objetivo está en la fábrica: {e.Message}"); }
+            { _sesion.Log.Detalle($"No se pudo ver si el objetivo está en la fábrica: {e.Message}"); }
         return false;
     }
 
@@ -164,13 +164,13 @@ public sealed partial class FabricaBisturi
                         "lo maneja Bisturí: se deshace al valor de antes"));
                     continue;
                 }
-                var prov = bsx.Proveedores.Obtener(obj.Tipo);
+                var prov = _sesion.Proveedores.Obtener(obj.Tipo);
                 var estado = prov.LeerEstado(obj.Accion, c);
                 // The already-read state is passed in so the check and the backup below use the
                 // same snapshot.
                 if (EnFabrica(obj, c, estado))
                     { acciones.Add(new ResultadoAccion(obj.Destino, "ya-estaba", "ya está como viene Windows")); continue; }
-                var razon = bsx.Guardas.Revisar(obj.Accion, true);
+                var razon = _sesion.Guardas.Revisar(obj.Accion, true);
                 if (razon != null)
                     { acciones.Add(new ResultadoAccion(obj.Destino, "bloqueado", razon)); continue; }
                 // The first saved value for a destination wins. A second item touching the same
@@ -205,7 +205,7 @@ public sealed partial class FabricaBisturi
                     windowsRevierte = !ok;
                 }
                 _almacen.AgregarTransaccion(new JsonObject
-                    { ["corrida"] = bsx.Corrida?.Id, ["fase"] = "fabrica", ["item"] = item.Id,
+                    { ["corrida"] = _sesion.Corrida?.Id, ["fase"] = "fabrica", ["item"] = item.Id,
                       ["destino"] = obj.Destino, ["ok"] = ok });
                 acciones.Add(new ResultadoAccion(obj.Destino, ok ? "ok" : "error",
                     ok ? "como viene Windows"
@@ -238,7 +238,7 @@ public sealed partial class FabricaBisturi
         string[] carpetas;
         // A missing or unreadable backups folder means nothing to close, so the method returns 0.
         // Errors from File.Move inside the loop still propagate.
-        try { carpetas = Directory.GetDirectories(bsx.Rutas.Respaldos); }
+        try { carpetas = Directory.GetDirectories(_sesion.Rutas.Respaldos); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return 0; }
         foreach (var carpeta in carpetas)
         {
@@ -254,7 +254,7 @@ public sealed partial class FabricaBisturi
 
     /// <summary>Archivo de respaldo de vuelta a fábrica de una corrida.</summary>
     public string RutaRespaldo(string corrida) =>
-        Path.Combine(bsx.Rutas.Respaldos, corrida, "fabrica.json");
+        Path.Combine(_sesion.Rutas.Respaldos, corrida, "fabrica.json");
 
     /// <summary>Respaldo de una corrida, o null si no hubo vuelta a fábrica.</summary>
     public JsonObject RespaldoDe(string corrida)
@@ -283,10 +283,10 @@ public sealed partial class FabricaBisturi
                 var original = (JsonObject)(nodo.Nodo("original") as JsonObject ?? new JsonObject()).DeepClone();
                 // Guards apply on undo too, so a destination blocked now stays as it is even
                 // though it was changed earlier.
-                var razon = bsx.Guardas.Revisar(accion, true);
+                var razon = _sesion.Guardas.Revisar(accion, true);
                 if (razon != null)
                     { acciones.Add(new ResultadoAccion(destino, "error", $"BLOQUEADO por guarda: {razon}")); continue; }
-                var prov = bsx.Proveedores.Obtener(nodo.Cad("tipo", ""));
+                var prov = _sesion.Proveedores.Obtener(nodo.Cad("tipo", ""));
                 prov.Restaurar(accion, original, c);
                 var estado = prov.LeerEstado(accion, c);
                 bool ok = prov.Restaurado(accion, original, estado);
