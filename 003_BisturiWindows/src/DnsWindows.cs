@@ -32,8 +32,8 @@ public sealed class DnsWindows : IDnsSistema
                 var guid = Cim.Cad(n, "InterfaceGuid").ToLowerInvariant();
                 // A missing index becomes 0, which then matches no server-address rows.
                 var indice = Convert.ToInt32(Cim.Prop(n, "InterfaceIndex") ?? 0, CultureInfo.InvariantCulture);
-                var v4 = Servidores(indice, 2, "el DNS IPv4");
-                var v6 = Servidores(indice, 23, "el DNS IPv6");
+                var v4 = Servidores(indice, FamiliaIpv4, "el DNS IPv4");
+                var v6 = Servidores(indice, FamiliaIpv6, "el DNS IPv6");
                 // The registry key names use the braced GUID, so braces are stripped and added
                 // back in one fixed form.
                 var nombre = guid.Trim('{', '}');
@@ -130,7 +130,7 @@ public sealed class DnsWindows : IDnsSistema
             // something created.
             if (objetos.Count == 0)
             {
-                throw new InvalidOperationException($"la placa {indice} no tiene configuración de DNS {(familia == 2 ? "IPv4" : "IPv6")}");
+                throw new InvalidOperationException($"la placa {indice} no tiene configuración de DNS {(familia == FamiliaIpv4 ? "IPv4" : "IPv6")}");
             }
             objetos[0]["ServerAddresses"] = servidores;
             objetos[0].Put();
@@ -150,11 +150,11 @@ public sealed class DnsWindows : IDnsSistema
         var v6 = servidores.Where(s => s.Contains(':', StringComparison.Ordinal)).ToArray();
         if (v4.Length > 0)
         {
-            PonerServidores(indice, 2, v4);
+            PonerServidores(indice, FamiliaIpv4, v4);
         }
         if (v6.Length > 0)
         {
-            PonerServidores(indice, 23, v6);
+            PonerServidores(indice, FamiliaIpv6, v6);
         }
     }
 
@@ -162,8 +162,8 @@ public sealed class DnsWindows : IDnsSistema
     public void ReiniciarConApi(int indice)
     {
         // The IPv4 reset runs first; if it throws, IPv6 is never reset.
-        PonerServidores(indice, 2, []);
-        PonerServidores(indice, 23, []);
+        PonerServidores(indice, FamiliaIpv4, []);
+        PonerServidores(indice, FamiliaIpv6, []);
     }
 
     /// Fija el DNS con netsh: el primer servidor con `static`, los demás con `add`; sin servidores, vuelve a DHCP.
@@ -217,7 +217,7 @@ public sealed class DnsWindows : IDnsSistema
         MedidorDns.Medir(servidores, dominios, intentos, tiempoSeg, 53, 1500);
 
     /// <summary>
-    /// Same values as the literals 2 and 23 used in the queries above.
+    /// Familias de dirección (AddressFamily) de las filas de DNS de una placa.
     /// </summary>
     private const int FamiliaIpv4 = 2;
     private const int FamiliaIpv6 = 23;
