@@ -15,9 +15,9 @@ namespace Bisturi.Windows.Herramientas;
 
 public sealed class ArranqueWindows(Sesiones contexto) : IArranqueSistema
 {
-    private Sesiones ed = contexto;
+    private Sesiones _contexto = contexto;
 
-    private Bitacora Log => ed.Log;
+    private Bitacora Log => _contexto.Log;
 
     /// <summary>
     /// HKLM is always opened in the 64-bit view. Any other hive goes to the target user's hive
@@ -27,7 +27,7 @@ public sealed class ArranqueWindows(Sesiones contexto) : IArranqueSistema
     {
         if (hive == "HKLM")
             return RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(ruta);
-        if (ed.Registro.SidUsuario is string sid)
+        if (_contexto.Registro.SidUsuario is string sid)
             return Microsoft.Win32.Registry.Users.OpenSubKey($"{sid}\\{ruta}");
         return Microsoft.Win32.Registry.CurrentUser.OpenSubKey(ruta);
     }
@@ -65,7 +65,7 @@ public sealed class ArranqueWindows(Sesiones contexto) : IArranqueSistema
         string? usuario = null, todos = null;
         try
         {
-            LecturaRegistro relectura = ed.Registro.Leer("HKCU", "Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Shell Folders", "Startup");
+            LecturaRegistro relectura = _contexto.Registro.Leer("HKCU", "Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Shell Folders", "Startup");
             if (relectura.ExisteValor)
                 usuario = Valores.ATexto(relectura.Valor);
         }
@@ -76,7 +76,7 @@ public sealed class ArranqueWindows(Sesiones contexto) : IArranqueSistema
 
         try
         {
-            LecturaRegistro relectura = ed.Registro.Leer("HKLM", "Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Shell Folders", "Common Startup");
+            LecturaRegistro relectura = _contexto.Registro.Leer("HKLM", "Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Shell Folders", "Common Startup");
             if (relectura.ExisteValor)
                 todos = Valores.ATexto(relectura.Valor);
         }
@@ -196,7 +196,7 @@ public sealed class ArranqueWindows(Sesiones contexto) : IArranqueSistema
         string wevtutil = Path.Combine(Environment.SystemDirectory, "wevtutil.exe");
         // Event ID 100 in this log records boot duration. /rd:true returns the newest events
         // first, /c caps them at maximo, and the call times out after 60 seconds.
-        ResultadoProceso resultado = ed.Procesos.Ejecutar(wevtutil,
+        ResultadoProceso resultado = _contexto.Procesos.Ejecutar(wevtutil,
             new[] { "qe", "Microsoft-Windows-Diagnostics-Performance/Operational", "/q:*[System[(EventID=100)]]", "/c:" + maximo.ToString(CultureInfo.InvariantCulture), "/rd:true", "/f:xml" },
             60, false, 5000);
 

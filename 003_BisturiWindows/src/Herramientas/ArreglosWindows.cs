@@ -14,8 +14,8 @@ namespace Bisturi.Windows.Herramientas;
 
 public sealed class ArreglosWindows(Sesiones contexto) : IArreglosSistema
 {
-    private Sesiones ee = contexto;
-private Bitacora Log => ee.Log;
+    private Sesiones _contexto = contexto;
+    private Bitacora Log => _contexto.Log;
 
     /// <summary>
     /// Returns only processes in this process's own session, so other users' sessions are never
@@ -154,7 +154,7 @@ private Bitacora Log => ee.Log;
             // reading apply: a set SID picks the user's hive under HKEY_USERS.
             maquina.DeleteSubKeyTree(ruta, false);
         }
-        else if (ee.Registro.SidUsuario is string sid)
+        else if (_contexto.Registro.SidUsuario is string sid)
         {
             Microsoft.Win32.Registry.Users.DeleteSubKeyTree($"{sid}\\{ruta}", false);
         }

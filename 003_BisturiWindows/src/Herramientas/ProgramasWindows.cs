@@ -11,7 +11,7 @@ namespace Bisturi.Windows.Herramientas;
 /// <summary>Paquetes MSIX instalados, ejecución de winget e instalación de App Installer (winget).</summary>
 public sealed class ProgramasWindows : IProgramasSistema
 {
-    Sesiones ex;
+    Sesiones _contexto;
 
     /// <summary>
     /// The package family name of App Installer, used for provisioning it to all users.
@@ -19,9 +19,9 @@ public sealed class ProgramasWindows : IProgramasSistema
     const string FamiliaAppInstaller = "Microsoft.DesktopAppInstaller_8wekyb3d8bbwe";
     const int SegundosPaquete = 600;
 
-    public ProgramasWindows(Sesiones contexto) => ex = contexto;
+    public ProgramasWindows(Sesiones contexto) => _contexto = contexto;
 
-    Bitacora Log => ex.Log;
+    Bitacora Log => _contexto.Log;
 
     public IReadOnlyList<PaqueteAppx> LeerPaquetesAppx()
     {
