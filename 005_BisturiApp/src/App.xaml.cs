@@ -251,9 +251,9 @@ public sealed partial class VentanaPrincipal : Window
         RectInt32 area = DisplayArea.GetFromWindowId(AppWindow.Id, DisplayAreaFallback.Nearest).WorkArea;
         // Converts logical pixels to physical pixels at the current scale. At 150 % scale, 1280
         // becomes 1920 and 900 becomes 1350. The work area then caps the result.
-        int Logica(int logico) => (int)Math.Round(logico * escala);
-        int ancho = Math.Min(Logica(AnchoInicial), area.Width);
-        int alto = Math.Min(Logica(AltoInicial), area.Height);
+        int Fisicos(int logico) => (int)Math.Round(logico * escala);
+        int ancho = Math.Min(Fisicos(AnchoInicial), area.Width);
+        int alto = Math.Min(Fisicos(AltoInicial), area.Height);
         // Centring uses the capped size, so a window as large as the work area lands at its origin
         // rather than at a negative offset.
         AppWindow.MoveAndResize(new RectInt32(
