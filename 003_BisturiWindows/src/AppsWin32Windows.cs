@@ -18,11 +18,11 @@ public sealed class AppsWin32Windows : IAppsWin32
     private readonly Sesiones _c;
     public AppsWin32Windows(Sesiones contexto) => _c = contexto;
     public Sesiones Contexto { get => _c; }
-    private IRegistro R => _c.Registro;
+    private IRegistro Registro => _c.Registro;
     /// <summary>
     /// Returns "" when the value is missing, so callers test for an empty string instead of null.
     /// </summary>
-    private string Texto(string hive, string ruta, string nombre) { var l = R.Leer(hive, ruta, nombre); return l.ExisteValor ? Valores.ATexto(l.Valor!) : ""; }
+    private string Texto(string hive, string ruta, string nombre) { var l = Registro.Leer(hive, ruta, nombre); return l.ExisteValor ? Valores.ATexto(l.Valor!) : ""; }
     /// <summary>
     /// Cierra los procesos con esos nombres; si alguno no se puede cerrar, se anota y se sigue.
     /// </summary>
@@ -126,7 +126,7 @@ public sealed class AppsWin32Windows : IAppsWin32
     {
         var r = new List<string>();
         foreach (var (hive, baseRuta) in new[] { ("HKLM", @"SOFTWARE\Clients\StartMenuInternet"), ("HKLM", @"SOFTWARE\WOW6432Node\Clients\StartMenuInternet"), ("HKCU", @"Software\Clients\StartMenuInternet") })
-            foreach (var sub in R.Subclaves(hive, baseRuta))
+            foreach (var sub in Registro.Subclaves(hive, baseRuta))
             {
                 // Edge and Internet Explorer entries are skipped, so the list holds only other
                 // browsers.
@@ -142,9 +142,9 @@ public sealed class AppsWin32Windows : IAppsWin32
     public EdgeRaw LeerEdge()
     {
         string rutaU = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\Microsoft Edge";
-        var u = R.Leer("HKLM", rutaU, "UninstallString");
+        var u = Registro.Leer("HKLM", rutaU, "UninstallString");
         var version = Texto("HKLM", rutaU, "DisplayVersion");
-        var wv = R.Leer("HKLM", @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\Microsoft EdgeWebView", "UninstallString");
+        var wv = Registro.Leer("HKLM", @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\Microsoft EdgeWebView", "UninstallString");
         bool webview2 = wv.ExisteValor
             || Directory.Exists(Path.Combine(DirEdge(), @"EdgeWebView\Application"));
         // Edge counts as installed if either msedge.exe exists or the uninstall entry does.
@@ -164,7 +164,7 @@ public sealed class AppsWin32Windows : IAppsWin32
         string? ultimo = null;
         while (true)
         {
-            try { R.Borrar("HKLM", ruta, "AllowUninstall"); return true; }
+            try { Registro.Borrar("HKLM", ruta, "AllowUninstall"); return true; }
             catch (Exception e) { ultimo = e.Message; }
             // The check comes after the attempt, so at least one try happens even when esperaMs is
             // 0.
@@ -176,11 +176,11 @@ public sealed class AppsWin32Windows : IAppsWin32
     }
     public void DesinstalarEdge()
     {
-        var bu = LeerEdge();
-        if (!bu.Instalado) return;
+        var edge = LeerEdge();
+        if (!edge.Instalado) return;
         // Quitar Edge sin tener WebView2 deja rotas muchas apps de Windows; con avisar no alcanza.
-        if (!bu.WebView2) throw new InvalidOperationException("WebView2 no está instalado: no se toca Edge (muchas apps de Windows lo necesitan)");
-        var (exe, args) = LineaComando.Partir(bu.Desinstalador);
+        if (!edge.WebView2) throw new InvalidOperationException("WebView2 no está instalado: no se toca Edge (muchas apps de Windows lo necesitan)");
+        var (exe, args) = LineaComando.Partir(edge.Desinstalador);
         // With no usable registered uninstaller, the setup.exe under the highest-sorting version
         // folder is used. The names are compared as text in descending order.
         if (exe.Length == 0 || !File.Exists(exe))
@@ -198,7 +198,7 @@ public sealed class AppsWin32Windows : IAppsWin32
         }
         // AllowUninstall debe estar para que el desinstalador borre. Si no estaba, se pone y se
         // retira al terminar, para no dejar la puerta abierta de más.
-        var yaEsta = R.Leer("HKLM", @"SOFTWARE\WOW6432Node\Microsoft\EdgeUpdateDev", "AllowUninstall").ExisteValor;
+        var yaEsta = Registro.Leer("HKLM", @"SOFTWARE\WOW6432Node\Microsoft\EdgeUpdateDev", "AllowUninstall").ExisteValor;
         var rutaAu = @"SOFTWARE\WOW6432Node\Microsoft\EdgeUpdateDev";
         var shimDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),
                                     @"SystemApps\Microsoft.MicrosoftEdge_8wekyb3d8bbwe");
@@ -207,10 +207,10 @@ public sealed class AppsWin32Windows : IAppsWin32
         bool shimNoTeniaExe = !File.Exists(shimExe);
         // Keys created while writing AllowUninstall are kept here, so the finally removes only
         // keys this run created.
-        IReadOnlyList<string> stamps = Array.Empty<string>();
+        IReadOnlyList<string> clavesCreadas = Array.Empty<string>();
         try
         {
-            if (!yaEsta) stamps = R.Escribir("HKLM", @"SOFTWARE\WOW6432Node\Microsoft\EdgeUpdateDev", "AllowUninstall", "String", "");
+            if (!yaEsta) clavesCreadas = Registro.Escribir("HKLM", @"SOFTWARE\WOW6432Node\Microsoft\EdgeUpdateDev", "AllowUninstall", "String", "");
             // El desinstalador sólo quita Edge si está la contraparte "…_8wekyb3d8bbwe" con su
             // MicrosoftEdge.exe. Se crea sólo si faltaba, y el finally la retira después.
             if (noEsta) Directory.CreateDirectory(shimDir);
@@ -234,8 +234,8 @@ public sealed class AppsWin32Windows : IAppsWin32
             {
                 // Goes in reverse creation order and stops at the first key that is not empty, so
                 // a key that still holds data is kept.
-                for (int q = stamps.Count - 1; q >= 0; q--)
-                    if (!R.BorrarClaveSiVacia("HKLM", stamps[q])) break;
+                for (int q = clavesCreadas.Count - 1; q >= 0; q--)
+                    if (!Registro.BorrarClaveSiVacia("HKLM", clavesCreadas[q])) break;
             }
         }
         // Sin Edge, WebView2 tiene que seguir: si falta, sólo se avisa.

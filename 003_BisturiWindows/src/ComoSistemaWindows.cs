@@ -15,14 +15,13 @@ public sealed class ComoSistemaWindows : IComoSistema
 
     public ComoSistemaWindows(Sesiones contexto, string raiz, string? rutaMotor = null)
     {
-        var c = contexto;
-        Contexto = c;
+        Contexto = contexto;
         Guardas? cargadas = null;
         // Guardas are loaded on first use and cached. If Cargar throws, nothing is stored, so the
         // next call tries again.
-        Func<Guardas> guardas = () => cargadas ??= Guardas.Cargar(raiz, c.Registro);
+        Func<Guardas> guardas = () => cargadas ??= Guardas.Cargar(raiz, contexto.Registro);
         // With no motor path given, BisturiMotor.exe is expected next to the running application.
-        _ejecutor = new EjecutorSistema(new ProgramadorSistemaWindows(c.Log, rutaMotor ?? Path.Combine(AppContext.BaseDirectory, "BisturiMotor.exe")), guardas, c.Log);
+        _ejecutor = new EjecutorSistema(new ProgramadorSistemaWindows(contexto.Log, rutaMotor ?? Path.Combine(AppContext.BaseDirectory, "BisturiMotor.exe")), guardas, contexto.Log);
     }
 
     /// <summary>Las sesiones de la plataforma: log, registro, procesos.</summary>

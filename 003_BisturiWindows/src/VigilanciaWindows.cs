@@ -212,12 +212,11 @@ public sealed class VigilanciaWindows : IVigilanciaSistema
 			{
 				// Entries with no name are dropped and repeats differing only in case are merged,
 				// sorted case-insensitively.
-				var nombres = filas.Select(f => Cim.Cad(f, "Entry"))
+				return filas.Select(f => Cim.Cad(f, "Entry"))
 					.Where(x => x.Length > 0)
 					.Distinct(StringComparer.OrdinalIgnoreCase)
 					.Order(StringComparer.OrdinalIgnoreCase)
 					.ToList();
-				return nombres;
 			}
 			finally
 			{
