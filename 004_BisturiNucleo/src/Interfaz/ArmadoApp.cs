@@ -159,8 +159,7 @@ public static class ArmadoApp
     /// <summary>El idioma que queda: lo configurado si es "es"/"en"; si no, el del sistema.</summary>
     public static string IdiomaElegido(string configurado)
     {
-        var idiomaElegido = configurado is "es" or "en" ? configurado : Textos.IdiomaDelSistema();
-        return idiomaElegido;
+        return configurado is "es" or "en" ? configurado : Textos.IdiomaDelSistema();
     }
 
     /// <summary>Pasa los hechos del equipo al formato que entiende el asistente.</summary>

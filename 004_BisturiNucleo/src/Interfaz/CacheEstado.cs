@@ -37,8 +37,8 @@ public sealed class CacheEstado
         // Only the first 16 hex characters of the SHA-1 are kept, which is enough to notice a
         // change in the visible id set. The ids are joined in the order given, so the same set
         // listed in another order gives a different fingerprint and discards the cache.
-        var n = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(string.Join(",", ids)))).Substring(0, 16);
-        return $"{sesion.Version}|{build}|pro={pro}|experto={experto}|{n}";
+        var resumenIds = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(string.Join(",", ids)))).Substring(0, 16);
+        return $"{sesion.Version}|{build}|pro={pro}|experto={experto}|{resumenIds}";
     }
 
     /// <summary>Guarda el último estado conocido. Best-effort: si el disco falla, la app sigue y va sin caché.</summary>
@@ -189,15 +189,15 @@ public sealed class CacheEstado
         if (string.IsNullOrEmpty(ultima)
             || !DateTime.TryParse(ultima, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out var cuando))
             return true;
-        var n = (ahora ?? DateTime.UtcNow);
+        var momento = (ahora ?? DateTime.UtcNow);
         // RoundtripKind keeps the "o" offset or Z written by Guardar, and converting to UTC makes
         // the subtraction compare like with like.
         cuando = cuando.ToUniversalTime();
         // A date more than 5 minutes ahead can only come from a clock change or a damaged file.
         // Trusting it would delay the full read indefinitely.
-        if (cuando > n.AddMinutes(MargenFuturoMin)) return true;
+        if (cuando > momento.AddMinutes(MargenFuturoMin)) return true;
         // Exactly 7.0 days already forces a full read; 6.99 days does not.
-        return (n - cuando).TotalDays >= DiasLecturaCompleta;
+        return (momento - cuando).TotalDays >= DiasLecturaCompleta;
     }
 
     /// <summary>

@@ -141,12 +141,12 @@ public sealed class CatalogoApp
     {
         // Bundles whose principal view is absent are skipped. Members without a view are left out
         // of Miembros, so it may hold fewer entries than the bundle lists.
-        foreach (var (estado, miembros) in paquetes)
-            if (vistas.TryGetValue(estado, out var principal))
+        foreach (var (paquete, miembros) in paquetes)
+            if (vistas.TryGetValue(paquete, out var principal))
             {
                 var hijos = new List<VistaItem>();
                 foreach (var m in miembros)
-                    if (vistas.TryGetValue(m, out var hijo)) { hijo.EnPaquete = estado; hijos.Add(hijo); }
+                    if (vistas.TryGetValue(m, out var hijo)) { hijo.EnPaquete = paquete; hijos.Add(hijo); }
                 principal.Miembros = hijos;
             }
     }

@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Servicios = Bisturi.Nucleo;
 
 namespace Bisturi.Nucleo.Interfaz;
 
@@ -37,7 +36,7 @@ public sealed class ConfigApp
         _log = log;
         _avisar = avisar;
         // When no writer is given, the text goes through Json.EscribirTexto.
-        _escribir = escribir ?? ((ruta, texto) => Servicios.Json.EscribirTexto(ruta, texto));
+        _escribir = escribir ?? ((ruta, texto) => Json.EscribirTexto(ruta, texto));
         Datos = PorDefecto();
     }
 
@@ -108,7 +107,7 @@ public sealed class ConfigApp
         {
             if (!File.Exists(candidato)) continue;
             JsonNode? nodo;
-            try { nodo = Servicios.Json.LeerArchivo(candidato); }
+            try { nodo = Json.LeerArchivo(candidato); }
             catch (Exception e) when (e is System.Text.Json.JsonException or IOException or UnauthorizedAccessException)
             { nodo = null; }
             if (nodo is null) continue;
@@ -136,7 +135,7 @@ public sealed class ConfigApp
             // backup is not overwritten with a damaged original.
             if (File.Exists(Ruta) && !_recuperados.Contains(Ruta) && new FileInfo(Ruta).Length > 0)
                 File.Copy(Ruta, Ruta + ".prev", true);
-            _escribir!(Ruta, Datos.ToJsonString(Servicios.Json.Lindo));
+            _escribir!(Ruta, Datos.ToJsonString(Json.Lindo));
             // After a successful write the file is healthy again and future saves may refresh
             // ".prev".
             _recuperados.Remove(Ruta);

@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Servicios = Bisturi.Nucleo;
 
 namespace Bisturi.Nucleo.Interfaz;
 
@@ -50,7 +49,7 @@ public static class ConfigBisturi
         if (!File.Exists(ruta)) return basico;
         try
         {
-            var nodo = Servicios.Json.LeerArchivo(ruta);
+            var nodo = Json.LeerArchivo(ruta);
             if (nodo is JsonObject o)
                 basico = Mezclar(basico, o);
             else if (nodo is not null)
@@ -68,7 +67,7 @@ public static class ConfigBisturi
 
     public static bool EsLegible(string ruta)
     {
-        try { return Servicios.Json.LeerArchivo(ruta) is JsonObject; }
+        try { return Json.LeerArchivo(ruta) is JsonObject; }
         catch (Exception e) when (e is System.Text.Json.JsonException or IOException or UnauthorizedAccessException)
         { return false; }
     }
@@ -87,7 +86,7 @@ public static class ConfigBisturi
             }
             File.Copy(ruta, ruta + ".prev", true);
         }
-        Servicios.Json.EscribirArchivo(ruta, config);
+        Json.EscribirArchivo(ruta, config);
     }
 
     /// <summary>

@@ -41,8 +41,6 @@ public sealed class EstadoApp
     private string _ultimaCompleta = "";
     private string _selloCache = "";
 
-    /// Cantidad máxima de resultados que muestra la búsqueda.
-    private const int Limite = 80;
 
     public ComandosBisturi Comandos { get; }
 
@@ -265,7 +263,7 @@ public sealed class EstadoApp
         new(v.Estado, v.Motivo, v.Acciones, v.AplicadoPorBisturi, v.Drift, v.Novedad, v.Opcion, v.Parcial, v.FabricaPosible, false, v.Huella);
 
     /// Ocupado mientras haya una lectura/aplicación o una obra externa viva.
-    private void PonerOcupado(bool o) { var todo = o || System.Threading.Volatile.Read(ref _trabajosExternos) > 0; Ocupado = todo; OcupadoCambio?.Invoke(todo); }
+    private void PonerOcupado(bool o) { var ocupado = o || System.Threading.Volatile.Read(ref _trabajosExternos) > 0; Ocupado = ocupado; OcupadoCambio?.Invoke(ocupado); }
 
     /// <summary>Marca que una obra que no es de la lista está leyendo el equipo o cambiándolo (instalando
     /// el SO/programa/idioma/juego o cosas parecidas): la barra de abajo muestra «trabajando». Se DEBE
@@ -368,12 +366,12 @@ public sealed class EstadoApp
         if (soloIds == null && !completa && MostrarCache()) CacheMostrada?.Invoke();
         else if (soloIds == null)
             foreach (var v in lista) { v.Aplicar(new LecturaEstado("cargando", null, null, false, false, false, null, false, false, false, null)); AvisarVista(v); }
-        IReadOnlyDictionary<string, string>? cambiadosDesdeCache = null;
+        IReadOnlyDictionary<string, string>? huellasGuardadas = null;
         // Getting cached fingerprints switches to incremental mode: only items whose fingerprint
         // changed are reread. A null result means there is nothing to compare against, so
         // everything is read.
-        if (soloIds == null && !completa) cambiadosDesdeCache = Cache.HuellasParaCargar(lista, _revalidando, _ultimaCompleta, _selloCache);
-        bool conHuellas = cambiadosDesdeCache != null;
+        if (soloIds == null && !completa) huellasGuardadas = Cache.HuellasParaCargar(lista, _revalidando, _ultimaCompleta, _selloCache);
+        bool conHuellas = huellasGuardadas != null;
         // Only a load that is not partial and does not use fingerprints is marked as full. That is
         // what allows CargarAsync to stamp _ultimaCompleta.
         _cargaCompleta = soloIds == null && !conHuellas;
@@ -405,13 +403,13 @@ public sealed class EstadoApp
         }
         IReadOnlyList<VistaItem> aLeer = aCargar;
         var sinHuella = new List<VistaItem>();
-        if (cambiadosDesdeCache != null)
+        if (huellasGuardadas != null)
         {
             var leer = new List<VistaItem>();
             foreach (var vista in aCargar)
             {
                 // An item that has no saved fingerprint is read normally.
-                if (!cambiadosDesdeCache.TryGetValue(vista.Id, out var guardada)) { leer.Add(vista); continue; }
+                if (!huellasGuardadas.TryGetValue(vista.Id, out var guardada)) { leer.Add(vista); continue; }
                 // Sin huella no se puede comparar: se lee al final.
                 if (huellasActual[vista.Id] == null) { sinHuella.Add(vista); continue; }
                 // Sigue igual: se conserva la lectura del disco.
@@ -561,7 +559,7 @@ public sealed class EstadoApp
     {
         var coincidencias = Orden.Where(v => v.EnPaquete.Length == 0 && Modelo.Filtra(v, texto)).ToList();
         // The total still counts every match. Example: 95 matches give 80 shown and 15 left over.
-        var mostradas = coincidencias.Take(Limite).ToList();
+        var mostradas = coincidencias.Take(ResultadoBusqueda.Maximo).ToList();
         // El orden de las páginas sale del catálogo de páginas.
         var ordenPag = JsonExtensiones.Lista(Paginas.Paginas, "paginas").Select((p, i) => (id: JsonExtensiones.Cad(p, "id", ""), i)).ToDictionary(x => x.id, x => x.i);
         // A page missing from the page catalogue sorts at the end with index 999.
@@ -571,7 +569,7 @@ public sealed class EstadoApp
                 var pag = JsonExtensiones.Lista(Paginas.Paginas, "paginas").FirstOrDefault(p => JsonExtensiones.Cad(p, "id", "") == g.Key);
                 return new GrupoBusqueda(g.Key, pag != null ? Textos.DeIdioma(pag, "") : g.Key, [.. g]);
             }).ToList();
-        return new ResultadoBusqueda(texto, coincidencias.Count, grupos, Math.Max(0, coincidencias.Count - Limite));
+        return new ResultadoBusqueda(texto, coincidencias.Count, grupos, Math.Max(0, coincidencias.Count - ResultadoBusqueda.Maximo));
     }
 
     /// <summary>Los cambios preparados (copiados para no exponer el mapa interno).</summary>
@@ -668,13 +666,13 @@ public sealed class EstadoApp
     private PedidoConfirmacion Confirmacion(IEnumerable<VistaItem> riesgo, VistaItem fila, bool experto)
     {
         // El «rompe» propio de un ajuste vence al motivo general de la fila.
-        string cuanto = riesgo.Select(v => Modelo.TextoItem(v.Item, "rompe")).FirstOrDefault(x => x.Length > 0) ?? Modelo.TextoItem(fila.Item, "motivo");
-        string por = fila.Item.Veredicto;
+        string mensaje = riesgo.Select(v => Modelo.TextoItem(v.Item, "rompe")).FirstOrDefault(x => x.Length > 0) ?? Modelo.TextoItem(fila.Item, "motivo");
+        string veredicto = fila.Item.Veredicto;
         string titulo = experto ? Textos.T("confirmar.riesgo", "Esto tiene riesgo: leé antes de prenderlo")
-            : por == "evitar" ? Textos.T("confirmar.evitar", "Este ajuste está desaconsejado")
+            : veredicto == "evitar" ? Textos.T("confirmar.evitar", "Este ajuste está desaconsejado")
             : Textos.T("confirmar.preguntar", "Depende de cómo uses la PC");
         var lineas = riesgo.Select(v => new LineaCambio(v.Id, Modelo.TextoItem(v.Item, "titulo"), "", Tono.Aviso, TipoCambio.Activar)).ToList();
-        return new PedidoConfirmacion(titulo, cuanto, lineas);
+        return new PedidoConfirmacion(titulo, mensaje, lineas);
     }
 
     /// <summary>Prepara (o suelta) el cambio de una fila según esté deseada, con el mismo criterio que el botón de aplicar.</summary>
@@ -706,9 +704,9 @@ public sealed class EstadoApp
         // was Pro is the offer shown.
         if (deseado && !ProActivo)
         {
-            var pares = ajustes.Where(x => x.Pro && cs.ContainsKey(x.Id)).ToList();
-            foreach (var x in pares) cs.Remove(x.Id);
-            if (pares.Count > 0 && cs.Count == 0) { AvisarVista(fila); return new(ResultadoMover.OfertaPro, null); }
+            var proSinLicencia = ajustes.Where(x => x.Pro && cs.ContainsKey(x.Id)).ToList();
+            foreach (var x in proSinLicencia) cs.Remove(x.Id);
+            if (proSinLicencia.Count > 0 && cs.Count == 0) { AvisarVista(fila); return new(ResultadoMover.OfertaPro, null); }
         }
         // El riesgo de los de adentro también se pregunta por ellos, no solo por el de la cabecera.
         if (deseado)
@@ -1020,10 +1018,10 @@ public sealed class EstadoApp
             if (!ProActivo) res.SinLicencia.AddRange(activar.Where(id => _vistas.TryGetValue(id, out var v) && v.Pro));
 
             ResultadoPuntoRestauracion? puntoPrevio = null;
-            int soloPermitidos = activar.Count(id => ProActivo || !(_vistas.TryGetValue(id, out var vv) && vv.Pro));
+            int activablesPermitidos = activar.Count(id => ProActivo || !(_vistas.TryGetValue(id, out var vv) && vv.Pro));
             // The restore point is only requested as admin and if something will be allowed to
             // activate, or to reset to factory. Reverting alone does not ask for one.
-            if (!sinPunto && (soloPermitidos > 0 || fabrica.Count > 0) && EsAdmin)
+            if (!sinPunto && (activablesPermitidos > 0 || fabrica.Count > 0) && EsAdmin)
             {
                 puntoPrevio = PedirPunto("Bisturí " + Ahora.ToString("yyyy-MM-dd HH:mm"), false);
                 if (puntoPrevio == null) { res.Cancelado = true; res.Tocados.Clear(); return res; } // no hay punto y no confirmó seguir: no se toca el motor
@@ -1045,12 +1043,12 @@ public sealed class EstadoApp
             if (fabrica.Count > 0)
             {
                 var o = new OpcionesFabrica { Ids = fabrica, Si = true, SinSalud = true, SinPuntoRestauracion = sinPunto, PuntoPrevio = puntoPrevio, CopiarA = copiarA };
-                var out0 = Comandos.VolverAFabrica(o);
-                var volvieron = JsonExtensiones.Lista(out0, "items");
+                var salidaFabrica = Comandos.VolverAFabrica(o);
+                var volvieron = JsonExtensiones.Lista(salidaFabrica, "items");
                 foreach (var id in fabrica)
                     if (!volvieron.Any(x => JsonExtensiones.Cad(x, "id", "") == id && JsonExtensiones.Cad(x, "estado", "") is "parcial" or "error")) res.Desactivados.Add(id);
                 foreach (var x in volvieron.Where(x => JsonExtensiones.Cad(x, "estado", "") is "parcial" or "error")) { res.Errores.Add(JsonExtensiones.Cad(x, "id", "") + ": " + Detalles(x, "error", "bloqueado")); res.Fallidos.Add(JsonExtensiones.Cad(x, "id", "")); }
-                if (out0 != null) res.Corrida = JsonExtensiones.Cad(JsonExtensiones.Nodo(out0, "bisturi"), "corrida", "");
+                if (salidaFabrica != null) res.Corrida = JsonExtensiones.Cad(JsonExtensiones.Nodo(salidaFabrica, "bisturi"), "corrida", "");
             }
 
             // Los nuevos, con las opciones elegidas.
@@ -1137,9 +1135,8 @@ public sealed class EstadoApp
                     ResultadoPuntoRestauracion? previo = null;
                     if (EsAdmin)
                     {
-                        var pdp = PedirPunto("Bisturí fábrica " + Ahora.ToString("yyyy-MM-dd HH:mm"), true);
-                        if (pdp == null) { res.Cancelado = true; return; }
-                        previo = pdp;
+                        previo = PedirPunto("Bisturí fábrica " + Ahora.ToString("yyyy-MM-dd HH:mm"), true);
+                        if (previo == null) { res.Cancelado = true; return; }
                     }
                     var output = Comandos.VolverAFabrica(new OpcionesFabrica { Todo = true, Si = true, CopiarA = copiarA, PuntoPrevio = previo });
                     if (output == null) return;

@@ -63,7 +63,7 @@ public sealed class ModeloApp(Textos textos, CatalogoApp? catalogo = null,
         /// Lo que falta encender: la propia fila y los miembros que no son extras riesgosos del paquete.
         var extras = marcados.Where(x => !x.est.Encendido && (x.v.Id == vista.Id || !EsExtraPaquete(x.v))).ToList();
         /// Los encendidos que no venían así de Windows.
-        var aplicadosNativos = encendidos.Where(x => !x.est.Nativo).ToList();
+        var encendidosNoNativos = encendidos.Where(x => !x.est.Nativo).ToList();
         var todosEncendidos = extras.Count == 0;
         var algunoSePuedeApagar = encendidos.Any(x => x.est.PuedeApagar);
         /// Se puede tocar si algo se puede apagar o si algo de lo que falta se puede activar.
@@ -75,7 +75,7 @@ public sealed class ModeloApp(Textos textos, CatalogoApp? catalogo = null,
         Tono tono;
         if (nativo) { nota = T("estado.nativo", "Ya está así en tu Windows: no hace falta hacer nada."); tono = Tono.Suave; }
         else if (todosEncendidos) { nota = ""; tono = Tono.Ok; }
-        else if (aplicadosNativos.Count > 0) { nota = T("estado.paqueteparcial", "Hecho en parte ({0} de {1}): activalo para completarlo.", aplicadosNativos.Count, extras.Count + aplicadosNativos.Count); tono = Tono.Aviso; }
+        else if (encendidosNoNativos.Count > 0) { nota = T("estado.paqueteparcial", "Hecho en parte ({0} de {1}): activalo para completarlo.", encendidosNoNativos.Count, extras.Count + encendidosNoNativos.Count); tono = Tono.Aviso; }
         else
         {
             var paraNota = extras.FirstOrDefault(x => x.est.Nota.Length > 0);
@@ -258,7 +258,7 @@ public sealed class ModeloApp(Textos textos, CatalogoApp? catalogo = null,
             // factory, not only switching on.
             if (v.Item.Reinicio == "equipo") reinicio++;
             // Same test as EsExtraPaquete, applied only to switching on.
-            if (cambios[id] == TipoCambio.Activar &&
+            if (tipo == TipoCambio.Activar &&
                 (v.Item.Veredicto is "evitar" or "preguntar" || v.Item.Tier == "experto"))
                 riesgosos.Add(id);
         }

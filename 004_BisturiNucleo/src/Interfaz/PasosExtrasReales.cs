@@ -82,7 +82,7 @@ public sealed class PasosExtrasReales : IPasosExtras
         var informe = await _programas.EjecutarAsync("install", ids, null, ct).ConfigureAwait(false);
         var salida = new List<ResultadoPrograma>();
         salida.AddRange(informe.Resultados.Select(r => new ResultadoPrograma(r.Id, r.Nombre, r.Ok, r.Texto)));
-        return new List<ResultadoPrograma>(salida);
+        return salida;
     }
 
     /// <summary>Ejecuta la limpieza elegida y devuelve los espacios liberados, traducidos al formato del asistente.</summary>

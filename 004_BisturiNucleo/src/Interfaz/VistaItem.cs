@@ -45,7 +45,7 @@ public sealed class VistaItem
     /// <summary>Cabe el botón Fábrica: hay restaurador pero no a casa.</summary>
     public bool FabricaPosible {get; private set;}
 
-    /// <summary>Elevación PRO solicitada (Fase P1f, v4.0): persiste hasta tocar
+    /// <summary>Elevación PRO solicitada: persiste hasta tocar
     /// otra pestaña o cerrar la app. La página la consume cada vez que aplica el
     /// preset del método; el resto de ítems la ignoran.</summary>
     public bool Pro {get; set;}
@@ -100,12 +100,12 @@ public sealed class VistaItem
         // An item without "desde" is never marked new.
         if (desde.Length == 0) return false;
         // An unparseable version on either side means "not new" rather than an exception.
-        if (!Version.TryParse(versionApp, out var actual) || !Version.TryParse(desde, out var ítem)) return false;
+        if (!Version.TryParse(versionApp, out var actual) || !Version.TryParse(desde, out var versionItem)) return false;
         // && binds tighter than ||, so the item is new when it shares the major version and its
         // minor is at most one behind (or ahead), or when its major is higher. With app 4.3, items
         // 4.2, 4.3 and 4.7 count, 3.9 does not. With app 4.0, Minor - 1 is -1, so every 4.x
         // counts.
-        return ítem.Major == actual.Major && ítem.Minor >= actual.Minor - 1 || ítem.Major > actual.Major;
+        return versionItem.Major == actual.Major && versionItem.Minor >= actual.Minor - 1 || versionItem.Major > actual.Major;
     }
 }
 

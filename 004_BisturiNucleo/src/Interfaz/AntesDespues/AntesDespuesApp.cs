@@ -140,14 +140,14 @@ public sealed class AntesDespuesApp
     {
         var o = new JsonObject();
         // Null fields are left out instead of being written as null, so Filas later skips them.
-        void P(string k, long? v) { if (v is not null) o[k] = v.Value; }
+        void Poner(string k, long? v) { if (v is not null) o[k] = v.Value; }
         if (raw is not null)
         {
-            P("Apps", raw.Apps);
-            P("ServiciosAuto", raw.ServiciosAuto);
-            P("Tareas", raw.Tareas);
-            P("LibreBytes", raw.LibreBytes);
-            P("Procesos", raw.Procesos);
+            Poner("Apps", raw.Apps);
+            Poner("ServiciosAuto", raw.ServiciosAuto);
+            Poner("Tareas", raw.Tareas);
+            Poner("LibreBytes", raw.LibreBytes);
+            Poner("Procesos", raw.Procesos);
             if (!string.IsNullOrEmpty(raw.Fecha))
                 o["Fecha"] = raw.Fecha;
         }
@@ -215,10 +215,10 @@ public sealed class AntesDespuesApp
         //Un primer arranque que tarda más de 1,5 veces lo de antes suele ser Windows terminando su propio trabajo
         //(por ejemplo el antivirus), no un efecto del plan, así que el número de hoy no se muestra todavía:
         //se deja anotado y se vuelve a mirar en el próximo arranque.
-        double? estaba = Numero(m.Nodo("arranqueAntes")?.Nodo("UltimoMs"));
-        double aguantó = arranque.UltimoMs;
+        double? antesMs = Numero(m.Nodo("arranqueAntes")?.Nodo("UltimoMs"));
+        double ahoraMs = arranque.UltimoMs;
         // For example, with 40,000 ms before, any boot over 60,000 ms is put off once.
-        if (estaba is > 0 && aguantó > 1.5 * estaba.Value)
+        if (antesMs is > 0 && ahoraMs > 1.5 * antesMs.Value)
         {
             DateTime? yaMirado = FechaSegura(m.Nodo("arranqueEsperando"));
             if (yaMirado is null)

@@ -35,7 +35,7 @@ public sealed class DatosAsistente
         CategoriasLimpieza = Leer(data, "limpieza.json").Lista("categorias");
         Dns = Leer(data, "dns.json");
         ProveedoresDns = Dns.Lista("proveedores");
-        Programas = Leer(Path.Combine(raiz, "data"), "programas.json").Lista("programas");
+        Programas = Leer(data, "programas.json").Lista("programas");
     }
 
     /// <summary>

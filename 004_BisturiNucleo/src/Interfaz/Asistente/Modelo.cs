@@ -5,7 +5,7 @@ namespace Bisturi.Nucleo.Interfaz.Asistente;
 
 public sealed class HechosEquipo
 {
-	private readonly Dictionary<string, object?> _h =
+	private readonly Dictionary<string, object?> _hechos =
 		new(StringComparer.Ordinal);
 
 	public HechosEquipo()
@@ -15,7 +15,7 @@ public sealed class HechosEquipo
 	public HechosEquipo(IEnumerable<KeyValuePair<string, object?>> hechos)
 	{
 		foreach ((string clave, object? valor) in hechos)
-			_h[Limpiar(clave)] = Normalizar(valor);
+			_hechos[Limpiar(clave)] = Normalizar(valor);
 	}
 
 	/// <summary>
@@ -30,7 +30,7 @@ public sealed class HechosEquipo
 	private static object? Normalizar(object? v) =>
 		v is JsonNode nodo ? Json.ACLr(nodo) : v;
 
-	public object? Hecho(string nombre) => _h.GetValueOrDefault(Limpiar(nombre));
+	public object? Hecho(string nombre) => _hechos.GetValueOrDefault(Limpiar(nombre));
 
 	public bool? Bool(string nombre) => Hecho(nombre) is bool b ? b : null;
 
@@ -68,16 +68,16 @@ public sealed class HechosEquipo
 	};
 
 	public void Poner(string nombre, object? valor) =>
-		_h[Limpiar(nombre)] = Normalizar(valor);
+		_hechos[Limpiar(nombre)] = Normalizar(valor);
 
-	public HechosEquipo Copia() => new(_h);
+	public HechosEquipo Copia() => new(_hechos);
 
-	public IReadOnlyDictionary<string, object?> Todos => _h;
+	public IReadOnlyDictionary<string, object?> Todos => _hechos;
 
 	public JsonObject AJson()
 	{
 		JsonObject objeto = new();
-		foreach ((string clave, object? valor) in _h)
+		foreach ((string clave, object? valor) in _hechos)
 			objeto[clave] = Json.DesdeClr(valor);
 		return objeto;
 	}
@@ -89,7 +89,7 @@ public sealed class HechosEquipo
 	{
 		HechosEquipo hechos = new();
 		foreach ((string clave, JsonNode? valor) in o)
-			hechos._h[clave] = Json.ACLr(valor);
+			hechos._hechos[clave] = Json.ACLr(valor);
 		return hechos;
 	}
 

@@ -385,7 +385,7 @@ public sealed partial class MotorDePlan
         var limpiarCat = new List<string>();
         var excluir = new List<string>();
         // Programs the machine already reports as installed are never proposed again.
-        var @base = (IReadOnlyList<string>)(equipo?.Lista("instalados") ?? []);
+        var instalados = equipo?.Lista("instalados") ?? [];
         foreach (var (preg, elegidos) in estado.Respuestas)
         {
             if (!estado.Visibles.TryGetValue(preg, out var q)) continue;
@@ -439,7 +439,7 @@ public sealed partial class MotorDePlan
                 // When several chosen options set a DNS profile, the last one processed wins.
                 if (d.Length > 0) dns = d;
                 foreach (var id in o.ListaCad("programas"))
-                    if (!@base.Contains(id) && !programas.Contains(id)) programas.Add(id);
+                    if (!instalados.Contains(id) && !programas.Contains(id)) programas.Add(id);
                 foreach (var id in o.ListaCad("limpiar"))
                 {
                     if (limpiarCat.Contains(id)) continue;
@@ -480,13 +480,13 @@ public sealed partial class MotorDePlan
                 if (ids.Contains(vm.Id)) continue;
                 var it = vm.Item;
                 if (EsApp(it)) continue;
-                var c2 = it.Categoria;
+                var categoria = it.Categoria;
                 if (!(it.Veredicto is "seguro" or "opcional") || it.Tier == "experto") continue;
                 if (anticheat && it.Datos.Cad("anticheat", "ninguno") != "ninguno") continue;
                 // Notebook: mismo criterio que el bloque base.
-                if (bateria && c2 is "energia" or "planes") continue;
+                if (bateria && categoria is "energia" or "planes") continue;
                 // "Varios usuarios": mismo criterio que el bloque base.
-                if (varios && (c2 is "servicios" or "tareas" || TocaPermisosApps(it))) continue;
+                if (varios && (categoria is "servicios" or "tareas" || TocaPermisosApps(it))) continue;
                 // Lo que se pidió excluir tampoco vuelve a entrar por su paquete.
                 if (excluir.Count > 0 && CoincideExcluir(vm.Id, excluir)) continue;
                 if (_modelo.CambioVista(vm, true) != TipoCambio.Activar) continue;
@@ -530,7 +530,7 @@ public sealed partial class MotorDePlan
 
         // Razones legibles (una línea cada una)
         var razones = new List<string>();
-        var acs = (IReadOnlyList<string>)(equipo?.Lista("antiCheats") ?? []);
+        var acs = equipo?.Lista("antiCheats") ?? [];
         // A named detected anti-cheat gives the specific reason; the generic one appears only when
         // the tag came from an answer without detection.
         if (acs.Count > 0) razones.Add(T("plan.r.detectoac",
@@ -721,17 +721,17 @@ public sealed partial class MotorDePlan
         var cambio = false;
         // Counts are shown only when both measurements have the value; any difference marks that
         // something changed.
-        void M(long? a, long? f, string clave, string texto)
+        void AgregarConteo(long? a, long? f, string clave, string texto)
         {
             if (a is null || f is null) return;
             if (f != a) cambio = true;
             o.Add(new LineaResumen(T(clave, texto, a.Value, f.Value), "E9D9", "Info", ""));
         }
 
-        M(antes.Apps, despues.Apps, "med.apps", "Apps de Windows instaladas: {0} → {1}");
-        M(antes.ServiciosAuto, despues.ServiciosAuto, "med.servicios",
+        AgregarConteo(antes.Apps, despues.Apps, "med.apps", "Apps de Windows instaladas: {0} → {1}");
+        AgregarConteo(antes.ServiciosAuto, despues.ServiciosAuto, "med.servicios",
             "Servicios que arrancan solos con Windows: {0} → {1}");
-        M(antes.Tareas, despues.Tareas, "med.tareas", "Tareas programadas activas: {0} → {1}");
+        AgregarConteo(antes.Tareas, despues.Tareas, "med.tareas", "Tareas programadas activas: {0} → {1}");
         // Free space is shown only when it grew by at least 50 MiB (52,428,800 bytes); smaller
         // gains or losses produce no line.
         if (antes.LibreBytes is { } b && despues.LibreBytes is { } f && f - b >= 50L * 1024 * 1024)

@@ -194,7 +194,7 @@ public sealed class SesionAsistente
     {
         if (multi)
         {
-            // The empty-string placeholder from line 196 is dropped here, so ticking an option
+            // The empty-string placeholder of a cleared answer is dropped here, so ticking an option
             // after clearing all gives ["x"] and not ["", "x"].
             var lista = (Respuestas.TryGetValue(pregunta, out var cur) ? cur : []).Where(s => s.Length > 0).ToList();
             if (lista.Contains(opcion))
@@ -265,8 +265,8 @@ public sealed class SesionAsistente
         // Las respuestas de la tarjeta actual ya están en Respuestas, así que el motor ya sabe cuáles quedan.
         if (Bloque != "base" && Todo)
         {
-            var sig = Motor();
-            var ids = sig.TarjetasConPreguntas(sig.Estado(Respuestas, _app.Equipo)).Select(t => t.Cad("id")).ToList();
+            var motor = Motor();
+            var ids = motor.TarjetasConPreguntas(motor.Estado(Respuestas, _app.Equipo)).Select(t => t.Cad("id")).ToList();
             var i = ids.IndexOf(Bloque);
             // Moves to the card after the current one in the list recomputed with the new answers.
             // If the current card dropped out (i == -1) or was last, the plan is built.
@@ -334,8 +334,8 @@ public sealed class SesionAsistente
     /// <summary>Vuelve a armar el plan si no hay ninguno o si el que hay se armó durante una revalidación que ya terminó. Devuelve true si lo rearmó.</summary>
     public bool RearmarSiProvisorio()
     {
-        // This also builds a plan when none exists, for example after a run, where line 770 sets
-        // Plan to null.
+        // This also builds a plan when none exists, for example after a run, where
+        // ResultadoFinalAsync sets Plan to null.
         if (Plan is null || (PlanProvisorio && !_app.Revalidando))
         {
             ArmarPlan();
@@ -430,7 +430,7 @@ public sealed class SesionAsistente
             }
             var grupo = grupos.FirstOrDefault(g => g.Nombre == cat);
             // FirstOrDefault on a list of tuples returns a default tuple with null Items when the
-            // category is new. The tuple copy shares the same List, so the Add on line 406 reaches
+            // category is new. The tuple copy shares the same List, so the Add below reaches
             // the stored group.
             if (grupo.Items is null)
             {
@@ -455,8 +455,7 @@ public sealed class SesionAsistente
             return m.ListaExtras(_extras.Dns, _extras.Programas, _extras.Limpiar);
         }
         // With neither a plan nor pending extras, an empty list is returned.
-        IReadOnlyList<ExtraPlan> extrasVacio = [];
-        return extrasVacio;
+        return [];
     }
 
     /// <summary>Quita un extra del plan: el id "__dns", "__prog:&lt;id&gt;" o "__limp:&lt;id&gt;".</summary>
@@ -540,12 +539,12 @@ public sealed class SesionAsistente
     public bool PrepararAplicacion(PlanRecomendado plan)
     {
         var cambios = CambiosDelPlan(plan);
-        var dec = new Dictionary<string, string>();
+        var opcionesElegidas = new Dictionary<string, string>();
         foreach (var id in cambios.Keys)
         {
             if (plan.Opciones.TryGetValue(id, out var o) && o.Length > 0)
             {
-                dec[id] = o;
+                opcionesElegidas[id] = o;
             }
         }
         var opcionesActuales = _app.Opciones;
@@ -566,7 +565,7 @@ public sealed class SesionAsistente
                 cambios[id] = t;
                 if (opcionesActuales.TryGetValue(id, out var o))
                 {
-                    dec[id] = o;
+                    opcionesElegidas[id] = o;
                 }
             }
         }
@@ -574,7 +573,7 @@ public sealed class SesionAsistente
         // preparation, those ids are not mistaken for manual picks and carried over after the plan
         // no longer includes them.
         _idsDelPlan = [.. cambios.Keys.Where(k => !aMano.Contains(k))];
-        _app.ReemplazarCambios(cambios, dec);
+        _app.ReemplazarCambios(cambios, opcionesElegidas);
         _extras = new ExtrasPendientes(plan.Dns, plan.Programas, plan.Limpiar);
         _resExtras.Clear();
         _resultadoAjustes = null;
@@ -611,13 +610,13 @@ public sealed class SesionAsistente
         }
         // Read before the node is replaced, so saving the answers keeps the last clean-up date
         // instead of wiping it.
-        var deja = JsonExtensiones.Nodo(_app.Config.Datos, "asistente").Cad("limpieza", "");
+        var ultimaLimpieza = JsonExtensiones.Nodo(_app.Config.Datos, "asistente").Cad("limpieza", "");
         _app.Config.Poner("asistente", new JsonObject
         {
             ["fecha"] = _app.Ahora.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture),
             ["version"] = _app.Sesion.Version,
             ["respuestas"] = resp,
-            ["limpieza"] = deja,
+            ["limpieza"] = ultimaLimpieza,
         });
         _app.Config.Guardar();
     }
