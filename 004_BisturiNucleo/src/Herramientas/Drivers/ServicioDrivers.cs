@@ -15,13 +15,13 @@ namespace Bisturi.Nucleo.Herramientas.Drivers;
 /// </summary>
 public sealed partial class ServicioDrivers
 {
-    private readonly SistemaWindows biq;
-    private readonly Bitacora bir;
+    private readonly SistemaWindows _sistema;
+    private readonly Bitacora _log;
 
     public ServicioDrivers(SistemaWindows sistema, Bitacora log)
     {
-        biq = sistema;
-        bir = log;
+        _sistema = sistema;
+        _log = log;
     }
 
     private static string Pnputil => Path.Combine(Environment.SystemDirectory, "pnputil.exe");
@@ -33,12 +33,12 @@ public sealed partial class ServicioDrivers
         ResultadoProceso dev;
         try
         {
-            drv = biq.Procesos.Ejecutar(Pnputil, ["/enum-drivers"], 45, false, 5000);
-            dev = biq.Procesos.Ejecutar(Pnputil, ["/enum-devices", "/drivers"], 45, false, 5000);
+            drv = _sistema.Procesos.Ejecutar(Pnputil, ["/enum-drivers"], 45, false, 5000);
+            dev = _sistema.Procesos.Ejecutar(Pnputil, ["/enum-devices", "/drivers"], 45, false, 5000);
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException or IOException)
         {
-            bir.Aviso("No se pudo ejecutar pnputil: " + ex.Message);
+            _log.Aviso("No se pudo ejecutar pnputil: " + ex.Message);
             return new InformeDrivers(Array.Empty<PaqueteDriver>(), 0, 0, 0, ex.Message);
         }
 
@@ -100,7 +100,7 @@ public sealed partial class ServicioDrivers
             }
             try
             {
-                var r = biq.Procesos.Ejecutar(Pnputil, ["/delete-driver", p.OemInf], 60, false, 5000);
+                var r = _sistema.Procesos.Ejecutar(Pnputil, ["/delete-driver", p.OemInf], 60, false, 5000);
                 if (r.ExitCode == 0)
                 {
                     borrados++;
@@ -186,11 +186,11 @@ public sealed partial class ServicioDrivers
         try
         {
             var clave = @"SYSTEM\DriverDatabase\DriverInfFiles\" + oemInf;
-            var active = biq.Registro.Leer("HKLM", clave, "Active");
+            var active = _sistema.Registro.Leer("HKLM", clave, "Active");
             string? carpeta = active.ExisteValor ? ExtraerCarpeta(active.Valor) : null;
             if (string.IsNullOrEmpty(carpeta))
             {
-                var dbg = biq.Registro.Leer("HKLM", clave, "");
+                var dbg = _sistema.Registro.Leer("HKLM", clave, "");
                 carpeta = dbg.ExisteValor ? ExtraerCarpeta(dbg.Valor) : null;
             }
 

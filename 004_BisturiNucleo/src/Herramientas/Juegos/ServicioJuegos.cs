@@ -18,9 +18,9 @@ namespace Bisturi.Nucleo.Herramientas.Juegos;
 /// </summary>
 public sealed partial class ServicioJuegos
 {
-    private readonly SistemaWindows bfs;
-    private readonly Rutas bft;
-    private readonly Bitacora bfu;
+    private readonly SistemaWindows _sistema;
+    private readonly Rutas _rutas;
+    private readonly Bitacora _log;
 
     // Ruta de registro de la ventana optimizada global.
     public const string RutaDirectX = @"Software\Microsoft\DirectX\UserGpuPreferences";
@@ -44,10 +44,10 @@ public sealed partial class ServicioJuegos
 
     public ServicioJuegos(SistemaWindows sistema, Rutas rutas, Bitacora log)
     {
-        bfs = sistema; bft = rutas; bfu = log;
+        _sistema = sistema; _rutas = rutas; _log = log;
     }
 
-    private string RutaEstado => Path.Combine(bft.Estado, "juegos.json");
+    private string RutaEstado => Path.Combine(_rutas.Estado, "juegos.json");
     private static string Powercfg => Path.Combine(Environment.SystemDirectory, "powercfg.exe");
 
     // ---------------- Ventana optimizada (HKCU\...\DirectX\UserGpuPreferences) ----------------
@@ -55,7 +55,7 @@ public sealed partial class ServicioJuegos
     // Control global: par SwapEffectUpgradeEnable=1 dentro de "DirectXUserGlobalSettings".
     public bool LeerVentanaOptimizada()
     {
-        var lectura = bfs.Registro.Leer("HKCU", RutaDirectX, ValorGlobalDirectX);
+        var lectura = _sistema.Registro.Leer("HKCU", RutaDirectX, ValorGlobalDirectX);
         if (!lectura.ExisteValor)
         {
             return false;
@@ -66,10 +66,10 @@ public sealed partial class ServicioJuegos
 
     public void FijarVentanaOptimizada(bool activar)
     {
-        var lectura = bfs.Registro.Leer("HKCU", RutaDirectX, ValorGlobalDirectX);
+        var lectura = _sistema.Registro.Leer("HKCU", RutaDirectX, ValorGlobalDirectX);
         var actual = lectura.ExisteValor ? (lectura.Valor?.ToString() ?? "") : "";
         var texto = MezclarPar(actual, "SwapEffectUpgradeEnable", activar ? "1" : "0");
-        bfs.Registro.Escribir("HKCU", RutaDirectX, ValorGlobalDirectX, "String", texto);
+        _sistema.Registro.Escribir("HKCU", RutaDirectX, ValorGlobalDirectX, "String", texto);
     }
 
     public static Dictionary<string, string> ParsearPares(string texto)
@@ -186,7 +186,7 @@ public sealed partial class ServicioJuegos
         var etiqueta = string.IsNullOrWhiteSpace(nombre) ? Path.GetFileNameWithoutExtension(ruta) : nombre.Trim();
 
         // GPU preferida: par "GpuPreference=2" (alta) sobre la ruta del exe en DirectXUserGpuPreferences.
-        var lectura = bfs.Registro.Leer("HKCU", RutaDirectX, ruta);
+        var lectura = _sistema.Registro.Leer("HKCU", RutaDirectX, ruta);
         var actual = lectura.ExisteValor ? (lectura.Valor?.ToString() ?? "") : "";
         // A null value removes GpuPreference but keeps any other pairs stored for this exe under
         // the same value.
@@ -195,26 +195,26 @@ public sealed partial class ServicioJuegos
         // if it existed, rather than written as an empty string.
         if (texto.Length > 0)
         {
-            bfs.Registro.Escribir("HKCU", RutaDirectX, ruta, "String", texto);
+            _sistema.Registro.Escribir("HKCU", RutaDirectX, ruta, "String", texto);
         }
         else if (lectura.ExisteValor)
         {
-            bfs.Registro.Borrar("HKCU", RutaDirectX, ruta);
+            _sistema.Registro.Borrar("HKCU", RutaDirectX, ruta);
         }
 
         // Power Throttling por juego: powercfg /powerthrottling disable|reset /path "<exe>".
         try
         {
             var accion = sinPowerThrottling ? "disable" : "reset";
-            var r = bfs.Procesos.Ejecutar(Powercfg, new[] { "/powerthrottling", accion, "/path", ruta }, 20, false, 5000);
+            var r = _sistema.Procesos.Ejecutar(Powercfg, new[] { "/powerthrottling", accion, "/path", ruta }, 20, false, 5000);
             if (r.ExitCode != 0)
             {
-                bfu.Aviso($"powercfg /powerthrottling {accion} devolvió {r.ExitCode} para {ruta}");
+                _log.Aviso($"powercfg /powerthrottling {accion} devolvió {r.ExitCode} para {ruta}");
             }
         }
         catch (Exception ex) when (ex is Win32Exception || ex is InvalidOperationException || ex is IOException)
         {
-            bfu.Aviso("No se pudo ejecutar powercfg /powerthrottling: " + ex.Message);
+            _log.Aviso("No se pudo ejecutar powercfg /powerthrottling: " + ex.Message);
         }
 
         // Prioridad de CPU por IFEO (CpuPriorityClass): Normal(2)/Alta(3)/Arriba de lo normal(6).
@@ -228,19 +228,19 @@ public sealed partial class ServicioJuegos
         {
             // The enum's numeric value is written directly as the DWORD, so PrioridadJuego members
             // must keep the numbers 3 and 6 that LeerPrioridadCpu maps back.
-            bfs.Registro.Escribir("HKLM", ifeo, "CpuPriorityClass", "DWord", (uint)(int)prioridadCpu);
+            _sistema.Registro.Escribir("HKLM", ifeo, "CpuPriorityClass", "DWord", (uint)(int)prioridadCpu);
         }
         else
         {
-            if (bfs.Registro.Leer("HKLM", ifeo, "CpuPriorityClass").ExisteValor)
+            if (_sistema.Registro.Leer("HKLM", ifeo, "CpuPriorityClass").ExisteValor)
             {
-                bfs.Registro.Borrar("HKLM", ifeo, "CpuPriorityClass");
+                _sistema.Registro.Borrar("HKLM", ifeo, "CpuPriorityClass");
             }
             // The child PerfOptions key is removed first, so the exe key under IFEO can become
             // empty and be removed on the next line. Reversing the order would leave the parent
             // key in place.
-            bfs.Registro.BorrarClaveSiVacia("HKLM", ifeo);
-            bfs.Registro.BorrarClaveSiVacia("HKLM", $@"{RutaIfeo}\{nombreExe}");
+            _sistema.Registro.BorrarClaveSiVacia("HKLM", ifeo);
+            _sistema.Registro.BorrarClaveSiVacia("HKLM", $@"{RutaIfeo}\{nombreExe}");
         }
 
         var guardados = LeerGuardados();
@@ -276,7 +276,7 @@ public sealed partial class ServicioJuegos
         var puntos = new List<PuntoDiagnosticoGamer>();
 
         // Modo de juego de Windows (AutoGameModeEnabled: ausente = activado por defecto; 0 = apagado).
-        var gameMode = bfs.Registro.Leer("HKCU", RutaGameBar, "AutoGameModeEnabled");
+        var gameMode = _sistema.Registro.Leer("HKCU", RutaGameBar, "AutoGameModeEnabled");
         // An absent AutoGameModeEnabled counts as on. Only an explicit 0 reports Game Mode as off.
         var gameModeOn = !gameMode.ExisteValor || Valores.AUInt32(gameMode.Valor) != 0u;
         puntos.Add(new PuntoDiagnosticoGamer("gamemode", "Modo de Juego de Windows", gameModeOn ? "Activado" : "Apagado",
@@ -290,8 +290,8 @@ public sealed partial class ServicioJuegos
             ventanaOn ? "ok" : "aviso", ventanaOn ? null : "accion:ventana"));
 
         // Game DVR / grabación en segundo plano: apagado si la política o el opt-in del usuario están en 0.
-        var politica = bfs.Registro.Leer("HKLM", RutaPoliticaDvr, "AllowGameDVR");
-        var optIn = bfs.Registro.Leer("HKCU", RutaGameDvr, "GameDVR_Enabled");
+        var politica = _sistema.Registro.Leer("HKLM", RutaPoliticaDvr, "AllowGameDVR");
+        var optIn = _sistema.Registro.Leer("HKCU", RutaGameDvr, "GameDVR_Enabled");
         // Either the machine policy or the user opt-in set to 0 is enough to report DVR as off. A
         // missing value never counts as off.
         var dvrApagado = (politica.ExisteValor && Valores.AUInt32(politica.Valor) == 0u)
@@ -314,7 +314,7 @@ public sealed partial class ServicioJuegos
             ahorro ? "falla" : "ok", ahorro ? "pagina:rendimiento" : null));
 
         // Programación de GPU acelerada (HAGS): HwSchMode = 2 (hardware).
-        var hags = bfs.Registro.Leer("HKLM", RutaHags, "HwSchMode");
+        var hags = _sistema.Registro.Leer("HKLM", RutaHags, "HwSchMode");
         // Only HwSchMode == 2 counts as on. A missing value or any other number is reported as off
         // or default.
         var hagsOn = hags.ExisteValor && Valores.AUInt32(hags.Valor) == 2u;
@@ -356,7 +356,7 @@ public sealed partial class ServicioJuegos
 
     private bool LeerGpuAlta(string rutaExe)
     {
-        var lectura = bfs.Registro.Leer("HKCU", RutaDirectX, rutaExe);
+        var lectura = _sistema.Registro.Leer("HKCU", RutaDirectX, rutaExe);
         if (!lectura.ExisteValor)
         {
             return false;
@@ -367,7 +367,7 @@ public sealed partial class ServicioJuegos
 
     private PrioridadJuego LeerPrioridadCpu(string nombreExe)
     {
-        var lectura = bfs.Registro.Leer("HKLM", $@"{RutaIfeo}\{nombreExe}\PerfOptions", "CpuPriorityClass");
+        var lectura = _sistema.Registro.Leer("HKLM", $@"{RutaIfeo}\{nombreExe}\PerfOptions", "CpuPriorityClass");
         if (!lectura.ExisteValor)
         {
             return PrioridadJuego.Normal;
@@ -386,7 +386,7 @@ public sealed partial class ServicioJuegos
     {
         try
         {
-            var r = bfs.Procesos.Ejecutar(Powercfg, new[] { "/powerthrottling", "list" }, 15, false, 5000);
+            var r = _sistema.Procesos.Ejecutar(Powercfg, new[] { "/powerthrottling", "list" }, 15, false, 5000);
             // A non-zero exit code or empty output yields an empty set, so every game then shows
             // throttling as on.
             if (r.ExitCode != 0 || string.IsNullOrWhiteSpace(r.Salida))
@@ -397,7 +397,7 @@ public sealed partial class ServicioJuegos
         }
         catch (Exception ex) when (ex is Win32Exception || ex is InvalidOperationException || ex is IOException)
         {
-            bfu.Detalle("powercfg /powerthrottling list no disponible: " + ex.Message);
+            _log.Detalle("powercfg /powerthrottling list no disponible: " + ex.Message);
             return new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         }
     }
@@ -541,7 +541,7 @@ public sealed partial class ServicioJuegos
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is System.Text.Json.JsonException)
         {
-            bfu.Detalle("juegos.json ilegible: " + ex.Message);
+            _log.Detalle("juegos.json ilegible: " + ex.Message);
         }
         return mapa;
     }
@@ -561,7 +561,7 @@ public sealed partial class ServicioJuegos
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
         {
-            bfu.Detalle("No se pudo guardar juegos.json: " + ex.Message);
+            _log.Detalle("No se pudo guardar juegos.json: " + ex.Message);
         }
     }
 
@@ -571,12 +571,12 @@ public sealed partial class ServicioJuegos
     {
         try
         {
-            var guid = bfs.Energia.PlanActivo();
+            var guid = _sistema.Energia.PlanActivo();
             if (string.IsNullOrEmpty(guid))
             {
                 return "";
             }
-            return bfs.Energia.ListaPlanes().FirstOrDefault(
+            return _sistema.Energia.ListaPlanes().FirstOrDefault(
                 p => p.Guid.Equals(guid, StringComparison.OrdinalIgnoreCase))?.Nombre ?? "";
         }
         catch (Exception ex) when (ex is InvalidOperationException || ex is NotImplementedException || ex is IOException)
@@ -654,8 +654,8 @@ public sealed partial class ServicioJuegos
     {
         // The HKLM path is read only when the HKCU value is null, not when it is blank. A blank
         // value stops detection on the next line.
-        var steam = bfs.Registro.Leer(@"HKCU", @"Software\Valve\Steam", "SteamPath").Valor?.ToString()
-                    ?? bfs.Registro.Leer(@"HKLM", @"SOFTWARE\WOW6432Node\Valve\Steam", "InstallPath").Valor?.ToString();
+        var steam = _sistema.Registro.Leer(@"HKCU", @"Software\Valve\Steam", "SteamPath").Valor?.ToString()
+                    ?? _sistema.Registro.Leer(@"HKLM", @"SOFTWARE\WOW6432Node\Valve\Steam", "InstallPath").Valor?.ToString();
         if (string.IsNullOrWhiteSpace(steam))
         {
             return;

@@ -13,16 +13,16 @@ namespace Bisturi.Nucleo.Herramientas.Limpieza;
 /// </summary>
 public sealed partial class ServicioLimpieza
 {
-    private readonly SistemaWindows bet;
-    private readonly ILimpiezaSistema beu;
-    private readonly Bitacora bev;
-    private readonly Func<bool>? bew;
-    private readonly Func<PerfilSesion>? bex;
+    private readonly SistemaWindows _sistema;
+    private readonly ILimpiezaSistema _herramientas;
+    private readonly Bitacora _log;
+    private readonly Func<bool>? _licenciaPro;
+    private readonly Func<PerfilSesion>? _perfil;
 
     public ServicioLimpieza(SistemaWindows sistema, ILimpiezaSistema herramientas, Bitacora log,
         IReadOnlyList<CategoriaLimpieza> categorias, Func<bool>? licenciaPro = null, Func<PerfilSesion>? perfil = null)
     {
-        bet = sistema; beu = herramientas; bev = log; bew = licenciaPro; bex = perfil;
+        _sistema = sistema; _herramientas = herramientas; _log = log; _licenciaPro = licenciaPro; _perfil = perfil;
         Categorias = categorias;
     }
 
@@ -39,11 +39,11 @@ public sealed partial class ServicioLimpieza
         try
         {
             // An injected reader takes precedence over the system lookup.
-            _perfilSesion = bex != null ? bex.Invoke() : PerfilSesion.Obtener(bet.Equipo, bet.Registro, bev);
+            _perfilSesion = _perfil != null ? _perfil.Invoke() : PerfilSesion.Obtener(_sistema.Equipo, _sistema.Registro, _log);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            bev.Detalle("No se pudo leer el perfil de la sesión: " + ex.Message);
+            _log.Detalle("No se pudo leer el perfil de la sesión: " + ex.Message);
             // The failure is stored with Ok false, so later calls reuse it without asking the
             // system again.
             _perfilSesion = new PerfilSesion(false, null, false, null, null, null, null, ex.Message);
@@ -104,7 +104,7 @@ public sealed partial class ServicioLimpieza
     /// <returns>las carpetas y archivos a los que lleva <paramref name="ruta"/>, expandida</returns>
     public IReadOnlyList<string> ExpandirRuta(string ruta)
     {
-        string? ruta2 = ExpandirParaSesion(ruta, Perfil(), bet.Equipo.ExpandirVariables);
+        string? ruta2 = ExpandirParaSesion(ruta, Perfil(), _sistema.Equipo.ExpandirVariables);
         if (ruta2 == null)
         {
             return [];
@@ -364,7 +364,7 @@ public sealed partial class ServicioLimpieza
                     disp = false; det = MotivoPapeleraAjena;
                     break;
                 }
-                LecturaPapelera ant = beu.LeerPapelera();
+                LecturaPapelera ant = _herramientas.LeerPapelera();
                 if (!ant.Ok)
                 {
                     disp = false;
@@ -377,7 +377,7 @@ public sealed partial class ServicioLimpieza
                 // DISM's gain cannot be measured ahead of time. -1 means unknown size, not nothing
                 // to clean.
                 tam = -1; // tamaño desconocido de antemano
-                if (!bet.Equipo.ExisteRuta(RutaDism()))
+                if (!_sistema.Equipo.ExisteRuta(RutaDism()))
                 {
                     disp = false;
                     det = "no está DISM";
@@ -417,7 +417,7 @@ public sealed partial class ServicioLimpieza
                     }
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
                 }
-                proc = beu.ProcesosConVentana(cat.Procesos);
+                proc = _herramientas.ProcesosConVentana(cat.Procesos);
                 break;
         }
         return new EscaneoLimpieza(cat.Id, tam, archivos, disp, det, proc);
@@ -451,7 +451,7 @@ public sealed partial class ServicioLimpieza
     }, cancelar);
 
     /// <summary>Ruta fija de DISM: las herramientas del sistema nunca se buscan por PATH.</summary>
-    private string RutaDism() => bet.Equipo.ExpandirVariables(@"%SystemRoot%\System32\Dism.exe");
+    private string RutaDism() => _sistema.Equipo.ExpandirVariables(@"%SystemRoot%\System32\Dism.exe");
 
     /// <summary>
     /// Limpia una categoría. Lo liberado se mide antes y después (carpetas, Papelera o espacio libre del disco), no se
@@ -467,11 +467,11 @@ public sealed partial class ServicioLimpieza
                 {
                     return new ResultadoLimpieza(cat.Id, 0, 0, 0, false, MotivoPapeleraAjena);
                 }
-                LecturaPapelera antes = beu.LeerPapelera();
+                LecturaPapelera antes = _herramientas.LeerPapelera();
                 string? motivo = null;
-                try { beu.VaciarPapelera(); }
+                try { _herramientas.VaciarPapelera(); }
                 catch (Exception ex) when (ex is not OutOfMemoryException) { motivo = ex.Message; }
-                LecturaPapelera despues = beu.LeerPapelera();
+                LecturaPapelera despues = _herramientas.LeerPapelera();
                 // The bin is judged by what remains in it, not by whether VaciarPapelera threw.
                 // Leftover files make the result a failure, and a thrown message is preferred as
                 // the reason.
@@ -489,24 +489,24 @@ public sealed partial class ServicioLimpieza
             case "optimizacion-distribucion":
                 // Scanning before and after turns the drop in measured bytes into the freed
                 // amount. The figure the Liberador reports is not used.
-                EscaneoLimpieza anteilar = Escanear(cat);
-                ResultadoLiberador ldelpor = CorrerLiberador("Delivery Optimization Files", 1800, "esta Windows no trae la herramienta de Optimización de distribución");
-                if (!ldelpor.Ok)
+                EscaneoLimpieza antesOptimizacion = Escanear(cat);
+                ResultadoLiberador liberadorOptimizacion = CorrerLiberador("Delivery Optimization Files", 1800, "esta Windows no trae la herramienta de Optimización de distribución");
+                if (!liberadorOptimizacion.Ok)
                 {
                     ok = false;
-                    det = ldelpor.Detalle;
+                    det = liberadorOptimizacion.Detalle;
                 }
-                EscaneoLimpieza despuetar = Escanear(cat);
-                liberado = Math.Max(0, anteilar.Bytes - despuetar.Bytes);
-                borrados = Math.Max(0, anteilar.Archivos - despuetar.Archivos);
+                EscaneoLimpieza despuesOptimizacion = Escanear(cat);
+                liberado = Math.Max(0, antesOptimizacion.Bytes - despuesOptimizacion.Bytes);
+                borrados = Math.Max(0, antesOptimizacion.Archivos - despuesOptimizacion.Archivos);
                 break;
             case "componentes-windows":
                 // El código 3010 es reinicio pendiente: cuenta como éxito.
-                long? antesdism = beu.EspacioLibreSistema();
+                long? antesdism = _herramientas.EspacioLibreSistema();
                 // The 2400-second timeout matches the 40 minutes mentioned in the timeout message
                 // below.
-                ResultadoProceso dism = bet.Procesos.Ejecutar(RutaDism(), ["/Online", "/Cleanup-Image", "/StartComponentCleanup", "/Quiet", "/NoRestart"], 2400, true, 5000);
-                long? despuedism = beu.EspacioLibreSistema();
+                ResultadoProceso dism = _sistema.Procesos.Ejecutar(RutaDism(), ["/Online", "/Cleanup-Image", "/StartComponentCleanup", "/Quiet", "/NoRestart"], 2400, true, 5000);
+                long? despuedism = _herramientas.EspacioLibreSistema();
                 if (dism.TiempoAgotado)
                 {
                     ok = false;
@@ -527,41 +527,41 @@ public sealed partial class ServicioLimpieza
                 }
                 break;
             case "windows-anterior":
-                EscaneoLimpieza antewin = Escanear(cat);
-                long? libwin = LibreSeguro();
-                ServicioLimpieza.ResultadoLiberador lwinpor = CorrerLiberador("Previous Installations", 3600, "esta Windows no trae el Liberador para la instalación anterior");
-                if (!lwinpor.Ok)
+                EscaneoLimpieza antesAnterior = Escanear(cat);
+                long? libreAntesAnterior = LibreSeguro();
+                ResultadoLiberador liberadorAnterior = CorrerLiberador("Previous Installations", 3600, "esta Windows no trae el Liberador para la instalación anterior");
+                if (!liberadorAnterior.Ok)
                 {
                     ok = false;
-                    det = lwinpor.Detalle;
+                    det = liberadorAnterior.Detalle;
                 }
                 // When the handler is missing, the result returns straight away with nothing
                 // freed, and the folder is not rescanned.
-                if (lwinpor.NoEstaba)
+                if (liberadorAnterior.NoEstaba)
                 {
-                    return new ResultadoLimpieza(cat.Id, 0, 0, 0, false, lwinpor.Detalle);
+                    return new ResultadoLimpieza(cat.Id, 0, 0, 0, false, liberadorAnterior.Detalle);
                 }
-                EscaneoLimpieza dewin = Escanear(cat);
+                EscaneoLimpieza despuesAnterior = Escanear(cat);
                 // Sin medida de la carpeta, lo liberado sale del espacio libre del disco antes y después.
-                if (antewin.Bytes < 0 || dewin.Bytes < 0)
+                if (antesAnterior.Bytes < 0 || despuesAnterior.Bytes < 0)
                 {
-                    if (libwin.HasValue)
+                    if (libreAntesAnterior.HasValue)
                     {
                         long? libdespues = LibreSeguro();
                         if (libdespues.HasValue)
                         {
-                            liberado = Math.Max(0, libdespues.Value - libwin.Value);
+                            liberado = Math.Max(0, libdespues.Value - libreAntesAnterior.Value);
                         }
                     }
                 }
                 else
                 {
-                    liberado = Math.Max(0, antewin.Bytes - dewin.Bytes);
-                    borrados = Math.Max(0, antewin.Archivos - dewin.Archivos);
+                    liberado = Math.Max(0, antesAnterior.Bytes - despuesAnterior.Bytes);
+                    borrados = Math.Max(0, antesAnterior.Archivos - despuesAnterior.Archivos);
                 }
                 // Both positive and unknown (-1) remaining sizes count as "something is left". The
                 // message is set only when nothing failed, so it never hides a Liberador error.
-                if (dewin.Disponible && (dewin.Bytes > 0 || dewin.Bytes < 0) && ok)
+                if (despuesAnterior.Disponible && (despuesAnterior.Bytes > 0 || despuesAnterior.Bytes < 0) && ok)
                 {
                     det = "quedó una parte (Windows la borra en el próximo reinicio)";
                 }
@@ -569,7 +569,7 @@ public sealed partial class ServicioLimpieza
             default:
                 // Cleaning is refused while one of the category's apps has a window open, so
                 // nothing is deleted from under it.
-                IReadOnlyList<string> vivos = beu.ProcesosConVentana(cat.Procesos);
+                IReadOnlyList<string> vivos = _herramientas.ProcesosConVentana(cat.Procesos);
                 if (vivos.Count > 0)
                 {
                     return new ResultadoLimpieza(cat.Id, 0, 0, 0, false, "cerrá " + string.Join(", ", vivos) + " y probá de nuevo");
@@ -639,7 +639,7 @@ public sealed partial class ServicioLimpieza
         string clave = ClaveVolumeCaches + controlador;
         // A missing handler key is flagged NoEstaba, so the caller can tell "not on this Windows"
         // from a failed run. No flag is written in that case.
-        if (!bet.Registro.ExisteClave("HKLM", clave))
+        if (!_sistema.Registro.ExisteClave("HKLM", clave))
         {
             return new ResultadoLiberador(false, sinControlador, true);
         }
@@ -647,9 +647,9 @@ public sealed partial class ServicioLimpieza
         {
             // Value 2 in StateFlags4373 selects this handler for /sagerun:4373, and the finally
             // block removes it again.
-            bet.Registro.Escribir("HKLM", clave, BanderaLiberador, "DWord", 2u);
-            string cleanmgr = bet.Equipo.ExpandirVariables(@"%SystemRoot%\System32\cleanmgr.exe");
-            ResultadoProceso r = bet.Procesos.Ejecutar(cleanmgr, ["/sagerun:4373"], tiempoSeg, false, 5000);
+            _sistema.Registro.Escribir("HKLM", clave, BanderaLiberador, "DWord", 2u);
+            string cleanmgr = _sistema.Equipo.ExpandirVariables(@"%SystemRoot%\System32\cleanmgr.exe");
+            ResultadoProceso r = _sistema.Procesos.Ejecutar(cleanmgr, ["/sagerun:4373"], tiempoSeg, false, 5000);
             return r.ExitCode != 0
                 ? new ResultadoLiberador(false, $"el Liberador terminó con el código {r.ExitCode}", false)
                 : new ResultadoLiberador(true, "", false);
@@ -662,8 +662,8 @@ public sealed partial class ServicioLimpieza
         {
             // The flag is removed even after an error or timeout. Otherwise later /sagerun:4373
             // runs would also clean this handler.
-            try { bet.Registro.Borrar("HKLM", clave, BanderaLiberador); }
-            catch (Exception ex) when (ex is not OutOfMemoryException) { bev.Detalle("No se pudo sacar la marca del Liberador de espacio (" + controlador + "): " + ex.Message); }
+            try { _sistema.Registro.Borrar("HKLM", clave, BanderaLiberador); }
+            catch (Exception ex) when (ex is not OutOfMemoryException) { _log.Detalle("No se pudo sacar la marca del Liberador de espacio (" + controlador + "): " + ex.Message); }
         }
     }
 
@@ -675,8 +675,8 @@ public sealed partial class ServicioLimpieza
         bool pro = false;
         // A failure reading the licence counts as no licence, so PRO categories are skipped rather
         // than cleaned.
-        try { pro = bew?.Invoke() ?? false; }
-        catch (Exception ex) when (ex is not OutOfMemoryException) { bev.Detalle("No se pudo leer la licencia: " + ex.Message); }
+        try { pro = _licenciaPro?.Invoke() ?? false; }
+        catch (Exception ex) when (ex is not OutOfMemoryException) { _log.Detalle("No se pudo leer la licencia: " + ex.Message); }
         // Categories run in the order of Categorias, not the order of ids. Unknown ids are
         // ignored.
         List<CategoriaLimpieza> elegidas = Categorias.Where(c => ids.Contains(c.Id)).ToList();
@@ -694,7 +694,7 @@ public sealed partial class ServicioLimpieza
                 res.Add(new ResultadoLimpieza(cat.Id, 0, 0, 0, false, "es de Bisturí PRO"));
                 continue;
             }
-            bev.Paso("Limpieza: " + cat.Es);
+            _log.Paso("Limpieza: " + cat.Es);
             Stopwatch sw = Stopwatch.StartNew();
             ResultadoLimpieza r;
             try { r = LimpiarCategoria(cat); }
@@ -703,11 +703,11 @@ public sealed partial class ServicioLimpieza
                 + (r.Detalle.Length > 0 ? " · " + r.Detalle : "") + $" ({sw.Elapsed.TotalSeconds:N0} s)";
             if (r.Ok)
             {
-                bev.Ok(linea);
+                _log.Ok(linea);
             }
             else
             {
-                bev.Aviso(linea);
+                _log.Aviso(linea);
             }
             res.Add(r);
         }
@@ -729,10 +729,10 @@ public sealed partial class ServicioLimpieza
     {
         // Free-space reading errors are logged and become null, so measuring never aborts a
         // cleanup.
-        try { return beu.EspacioLibreSistema(); }
+        try { return _herramientas.EspacioLibreSistema(); }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            bev.Detalle("No se pudo leer el espacio libre: " + ex.Message);
+            _log.Detalle("No se pudo leer el espacio libre: " + ex.Message);
             return null;
         }
     }
