@@ -29,11 +29,11 @@ public partial class EnergiaPowercfg : IEnergia
     /// </summary>
     private static long ALong(object v)
     {
-        if (v is uint v64) return v64;
-        if (v is int v65) { return v65; }
-        if (v is long v66) { return v66; }
+        if (v is uint u) return u;
+        if (v is int i) { return i; }
+        if (v is long l) { return l; }
         // A ulong above long.MaxValue wraps to a negative number here instead of throwing.
-        if (v is ulong v67) { return (long)v67; }
+        if (v is ulong ul) { return (long)ul; }
         return long.Parse(Valores.ATexto(v), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture);
     }
 
@@ -46,20 +46,20 @@ public partial class EnergiaPowercfg : IEnergia
 
     public IReadOnlyList<string> Planes()
     {
-        List<string> a = new List<string>();
+        List<string> planes = new List<string>();
         // Only subkeys shaped like a 36-character guid count as plans; other subkeys under
         // PowerSchemes are skipped.
-        a.AddRange(from x in _registro.Subclaves("HKLM", RutaPlanes)
+        planes.AddRange(from x in _registro.Subclaves("HKLM", RutaPlanes)
             where PlanEnClave().IsMatch(x)
             select x.ToLowerInvariant());
-        return a.AsReadOnly();
+        return planes.AsReadOnly();
     }
 
     public string? PlanActivo()
     {
-        LecturaRegistro a = _registro.Leer("HKLM", RutaPlanes, "ActivePowerScheme");
-        if (!a.ExisteValor) return null;
-        return Valores.ATexto(a.Valor).ToLowerInvariant();
+        LecturaRegistro lectura = _registro.Leer("HKLM", RutaPlanes, "ActivePowerScheme");
+        if (!lectura.ExisteValor) return null;
+        return Valores.ATexto(lectura.Valor).ToLowerInvariant();
     }
 
     public IReadOnlyList<PlanEnergia> ListaPlanes()
@@ -67,37 +67,37 @@ public partial class EnergiaPowercfg : IEnergia
         string? activo = PlanActivo();
         // The active plan is read before listing so each entry can be flagged by a plain
         // lower-case string compare.
-        ResultadoProceso b = _procesos.Ejecutar(_rutaPowercfg, ["/list"], 30, false, 5000);
-        HashSet<string> c = new HashSet<string>();
-        List<PlanEnergia> d = new List<PlanEnergia>();
-        foreach (string linea in SaltoDeLinea().Split(b.Salida))
+        ResultadoProceso salida = _procesos.Ejecutar(_rutaPowercfg, ["/list"], 30, false, 5000);
+        HashSet<string> vistos = new HashSet<string>();
+        List<PlanEnergia> planes = new List<PlanEnergia>();
+        foreach (string linea in SaltoDeLinea().Split(salida.Salida))
         {
-            Match e = LineaPlan().Match(linea);
-            if (!e.Success) continue;
-            string f = e.Groups[1].Value.ToLowerInvariant();
-            string g = e.Groups[2].Value.Trim();
+            Match coincidencia = LineaPlan().Match(linea);
+            if (!coincidencia.Success) continue;
+            string guid = coincidencia.Groups[1].Value.ToLowerInvariant();
+            string nombre = coincidencia.Groups[2].Value.Trim();
             // A guid that powercfg prints twice keeps only its first name.
-            if (!c.Add(f)) continue;
-            d.Add(new PlanEnergia(f, g, f == activo, PlanesEnergia.EsDeBisturi(f)));
+            if (!vistos.Add(guid)) continue;
+            planes.Add(new PlanEnergia(guid, nombre, guid == activo, PlanesEnergia.EsDeBisturi(guid)));
         }
         // If powercfg printed nothing usable (failed, other output format), the plans come from
         // the registry instead, and the guid doubles as the name.
-        if (d.Count == 0)
+        if (planes.Count == 0)
         {
-            d.AddRange(from g in Planes()
-                select new PlanEnergia(g, g, g == activo, PlanesEnergia.EsDeBisturi(g)));
+            planes.AddRange(from guid in Planes()
+                select new PlanEnergia(guid, guid, guid == activo, PlanesEnergia.EsDeBisturi(guid)));
         }
-        return d;
+        return planes;
     }
 
     private void Powercfg(params string[] argumentos)
     {
-        ResultadoProceso a = _procesos.Ejecutar(_rutaPowercfg, argumentos, 30, false, 5000);
-        if (a.ExitCode == 0) return;
-        string b = (a.Salida + a.Error).Trim();
+        ResultadoProceso r = _procesos.Ejecutar(_rutaPowercfg, argumentos, 30, false, 5000);
+        if (r.ExitCode == 0) return;
+        string texto = (r.Salida + r.Error).Trim();
         // Only the verb, the exit code and any output go into the message, so the full argument
         // list is not echoed.
-        throw new System.InvalidOperationException($"powercfg {argumentos[0]} devolvió {a.ExitCode} {b}".TrimEnd());
+        throw new System.InvalidOperationException($"powercfg {argumentos[0]} devolvió {r.ExitCode} {texto}".TrimEnd());
     }
 
     public void CrearPlan(string baseGuid, string guid, string nombre, string? descripcion)
@@ -151,11 +151,11 @@ public partial class EnergiaPowercfg : IEnergia
         {
             // The plan's own override wins; otherwise the per-plan default under the setting
             // definition is used, and null when neither exists.
-            LecturaRegistro a = _registro.Leer("HKLM", $@"{RutaPlanes}\{plan}\{subgrupo}\{ajuste}", idx);
-            if (a.ExisteValor) return ALong(a.Valor);
-            LecturaRegistro b = _registro.Leer("HKLM", def + @"\DefaultPowerSchemeValues\" + plan, idx);
-            if (!b.ExisteValor) return null;
-            return ALong(b.Valor);
+            LecturaRegistro propio = _registro.Leer("HKLM", $@"{RutaPlanes}\{plan}\{subgrupo}\{ajuste}", idx);
+            if (propio.ExisteValor) return ALong(propio.Valor);
+            LecturaRegistro predeterminado = _registro.Leer("HKLM", def + @"\DefaultPowerSchemeValues\" + plan, idx);
+            if (!predeterminado.ExisteValor) return null;
+            return ALong(predeterminado.Valor);
         }
     }
 
@@ -163,10 +163,10 @@ public partial class EnergiaPowercfg : IEnergia
     {
         void Una(string orden, long valor)
         {
-            ResultadoProceso b = _procesos.Ejecutar(
+            ResultadoProceso r = _procesos.Ejecutar(
                 _rutaPowercfg,
                 [orden, plan, subgrupo, ajuste, valor.ToString(System.Globalization.CultureInfo.InvariantCulture)], 30, false, 5000);
-            if (b.ExitCode != 0) throw new System.InvalidOperationException($"powercfg {orden} devolvió {b.ExitCode}");
+            if (r.ExitCode != 0) throw new System.InvalidOperationException($"powercfg {orden} devolvió {r.ExitCode}");
         }
         // Either side may be null, which leaves that power source untouched.
         if (ac.HasValue)
@@ -191,37 +191,37 @@ public partial class EnergiaPowercfg : IEnergia
     /// </summary>
     public void PonerValorRegistro(string plan, string subgrupo, string ajuste, long? ac, long? dc)
     {
-        string a = $@"{RutaPlanes}\{plan}\{subgrupo}\{ajuste}";
+        string clave = $@"{RutaPlanes}\{plan}\{subgrupo}\{ajuste}";
         if (ac.HasValue)
         {
-            _registro.Escribir("HKLM", a, "ACSettingIndex", "DWord", ac.GetValueOrDefault());
+            _registro.Escribir("HKLM", clave, "ACSettingIndex", "DWord", ac.GetValueOrDefault());
         }
         if (dc.HasValue)
         {
-            _registro.Escribir("HKLM", a, "DCSettingIndex", "DWord", dc.GetValueOrDefault());
+            _registro.Escribir("HKLM", clave, "DCSettingIndex", "DWord", dc.GetValueOrDefault());
         }
     }
 
     public bool? Hibernacion()
     {
         // The explicit value wins over the default one; null means neither is stored.
-        LecturaRegistro a = _registro.Leer("HKLM", RutaPower, "HibernateEnabled");
-        if (a.ExisteValor)
+        LecturaRegistro explicito = _registro.Leer("HKLM", RutaPower, "HibernateEnabled");
+        if (explicito.ExisteValor)
         {
-            return ALong(a.Valor) != 0;
+            return ALong(explicito.Valor) != 0;
         }
-        LecturaRegistro b = _registro.Leer("HKLM", RutaPower, "HibernateEnabledDefault");
-        if (b.ExisteValor)
+        LecturaRegistro porDefecto = _registro.Leer("HKLM", RutaPower, "HibernateEnabledDefault");
+        if (porDefecto.ExisteValor)
         {
-            return ALong(b.Valor) != 0;
+            return ALong(porDefecto.Valor) != 0;
         }
         return null;
     }
 
     public void PonerHibernacion(bool activada)
     {
-        ResultadoProceso a = _procesos.Ejecutar(_rutaPowercfg, ["/hibernate", activada ? "on" : "off"], 60, false, 5000);
-        if (a.ExitCode == 0) return;
+        ResultadoProceso r = _procesos.Ejecutar(_rutaPowercfg, ["/hibernate", activada ? "on" : "off"], 60, false, 5000);
+        if (r.ExitCode == 0) return;
         // When enabling fails the flag is written to the registry directly instead of throwing; a
         // failed disable still throws.
         if (activada)
@@ -229,7 +229,7 @@ public partial class EnergiaPowercfg : IEnergia
             _registro.Escribir("HKLM", RutaPower, "HibernateEnabled", "DWord", 1);
             return;
         }
-        throw new System.InvalidOperationException($"powercfg /hibernate devolvió {a.ExitCode}");
+        throw new System.InvalidOperationException($"powercfg /hibernate devolvió {r.ExitCode}");
     }
 
     [GeneratedRegex("^[0-9a-fA-F-]{36}$")]
