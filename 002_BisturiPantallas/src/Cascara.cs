@@ -500,12 +500,12 @@ public sealed partial class Cascara : UserControl, IHost
         var lineas = new List<LineaUi>();
         if (r.Activados.Count > 0)
         {
-            lineas.Add(new LineaUi(0xE73E, t.TN("res.activados", r.Activados.Count, "{0} activado y verificado", "{0} activados y verificados"), "", "Ok", null));
+            lineas.Add(new LineaUi(GlifosEstado.Ok, t.TN("res.activados", r.Activados.Count, "{0} activado y verificado", "{0} activados y verificados"), "", "Ok", null));
         }
 
         if (r.Desactivados.Count > 0)
         {
-            lineas.Add(new LineaUi(0xE73E, t.TN("res.desactivados", r.Desactivados.Count, "{0} desactivado (volvió a su valor anterior)", "{0} desactivados (volvieron a su valor anterior)"), "", "Ok", null));
+            lineas.Add(new LineaUi(GlifosEstado.Ok, t.TN("res.desactivados", r.Desactivados.Count, "{0} desactivado (volvió a su valor anterior)", "{0} desactivados (volvieron a su valor anterior)"), "", "Ok", null));
         }
 
         foreach (var e in r.Errores)
@@ -548,7 +548,7 @@ public sealed partial class Cascara : UserControl, IHost
                 return false;
             }
 
-            lineas.Add(new LineaUi(0xE783, error, "", "Error", null));
+            lineas.Add(new LineaUi(GlifosEstado.Error, error, "", "Error", null));
         }
 
         if (r.Regresiones.Count > 0)
@@ -648,7 +648,7 @@ public sealed partial class Cascara : UserControl, IHost
         var lineas = new List<LineaUi>();
         if (r.Desactivados.Count > 0)
         {
-            lineas.Add(new LineaUi(0xE73E, t.TN("res.desactivados", r.Desactivados.Count, "{0} desactivado (volvió a su valor anterior)", "{0} desactivados (volvieron a su valor anterior)"), "", "Ok", null));
+            lineas.Add(new LineaUi(GlifosEstado.Ok, t.TN("res.desactivados", r.Desactivados.Count, "{0} desactivado (volvió a su valor anterior)", "{0} desactivados (volvieron a su valor anterior)"), "", "Ok", null));
         }
 
         foreach (var e in r.Errores)
@@ -675,13 +675,13 @@ public sealed partial class Cascara : UserControl, IHost
         var i = e.IndexOf(": ", StringComparison.Ordinal);
         if (i <= 0)
         {
-            return new LineaUi(0xE783, e, "", "Error", null);
+            return new LineaUi(GlifosEstado.Error, e, "", "Error", null);
         }
 
         var id = e.Substring(0, i);
         var v = Estado.Vista(id);
         var titulo = v != null ? Estado.Modelo.TextoItem(v.Item, "titulo") : id;
-        return new LineaUi(0xE783, titulo, Textos.Motor(e.Substring(i + 2)), "Error", null);
+        return new LineaUi(GlifosEstado.Error, titulo, Textos.Motor(e.Substring(i + 2)), "Error", null);
     }
 
     /// <summary>
@@ -1228,9 +1228,9 @@ public sealed partial class Cascara : UserControl, IHost
 
         var (glifo, tono) = nivel switch
         {
-            NivelLog.Info => (0xE73E, "Ok"),
-            NivelLog.Aviso => (0xE7BA, "Aviso"),
-            _ => (0xE783, "Error"),
+            NivelLog.Info => (GlifosEstado.Ok, "Ok"),
+            NivelLog.Aviso => (GlifosEstado.Aviso, "Aviso"),
+            _ => (GlifosEstado.Error, "Error"),
         };
         var texto = new TextBlock
         {
@@ -1396,39 +1396,39 @@ public sealed partial class Cascara : UserControl, IHost
         var nav = Servicios.Estado.Navegacion;
         // nav.Buscar may return null. The ids with ! are assumed to be in the catalogue, and if
         // one is missing ArmarMenu throws.
-        PaginaApp? p(string id2) => nav.Buscar(id2);
-        List<PaginaApp> una(params string[] ids) => ids.Select(p).Where(x => x != null).Cast<PaginaApp>().ToList();
+        PaginaApp? Pagina(string id) => nav.Buscar(id);
+        List<PaginaApp> Varias(params string[] ids) => ids.Select(Pagina).Where(x => x != null).Cast<PaginaApp>().ToList();
 
         // Los datos del menú vienen de `NavegacionApp`; acá se arman los hubs con sus
         // secciones, las rutas de cada sección a su hub, el icono y el contador.
-        var optimizar = p("inicio")!;
+        var inicio = Pagina("inicio")!;
         var optimizarHub = new PaginaApp("optimizar", "hub", 0xE9E9,
             Textos.T("hub.optimizar", "Optimizar"), Textos.T("hub.optimizard", "Rendimiento, juegos, privacidad, personalización, sistema, red y Windows Update en un solo lugar."), "ajustes");
         var juegosHerr = new PaginaApp("juegos", "juegos", 0xE7FC,
             Textos.T("tab.juegos", "Juegos"), Textos.T("tab.juegosd", "Diagnóstico gamer anti-tirones y perfiles por juego con APIs oficiales de Windows."), "ajustes");
         var opt = new List<PaginaApp>();
-        var rendAppsComoInicio = p("rendimiento");
-        if (rendAppsComoInicio != null)
+        var rendimiento = Pagina("rendimiento");
+        if (rendimiento != null)
         {
-            opt.Add(rendAppsComoInicio);
+            opt.Add(rendimiento);
         }
 
         opt.Add(juegosHerr);
-        opt.AddRange(una("privacidad", "aspecto", "sistema", "red", "actualizaciones"));
+        opt.AddRange(Varias("privacidad", "aspecto", "sistema", "red", "actualizaciones"));
         _hubs[optimizarHub.Id] = opt;
         foreach (var s in opt)
         {
             _rutas[s.Id] = (optimizarHub.Id, s.Id);
         }
 
-        var apps = p("apps")!;
+        var apps = Pagina("apps")!;
         var appsHub = new PaginaApp(apps.Id, apps.Tipo, apps.Icono, Textos.T("hub.apps", "Quitar apps"),
             Textos.T("hub.appsd", "Quitá las apps que trae Windows y no usás, limpiá Edge y Brave o reinstalá lo que quitaste."), apps.Grupo);
         var limHub = new PaginaApp("limpieza", "hub", 0xE74D, Textos.T("hub.limpieza", "Limpieza y disco"),
             Textos.T("hub.limpiezad", "Borrá archivos temporales y cachés, revisá qué ocupa tu disco o limpiá drivers viejos del DriverStore."), "herramientas");
         var driversHerr = new PaginaApp("drivers", "drivers", 0xE964,
             Textos.T("tab.drivers", "Drivers viejos"), Textos.T("tab.driversd", "Paquetes viejos acumulados en el almacén de controladores de Windows (DriverStore)."), "herramientas");
-        var lim = una("limpieza", "espacio");
+        var lim = Varias("limpieza", "espacio");
         lim.Add(driversHerr);
         _hubs[limHub.Id] = lim;
         foreach (var s in lim)
@@ -1436,22 +1436,22 @@ public sealed partial class Cascara : UserControl, IHost
             _rutas[s.Id] = (limHub.Id, s.Id);
         }
 
-        var progs = p("programas")!;
-        var arreglos = p("arreglar")!;
+        var progs = Pagina("programas")!;
+        var arreglos = Pagina("arreglar")!;
         var salHub = new PaginaApp("salud", "hub", 0xE9D9, Textos.T("hub.salud", "Salud e historial"),
             Textos.T("hub.saludd", "Chequeo de salud, discos, programas al arranque e historial completo para deshacer cualquier cambio."), "cuidar");
-        var sal = una("salud", "historial");
+        var sal = Varias("salud", "historial");
         _hubs[salHub.Id] = sal;
         foreach (var s in sal)
         {
             _rutas[s.Id] = (salHub.Id, s.Id);
         }
 
-        var ajustes = p("ajustes")!;
+        var ajustes = Pagina("ajustes")!;
         // "asistente" goes to the start page with no tab.
         _rutas["asistente"] = ("inicio", null);
 
-        _menu.MenuItems.Add(Entrada(optimizar));
+        _menu.MenuItems.Add(Entrada(inicio));
         _menu.MenuItems.Add(Entrada(optimizarHub, true));   // contador
         _menu.MenuItems.Add(Entrada(appsHub, true));        // contador
         _menu.MenuItems.Add(new NavigationViewItemSeparator());
@@ -1685,9 +1685,9 @@ public sealed partial class Cascara : UserControl, IHost
                 pagina.AplicarFiltro(f);
             }
 
-            if (destino.Seccion is string seccion && _actual is IPaginaConSecciones confusos)
+            if (destino.Seccion is string seccion && _actual is IPaginaConSecciones conSecciones)
             {
-                confusos.IrASeccion(seccion);
+                conSecciones.IrASeccion(seccion);
             }
         }, "Ir al destino"));
         return true;

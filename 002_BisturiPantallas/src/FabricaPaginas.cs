@@ -22,7 +22,7 @@ public static class FabricaPaginas
     /// </summary>
     public static PaginaBase Crear(IHost host, PaginaApp p)
     {
-        PaginaBase pagina = p.Tipo switch
+        return p.Tipo switch
         {
             "catalogo" => new PaginaCatalogo(host, p),
             // El Inicio es el asistente: la misma página ("asistente" lleva al inicio en el menú).
@@ -42,6 +42,5 @@ public static class FabricaPaginas
             "historial" => new PaginaHistorial(host, p),
             _ => new PaginaProvisoria(host, p),
         };
-        return pagina;
     }
 }

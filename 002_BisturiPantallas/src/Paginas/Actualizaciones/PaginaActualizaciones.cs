@@ -68,8 +68,8 @@ public sealed class PaginaActualizaciones : PaginaBase, IPaginaConFilas {
     pausa.HorizontalAlignment = HorizontalAlignment.Left;
     // Reanudar passes 0 days; Cambiar only looks at the number when pausing.
     var reanudar = Ui.Boton("wu_reanudar", Tx.T("wu.reanudar", "Reanudar"), () => Lanzar(() => Cambiar("reanudar", 0), "Windows Update: reanudar"));
-    var cuando   = Ui.BotonPrincipal("wu_pausar", Tx.T("wu.pausar", "Pausar"), () => Lanzar(() => Cambiar("pausar", (int)_dias.Value), "Windows Update: pausar"));
-    var botones = Ui.Hilera(8, reanudar, cuando);
+    var pausar   = Ui.BotonPrincipal("wu_pausar", Tx.T("wu.pausar", "Pausar"), () => Lanzar(() => Cambiar("pausar", (int)_dias.Value), "Windows Update: pausar"));
+    var botones = Ui.Hilera(8, reanudar, pausar);
     var fila = new Grid { ColumnSpacing = 24 };
     fila.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
     fila.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });

@@ -219,11 +219,10 @@ namespace Bisturi.Pantallas.Paginas.Ajustes
             // down once the download is ready.
             if (sv.Estado.CantidadDeCambios > 0)
             {
-                bool seguir = await Dialogos.Confirmar(origen,
+                if (!await Dialogos.Confirmar(origen,
                     t.T("act.cambios.titulo", "Tenés cambios sin aplicar"),
                     t.T("act.cambios", "Al actualizar, Bisturí se cierra y los cambios que dejaste preparados se pierden (lo ya aplicado no se toca). ¿Actualizar igual?"),
-                    t.T("act.actualizar", "Actualizar ahora")).ConfigureAwait(true);
-                if (!seguir) return;
+                    t.T("act.actualizar", "Actualizar ahora")).ConfigureAwait(true)) return;
             }
 
             // Null covers both failure and cancel. Bajar has already told the user, so this simply

@@ -302,11 +302,11 @@ namespace Bisturi.Pantallas.Paginas.Ajustes
 
         private void DibujarAcerca()
         {
-            var arriba = Ui.Hilera(8,
+            var filaDatos = Ui.Hilera(8,
                 Ui.Boton("aj_datos", Tx.T("aj.datos", "Carpeta de datos"),
                     () => Comun.AbrirEnExploradorOAvisar(Host, Sv.Sesion.Rutas.Base)));
             var autor = "Lucía Ferreyra";
-            var inferior = Ui.Pila(4,
+            var pila = Ui.Pila(4,
                 Ui.Fuerte(Tx.T("aj.acerca", "Acerca de Bisturí")),
                 Ui.Secundario(Tx.T("aj.version", "Versión {0} · catálogo de {1} ajustes con fuente",
                     Sv.Sesion.Version, Sv.Estado.Orden.Count)),
@@ -314,9 +314,9 @@ namespace Bisturi.Pantallas.Paginas.Ajustes
                 Ui.Secundario("© 2026 " + autor + " · " + Tx.T("aj.gratis", "100 % gratis · sin licencias ni pagos.")));
             // The top margin separates the data-folder button from the credits text above it
             // inside the card.
-            arriba.Margin = new Thickness(0, 8, 0, 0);
-            inferior.Children.Add(arriba);
-            _acerca.Child = Ui.Tarjeta(inferior);
+            filaDatos.Margin = new Thickness(0, 8, 0, 0);
+            pila.Children.Add(filaDatos);
+            _acerca.Child = Ui.Tarjeta(pila);
         }
     }
 }

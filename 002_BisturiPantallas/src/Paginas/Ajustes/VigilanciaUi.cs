@@ -72,8 +72,7 @@ public static class VigilanciaUi {
     // The screen is only covered when the review may reapply settings; a plain check runs without
     // blocking the user.
     bool tapar = estado.ReaplicarOficiales;
-    string msg = host.Textos.T("vig.revisando", "Revisando si una actualización deshizo algo…");
-    if (tapar) host.Bloquear(msg);
+    if (tapar) host.Bloquear(host.Textos.T("vig.revisando", "Revisando si una actualización deshizo algo…"));
     try {
       var rev = await Task.Run(() => sv.Vigilancia.Revisar());
       Estado = rev.Estado;

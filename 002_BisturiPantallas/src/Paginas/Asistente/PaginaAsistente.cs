@@ -319,7 +319,7 @@ public sealed class PaginaAsistente : PaginaBase
         S.Preseleccionar(q, flujo.Estado);
 
         TarjetaPlan? tarjeta = esBase ? null : S.Tarjetas(null).FirstOrDefault(t => t.Id == S.Bloque);
-        var txtPaso = Ui.Secundario(Barrita(tarjeta, S.Indice + 1, preguntas.Count));
+        var txtPaso = Ui.Secundario(TextoPaso(tarjeta, S.Indice + 1, preguntas.Count));
         // Math.Max prevents a division by zero when there are no questions. Question 2 of 5 fills
         // the bar to 0.4, and the last question fills it to 1.
         var barra = new ProgressBar { Minimum = 0, Maximum = 1, Value = (S.Indice + 1) / (double)Math.Max(1, preguntas.Count), Margin = new Thickness(0, 2, 0, 10) };
@@ -355,7 +355,7 @@ public sealed class PaginaAsistente : PaginaBase
                 // current question is the last one.
                 FlujoPreguntas ahora = S.Flujo();
                 int total = Math.Max(1, ahora.Preguntas.Count);
-                txtPaso.Text = Barrita(tarjeta, S.Indice + 1, total);
+                txtPaso.Text = TextoPaso(tarjeta, S.Indice + 1, total);
                 barra.Value = (S.Indice + 1) / (double)total;
                 if (siguiente != null)
                 {
@@ -379,7 +379,7 @@ public sealed class PaginaAsistente : PaginaBase
         return false;
     }
 
-    private string Barrita(TarjetaPlan? tarjeta, int n, int total)
+    private string TextoPaso(TarjetaPlan? tarjeta, int n, int total)
     {
         // Número de la pregunta + título del tema, si la pregunta es de un tema.
         string basico = Tx.T("plan.paso", "Pregunta {0} de {1}", n, total);
@@ -603,8 +603,7 @@ public sealed class PaginaAsistente : PaginaBase
                 });
                 // The state is read again after saving, so the switches show what the watch
                 // service reports and not only the value that was requested.
-                var estado = await Task.Run(() => Sv.Vigilancia.Estado());
-                _vigilancia = estado;
+                _vigilancia = await Task.Run(() => Sv.Vigilancia.Estado());
             }
             finally { Redibujar(); }
         }, "asistente: limpieza mensual");
@@ -760,17 +759,17 @@ public sealed class PaginaAsistente : PaginaBase
         bool tomarPunto = _estado.Config.Bool("puntoRestauracion", true);
         // Lo que de verdad va a cambiar el sistema: el conteo de la página de arriba es
         // sólo un anticipo.
-        ResumenCambios ia = _estado.Resumen();
+        ResumenCambios resumen = _estado.Resumen();
         string texto = Tx.T("aplicar.msj", "Antes de tocar nada, Bisturí guarda el valor exacto de cada cosa y revisa la salud del sistema; después relee todo para confirmar que quedó bien. Cualquier cambio se deshace desde el interruptor o desde Historial.") + "\n\n" + Tx.T("aplicar.quitar", "Tocá la ✕ de cualquier ajuste para sacarlo de esta tanda.");
         // El aviso de reinicio pendiente no bloquea: Aplicar deja para después los
         // cambios de componentes de Windows.
         if (_estado.Sistema.Nodo("reinicioPendiente").Bool("hay", false)) texto += "\n\n" + Tx.T("aplicar.reinicio2", "Windows tiene un reinicio pendiente. Se aplica igual: sólo los cambios de componentes de Windows (si elegiste alguno) quedan para después de reiniciar.");
         // Quitar y volver a poner componentes (Optional Features) dispara reinicio.
-        if (TocaComponentes(ia.Activar)) texto += "\n\n" + Tx.T("aplicar.componentes", "Quitar componentes de Windows pide reiniciar. Volver a ponerlos sólo se puede DESPUÉS de ese reinicio, y los baja de Windows Update (hace falta internet; puede tardar varios minutos).");
-        if (TocaComponentes(ia.Desactivar)) texto += "\n\n" + Tx.T("aplicar.componentes2", "Volver a poner componentes de Windows los baja de Windows Update: hace falta internet y puede tardar varios minutos. Si los quitaste sin reiniciar después, reiniciá primero.");
+        if (TocaComponentes(resumen.Activar)) texto += "\n\n" + Tx.T("aplicar.componentes", "Quitar componentes de Windows pide reiniciar. Volver a ponerlos sólo se puede DESPUÉS de ese reinicio, y los baja de Windows Update (hace falta internet; puede tardar varios minutos).");
+        if (TocaComponentes(resumen.Desactivar)) texto += "\n\n" + Tx.T("aplicar.componentes2", "Volver a poner componentes de Windows los baja de Windows Update: hace falta internet y puede tardar varios minutos. Si los quitaste sin reiniciar después, reiniciá primero.");
         // The "test for 15 seconds" box is shown only when some pending change affects the
         // appearance.
-        bool hayAspecto = ia.Activar.Any(id => ModeloApp.EsCambioDeAspecto(_estado.Vista(id)));
+        bool hayAspecto = resumen.Activar.Any(id => ModeloApp.EsCambioDeAspecto(_estado.Vista(id)));
 
         var filas = new StackPanel { Spacing = 6 };
         var lista = new ScrollViewer { Content = filas, MaxHeight = 280, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, HorizontalScrollMode = ScrollMode.Disabled };

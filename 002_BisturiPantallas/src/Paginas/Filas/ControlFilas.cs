@@ -72,11 +72,11 @@ internal sealed class ControlFilas
         this.Estado = host.Servicios.Estado;
         _lanzar = lanzar;
 
-        this.Estado.VistaCambio += id =>
+        this.Estado.VistaCambio += vista =>
         {
             // The set drops repeated ids, so several changes to one setting before the flush
             // refresh its rows only once.
-            lock (_candado) { _pendientes.Add(id.Id); }
+            lock (_candado) { _pendientes.Add(vista.Id); }
             this.Programar();
         };
         this.Estado.OcupadoCambio += _ =>
@@ -267,7 +267,7 @@ internal sealed class ControlFilas
     private async Task<bool> ConfirmarRiesgo(PedidoConfirmacion p)
     {
         StackPanel lista = ListaLineas.Construir(
-            [.. p.Lineas.Select(l => new LineaUi(0xE7BA, l.Texto, "", "Aviso"))]);
+            [.. p.Lineas.Select(l => new LineaUi(GlifosEstado.Aviso, l.Texto, "", "Aviso"))]);
         var dialogo = new ContentDialog
         {
             Title = p.Titulo,
@@ -298,7 +298,7 @@ internal sealed class ControlFilas
                 {
                     // This assumes every id returned as risky still has a view.
                     Item item = this.Estado.Vista(id)!.Item;
-                    return new LineaUi(0xE7BA, this.Modelo.TextoItem(item, "titulo"),
+                    return new LineaUi(GlifosEstado.Aviso, this.Modelo.TextoItem(item, "titulo"),
                         this.Modelo.TextoVeredicto(item.Veredicto), "Aviso");
                 })]);
             var dialogo = new ContentDialog

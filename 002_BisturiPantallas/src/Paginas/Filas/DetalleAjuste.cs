@@ -105,41 +105,41 @@ internal static class DetalleAjuste
         // Cada línea: ícono, texto, detalle y tono.
         var lineas = new System.Collections.Generic.List<LineaUi>();
         // Lines default to the muted "Suave" tone.
-        void rz(int glifo, string texto, string detalle, string tono = "Suave")
+        void Agregar(int glifo, string texto, string detalle, string tono = "Suave")
             => lineas.Add(new LineaUi(glifo, texto, detalle, tono));
 
         string que = m.TextoItem(item, "descripcion");
         if (que.Length > 0)
-            rz(0xE946, tx.T("detalle.quehace", "Qué hace"), que);
+            Agregar(0xE946, tx.T("detalle.quehace", "Qué hace"), que);
         string porque = m.TextoItem(item, "motivo");
         if (porque.Length > 0)
-            rz(0xE82D, tx.T("detalle.porque", "Por qué"), porque);
+            Agregar(0xE82D, tx.T("detalle.porque", "Por qué"), porque);
         JsonNode? ev = item.Datos.Nodo("evidencia");
         // The evidence line appears only when the node exists. If TextoEvidencia returns null, its
         // title is empty.
         if (ev is not null)
-            rz(0xE9D9, m.TextoEvidencia(item) ?? "", ev.Cad("detalle"));
+            Agregar(0xE9D9, m.TextoEvidencia(item) ?? "", ev.Cad("detalle"));
         // An action that does not apply shows its reason instead of the current and target values.
         // It is tinted "Info" either way.
         foreach (AccionVista a in v.Acciones)
-            rz(0xE70F, tx.Motor(a.Descripcion), a.Na
+            Agregar(0xE70F, tx.Motor(a.Descripcion), a.Na
                 ? tx.T("detalle.na", "No aplica: {0}", tx.Motor(a.MotivoNa))
                 : tx.T("detalle.valor", "Ahora: {0}  →  Bisturí: {1}",
                     tx.Motor(a.Actual), tx.Motor(a.Deseado)), "Info");
         // This line is always added, even if the text is empty.
-        rz(0xE895, tx.T("detalle.persistencia", "Actualizaciones"),
+        Agregar(0xE895, tx.T("detalle.persistencia", "Actualizaciones"),
             m.TextoPersistencia(item.Persistencia));
         string reinicio = m.TextoReinicio(item.Reinicio);
         if (reinicio.Length > 0)
-            rz(0xE777, tx.T("detalle.reinicio", "Reinicio"), reinicio);
+            Agregar(0xE777, tx.T("detalle.reinicio", "Reinicio"), reinicio);
         string rompe = m.TextoItem(item, "rompe");
         if (rompe.Length > 0)
-            rz(0xE7BA, tx.T("detalle.rompe", "Qué puede romper"), rompe, "Aviso");
+            Agregar(GlifosEstado.Aviso, tx.T("detalle.rompe", "Qué puede romper"), rompe, "Aviso");
 
         // Ajustes con reportes de problemas con anti-cheats: aviso para probar antes de
         // jugar competitivo.
         if (item.Datos.Cad("anticheat", "") == "revisar")
-            rz(0xE7FC,
+            Agregar(0xE7FC,
                 tx.T("detalle.anticheat", "Anti-cheats"),
                 tx.T("detalle.anticheattxt", "Hay reportes con anti-cheats (FACEIT, Vanguard, EAC): probalo antes de jugar competitivo."), "Aviso");
 
@@ -150,7 +150,7 @@ internal static class DetalleAjuste
             string seccion = f.Cad("seccion");
             string detalle = string.Join(" — ", new[] { url.StartsWith("http", System.StringComparison.OrdinalIgnoreCase) ? url : "", seccion }
                 .Where(x => x.Length > 0));
-            rz(0xE71B, tx.T("detalle.fuente", "Fuente: {0}", f.Cad("nombre")), detalle);
+            Agregar(0xE71B, tx.T("detalle.fuente", "Fuente: {0}", f.Cad("nombre")), detalle);
         }
 
         var dialogo = new ContentDialog

@@ -157,11 +157,11 @@ internal sealed class FilaAjuste
             tx.T("estado.nativo", "Ya está así en tu Windows: no hace falta hacer nada."));
         _nativo.VerticalAlignment = VerticalAlignment.Center;
         _nativo.Visibility = Visibility.Collapsed;
-        var control2 = new Grid { VerticalAlignment = VerticalAlignment.Center };
-        control2.Children.Add(_interruptor ?? (FrameworkElement)_selector!);
-        control2.Children.Add(_nativo);
+        var celdaControl = new Grid { VerticalAlignment = VerticalAlignment.Center };
+        celdaControl.Children.Add(_interruptor ?? (FrameworkElement)_selector!);
+        celdaControl.Children.Add(_nativo);
         var botonDetalles = Ui.BotonInfo("Detalles-" + vista.Id, tx.T("fila.detalles", "Ver detalles y fuente"), AlternarDetalle);
-        var derecha = Ui.Hilera(8, botonDetalles, control2);
+        var derecha = Ui.Hilera(8, botonDetalles, celdaControl);
         derecha.VerticalAlignment = VerticalAlignment.Top;
         Grid.SetColumn(derecha, 1);
         grid.Children.Add(derecha);

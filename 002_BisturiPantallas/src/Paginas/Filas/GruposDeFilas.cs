@@ -337,7 +337,7 @@ namespace Bisturi.Pantallas.Paginas.Filas
                 if (hijo.Visibility == Visibility.Collapsed) continue;
                 // Each child is measured against the full available size, so one child wider than
                 // the panel still gets its own line instead of being squeezed.
-                hijo.Measure(new Size(disponible.Width, disponible.Height));
+                hijo.Measure(disponible);
                 var d = hijo.DesiredSize;
                 // A line breaks only when it already holds something (ancho > 0). A first child
                 // wider than the panel stays on its line rather than leaving an empty line above

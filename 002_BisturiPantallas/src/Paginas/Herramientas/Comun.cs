@@ -81,7 +81,7 @@ internal static partial class Comun
     }
 
     /// <summary>Título en negrita y explicación debajo, los dos del tamaño normal.</summary>
-    public static StackPanel Textos2(string titulo, string? explicacion = null)
+    public static StackPanel TituloYExplicacion(string titulo, string? explicacion = null)
     {
         var p = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         p.Children.Add(Ui.Fuerte(titulo));

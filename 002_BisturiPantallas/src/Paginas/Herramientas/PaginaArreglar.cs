@@ -7,8 +7,6 @@ using Bisturi.Pantallas.Base;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
-using Ui = Bisturi.Pantallas.Base.Ui;
-using Comun = Bisturi.Pantallas.Paginas.Herramientas.Comun;
 
 namespace Bisturi.Pantallas.Paginas.Herramientas;
 
@@ -48,7 +46,7 @@ public sealed class PaginaArreglar : PaginaBase
         {
             var etiqueta = (_tabs.SelectedItem as FrameworkElement)?.Tag as string;
             // Any tag other than "pan", including no selection at all, shows the solutions panel.
-            _contenido.Content = etiqueta == "pan" ? _panelClasicos : (UIElement)_panelSoluciones;
+            _contenido.Content = etiqueta == "pan" ? _panelClasicos : _panelSoluciones;
         };
         ArmarSoluciones();
         ArmarPanelesClasicos();
@@ -174,7 +172,7 @@ public sealed class PaginaArreglar : PaginaBase
         // one, so the last fix with that Id wins.
         if (f.Confirmar is not null)
             _confirmaciones[f.Id] = Tx.DeIdioma(f.Confirmar);
-        var textos = Comun.Textos2(titulo, Tx.T("arreglar.cuando", "Cuándo: {0}", Tx.DeIdioma(f.Problema)));
+        var textos = Comun.TituloYExplicacion(titulo, Tx.T("arreglar.cuando", "Cuándo: {0}", Tx.DeIdioma(f.Problema)));
         textos.Children.Add(Ui.Secundario(Tx.DeIdioma(f.Hace)));
         if (f.Reinicio)
             textos.Children.Add(Comun.Estado(

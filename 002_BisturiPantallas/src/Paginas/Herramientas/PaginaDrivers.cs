@@ -167,8 +167,8 @@ public sealed class PaginaDrivers : PaginaBase
         check.Checked += (_, _) => { _marcados.Add(d.OemInf); ActualizarBotonEliminar(); };
         check.Unchecked += (_, _) => { _marcados.Remove(d.OemInf); ActualizarBotonEliminar(); };
 
-        Border chip = d.EnUso ? Etiquetas.Chip(Tx.T("drivers.enuso", "En uso"), "Ok", 0xE73E)
-            : d.EsObsoleto ? Etiquetas.Chip(Tx.T("drivers.obsoleto", "Obsoleto"), "Aviso", 0xE7BA)
+        Border chip = d.EnUso ? Etiquetas.Chip(Tx.T("drivers.enuso", "En uso"), "Ok", GlifosEstado.Ok)
+            : d.EsObsoleto ? Etiquetas.Chip(Tx.T("drivers.obsoleto", "Obsoleto"), "Aviso", GlifosEstado.Aviso)
             : Etiquetas.Chip(Tx.T("drivers.sinuso", "Sin dispositivo"), "Suave", null);
 
         // When the provider is empty, the original .inf name is used as the title.

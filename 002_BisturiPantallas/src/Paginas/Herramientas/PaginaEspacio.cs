@@ -722,19 +722,19 @@ public sealed partial class PaginaEspacio : PaginaBase
         // Read again after the await, since the current result may have changed while the send
         // ran.
         var act = Actual;
-        var me = res.Where(x => x.Ok).ToList();
-        long hacia = 0;
-        foreach (var x in me)
+        var enviados = res.Where(x => x.Ok).ToList();
+        long bytesEnviados = 0;
+        foreach (var x in enviados)
         {
-            hacia += x.Bytes;
+            bytesEnviados += x.Bytes;
             if (act is not null)
             {
                 // Paths are compared with ==, which is case-sensitive, unlike _sel.
-                var en = act.Res.Grandes.FirstOrDefault(y => y.Ruta == x.Ruta);
+                var grande = act.Res.Grandes.FirstOrDefault(y => y.Ruta == x.Ruta);
                 // Descuenta el archivo de los niveles del escaneo, para que el
                 // mapa siga contando lo que queda en cada carpeta. Si no
                 // estuviera entre los grandes, se usa el tamaño del envío.
-                ServicioEspacio.QuitarArchivo(act.Res, x.Ruta, en?.Bytes ?? x.Bytes);
+                ServicioEspacio.QuitarArchivo(act.Res, x.Ruta, grande?.Bytes ?? x.Bytes);
             }
         }
         // Every attempted path is unmarked, sent or not, so a failed file has to be marked again.
@@ -746,17 +746,17 @@ public sealed partial class PaginaEspacio : PaginaBase
         var lineasResultado = res.Select(x => x.Ok
             ? new LineaResultado(System.IO.Path.GetFileName(x.Ruta), Tx.T("esp.ok", "En la Papelera ({0})", Tamanos.Formato(x.Bytes)), InfoBarSeverity.Success)
             : new LineaResultado(System.IO.Path.GetFileName(x.Ruta), Motivo(x.Motivo), InfoBarSeverity.Warning)).ToList();
-        var titulo = me.Count > 0
-            ? Tx.T("esp.listo", "Listo: {0} en la Papelera", Tamanos.Formato(hacia))
+        var titulo = enviados.Count > 0
+            ? Tx.T("esp.listo", "Listo: {0} en la Papelera", Tamanos.Formato(bytesEnviados))
             : Tx.T("esp.nada", "No se mandó nada a la Papelera");
-        var mensaje = me.Count > 0 ? Tx.T("esp.listomsj", "El lugar se libera cuando vacíes la Papelera. Hasta entonces los podés recuperar.") : "";
+        var mensaje = enviados.Count > 0 ? Tx.T("esp.listomsj", "El lugar se libera cuando vacíes la Papelera. Hasta entonces los podés recuperar.") : "";
 
         // Redrawn before the result dialog so the sizes already exclude what was sent while it is
         // open.
         Redibujar();
         var resultado = await Comun.Resultados(this, titulo, mensaje, lineasResultado,
             Tx.T("boton.aceptar", "Aceptar"),
-            me.Count > 0 ? Tx.T("esp.vaciar", "Vaciar la Papelera en Limpieza") : null);
+            enviados.Count > 0 ? Tx.T("esp.vaciar", "Vaciar la Papelera en Limpieza") : null);
         // Primary is treated as the choice to go to Limpieza, which is offered only when something
         // was sent.
         if (resultado == ContentDialogResult.Primary)

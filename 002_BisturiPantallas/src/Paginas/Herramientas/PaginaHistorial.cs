@@ -62,8 +62,8 @@ public sealed partial class PaginaHistorial : Bisturi.Pantallas.Base.PaginaBase
                 // The id is split off at the last '-', so an id that itself contains '-' keeps
                 // everything before the final dash. A folder name with no dash, or one starting
                 // with a dash, is skipped.
-                var gu = nombre.LastIndexOf('-');
-                if (gu > 0) hechos.TryAdd(nombre[..gu], reporte); // TryAdd conserva la primera: la más nueva
+                var guion = nombre.LastIndexOf('-');
+                if (guion > 0) hechos.TryAdd(nombre[..guion], reporte); // TryAdd conserva la primera: la más nueva
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { ErroresApp.Registrar(Sv.Sesion.Rutas, "Historial.Reportes", ex); }
@@ -93,10 +93,10 @@ public sealed partial class PaginaHistorial : Bisturi.Pantallas.Base.PaginaBase
         {
             // Applied settings are grouped by the run that applied them. Each entry belongs to
             // exactly one run, so the per-run counts add up to totalAjustes.
-            foreach (var (bId, reg) in Sv.Comandos.Motor.Almacen.LeerAplicados().Items)
+            foreach (var (idAjuste, reg) in Sv.Comandos.Motor.Almacen.LeerAplicados().Items)
             {
                 if (!aplicados.TryGetValue(reg.Corrida, out var l)) aplicados[reg.Corrida] = l = new List<string>();
-                l.Add(bId);
+                l.Add(idAjuste);
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException)
@@ -173,7 +173,7 @@ public sealed partial class PaginaHistorial : Bisturi.Pantallas.Base.PaginaBase
 
     private Border FilaCorrida(string corrida, string titulo, string detalle, Dictionary<string, string> reportes, bool admin)
     {
-        var textos = Comun.Textos2(titulo, detalle);
+        var textos = Comun.TituloYExplicacion(titulo, detalle);
         // The undo button's key includes the run id, so each row's key is unique across the list.
         var deshacer = Bisturi.Pantallas.Base.Ui.Boton("hist_" + corrida, Tx.T("hist.deshacer", "Deshacer"), () => Lanzar(() => Deshacer(corrida), "Historial.Deshacer"));
         deshacer.IsEnabled = !_trabajando;
@@ -237,15 +237,15 @@ public sealed partial class PaginaHistorial : Bisturi.Pantallas.Base.PaginaBase
         // The checks go in order, so cancelled or failed results never reach the success dialog.
         if (r.Cancelado) { Host.AvisoBreve(Tx.T("punto.cancelado", "No se tocó nada.")); return; }
         if (r.Error is not null) { await Dialogos.Avisar(this, Tx.T("error.titulo", "Algo salió mal"), r.Error); return; }
-        var sin = r.Desactivados.Count;
+        var desactivados = r.Desactivados.Count;
         if (r.Errores.Count == 0)
         {
             await Dialogos.Avisar(this, Tx.T("fab.listo", "Windows quedó como de fábrica"),
-                Tx.TN("fab.listomsj", sin, "{0} ajuste volvió a como viene Windows. Ahora podés aplicar Bisturí sobre algo limpio (el asistente arma la mejor configuración).", "{0} ajustes volvieron a como vienen en Windows. Ahora podés aplicar Bisturí sobre algo limpio (el asistente arma la mejor configuración)."));
+                Tx.TN("fab.listomsj", desactivados, "{0} ajuste volvió a como viene Windows. Ahora podés aplicar Bisturí sobre algo limpio (el asistente arma la mejor configuración).", "{0} ajustes volvieron a como vienen en Windows. Ahora podés aplicar Bisturí sobre algo limpio (el asistente arma la mejor configuración)."));
             return;
         }
         var lineas = new List<LineaResultado>();
-        if (sin > 0) lineas.Add(new LineaResultado(Tx.TN("res.desactivados", sin, "{0} desactivado (volvió a su valor anterior)", "{0} desactivados (volvieron a su valor anterior)"), "", InfoBarSeverity.Success));
+        if (desactivados > 0) lineas.Add(new LineaResultado(Tx.TN("res.desactivados", desactivados, "{0} desactivado (volvió a su valor anterior)", "{0} desactivados (volvieron a su valor anterior)"), "", InfoBarSeverity.Success));
         foreach (var e in r.Errores)
         {
             // Error entries are expected as "id: message". Without a separator, or with one at the

@@ -102,9 +102,9 @@ public sealed class PaginaJuegos : PaginaBase
         // still gets an icon and a chip.
         var (icono, sev) = p.Estado switch
         {
-            "ok" => (59198, "ok"),
+            "ok" => (GlifosEstado.Ok, "ok"),
             "falla" => (59961, "error"),
-            _ => (59322, "aviso"),
+            _ => (GlifosEstado.Aviso, "aviso"),
         };
         var fila = new Grid { ColumnSpacing = 12 };
         fila.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -171,10 +171,9 @@ public sealed class PaginaJuegos : PaginaBase
             // one error message is shown.
             if (!string.IsNullOrEmpty(resultado.Error)) { Host.AvisoError(resultado.Error!); return; }
             if (resultado.Errores.Count > 0) { Host.AvisoError(string.Join(" · ", resultado.Errores)); return; }
-            var aviso = resultado.Reiniciar
+            Host.AvisoBreve(resultado.Reiniciar
                 ? Tx.T("juegos.aplicadoreinicio", "Listo: {0} aplicado y sincronizado. Reiniciá la PC para que tome efecto.", titulo)
-                : Tx.T("juegos.aplicadook", "Listo: {0} aplicado y sincronizado.", titulo);
-            Host.AvisoBreve(aviso);
+                : Tx.T("juegos.aplicadook", "Listo: {0} aplicado y sincronizado.", titulo));
         }
         // The page is reloaded after an error too, so the diagnosis shows the state the system is
         // actually in.

@@ -86,7 +86,7 @@ public sealed class PaginaLimpieza : PaginaBase
         casilla.Checked += (_, _) => AlMarcar(c, casilla, true);
         casilla.Unchecked += (_, _) => AlMarcar(c, casilla, false);
 
-        var textos = Comun.Textos2(Nombre(c), Descripcion(c));
+        var textos = Comun.TituloYExplicacion(Nombre(c), Descripcion(c));
         var notas = new StackPanel();
         textos.Children.Add(notas);
 
@@ -309,9 +309,9 @@ public sealed class PaginaLimpieza : PaginaBase
                 var e = De(id);
                 // Zero is shown as a size here, and only negative values get the "when cleaning"
                 // text, which matches the three-way meaning of Bytes.
-                var n = e is { Bytes: >= 0 } ? Tamanos(e.Bytes) : Tx.T("limp.alimpiar", "Al limpiar");
-                var a = Aviso(f.Cat);
-                return Nombre(f.Cat) + "  —  " + (a.Length > 0 ? n + " · " + a : n);
+                var tamano = e is { Bytes: >= 0 } ? Tamanos(e.Bytes) : Tx.T("limp.alimpiar", "Al limpiar");
+                var aviso = Aviso(f.Cat);
+                return Nombre(f.Cat) + "  —  " + (aviso.Length > 0 ? tamano + " · " + aviso : tamano);
             }).ToList();
             if (!await Comun.ConfirmarLista(this, Tx.T("limp.confirmar", "¿Limpiar ahora?"),
                     Tx.T("limp.confirmarmsj", "Se borra esto y no se puede deshacer. Lo que se está usando queda."), detalle,
@@ -347,10 +347,9 @@ public sealed class PaginaLimpieza : PaginaBase
         }
         // Reaching this point needs a completed clean, because every early exit above returns, so
         // informe is always set here.
-        var resultados = informe.Resultados;
         var fallos = 0;
         var lineas = new List<LineaResultado>();
-        foreach (var r in resultados)
+        foreach (var r in informe.Resultados)
         {
             // Result ids are matched to categories without the "limp:" prefix that progress events
             // use; a result with no matching category is listed under its raw id.

@@ -169,7 +169,7 @@ public sealed class PaginaProgramas : PaginaBase
             // Empty description or notice parts are dropped so the row never shows a dangling " ·
             // ".
             var desc = string.Join(" · ", new[] { Desc(p), Aviso(p) }.Where(x => x.Length > 0));
-            var texto = Comun.Textos2(p.Nombre, desc);
+            var texto = Comun.TituloYExplicacion(p.Nombre, desc);
             var estado = Secundario(Tx.T("estado.cargando", "Leyendo…"));
             estado.TextAlignment = TextAlignment.Right;
             var derecha = new StackPanel { VerticalAlignment = VerticalAlignment.Center, MinWidth = 110 };
@@ -244,7 +244,7 @@ public sealed class PaginaProgramas : PaginaBase
             // With search text every category is built, so a match inside a closed category can be
             // found and shown.
             ArmarFilas(c);
-            int con = 0;
+            int coincidencias = 0;
             foreach (var p in c.Programas)
             {
                 // This lookup cannot miss: ArmarFilas has just ran for this category and
@@ -252,12 +252,12 @@ public sealed class PaginaProgramas : PaginaBase
                 var f = _filas[p.Id];
                 bool cumple = f.Texto.Contains(_texto);
                 f.Fila.Visibility = cumple ? Visibility.Visible : Visibility.Collapsed;
-                if (cumple) con++;
+                if (cumple) coincidencias++;
             }
-            c.Expander.Visibility = con > 0 ? Visibility.Visible : Visibility.Collapsed;
+            c.Expander.Visibility = coincidencias > 0 ? Visibility.Visible : Visibility.Collapsed;
             // Matching categories are opened and the rest collapsed. Clearing the text shows every
             // expander again but does not close the ones opened by the search.
-            c.Expander.IsExpanded = con > 0;
+            c.Expander.IsExpanded = coincidencias > 0;
         }
     }
 
@@ -507,20 +507,20 @@ public sealed class PaginaProgramas : PaginaBase
                 check.Checked += (_, _) => { _actSel.Add(x.Id); ConteoSel(); };
                 check.Unchecked += (_, _) => { _actSel.Remove(x.Id); ConteoSel(); };
             }
-            var texto = Comun.Textos2(x.Nombre, x.Truncado
+            var texto = Comun.TituloYExplicacion(x.Nombre, x.Truncado
                 ? Tx.T("actprog.cortado", "No se puede actualizar desde acá: winget cortó el nombre del paquete.")
                 : x.Id);
             // Shows the installed version and the available one, e.g. "1.2 → 1.3".
             var versiones = Secundario(Tx.T("actprog.versiones", "{0} → {1}", x.Version, x.Disponible));
             versiones.VerticalAlignment = VerticalAlignment.Center;
-            var fila2 = new Grid { ColumnSpacing = 12, Padding = new Thickness(0, 4, 0, 4) };
-            fila2.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            fila2.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            fila2.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            fila2.Children.Add(check);
-            Grid.SetColumn(texto, 1); fila2.Children.Add(texto);
-            Grid.SetColumn(versiones, 2); fila2.Children.Add(versiones);
-            _actPanel.Children.Add(fila2);
+            var filaPrograma = new Grid { ColumnSpacing = 12, Padding = new Thickness(0, 4, 0, 4) };
+            filaPrograma.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            filaPrograma.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            filaPrograma.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            filaPrograma.Children.Add(check);
+            Grid.SetColumn(texto, 1); filaPrograma.Children.Add(texto);
+            Grid.SetColumn(versiones, 2); filaPrograma.Children.Add(versiones);
+            _actPanel.Children.Add(filaPrograma);
         }
         ConteoSel();
 

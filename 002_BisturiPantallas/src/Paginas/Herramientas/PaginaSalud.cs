@@ -169,13 +169,13 @@ public sealed class PaginaSalud : PaginaBase, IPaginaConSecciones
         }
 
         // La versión completa de lo que el Inicio resume en un número.
-        var inicio = ResumenInicio.Salud(checks);
+        var resumen = ResumenInicio.Salud(checks);
 
         // Arriba, el veredicto de un solo vistazo: el anillo y con qué se lo ganó. Abajo, cada cosa con su estado al costado.
-        var ok = inicio.Ok;
-        var avisos = inicio.Avisos.Count;
-        var problemas = inicio.Fallas.Count;
-        var porciento = inicio.Porcentaje;
+        var ok = resumen.Ok;
+        var avisos = resumen.Avisos.Count;
+        var problemas = resumen.Fallas.Count;
+        var porciento = resumen.Porcentaje;
 
         var anillo = new ProgressRing { IsIndeterminate = false, Minimum = 0, Maximum = 100, Value = porciento, Width = 88, Height = 88 };
         var aro = new Grid { Width = 88, Height = 88 };
@@ -187,7 +187,7 @@ public sealed class PaginaSalud : PaginaBase, IPaginaConSecciones
         if (problemas > 0) cuenta.Children.Add(Comun.Estado(Tx.T("salud.nfalla", "{0} en rojo", problemas), "error"));
 
         var texto = Ui.Pila(6,
-            new TextBlock { Text = inicio.Titulo(Tx), Style = Ui.Estilo("SubtitleTextBlockStyle"), TextWrapping = TextWrapping.Wrap },
+            new TextBlock { Text = resumen.Titulo(Tx), Style = Ui.Estilo("SubtitleTextBlockStyle"), TextWrapping = TextWrapping.Wrap },
             cuenta);
         texto.VerticalAlignment = VerticalAlignment.Center;
 
@@ -224,7 +224,7 @@ public sealed class PaginaSalud : PaginaBase, IPaginaConSecciones
         var estado = c.Cad("estado");
         // "falla" and "error" are painted the same way. Any other state that is not ok or aviso
         // gets the neutral info icon.
-        var (glifo, tono) = estado switch { "ok" => (GlifosChequeo.Ok, "ok"), "falla" or "error" => (GlifosChequeo.Error, "error"), "aviso" => (GlifosChequeo.Aviso, "aviso"), _ => (GlifosChequeo.Info, "otro") };
+        var (glifo, tono) = estado switch { "ok" => (GlifosEstado.Ok, "ok"), "falla" or "error" => (GlifosEstado.Error, "error"), "aviso" => (GlifosEstado.Aviso, "aviso"), _ => (GlifosEstado.Info, "otro") };
         var valor = Motor(c.Cad("valor"));
         var esperado = Motor(c.Cad("esperado"));
         // The expected value is shown only next to a state that is not ok. With valor "Off" and
@@ -236,8 +236,8 @@ public sealed class PaginaSalud : PaginaBase, IPaginaConSecciones
         var marca = Comun.Glifo(glifo, tono, 16);
         marca.Margin = new Thickness(0, 2, 0, 0);
         // Si está bien, el valor no se muestra abajo: va en la ayuda del título.
-        var textos = Comun.Textos2(Motor(c.Cad("titulo")), estado == "ok" ? null : valor);
-        // Children[0] is taken to be the title block that Textos2 builds. If it is not a
+        var textos = Comun.TituloYExplicacion(Motor(c.Cad("titulo")), estado == "ok" ? null : valor);
+        // Children[0] is taken to be the title block that TituloYExplicacion builds. If it is not a
         // FrameworkElement, the value of an ok row is simply not shown anywhere.
         if (estado == "ok" && valor.Length > 0 && textos.Children[0] is FrameworkElement tituloFila)
             ToolTipService.SetToolTip(tituloFila, valor);
@@ -370,7 +370,7 @@ public sealed class PaginaSalud : PaginaBase, IPaginaConSecciones
         {
             var tono = ServicioDiscos.TonoDe(g.Estado);
             var marca = g.Estado == "problema" ? Tx.T("disco.est.problema", "Hay un problema") : g.Estado == "aviso" ? Tx.T("disco.est.aviso", "Para mirar") : Tx.T("disco.est.ok", "Sano");
-            var iconoSalud = g.Estado == "ok" ? 0xE73E : g.Estado == "problema" ? 0xE783 : 0xE7BA;
+            var iconoSalud = g.Estado == "ok" ? GlifosEstado.Ok : g.Estado == "problema" ? GlifosEstado.Error : GlifosEstado.Aviso;
             var encabezado = Ui.Hilera(6, Comun.Glifo(iconoSalud, tono, 14), Comun.Estado(marca, tono));
             stack.Children.Add(Ui.Hilera(12, Ui.Fuerte(disco.Nombre), Ui.Secundario(g.Tipo), encabezado));
 
@@ -531,7 +531,7 @@ public sealed class PaginaSalud : PaginaBase, IPaginaConSecciones
     private Border FilaArranque(EntradaArranque e)
     {
         var id = Comun.IdAuto(e.Id);
-        var textos = Comun.Textos2(e.Nombre);
+        var textos = Comun.TituloYExplicacion(e.Nombre);
         var origen = ServicioArranque.TextoOrigen(e.Origen, new Traductor((c, t, a) => Tx.T(c, t, a)));
         textos.Children.Add(Ui.Secundario(origen));
         if (!e.Existe)
@@ -564,7 +564,7 @@ public sealed class PaginaSalud : PaginaBase, IPaginaConSecciones
             ToolTipService.SetToolTip(detalleTexto, e.Comando);
             textos.Children.Add(detalleTexto);
         }
-        FrameworkElement? sonda = null;
+        FrameworkElement? interruptor = null;
         if (e.Cambiable)
         {
             var sw = Ui.Interruptor("arr_sw_" + id, e.Prendido);
@@ -573,9 +573,9 @@ public sealed class PaginaSalud : PaginaBase, IPaginaConSecciones
             // switched without them.
             sw.IsEnabled = (Comun.EsAdmin(Sv) || !e.Hive.Equals("HKLM", StringComparison.OrdinalIgnoreCase)) && !_arranqueOcupado;
             sw.Toggled += (_, _) => Lanzar(() => CambiarArranque(e, sw), "Salud.ArranqueCambiar");
-            sonda = sw;
+            interruptor = sw;
         }
-        var fila = Comun.FilaTextos(textos, sonda);
+        var fila = Comun.FilaTextos(textos, interruptor);
         AutomationProperties.SetAutomationId(fila, "arr_fila_" + id);
         return fila;
     }
@@ -761,7 +761,7 @@ public sealed class PaginaSalud : PaginaBase, IPaginaConSecciones
             columna.Children.Add(detalleTexto);
         }
 
-        FrameworkElement? sonda = null;
+        FrameworkElement? interruptor = null;
         if (t.Cambiable)
         {
             var sw = Ui.Interruptor("tarea_sw_" + id, t.Prendida);
@@ -769,9 +769,9 @@ public sealed class PaginaSalud : PaginaBase, IPaginaConSecciones
             // Switching a task always needs admin rights, whatever the task is.
             sw.IsEnabled = Comun.EsAdmin(Sv) && !_tareasOcupado;
             sw.Toggled += (_, _) => Lanzar(() => CambiarTarea(t, sw), "Salud.TareaCambiar");
-            sonda = sw;
+            interruptor = sw;
         }
-        return Comun.FilaTextos(columna, sonda);
+        return Comun.FilaTextos(columna, interruptor);
     }
 
     /// <summary>Activa o desactiva una tarea programada; si Windows lo rechaza, vuelve a pintar las tareas como estaban.</summary>

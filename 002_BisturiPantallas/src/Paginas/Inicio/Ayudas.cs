@@ -183,15 +183,12 @@ internal static class Ayudas
     public static Button TarjetaBoton(string id, string nombreAccesible, UIElement contenido,
         Action alClic)
     {
-        var boton = new Button { Style = Ui.Estilo("InicioBotonTarjeta"), Content = contenido };
-        // Uses the button Ui.Id returns, so the name, click handler and return value all apply to
-        // the same object.
-        Button resuelto = Ui.Id(boton, id);
-        Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(resuelto, nombreAccesible);
+        var boton = Ui.Id(new Button { Style = Ui.Estilo("InicioBotonTarjeta"), Content = contenido }, id);
+        Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(boton, nombreAccesible);
         // The action runs through Ui.Seguro with the card's id, so a failing click is handled
         // there and does not reach the XAML handler.
-        resuelto.Click += (_, _) => Ui.Seguro(id, alClic);
-        return resuelto;
+        boton.Click += (_, _) => Ui.Seguro(id, alClic);
+        return boton;
     }
 
     /// <summary>

@@ -16,7 +16,7 @@ internal static class ImagenAntesDespues
 {
     private const double Ancho = 760;
 
-    private static TextBlock T(string texto, string estilo, bool unaLinea = true) => new()
+    private static TextBlock Texto(string texto, string estilo, bool unaLinea = true) => new()
     {
         Text = texto,
         Style = Ui.Estilo(estilo),
@@ -34,8 +34,8 @@ internal static class ImagenAntesDespues
         icono.VerticalAlignment = VerticalAlignment.Center;
         encabezado.Children.Add(icono);
         StackPanel textos = new() { VerticalAlignment = VerticalAlignment.Center };
-        textos.Children.Add(T(t.Titulo, "AntesDespuesTitulo"));
-        textos.Children.Add(T(t.Subtitulo, "AntesDespuesSuave"));
+        textos.Children.Add(Texto(t.Titulo, "AntesDespuesTitulo"));
+        textos.Children.Add(Texto(t.Subtitulo, "AntesDespuesSuave"));
         encabezado.Children.Add(textos);
         raiz.Children.Add(encabezado);
 
@@ -49,11 +49,11 @@ internal static class ImagenAntesDespues
             // percentage.
             grilla.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(104) });
 
-            TextBlock etiqueta = T(fila.Etiqueta, "SubtitleTextBlockStyle", unaLinea: false);
+            TextBlock etiqueta = Texto(fila.Etiqueta, "SubtitleTextBlockStyle", unaLinea: false);
             etiqueta.FontWeight = Microsoft.UI.Text.FontWeights.Normal;
             grilla.Children.Add(etiqueta);
 
-            TextBlock valores = T(fila.TxtAntes + "  →  " + fila.TxtDespues, "TitleTextBlockStyle");
+            TextBlock valores = Texto(fila.TxtAntes + "  →  " + fila.TxtDespues, "TitleTextBlockStyle");
             Grid.SetColumn(valores, 1);
             grilla.Children.Add(valores);
 
@@ -80,8 +80,8 @@ internal static class ImagenAntesDespues
         Grid pie = new() { Margin = new Thickness(0, 22, 0, 0) };
         pie.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         pie.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        pie.Children.Add(T(t.Pie, "AntesDespuesSuave"));
-        TextBlock web = T(t.Web, "AntesDespuesTitulo");
+        pie.Children.Add(Texto(t.Pie, "AntesDespuesSuave"));
+        TextBlock web = Texto(t.Web, "AntesDespuesTitulo");
         Grid.SetColumn(web, 1);
         pie.Children.Add(web);
         raiz.Children.Add(pie);
@@ -181,10 +181,10 @@ internal static class ImagenAntesDespues
 
             // A second stream for the "PNG" format, separate from the bitmap stream, so the two
             // consumers don't share a read position.
-            InMemoryRandomAccessStream png2 = new();
-            await png2.WriteAsync(png.AsBuffer());
-            png2.Seek(0);
-            paquete.SetData("PNG", Windows.Storage.Streams.RandomAccessStreamReference.CreateFromStream(png2));
+            InMemoryRandomAccessStream flujoPng = new();
+            await flujoPng.WriteAsync(png.AsBuffer());
+            flujoPng.Seek(0);
+            paquete.SetData("PNG", Windows.Storage.Streams.RandomAccessStreamReference.CreateFromStream(flujoPng));
 
             Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(paquete);
             // Flush keeps the content on the clipboard after the app closes.

@@ -166,9 +166,9 @@ public sealed class PaginaRed : PaginaBase, IPaginaConFilas
         // ¿Cuál se está usando hoy?
         if (_actual is { Count: > 0 })
         {
-            var en = string.Join(" · ", _actual.Select(a =>
+            var enUso = string.Join(" · ", _actual.Select(a =>
                 a.Alias + ": " + Ips(a.Ipv4, a.Ipv6) + (a.Dhcp ? " " + Tx.T("dns.auto", "(automático, del router)") : "")));
-            _dnsActual.Text = Tx.T("dns.hoy", "Hoy usás: {0}", en);
+            _dnsActual.Text = Tx.T("dns.hoy", "Hoy usás: {0}", enUso);
         }
         else
         {
