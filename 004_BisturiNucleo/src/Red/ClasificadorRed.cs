@@ -111,8 +111,8 @@ public sealed class ClasificadorRed
         // necessary. Within a category, the most queried come first.
         var dominios = filas.OrderBy(f => OrdenCategoria(f.Cat)).ThenByDescending(f => f.N).Select(f => (JsonNode?)f.Nodo).ToArray();
 
-        var by = new JsonObject();
-        foreach (var (cat, n) in cuentas) by[cat] = n;
+        var porCategoria = new JsonObject();
+        foreach (var (cat, n) in cuentas) porCategoria[cat] = n;
         return new JsonObject
         {
             ["captura"] = new JsonObject
@@ -124,7 +124,7 @@ public sealed class ClasificadorRed
                 ["duracionSeg"] = (int)(fin - inicio).TotalSeconds,
                 ["consultas"] = consultas.Count,
             },
-            ["cuentas"] = by,
+            ["cuentas"] = porCategoria,
             ["dominios"] = new JsonArray(dominios),
         };
     }

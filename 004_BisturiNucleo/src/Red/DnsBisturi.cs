@@ -182,13 +182,13 @@ public sealed partial class DnsBisturi(Sesion sesion)
     {
         var reg = new MotorBisturi(sesion).Almacen.LeerAplicados().Items.GetValueOrDefault(IdItemDns);
         if (reg == null) return null;
-        var ips = Actual();
+        var adaptadores = Actual();
         foreach (var p in Proveedores())
         {
             // A provider counts as chosen only when every physical adapter has its primary IPv4 as
             // first server; with no adapters none matches.
-            int n = ips.Count(a => a.Ipv4.Count >= 1 && a.Ipv4[0] == p.Ipv4[0]);
-            if (ips.Count > 0 && n == ips.Count) return new DnsElegidoInfo(p.Id, p, reg.Aplicado);
+            int n = adaptadores.Count(a => a.Ipv4.Count >= 1 && a.Ipv4[0] == p.Ipv4[0]);
+            if (adaptadores.Count > 0 && n == adaptadores.Count) return new DnsElegidoInfo(p.Id, p, reg.Aplicado);
         }
         // Chosen through this tool but the adapters no longer all match a known provider.
         return new DnsElegidoInfo(null, null, reg.Aplicado);

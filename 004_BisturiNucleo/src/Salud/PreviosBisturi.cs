@@ -35,12 +35,12 @@ public sealed partial class PreviosBisturi : IPrevios
     /// <summary>Firmas de <c>data/firmas.json</c>; vacío si el archivo no existe.</summary>
     public static IReadOnlyList<JsonNode?> Importar(string raiz)
     {
-        string cs = Path.Combine(raiz, "data", "firmas.json");
-        if (!File.Exists(cs))
+        string ruta = Path.Combine(raiz, "data", "firmas.json");
+        if (!File.Exists(ruta))
         {
             return Array.Empty<JsonNode?>();
         }
-        return Json.LeerArchivo(cs).Lista("firmas").OfType<JsonNode?>().ToList();
+        return Json.LeerArchivo(ruta).Lista("firmas").OfType<JsonNode?>().ToList();
     }
 
     public IReadOnlyList<JsonObject> Buscar(Contexto contexto)

@@ -11,12 +11,12 @@ public sealed partial class SaludBisturi : ISaludMotor
     private readonly ISaludSistema Sis;
 
     /// <summary>
-    /// Both dependencies are stored as given; checks read the system only through "h" and the
+    /// Both dependencies are stored as given; checks read the system only through "salud" and the
     /// session.
     /// </summary>
-    public SaludBisturi(Sesion sesion, ISaludSistema h)
+    public SaludBisturi(Sesion sesion, ISaludSistema salud)
     {
         Ses = sesion;
-        Sis = h;
+        Sis = salud;
     }
 }

@@ -106,7 +106,7 @@ public sealed partial class SaludBisturi : ISaludMotor
     /// A null tri-state prints as empty text, so an unknown reading and a false reading stay
     /// distinguishable in "valor".
     /// </summary>
-    static string T(bool? b) => b is null ? "" : (b.Value ? "True" : "False");
+    static string TextoTri(bool? b) => b is null ? "" : (b.Value ? "True" : "False");
 
     /// <summary>
     /// Registry numbers that are missing, null or not convertible all become null, so callers
@@ -137,7 +137,7 @@ public sealed partial class SaludBisturi : ISaludMotor
     {
         var r = Sis.Tpm();
         if (!r.Ok) return Chk("arranque.tpm", "TPM 2.0 listo", "arranque", "error", "no se pudo leer", "listo", r.Error, critico: true, requiereAdmin: true);
-        string valor = "presente=" + T(r.Presente) + " listo=" + T(r.Listo);
+        string valor = "presente=" + TextoTri(r.Presente) + " listo=" + TextoTri(r.Listo);
         return r.Presente == true && r.Listo == true
             ? Chk("arranque.tpm", "TPM 2.0 listo", "arranque", "ok", valor, "presente y listo", "BitLocker, FACEIT y Vanguard lo usan", critico: true)
             : Chk("arranque.tpm", "TPM 2.0 listo", "arranque", "falla", valor, "presente y listo",
@@ -198,7 +198,7 @@ public sealed partial class SaludBisturi : ISaludMotor
     {
         var d = Sis.Defender();
         if (!d.Ok) return Chk("seguridad.defender", "Defender: antivirus y tiempo real", "seguridad", "error", "no se pudo leer", "activo", d.Error, critico: true);
-        string valor = $"AV={T(d.Antivirus)} tiempo real={T(d.TiempoReal)} tamper={T(d.Tamper)} modo={d.Modo}";
+        string valor = $"AV={TextoTri(d.Antivirus)} tiempo real={TextoTri(d.TiempoReal)} tamper={TextoTri(d.Tamper)} modo={d.Modo}";
         // Tamper Protection only lowers the state to "aviso" when it is explicitly false; an
         // unknown (null) value still passes as "ok".
         if (d.Antivirus == true && d.TiempoReal == true && d.Servicio == true)
@@ -349,7 +349,7 @@ public sealed partial class SaludBisturi : ISaludMotor
     private JsonObject Red()
     {
         var r = Sis.Conectividad();
-        string valor = "DNS=" + T(r.Dns) + " · internet=" + T(r.Internet);
+        string valor = "DNS=" + TextoTri(r.Dns) + " · internet=" + TextoTri(r.Internet);
         // Internet status that is unknown (null) still passes; only an explicit false fails, while
         // DNS must be true.
         return (r.Dns && r.Internet != false) ? Chk("red.conectividad", "DNS e internet", "red", "ok", valor, "ok", "", critico: true, comparaValor: false, requiereAdmin: false)
@@ -412,7 +412,7 @@ public sealed partial class SaludBisturi : ISaludMotor
         if (testSign) problemas.Add("test signing ACTIVO (FACEIT/Vanguard/BattlEye no arrancan)");
         if (crashDebug) problemas.Add("modo debug de integridad de código");
         if (ci.KernelDebugger == true) problemas.Add("depurador de kernel habilitado (BattlEye/Vanguard lo rechazan)");
-        string valor = $"CI=0x{ci.Opciones:X} testsign={T(testSign)} debug={T(crashDebug)} kd={T(ci.KernelDebugger)} hvci-kmci={T(kmci)}";
+        string valor = $"CI=0x{ci.Opciones:X} testsign={TextoTri(testSign)} debug={TextoTri(crashDebug)} kd={TextoTri(ci.KernelDebugger)} hvci-kmci={TextoTri(kmci)}";
         return problemas.Count > 0
             ? Chk("seguridad.integridad-codigo", "Integridad de código: sin test signing ni depurador", "seguridad", "falla", valor,
                   "sin test signing / sin depurador", string.Join("; ", problemas), critico: true, comparaValor: true, requiereAdmin: false)
@@ -434,7 +434,7 @@ public sealed partial class SaludBisturi : ISaludMotor
         var d = Sis.Dep();
         if (!d.Ok) return Chk("seguridad.dep", "DEP / NX activo", "seguridad", "error", "no se pudo leer", "OptIn", d.Error, critico: true, requiereAdmin: false);
         string politica = d.Politica switch { 0 => "AlwaysOff", 1 => "AlwaysOn", 2 => "OptIn", 3 => "OptOut", _ => "" };
-        string valor = "disponible=" + T(d.Disponible) + " política=" + politica;
+        string valor = "disponible=" + TextoTri(d.Disponible) + " política=" + politica;
         // Only an available NX with policy 0 (AlwaysOff) fails; OptOut, AlwaysOn and unknown
         // policies pass.
         return (d.Disponible == true && d.Politica == 0)

@@ -82,22 +82,22 @@ public sealed class ServicioTareasUsuario
         // Switched-on tasks come first, then by name ignoring case in the current culture. The
         // count only includes entries Bisturi recorded as off that are still off, so a task the
         // user re-enabled by hand is not counted.
-        ordenada = Enumerable.ToList(Enumerable.ThenBy(Enumerable.OrderByDescending((System.Collections.Generic.IEnumerable<EntradaTareaTercero>)lista, (EntradaTareaTercero x) => x.Prendida), (EntradaTareaTercero x) => x.Nombre, (System.Collections.Generic.IComparer<string>)StringComparer.CurrentCultureIgnoreCase));
+        ordenada = Enumerable.ToList(Enumerable.ThenBy(Enumerable.OrderByDescending(lista, (EntradaTareaTercero x) => x.Prendida), (EntradaTareaTercero x) => x.Nombre, StringComparer.CurrentCultureIgnoreCase));
         return new InformeTareasTerceros(ordenada, Enumerable.Count(ordenada, (EntradaTareaTercero x) => x.ApagadaPorBisturi && !x.Prendida));
     }
 
     public CambioArranque Cambiar(string ruta, string nombre, bool prender)
     {
-        string text;
+        string id;
         Bisturi.Nucleo.Sistema.EstadoTareaRaw estadoTareaRaw;
-        System.Collections.Generic.HashSet<string> hashSet;
-        text = ruta + nombre;
+        System.Collections.Generic.HashSet<string> propias;
+        id = ruta + nombre;
         estadoTareaRaw = _sistema.Tareas.Leer(ruta, nombre);
         // A task that has disappeared gets the "no-existe" code without going near the state file,
         // so a stale id is neither added nor removed here.
         if (estadoTareaRaw == null)
         {
-            return new CambioArranque(false, text, prender, "no-existe", "La tarea ya no existe.");
+            return new CambioArranque(false, id, prender, "no-existe", "La tarea ya no existe.");
         }
 
         try
@@ -115,30 +115,30 @@ public sealed class ServicioTareasUsuario
 
             // The state file is read again after the change succeeds. If either enable call
             // throws, the record stays as it was.
-            hashSet = LeerPropios();
+            propias = LeerPropios();
             // Turning a task off records it and turning it on forgets it. Adding a duplicate or
             // removing an absent id has no effect on the case-insensitive set.
             if (!prender)
             {
-                hashSet.Add(text);
+                propias.Add(id);
             }
             else
             {
-                hashSet.Remove(text);
+                propias.Remove(id);
             }
 
-            GuardarPropios(hashSet);
-            return new CambioArranque(true, text, prender, "", "");
+            GuardarPropios(propias);
+            return new CambioArranque(true, id, prender, "", "");
         }
-        catch (System.UnauthorizedAccessException ex2)
+        catch (System.UnauthorizedAccessException ex)
         {
-            _log.Aviso("Sin permiso para cambiar tarea " + text + ": " + ex2.Message);
-            return new CambioArranque(false, text, prender, "permiso", "Hace falta ejecutar Bisturí como administrador.");
+            _log.Aviso("Sin permiso para cambiar tarea " + id + ": " + ex.Message);
+            return new CambioArranque(false, id, prender, "permiso", "Hace falta ejecutar Bisturí como administrador.");
         }
-        catch (Exception ex3) when (ex3 is System.InvalidOperationException || ex3 is System.IO.IOException || ex3 is System.Runtime.InteropServices.COMException)
+        catch (Exception ex) when (ex is System.InvalidOperationException || ex is System.IO.IOException || ex is System.Runtime.InteropServices.COMException)
         {
-            _log.Aviso("No se pudo cambiar tarea " + text + ": " + ex3.Message);
-            return new CambioArranque(false, text, prender, "fallo", ex3.Message);
+            _log.Aviso("No se pudo cambiar tarea " + id + ": " + ex.Message);
+            return new CambioArranque(false, id, prender, "fallo", ex.Message);
         }
     }
 
@@ -198,18 +198,18 @@ public sealed class ServicioTareasUsuario
     {
         // The comparer ignores case, so ids differing only in letter case count as one. A missing,
         // empty or unreadable file yields an empty set rather than an error.
-        var valor = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var propias = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
         try
         {
             if (!System.IO.File.Exists(RutaEstado))
             {
-                return valor;
+                return propias;
             }
 
             System.Text.Json.Nodes.JsonArray jsonArray = Json.LeerArchivo(RutaEstado)?.AsArray();
             if (jsonArray == null)
             {
-                return valor;
+                return propias;
             }
 
             foreach (System.Text.Json.Nodes.JsonNode jsonNode in jsonArray)
@@ -218,7 +218,7 @@ public sealed class ServicioTareasUsuario
                 // Entries that read back as empty text are dropped.
                 if (text.Length > 0)
                 {
-                    valor.Add(text);
+                    propias.Add(text);
                 }
             }
         }
@@ -227,7 +227,7 @@ public sealed class ServicioTareasUsuario
             _log.Detalle("tareas-arranque.json ilegible: " + ex.Message);
         }
 
-        return valor;
+        return propias;
     }
 
     private void GuardarPropios(System.Collections.Generic.IEnumerable<string> ids)

@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace Bisturi.Nucleo.Herramientas.Arreglos;
 
-/// Estado de la placa/adaptador de red aplicando la precedencia de § 21.1:
+/// Estado de la placa/adaptador de red aplicando esta precedencia:
 /// el estado PnP deshabilitado manda; después OperationalStatus; después MediaConnectState;
 /// si nada de eso decide → Unknown.
 public static class EstadoPlacaFisica

@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 
 namespace Bisturi.Nucleo.Herramientas.Debloat;
 
-/// Un texto "Qué se rompe" en los dos idiomas (§ 6.1): la traducción viene de la fuente.
+/// Un texto "Qué se rompe" en los dos idiomas: la traducción viene de la fuente.
 public sealed record TextoRompe(string Es, string En);
 
 /// Un grupo tildable, ya aplanado: el id del grupo, el id del nivel al que pertenece y las

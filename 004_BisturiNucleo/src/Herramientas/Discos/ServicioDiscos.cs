@@ -7,12 +7,12 @@ using Bisturi.Nucleo.Sistema;
 
 namespace Bisturi.Nucleo.Herramientas.Discos;
 
-/// Evaluador y ordenador de la Guía de discos (Herramientas § 2). Reúne los discos físicos y sus
+/// Evaluador y ordenador de la Guía de discos. Reúne los discos físicos y sus
 /// letras (via IDiscosSistema), aplica los criterios duros — salud, desgaste, errores, temperatura,
 /// espacio libre — y arma la guía que muestra cada disco con los volúmenes que tiene debajo.
 public sealed class ServicioDiscos
 {
-    // Umbrales — § 14 (unificados con los Avisos de arranque).
+    // Umbrales (unificados con los Avisos de arranque).
     public const int DesgasteAviso = 80;       // % de vida gastada de los SSD
     /// <summary>
     /// A worn SSD at 95 % or more is a problem; from 80 % up to that it is only a warning, so
@@ -47,15 +47,15 @@ public sealed class ServicioDiscos
         string que() => _t.Invoke("disco.que.copia", "Hacé una copia de tus archivos ahora y fijate si hay un disco de reemplazo.");
         string queAviso() => _t.Invoke("disco.que.copia2", "Todavía anda, pero conviene tener una copia de tus archivos y pensar en un reemplazo.");
 
-        var out_ = new List<AvisoDisco>();
+        var avisos = new List<AvisoDisco>();
         string name = disco.Nombre;
         bool esSsd = EsSsd(disco);
 
         if (disco.Salud == "Unhealthy")
-            out_.Add(new AvisoDisco("problema", "error",
+            avisos.Add(new AvisoDisco("problema", "error",
                 _t.Invoke("disco.av.salud", "Windows dice que {0} no está sano (estado: {1}).", name, disco.Salud), que(), "copia"));
         else if (disco.Salud == "Warning")
-            out_.Add(new AvisoDisco("aviso", "aviso",
+            avisos.Add(new AvisoDisco("aviso", "aviso",
                 _t.Invoke("disco.av.salud2", "Windows marcó a {0} con una advertencia (estado: {1}).", name, disco.Salud), queAviso(), "copia"));
 
         var c = disco.Contadores;
@@ -70,10 +70,10 @@ public sealed class ServicioDiscos
             if (esSsd && c.Desgaste is { } desgaste)
             {
                 if (desgaste >= DesgasteProblema)
-                    out_.Add(new AvisoDisco("problema", "error",
+                    avisos.Add(new AvisoDisco("problema", "error",
                         _t.Invoke("disco.av.desgaste2", "{0} gastó el {1} % de su vida útil: está por terminar.", name, (int)Math.Round(desgaste)), que(), "copia"));
                 else if (desgaste >= DesgasteAviso)
-                    out_.Add(new AvisoDisco("aviso", "aviso",
+                    avisos.Add(new AvisoDisco("aviso", "aviso",
                         _t.Invoke("disco.av.desgaste1", "{0} ya gastó el {1} % de su vida útil.", name, (int)Math.Round(desgaste)), queAviso(), "copia"));
             }
 
@@ -81,22 +81,21 @@ public sealed class ServicioDiscos
             // single uncorrected error gives a problem.
             double errores = (c.LecturaNoCorr ?? 0) + (c.EscrituraNoCorr ?? 0);
             if (errores > 0)
-                out_.Add(new AvisoDisco("problema", "error",
+                avisos.Add(new AvisoDisco("problema", "error",
                     _t.Invoke("disco.av.errores2", "{0} tiene {1} errores que no pudo corregir (el contador suma toda la vida del disco).", name, (long)errores),
                     que(), "copia"));
 
             // The heat limit depends on the medium: 70 °C for SSD or NVMe, 55 °C otherwise.
             int tempMax = esSsd ? TempSsd : TempHdd;
-            double? temp = c.Temp;
-            if (temp is { } tp && tp >= tempMax)
-                out_.Add(new AvisoDisco("aviso", "aviso",
+            if (c.Temp is { } tp && tp >= tempMax)
+                avisos.Add(new AvisoDisco("aviso", "aviso",
                     _t.Invoke("disco.av.temp", "{0} está a {1} °C, más caliente de lo normal.", name, (int)Math.Round(tp)),
                     _t.Invoke("disco.que.temp", "Revisá que le llegue aire (ventilación del gabinete o del equipo) y que el disipador esté puesto."), ""));
         }
 
         // With no warnings EstadoPeor returns "ok", so a disk without counters and without a
         // health flag is rated ok.
-        return new EvaluacionDisco(EstadoPeor(out_.Select(a => a.Estado)), out_, sinContadores, disco.SinPermiso);
+        return new EvaluacionDisco(EstadoPeor(avisos.Select(a => a.Estado)), avisos, sinContadores, disco.SinPermiso);
     }
 
     /// El estado de un volumen: sólo por espacio libre (tamaño reportado 0 → ok con 0 %).
@@ -177,7 +176,7 @@ public sealed class ServicioDiscos
         return guia;
     }
 
-    // ---------------------------------------------------------------- Avisos (Inicio §14 + Preinforme)
+    // ---------------------------------------------------------------- Avisos (Inicio + Preinforme)
 
     /// Los avisos de arranque del conjunto leído — problemas gruesos pero baratos de verificar.
     /// Considera los avisos de cada disco y de cada volumen.
@@ -199,7 +198,7 @@ public sealed class ServicioDiscos
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or FormatException)
         {
-            // Datos que no tienen la forma esperada: el chequeo de Inicio no muestra avisos (§14).
+            // Datos que no tienen la forma esperada: el chequeo de Inicio no muestra avisos.
             return Array.Empty<AvisoInicio>();
         }
         // Los errores van adelante.
@@ -208,7 +207,7 @@ public sealed class ServicioDiscos
 
     // ---------------------------------------------------------------- Hechos puros
 
-    /// El estado que manda más grave entre los dados (§2.2).
+    /// El estado que manda más grave entre los dados.
     public static string EstadoPeor(IEnumerable<string> estados)
     {
         int n = 0;
@@ -217,7 +216,7 @@ public sealed class ServicioDiscos
         return n == 1 ? "aviso" : n == 2 ? "problema" : "ok";
     }
 
-    /// Estado → tono de semáforo (§2.2).
+    /// Estado → tono de semáforo.
     public static string TonoDe(string? estado) => estado switch
     {
         "problema" => "error",
@@ -228,7 +227,7 @@ public sealed class ServicioDiscos
     /// Un SSD: por su tipo de medio o por ir conectado por NVMe.
     public static bool EsSsd(DiscoRaw d) => d.Media == "SSD" || d.Bus == "NVMe";
 
-    /// Tipo legible del disco: SSD/NVMe, HDD, o USB si va por esa conexión (§2.2).
+    /// Tipo legible del disco: SSD/NVMe, HDD, o USB si va por esa conexión.
     public string Tipo(DiscoRaw d)
     {
         // NVMe on the bus counts as SSD even when the medium is unknown, matching EsSsd; an HDD on
@@ -240,7 +239,7 @@ public sealed class ServicioDiscos
         return d.Bus == "USB" ? t + " " + _t.Invoke("disco.tipo.usb", "(USB)") : t;
     }
 
-    /// El error (o alguno de sus internos) es un acceso denegado al leer el disco (§2.2).
+    /// El error (o alguno de sus internos) es un acceso denegado al leer el disco.
     public static bool EsErrorSinPermiso(Exception error)
     {
         Exception? e = error;

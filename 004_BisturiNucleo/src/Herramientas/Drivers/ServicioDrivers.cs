@@ -78,8 +78,8 @@ public sealed partial class ServicioDrivers
             .ThenBy(x => x.Proveedor, StringComparer.CurrentCultureIgnoreCase).ToList();
         // The totals count every unused package, but only obsolete ones in the second figure; the
         // byte sum covers all unused packages.
-        var obsoletos = ordenados.Where(x => !x.EnUso).ToList();
-        return new InformeDrivers(ordenados, obsoletos.Count, obsoletos.Count(x => x.EsObsoleto), obsoletos.Sum(x => x.Bytes), Error: null);
+        var sinUso = ordenados.Where(x => !x.EnUso).ToList();
+        return new InformeDrivers(ordenados, sinUso.Count, sinUso.Count(x => x.EsObsoleto), sinUso.Sum(x => x.Bytes), Error: null);
     }
 
     public ResultadoEliminarDrivers Eliminar(IReadOnlyList<PaqueteDriver> paquetes)
@@ -190,8 +190,8 @@ public sealed partial class ServicioDrivers
             string? carpeta = active.ExisteValor ? ExtraerCarpeta(active.Valor) : null;
             if (string.IsNullOrEmpty(carpeta))
             {
-                var dbg = _sistema.Registro.Leer("HKLM", clave, "");
-                carpeta = dbg.ExisteValor ? ExtraerCarpeta(dbg.Valor) : null;
+                var predeterminado = _sistema.Registro.Leer("HKLM", clave, "");
+                carpeta = predeterminado.ExisteValor ? ExtraerCarpeta(predeterminado.Valor) : null;
             }
 
             string? dir = !string.IsNullOrEmpty(carpeta) ? Path.Combine(FileRepository, carpeta) : null;

@@ -185,16 +185,16 @@ public static class RecorridoEspacio
                 foreach (var e in entradas)
                 {
                     if (string.IsNullOrEmpty(e.Nombre)) continue;
-                    bool punto = (e.Atributos & AtributoReparse) != 0;
-                    bool esc = e.EsCarpeta || (e.Atributos & AtributoCarpeta) != 0;
+                    bool esReparse = (e.Atributos & AtributoReparse) != 0;
+                    bool esCarpeta = e.EsCarpeta || (e.Atributos & AtributoCarpeta) != 0;
 
                     // Aliases are always skipped; other reparse folders are skipped unless they
                     // are cloud placeholders, so the walk never loops through links.
-                    if (punto && (EsAlias(e.Etiqueta) || (esc && !EsNube(e.Etiqueta))))
+                    if (esReparse && (EsAlias(e.Etiqueta) || (esCarpeta && !EsNube(e.Etiqueta))))
                     { res.Enlaces++; continue; }
 
                     string ruta = Unir(carpeta.Ruta, e.Nombre);
-                    if (esc)
+                    if (esCarpeta)
                     {
                         // Excluded folders are left out entirely and not counted.
                         if (excluidas.Contains(ruta)) continue;

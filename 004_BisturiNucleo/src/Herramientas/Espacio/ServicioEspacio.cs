@@ -160,7 +160,7 @@ public sealed class ServicioEspacio
             var dActual = _espacio.UnidadesFijas().FirstOrDefault(x => x.Letra.Equals(unidad, StringComparison.OrdinalIgnoreCase));
             // The flag is set only when the drive was found again after the scan, and the root was
             // read or the scan was cancelled.
-            bool ojo = dActual is not null && (!r.Raiz.SinLeer || r.Cancelado);
+            bool respondio = dActual is not null && (!r.Raiz.SinLeer || r.Cancelado);
             // Size and free space come from the fresh reading when there is one, so "usado"
             // reflects the disk after the scan; otherwise the figures from before the scan are
             // kept.
@@ -181,7 +181,7 @@ public sealed class ServicioEspacio
                 Cancelado = r.Cancelado, Segundos = r.Segundos,
                 Tamano = disco.Tamano, Libre = disco.Libre, Usado = usado,
                 Sistema = cl.Sistema, Restauracion = cl.Restauracion,
-                Ctx = LeerContexto(), Fecha = DateTime.Now, Respondio = ojo,
+                Ctx = LeerContexto(), Fecha = DateTime.Now, Respondio = respondio,
             };
         }, cancelar);
     }
@@ -232,7 +232,7 @@ public sealed class ServicioEspacio
                 cancelar.ThrowIfCancellationRequested();
                 d.Add(EnviarUno(ruta, ctx, infos, acumulado, ventana));
             }
-            return (IReadOnlyList<ResultadoPapelera>)d;
+            return d;
         }, cancelar);
     }
 
@@ -275,10 +275,10 @@ public sealed class ServicioEspacio
             if (ruta.Length >= 260) return new ResultadoPapelera(ruta, false, 0, "larga");  // el shell no lo manda
             // A junction can be swapped in after the checks above, so the resolved path must still
             // equal the requested one; if it resolves elsewhere or not at all, nothing is sent.
-            string? finalEnvió = _espacio.RutaFinal(ruta);                      // re-chequeo: un junction puesto entre medio cambia dónde se mira
-            if (finalEnvió is null || !finalEnvió.Equals(ruta, StringComparison.OrdinalIgnoreCase))
+            string? rutaFinal = _espacio.RutaFinal(ruta);                      // re-chequeo: un junction puesto entre medio cambia dónde se mira
+            if (rutaFinal is null || !rutaFinal.Equals(ruta, StringComparison.OrdinalIgnoreCase))
             {
-                _log.Detalle($"Papelera: {ruta} ahora lleva a {finalEnvió}: no se toca");
+                _log.Detalle($"Papelera: {ruta} ahora lleva a {rutaFinal}: no se toca");
                 return new ResultadoPapelera(ruta, false, 0, "cambio");
             }
             int codigo = _espacio.EnviarAPapelera(ruta, ventana);

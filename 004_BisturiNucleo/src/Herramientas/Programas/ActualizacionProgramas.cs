@@ -109,10 +109,10 @@ public sealed partial class ActualizacionProgramas
         var cortes = Palabra().Matches(ec).Select(m => m.Index).ToArray();
         // Only a header with 4 or 5 words is cut by position. With any other count, for example a
         // header word containing a space, rows fall back to splitting on whitespace.
-        bool flechado = cortes.Length is 4 or 5;
+        bool porPosicion = cortes.Length is 4 or 5;
         // The first column is widened to start at 0, so a name that starts before its header word
         // is still captured.
-        if (flechado) cortes[0] = 0;               // hacia la izquierda desde ahí
+        if (porPosicion) cortes[0] = 0;               // hacia la izquierda desde ahí
 
         for (int i = guion + 1; i < lineas.Count; i++)
         {
@@ -132,7 +132,7 @@ public sealed partial class ActualizacionProgramas
             string ecL = ACeldas(l);
             string[]? celdas = null;
 
-            if (flechado)
+            if (porPosicion)
             {
                 var cortadas = new List<string>();
                 bool sirve = true;
@@ -244,7 +244,7 @@ public sealed partial class ActualizacionProgramas
         var progs = ResolverTruncados(tabla.Programas, idsConocidos ?? []);
         // This exit code is not counted as a failure, so a run that yields no rows with it is
         // reported as a successful search with an empty list.
-        if (progs.Count == 0 && r.ExitCode != 0 && r.ExitCode != -1978335212)
+        if (progs.Count == 0 && r.ExitCode != 0 && r.ExitCode != ServicioProgramas.WingetSinPaquetes)
         {
             string ultima = UltimaLinea(r.Salida + "\n" + r.Error);
             string t = $"winget no pudo buscar actualizaciones (código {r.ExitCode}).";
@@ -298,10 +298,10 @@ public sealed partial class ActualizacionProgramas
         if (codigo == 0) return new ResultadoActualizacion(true, 0, "actualizado", false);
         // These codes mean nothing needed installing, so they count as success and are not
         // reported as failures.
-        if (codigo is -1978335189 or -1978335135)
+        if (codigo is ServicioProgramas.WingetYaAlDia or ServicioProgramas.WingetYaInstalado)
             return new ResultadoActualizacion(true, codigo, "ya estaba al día", false);
         // Success that needs a restart sets Reinicio so callers can warn the user.
-        if (codigo == -1978334967)
+        if (codigo == ServicioProgramas.WingetReinicio)
             return new ResultadoActualizacion(true, codigo, "actualizado, hace falta reiniciar", true);
         var texto = r.Salida + "\n" + r.Error;
         // Known codes get their own wording; otherwise the code is shown together with the last

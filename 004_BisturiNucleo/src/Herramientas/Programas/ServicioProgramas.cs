@@ -36,10 +36,10 @@ public sealed partial class ServicioProgramas(
     public static readonly IReadOnlyDictionary<int, string> WingetCodigos = new System.Collections.Generic.Dictionary<int, string>
     {
         [0]                                          = "ok",
-        [unchecked((int)0x8A150014)]                 = "no se encontró el paquete",
-        [unchecked((int)0x8A15002B)]                 = "ya estaba al día (no hay una versión más nueva)",
-        [unchecked((int)0x8A150061)]                 = "ya estaba instalado (otra versión)",
-        [unchecked((int)0x8A150109)]                 = "instalado, hace falta reiniciar la PC",
+        [WingetSinPaquetes]                          = "no se encontró el paquete",
+        [WingetYaAlDia]                              = "ya estaba al día (no hay una versión más nueva)",
+        [WingetYaInstalado]                          = "ya estaba instalado (otra versión)",
+        [WingetReinicio]                             = "instalado, hace falta reiniciar la PC",
         [unchecked((int)0x8A150011)]                 = "el instalador descargado no coincide con el esperado (hash): probá más tarde",
         [unchecked((int)0x8A150010)]                 = "no hay un instalador de este programa para esta PC (versión de Windows o procesador)",
         [unchecked((int)0x8A150056)]                 = "este programa no se deja instalar desde una app con permisos de administrador: instalalo desde su página",
@@ -129,10 +129,10 @@ public sealed partial class ServicioProgramas(
             // Strips the trailing "_suffix", so a family such as "Name_abc" can also match a
             // package whose Nombre is "Name".
             var sinFirma = FirmaFinal().Replace(pfn, "");
-            var admin = appx.FirstOrDefault(a =>
+            var paquete = appx.FirstOrDefault(a =>
                 a.Familia.Equals(pfn, StringComparison.OrdinalIgnoreCase)
                 || a.Nombre.Equals(sinFirma, StringComparison.OrdinalIgnoreCase));
-            if (admin is not null) return new DeteccionPrograma(true, admin.Version, Via: "msix");
+            if (paquete is not null) return new DeteccionPrograma(true, paquete.Version, Via: "msix");
         }
         foreach (var claveUni in det.ListaCad("uninstall_claves"))
         {
