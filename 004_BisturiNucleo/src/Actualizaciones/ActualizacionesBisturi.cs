@@ -111,7 +111,7 @@ public sealed class ActualizacionesBisturi
                 pausa["fin"] = Dia(expFin.ToLocalTime());
                 pausa["diasRestantes"] = (int)Math.Ceiling((expFin - ahora.ToUniversalTime()).TotalDays);
                 // una fecha de años es de un debloater, no de la app
-                if ((int?)pausa.Entero("diasRestantes") > 400)
+                if (pausa.Entero("diasRestantes") > 400)
                 {
                     pausa["fuente"] = "Configuración (fecha fuera de lo que permite Windows: ¿un debloater?)";
                 }
@@ -188,9 +188,9 @@ public sealed class ActualizacionesBisturi
             avisos.Add("La última actualización instalada es de hace " +
                        $"{(int)(ahora - DateTime.ParseExact(ultima.Cad("fecha"), "yyyy-MM-dd", CultureInfo.InvariantCulture)).TotalDays} días.");
         }
-        foreach (var (nombre, inicio2) in servicios)
+        foreach (var (nombre, arranque) in servicios)
         {
-            if (inicio2.ComoTexto() == "Deshabilitado")
+            if (arranque.ComoTexto() == "Deshabilitado")
             {
                 avisos.Add($"El servicio {nombre} está deshabilitado (tweak previo): Windows Update no funciona bien.");
             }

@@ -32,20 +32,20 @@ public class DirectivasEnDisco : IDirectivas
 
     public byte[]? LeerPol(string ambito)
     {
-        string a = RutaPol(ambito);
-        if (!File.Exists(a)) return null;
-        return File.ReadAllBytes(a);
+        string ruta = RutaPol(ambito);
+        if (!File.Exists(ruta)) return null;
+        return File.ReadAllBytes(ruta);
     }
 
     public void EscribirPol(string ambito, byte[] bytes)
     {
-        string a = RutaPol(ambito);
+        string ruta = RutaPol(ambito);
         // The temporary file is written beside the target and then moved over it, so a crash never
         // leaves a half-written Registry.pol.
-        Directory.CreateDirectory(Path.GetDirectoryName(a));
-        string b = a + ".bisturi.tmp";
-        File.WriteAllBytes(b, bytes);
-        File.Move(b, a, overwrite: true);
+        Directory.CreateDirectory(Path.GetDirectoryName(ruta));
+        string tmp = ruta + ".bisturi.tmp";
+        File.WriteAllBytes(tmp, bytes);
+        File.Move(tmp, ruta, overwrite: true);
     }
 
     /// <summary>
@@ -58,9 +58,9 @@ public class DirectivasEnDisco : IDirectivas
 
     public bool CopiarPol(string ambito, string destino)
     {
-        string a = RutaPol(ambito);
-        if (!File.Exists(a)) return false;
-        File.Copy(a, destino, overwrite: true);
+        string ruta = RutaPol(ambito);
+        if (!File.Exists(ruta)) return false;
+        File.Copy(ruta, destino, overwrite: true);
         return true;
     }
 

@@ -66,36 +66,34 @@ public sealed partial class DirectivasLocales
 
     public bool GpeditAbierto()
     {
-        bool? a = _gpeditAbierto;
-        if (a.HasValue)
+        if (_gpeditAbierto is bool enCache)
         {
-            bool flag = a.GetValueOrDefault();
             // The editor check is cached for 15 seconds; TickCount64 does not wrap, so the
             // subtraction stays valid.
             if (Environment.TickCount64 - _gpeditCuando < 15000L)
             {
-                return flag;
+                return enCache;
             }
         }
-        bool b = Archivos.GpeditAbierto();
-        _gpeditAbierto = b;
+        bool abierto = Archivos.GpeditAbierto();
+        _gpeditAbierto = abierto;
         _gpeditCuando = Environment.TickCount64;
-        return b;
+        return abierto;
     }
 
     private string Resolver(string ambito, bool existeAhora, bool sinEntradas)
     {
         // This marker records that the tool created the file, so emptying it later deletes the
         // file instead of leaving a header-only file.
-        string b = Path.Combine(_sesion.Rutas.Estado, "Registry." + ambito + ".pol.creado-por-bisturi");
+        string rutaMarcador = Path.Combine(_sesion.Rutas.Estado, "Registry." + ambito + ".pol.creado-por-bisturi");
         if (sinEntradas)
         {
             // Example: the tool created the file and now has no entries left, so it returns
             // "borrar" and the marker is removed; a file that already existed before is rewritten
             // with just the header.
-            if (File.Exists(b))
+            if (File.Exists(rutaMarcador))
             {
-                File.Delete(b);
+                File.Delete(rutaMarcador);
                 if (!existeAhora)
                 {
                     return "nada";
@@ -110,10 +108,10 @@ public sealed partial class DirectivasLocales
         }
         // The marker is written only when the file does not exist yet, so a file that existed
         // beforehand is never deleted later.
-        if (!existeAhora && !File.Exists(b))
+        if (!existeAhora && !File.Exists(rutaMarcador))
         {
             Directory.CreateDirectory(_sesion.Rutas.Estado);
-            File.WriteAllText(b, Reloj.Ahora(), new System.Text.UTF8Encoding(false));
+            File.WriteAllText(rutaMarcador, Reloj.Ahora(), new System.Text.UTF8Encoding(false));
         }
         return "escribir";
     }
@@ -126,17 +124,17 @@ public sealed partial class DirectivasLocales
         {
             throw new System.InvalidOperationException("El Editor de directivas de grupo (gpedit) está abierto: al cerrarse pisaría Registry.pol. Cerralo y volvé a aplicar.");
         }
-        CorridaActual? a = _sesion.Corrida;
-        string? b = a?.DirRespaldo;
+        CorridaActual? corrida = _sesion.Corrida;
+        string? dirRespaldo = corrida?.DirRespaldo;
         // Each scope is backed up once per run, before its first write; when there was no file, an
         // empty ".no-existia" marker records that.
-        if (a != null && b != null && a.PolRespaldados.Add(ambito) && !Archivos.CopiarPol(ambito, Path.Combine(b, "Registry." + ambito + ".pol")))
+        if (corrida != null && dirRespaldo != null && corrida.PolRespaldados.Add(ambito) && !Archivos.CopiarPol(ambito, Path.Combine(dirRespaldo, "Registry." + ambito + ".pol")))
         {
-            File.WriteAllText(Path.Combine(b, "Registry." + ambito + ".pol.no-existia"), "", new System.Text.UTF8Encoding(false));
+            File.WriteAllText(Path.Combine(dirRespaldo, "Registry." + ambito + ".pol.no-existia"), "", new System.Text.UTF8Encoding(false));
         }
         // Eight bytes or fewer is taken as the header alone, meaning no entries.
-        bool c = bytes == null || !(bytes.Length > 8);
-        switch (Resolver(ambito, !(Archivos.LeerPol(ambito) == null), c))
+        bool sinEntradas = bytes == null || !(bytes.Length > 8);
+        switch (Resolver(ambito, !(Archivos.LeerPol(ambito) == null), sinEntradas))
         {
             case "borrar":
                 Archivos.BorrarPol(ambito);
@@ -144,38 +142,38 @@ public sealed partial class DirectivasLocales
             case "nada":
                 break;
             default:
-                Archivos.EscribirPol(ambito, c ? PolPReg.Cabecera() : bytes);
+                Archivos.EscribirPol(ambito, sinEntradas ? PolPReg.Cabecera() : bytes);
                 break;
         }
-        string? d3 = Archivos.LeerGptIni();
+        string? gptIni = Archivos.LeerGptIni();
         // gpt.ini is backed up once per run, and only if it exists.
-        if (a != null && b != null && d3 != null && a.PolRespaldados.Add("gpt"))
+        if (corrida != null && dirRespaldo != null && gptIni != null && corrida.PolRespaldados.Add("gpt"))
         {
-            Archivos.CopiarGptIni(Path.Combine(b, "gpt.ini"));
+            Archivos.CopiarGptIni(Path.Combine(dirRespaldo, "gpt.ini"));
         }
         // gpt.ini is updated after every write, even when nothing was written or the file was
         // deleted.
-        Archivos.EscribirGptIni(PolPReg.ActualizarGptIni(d3 ?? "", ambito));
+        Archivos.EscribirGptIni(PolPReg.ActualizarGptIni(gptIni ?? "", ambito));
         Pendientes(_sesion)[ambito] = true;
     }
 
     public bool GpUpdate(string ambito, bool esperar = false)
     {
         ExigirAmbito(ambito);
-        string a = ambito == "Machine" ? "computer" : "user";
+        string destino = ambito == "Machine" ? "computer" : "user";
         // The pending flag is cleared before running, so a failure is not retried automatically.
         Pendientes(_sesion)[ambito] = false;
-        string b = System32("gpupdate.exe");
+        string rutaGpupdate = System32("gpupdate.exe");
         try
         {
             if (esperar)
             {
-                return _sesion.Sistema.Procesos.Ejecutar(b, ["/target:" + a, "/force", "/wait:120"], 180, false, 5000).ExitCode == 0;
+                return _sesion.Sistema.Procesos.Ejecutar(rutaGpupdate, ["/target:" + destino, "/force", "/wait:120"], 180, false, 5000).ExitCode == 0;
             }
             // Without waiting, it gets a one-second limit and a timeout counts as success, since
             // gpupdate keeps running in the background.
-            ResultadoProceso c = _sesion.Sistema.Procesos.Ejecutar(b, ["/target:" + a], 1, true, 5000);
-            return c.TiempoAgotado || c.ExitCode == 0;
+            ResultadoProceso resultado = _sesion.Sistema.Procesos.Ejecutar(rutaGpupdate, ["/target:" + destino], 1, true, 5000);
+            return resultado.TiempoAgotado || resultado.ExitCode == 0;
         }
         catch (Exception exc) when (exc is Win32Exception || exc is InvalidOperationException || exc is IOException)
         {
@@ -186,18 +184,18 @@ public sealed partial class DirectivasLocales
 
     public void GpUpdatePendiente()
     {
-        foreach (string text in new string[] { "Machine", "User" })
+        foreach (string ambito in new string[] { "Machine", "User" })
         {
-            if (Pendientes(_sesion).GetValueOrDefault(text))
+            if (Pendientes(_sesion).GetValueOrDefault(ambito))
             {
-                _sesion.Log.Info("Aplicando directiva local (" + text + ") con gpupdate...");
-                if (GpUpdate(text))
+                _sesion.Log.Info("Aplicando directiva local (" + ambito + ") con gpupdate...");
+                if (GpUpdate(ambito))
                 {
-                    _sesion.Log.Ok("gpupdate " + text + " OK");
+                    _sesion.Log.Ok("gpupdate " + ambito + " OK");
                 }
                 else
                 {
-                    _sesion.Log.Aviso("gpupdate " + text + " no terminó bien: los valores igual quedaron escritos en el registro");
+                    _sesion.Log.Aviso("gpupdate " + ambito + " no terminó bien: los valores igual quedaron escritos en el registro");
                 }
             }
         }
@@ -206,48 +204,47 @@ public sealed partial class DirectivasLocales
     public static string TextoLgpo(string ambito, string clave, string valor, string tipo, object? dato)
     {
         ExigirAmbito(ambito);
-        if (!TiposLgpo.TryGetValue(tipo, out string? text))
+        if (!TiposLgpo.TryGetValue(tipo, out string? tipoLgpo))
         {
             throw new InvalidOperationException("LGPO: tipo " + tipo + " no soportado");
         }
-        string b;
+        string datoTexto;
         switch (tipo)
         {
             case "MultiString":
                 // Multi-string parts are joined with a literal backslash-zero sequence.
-                b = string.Join("\\0", Valores.ACadenas(dato));
+                datoTexto = string.Join("\\0", Valores.ACadenas(dato));
                 break;
             case "Binary":
                 {
-                    string? text3 = dato as string;
+                    string? hex = dato as string;
                     // Hex text has every non-hex character removed; anything else is converted to
                     // bytes and written as hex.
-                    b = ((text3 != null) ? NoHex().Replace(text3, "") : Convert.ToHexString(Valores.ABytes(dato)));
+                    datoTexto = ((hex != null) ? NoHex().Replace(hex, "") : Convert.ToHexString(Valores.ABytes(dato)));
                     break;
                 }
             default:
-                b = Valores.ATexto(dato);
+                datoTexto = Valores.ATexto(dato);
                 break;
         }
-        string arg = b;
-        string arg2 = ambito == "Machine" ? "Computer" : "User";
-        return $"; Bisturí\r\n{arg2}\r\n{clave}\r\n{valor}\r\n{text}:{arg}\r\n";
+        string seccion = ambito == "Machine" ? "Computer" : "User";
+        return $"; Bisturí\r\n{seccion}\r\n{clave}\r\n{valor}\r\n{tipoLgpo}:{datoTexto}\r\n";
     }
 
     public void ViaLgpo(string ambito, string clave, string valor, string tipo, object? dato)
     {
-        string text = Path.Combine(_sesion.Raiz, "tools", "LGPO", "LGPO.exe");
-        if (!File.Exists(text))
+        string lgpoExe = Path.Combine(_sesion.Raiz, "tools", "LGPO", "LGPO.exe");
+        if (!File.Exists(lgpoExe))
         {
             throw new InvalidOperationException("LGPO.exe no está en tools\\LGPO (opcional)");
         }
-        string text2 = TextoLgpo(ambito, clave, valor, tipo, dato);
-        string text3 = Path.Combine(Path.GetTempPath(), "bisturi-lgpo-" + Guid.NewGuid().ToString("N") + ".txt");
+        string contenido = TextoLgpo(ambito, clave, valor, tipo, dato);
+        string archivoTemp = Path.Combine(Path.GetTempPath(), "bisturi-lgpo-" + Guid.NewGuid().ToString("N") + ".txt");
         // Written as UTF-16 little-endian with a byte order mark.
-        File.WriteAllText(text3, text2, new UnicodeEncoding(bigEndian: false, byteOrderMark: true));
+        File.WriteAllText(archivoTemp, contenido, new UnicodeEncoding(bigEndian: false, byteOrderMark: true));
         try
         {
-            ResultadoProceso resultadoProceso = _sesion.Sistema.Procesos.Ejecutar(text, ["/t", text3, "/q"], 60, false, 5000);
+            ResultadoProceso resultadoProceso = _sesion.Sistema.Procesos.Ejecutar(lgpoExe, ["/t", archivoTemp, "/q"], 60, false, 5000);
             if (resultadoProceso.ExitCode != 0)
             {
                 throw new InvalidOperationException($"LGPO.exe devolvió {resultadoProceso.ExitCode}");
@@ -257,7 +254,7 @@ public sealed partial class DirectivasLocales
         {
             // The temporary file is removed even when LGPO fails, but the scope is marked pending
             // only on success.
-            File.Delete(text3);
+            File.Delete(archivoTemp);
         }
         Pendientes(_sesion)[ambito] = true;
     }

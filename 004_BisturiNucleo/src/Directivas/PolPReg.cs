@@ -171,8 +171,8 @@ public static partial class PolPReg
         // BitConverter uses machine byte order. The format is little-endian, so this matches only
         // on little-endian hosts, as the other BitConverter writes here also assume.
         ms.Write(BitConverter.GetBytes((uint)1));
-        var mas = new byte[] { (byte)'[', 0 };
-        var coma = new byte[] { (byte)';', 0 };
+        var abrir = new byte[] { (byte)'[', 0 };
+        var puntoYComa = new byte[] { (byte)';', 0 };
         var cerrar = new byte[] { (byte)']', 0 };
         foreach (var e in entradas)
         {
@@ -183,17 +183,17 @@ public static partial class PolPReg
             if (e.Clave.Contains('\0') || e.Valor.Contains('\0'))
                 throw new InvalidOperationException(
                     $"Registry.pol: la clave o el nombre no puede llevar el carácter NUL ({e.Clave} / {e.Valor})");
-            ms.Write(mas);
+            ms.Write(abrir);
             EscribirTexto(ms, e.Clave);
-            ms.Write(coma);
+            ms.Write(puntoYComa);
             EscribirTexto(ms, e.Valor);
-            ms.Write(coma);
+            ms.Write(puntoYComa);
             ms.Write(BitConverter.GetBytes(e.Tipo));
-            ms.Write(coma);
+            ms.Write(puntoYComa);
             // Null data is written as length 0, so it rereads as an empty array.
             var datos = e.Datos ?? [];
             ms.Write(BitConverter.GetBytes((uint)datos.Length));
-            ms.Write(coma);
+            ms.Write(puntoYComa);
             if (datos.Length > 0) ms.Write(datos);
             ms.Write(cerrar);
         }
@@ -219,7 +219,7 @@ public static partial class PolPReg
     /// NUL finales y trocea por los NUL, un REG_QWORD como UInt64; si no, bytes crudos.</summary>
     public static ValorPol DesdeDatos(uint tipo, byte[] datos)
     {
-        var texto = System.Text.Encoding.Unicode;
+        var utf16 = System.Text.Encoding.Unicode;
         string nombre = NombresPorTipo.GetValueOrDefault(tipo, "Desconocido");
         switch (tipo)
         {
@@ -232,10 +232,10 @@ public static partial class PolPReg
             case 1:
             case 2:
                 // All trailing NULs are trimmed, not just the terminator.
-                return new ValorPol(nombre, texto.GetString(datos).TrimEnd('\0'));
+                return new ValorPol(nombre, utf16.GetString(datos).TrimEnd('\0'));
             case 7:
             {
-                var s = texto.GetString(datos);
+                var s = utf16.GetString(datos);
                 // At most two trailing NULs are removed: the terminator of the last string and the
                 // terminator of the list. Any further NULs remain as empty elements after Split.
                 for (int i = 0; i < 2 && s.EndsWith('\0'); i++) s = s[..^1];
@@ -260,7 +260,7 @@ public static partial class PolPReg
     /// <summary>Las entradas del archivo que afectan a esta ruta, en orden de archivo. La
     /// última es la definitiva.</summary>
     public static IReadOnlyList<EntradaPol> Relevantes(IEnumerable<EntradaPol> entradas, string clave, string valor) =>
-        entradas.Where(e => e != null && EsRelevante(e, clave, valor)).Select(e => e).ToList();
+        entradas.Where(e => e != null && EsRelevante(e, clave, valor)).ToList();
 
     /// <summary>Sin entradas → sin definir; la última entrada manda; "**del." delante =
     /// borrada.</summary>
@@ -301,7 +301,7 @@ public static partial class PolPReg
 
     /// <summary>Quita solo las entradas de la ruta; lo demás del archivo queda intacto.</summary>
     public static List<EntradaPol> QuitarValor(IEnumerable<EntradaPol> entradas, string clave, string valor) =>
-        entradas.Where(e => e != null && !EsRelevante(e, clave, valor)).Select(e => e).ToList();
+        entradas.Where(e => e != null && !EsRelevante(e, clave, valor)).ToList();
 
     /// <summary>Las entradas para «Estado=…» en el guardable: Clave, Valor, Tipo UInt32 y datos
     /// en hex.</summary>
@@ -369,10 +369,10 @@ public static partial class PolPReg
         // Machine changes count in the low 16 bits and user changes in the high 16 bits. Wrapping
         // skips 0, so 0xFFFF becomes 1, not 0. For example, Version=65537 (user 1, machine 1)
         // becomes 65538 after a Machine update.
-        uint uParte = dword & 0xFFFF, mParte = (dword >> 16) & 0xFFFF;
-        if (maquina) { uParte = (uParte + 1) & 0xFFFF; if (uParte == 0) uParte = 1; }
-        else { mParte = (mParte + 1) & 0xFFFF; if (mParte == 0) mParte = 1; }
-        uint nueva = (mParte << 16) | uParte;
+        uint parteMaquina = dword & 0xFFFF, parteUsuario = (dword >> 16) & 0xFFFF;
+        if (maquina) { parteMaquina = (parteMaquina + 1) & 0xFFFF; if (parteMaquina == 0) parteMaquina = 1; }
+        else { parteUsuario = (parteUsuario + 1) & 0xFFFF; if (parteUsuario == 0) parteUsuario = 1; }
+        uint nueva = (parteUsuario << 16) | parteMaquina;
         if (iversion >= 0) lineas[iversion] = $"Version={nueva}";
         else lineas.Add($"Version={nueva}");
 

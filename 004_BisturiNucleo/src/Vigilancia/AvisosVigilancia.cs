@@ -16,7 +16,7 @@ public static class AvisosVigilancia
     {
         // Empty and null names are dropped before counting, so they never inflate the "y N más"
         // remainder.
-        var l = lista.Where(x => !string.IsNullOrEmpty(x)).Select(x => x).ToList();
+        var l = lista.Where(x => !string.IsNullOrEmpty(x)).ToList();
         // With max 4, six names give "a, b, c, d y 2 más".
         return l.Count <= max ? string.Join(", ", l) : string.Join(", ", l.Take(max)) + " y " + (l.Count - max) + " más";
     }

@@ -13,23 +13,23 @@ namespace Bisturi.Nucleo.Vigilancia;
 /// </summary>
 public sealed class ConfigBisturi
 {
-    private readonly Rutas rz;
-    private readonly Bitacora sa;
+    private readonly Rutas _rutas;
+    private readonly Bitacora _log;
 
     public ConfigBisturi(Rutas rutas, Bitacora log)
     {
-        rz = rutas;
-        sa = log;
+        _rutas = rutas;
+        _log = log;
     }
 
     public string Ruta
     {
-        get { return rz.Config; }
+        get { return _rutas.Config; }
     }
 
     public static JsonObject PorDefecto()
     {
-        return new JsonObject { ["version"] = (JsonNode)1, ["vigilancia"] = (JsonNode)new JsonObject { ["activa"] = (JsonNode)false, ["reaplicar_oficiales"] = (JsonNode)false, ["ntfy"] = (JsonNode)new JsonObject { ["url"] = (JsonNode)null!, ["token"] = (JsonNode)null! }, ["limpieza_mensual"] = (JsonNode)false } };
+        return new JsonObject { ["version"] = 1, ["vigilancia"] = new JsonObject { ["activa"] = false, ["reaplicar_oficiales"] = false, ["ntfy"] = new JsonObject { ["url"] = null!, ["token"] = null! }, ["limpieza_mensual"] = false } };
     }
 
     /// <summary>
@@ -41,45 +41,45 @@ public sealed class ConfigBisturi
     {
         // Builds a fresh tree: defaults are deep-cloned and user nodes are copied, so neither
         // input object is attached to the result or changed by it.
-        var a = new JsonObject();
-        foreach (var (d, e) in basePor)
-            a[d] = e?.DeepClone();
-        foreach (var (i, j) in encima)
+        var resultado = new JsonObject();
+        foreach (var (clave, valor) in basePor)
+            resultado[clave] = valor?.DeepClone();
+        foreach (var (clave, valor) in encima)
         {
-            var k = a[i];
-            if (j is null && k is JsonObject)
+            var actual = resultado[clave];
+            if (valor is null && actual is JsonObject)
                 continue; // el usuario escribió null: no pisa la sección por defecto
             // Only when both sides are objects is the merge recursive; otherwise the user value,
             // including arrays and scalars, replaces the default whole.
-            if (k is JsonObject l && j is JsonObject m)
-                a[i] = Mezclar(l, m);
+            if (actual is JsonObject objetoBase && valor is JsonObject objetoEncima)
+                resultado[clave] = Mezclar(objetoBase, objetoEncima);
             else
-                a[i] = j?.DeepClone();
+                resultado[clave] = valor?.DeepClone();
         }
-        return a;
+        return resultado;
     }
 
     public JsonObject Leer()
     {
-        var a = PorDefecto();
+        var resultado = PorDefecto();
         // A missing file is not an error: defaults are returned with no warning.
         if (!File.Exists(Ruta))
-            return a;
+            return resultado;
         try
         {
-            var b = Json.LeerArchivo(Ruta);
+            var leido = Json.LeerArchivo(Ruta);
             // A top-level JSON null falls through silently and leaves the defaults; any other
             // non-object is reported.
-            if (b is JsonObject c)
-                a = Mezclar(a, c);
-            else if (b is not null)
-                sa.Aviso(Ruta + " no es un objeto JSON: se usan los valores por defecto.");
+            if (leido is JsonObject leidoObjeto)
+                resultado = Mezclar(resultado, leidoObjeto);
+            else if (leido is not null)
+                _log.Aviso(Ruta + " no es un objeto JSON: se usan los valores por defecto.");
         }
-        catch (Exception d) when (d is JsonException or IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
         {
-            sa.Aviso($"No se pudo leer {Ruta} ({d.Message}): se usan los valores por defecto.");
+            _log.Aviso($"No se pudo leer {Ruta} ({ex.Message}): se usan los valores por defecto.");
         }
-        return a;
+        return resultado;
     }
 
     /// <summary>Una sección como objeto mutable; las que no existen vienen vacías.</summary>
@@ -112,7 +112,7 @@ public sealed class ConfigBisturi
             if (!Legible(Ruta))
             {
                 File.Copy(Ruta, Ruta + ".roto", overwrite: true);
-                sa.Aviso(Ruta + " no se podía leer: se usaron los valores por defecto y el archivo quedó guardado como " + Ruta + ".roto.");
+                _log.Aviso(Ruta + " no se podía leer: se usaron los valores por defecto y el archivo quedó guardado como " + Ruta + ".roto.");
             }
             // Each save keeps exactly one previous version; older ones are overwritten.
             File.Copy(Ruta, Ruta + ".prev", overwrite: true);
@@ -124,20 +124,20 @@ public sealed class ConfigBisturi
     {
         // Only a JSON boolean true counts; the string "true", 1, null or a missing node all give
         // false.
-        return valor is JsonValue a && a.TryGetValue<bool>(out var b) && b;
+        return valor is JsonValue valorJson && valorJson.TryGetValue<bool>(out var activo) && activo;
     }
 
     public void Poner(string seccion, string clave, JsonNode? valor)
     {
-        var a = Leer();
+        var config = Leer();
         // A section that is missing or not an object is replaced by an empty object, discarding
         // any non-object value there.
-        if (a[seccion] is not JsonObject b)
+        if (config[seccion] is not JsonObject objetoSeccion)
         {
-            b = new JsonObject();
-            a[seccion] = (JsonNode)b;
+            objetoSeccion = new JsonObject();
+            config[seccion] = objetoSeccion;
         }
-        b[clave] = valor;
-        Guardar(a);
+        objetoSeccion[clave] = valor;
+        Guardar(config);
     }
 }

@@ -1,7 +1,7 @@
 namespace Bisturi.Nucleo.Vigilancia;
 
 /// <summary>
-/// Resultado de leer el estado de vigilancia de la app (OA-01), junto con el
+/// Resultado de leer el estado de vigilancia de la app, junto con el
 /// problema de registro que haya impedido leerlo.
 /// </summary>
 /// <param name="Estado">Estado vigente, o <see langword="null"/> si no hay

@@ -19,9 +19,9 @@ namespace Bisturi.Nucleo.Vigilancia;
 /// langword="null"/> si no se llegó a consultar.</param>
 /// <param name="Reaplicacion">Qué rutas persistentes se reaplicaron y cuáles no,
 /// o <see langword="null"/>.</param>
-/// <param name="Aviso">Aviso de app nueva disponible durante la comprobación
-/// (OA-04), o <see langword="null"/> si no hubiera ninguno.</param>
-/// <param name="Evento">Evento remoto anunciado por el servidor (OA-05), o <see
+/// <param name="Aviso">Aviso de app nueva disponible durante la comprobación,
+/// o <see langword="null"/> si no hubiera ninguno.</param>
+/// <param name="Evento">Evento remoto anunciado por el servidor, o <see
 /// langword="null"/> si no hubiera ninguno.</param>
 public sealed record ResultadoVigilancia(
 	string Resultado,

@@ -38,8 +38,8 @@ public static class ResumenWu
         }
         // Strings that do not parse give null, the same as an absent date, so such entries are
         // dropped from the window later.
-        return DateTimeOffset.TryParse(valor, CultureInfo.InvariantCulture, DateTimeStyles.None, out var a)
-            ? a
+        return DateTimeOffset.TryParse(valor, CultureInfo.InvariantCulture, DateTimeStyles.None, out var fecha)
+            ? fecha
             : null;
     }
 
@@ -49,77 +49,77 @@ public static class ResumenWu
     /// </summary>
     public static JsonObject Leer(IVigilanciaSistema sistema, DateTimeOffset? desde, DateTimeOffset ahora)
     {
-        var a = new JsonObject
+        var resumen = new JsonObject
         {
-            ["estado"] = (JsonNode)"sin-datos",
+            ["estado"] = "sin-datos",
             ["desde"] = null!,
-            ["ok"] = (JsonNode)0,
-            ["conErrores"] = (JsonNode)0,
-            ["fallidas"] = (JsonNode)0,
-            ["abortadas"] = (JsonNode)0,
-            ["entradas"] = (JsonNode)new JsonArray(),
-            ["error"] = (JsonNode)null!,
+            ["ok"] = 0,
+            ["conErrores"] = 0,
+            ["fallidas"] = 0,
+            ["abortadas"] = 0,
+            ["entradas"] = new JsonArray(),
+            ["error"] = null!,
         };
 
         // Example: with no "desde" and ahora at 10 March 12:00, the window starts 3 March 12:00.
-        var b = desde ?? ahora.AddDays(-7);
-        a["desde"] = (JsonNode)b.ToString("o", CultureInfo.InvariantCulture);
+        var inicioVentana = desde ?? ahora.AddDays(-7);
+        resumen["desde"] = (JsonNode)inicioVentana.ToString("o", CultureInfo.InvariantCulture);
 
-        IReadOnlyList<EntradaHistorialWu> c;
+        IReadOnlyList<EntradaHistorialWu> historial;
         try
         {
             // Only the latest 50 entries are requested, so a busy window can be undercounted
             // regardless of "desde".
-            c = sistema.HistorialWu(50);
+            historial = sistema.HistorialWu(50);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            a["estado"] = (JsonNode)"error";
-            a["error"] = (JsonNode)ex.Message;
-            return a;
+            resumen["estado"] = (JsonNode)"error";
+            resumen["error"] = (JsonNode)ex.Message;
+            return resumen;
         }
 
-        var d = new JsonArray();
-        foreach (var j in c)
+        var entradas = new JsonArray();
+        foreach (var entrada in historial)
         {
-            var k = Fecha(j.Fecha);
-            if (k is null || k < b)
+            var fecha = Fecha(entrada.Fecha);
+            if (fecha is null || fecha < inicioVentana)
             {
                 continue; // sin fecha o más vieja que la ventana: no entra al desglose
             }
             // Codes 0 and 1, and any unknown code, are listed but not counted in any total.
-            if (Claves.TryGetValue(j.ResultCode, out var l))
+            if (Claves.TryGetValue(entrada.ResultCode, out var clave))
             {
-                a[l] = (JsonNode)((JsonExtensiones.Entero(a, l) ?? 0) + 1);
+                resumen[clave] = (JsonNode)((JsonExtensiones.Entero(resumen, clave) ?? 0) + 1);
             }
-            d.Add(new JsonObject
+            entradas.Add(new JsonObject
             {
-                ["fecha"] = (JsonNode)k.Value.ToString("o", CultureInfo.InvariantCulture),
-                ["titulo"] = (JsonNode)j.Titulo,
-                ["codigo"] = (JsonNode)j.ResultCode,
-                ["resultado"] = (JsonNode?)Textos.GetValueOrDefault(j.ResultCode),
-                ["hresult"] = (JsonNode)("0x" + j.HResult.ToString("X8", CultureInfo.InvariantCulture)),
-                ["operacion"] = (JsonNode?)(j.Operacion switch { 1 => "instalación", 2 => "desinstalación", _ => null }),
+                ["fecha"] = fecha.Value.ToString("o", CultureInfo.InvariantCulture),
+                ["titulo"] = entrada.Titulo,
+                ["codigo"] = entrada.ResultCode,
+                ["resultado"] = Textos.GetValueOrDefault(entrada.ResultCode),
+                ["hresult"] = "0x" + entrada.HResult.ToString("X8", CultureInfo.InvariantCulture),
+                ["operacion"] = entrada.Operacion switch { 1 => "instalación", 2 => "desinstalación", _ => null },
             });
         }
-        a["entradas"] = (JsonNode)d;
+        resumen["entradas"] = (JsonNode)entradas;
 
         // Status priority is failed or aborted, then with-errors, then ok; a window holding only
         // uncounted codes stays "sin-datos".
-        if ((JsonExtensiones.Entero(a, "fallidas") ?? 0) + (JsonExtensiones.Entero(a, "abortadas") ?? 0) > 0)
+        if ((JsonExtensiones.Entero(resumen, "fallidas") ?? 0) + (JsonExtensiones.Entero(resumen, "abortadas") ?? 0) > 0)
         {
-            a["estado"] = (JsonNode)"fallo";
+            resumen["estado"] = (JsonNode)"fallo";
         }
-        else if ((JsonExtensiones.Entero(a, "conErrores") ?? 0) > 0)
+        else if ((JsonExtensiones.Entero(resumen, "conErrores") ?? 0) > 0)
         {
-            a["estado"] = (JsonNode)"con-errores";
+            resumen["estado"] = (JsonNode)"con-errores";
         }
-        else if ((JsonExtensiones.Entero(a, "ok") ?? 0) > 0)
+        else if ((JsonExtensiones.Entero(resumen, "ok") ?? 0) > 0)
         {
-            a["estado"] = (JsonNode)"ok";
+            resumen["estado"] = (JsonNode)"ok";
         }
 
-        return a;
+        return resumen;
     }
 
     public static List<JsonObject> DriftDelInforme(JsonNode? informe)
@@ -130,10 +130,10 @@ public static class ResumenWu
             .Where(i => i is not null && JsonExtensiones.Bool(i, "drift", false))
             .Select(i => new JsonObject
             {
-                ["id"] = (JsonNode)JsonExtensiones.Cad(i, "id", ""),
-                ["titulo"] = (JsonNode)JsonExtensiones.Cad(i, "titulo", ""),
-                ["nivel"] = (JsonNode)JsonExtensiones.Cad(i, "nivel", ""),
-                ["categoria"] = (JsonNode)JsonExtensiones.Cad(i, "categoria", ""),
+                ["id"] = JsonExtensiones.Cad(i, "id", ""),
+                ["titulo"] = JsonExtensiones.Cad(i, "titulo", ""),
+                ["nivel"] = JsonExtensiones.Cad(i, "nivel", ""),
+                ["categoria"] = JsonExtensiones.Cad(i, "categoria", ""),
             })
             .ToList();
     }

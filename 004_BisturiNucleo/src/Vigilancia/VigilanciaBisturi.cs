@@ -454,20 +454,20 @@ public sealed class VigilanciaBisturi
             Log.Detalle($"No se pudo leer el build: {e.Message}");
         }
 
-        JsonObject d = _config.Seccion("vigilancia");
-        JsonObject? i = LeerJson(RutaEstado);
+        JsonObject cfg = _config.Seccion("vigilancia");
+        JsonObject? interno = LeerJson(RutaEstado);
         return new EstadoVigilancia(
-            Activa: ConfigBisturi.Activado(d["activa"]) || tarea?.Habilitada == true,
+            Activa: ConfigBisturi.Activado(cfg["activa"]) || tarea?.Habilitada == true,
             TareaVieja: tarea is not null,
             TareaError: errorTarea,
             BuildActual: build,
             UltimoBuild: LeerJson(RutaUltimoBuild),
             UltimoEvento: LeerJson(RutaUltimoEvento),
-            UltimoChequeo: i?.Cad("ultimoChequeoTs", "") is { Length: > 0 } t ? t : null,
-            ReaplicarOficiales: ConfigBisturi.Activado(d["reaplicar_oficiales"]),
-            Ntfy: d["ntfy"].Cad("url", "").Trim().Length > 0,
-            LimpiezaMensual: ConfigBisturi.Activado(d["limpieza_mensual"]),
-            UltimaLimpieza: i?.Cad("ultimaLimpieza", "") is { Length: > 0 } l ? l : null);
+            UltimoChequeo: interno?.Cad("ultimoChequeoTs", "") is { Length: > 0 } t ? t : null,
+            ReaplicarOficiales: ConfigBisturi.Activado(cfg["reaplicar_oficiales"]),
+            Ntfy: cfg["ntfy"].Cad("url", "").Trim().Length > 0,
+            LimpiezaMensual: ConfigBisturi.Activado(cfg["limpieza_mensual"]),
+            UltimaLimpieza: interno?.Cad("ultimaLimpieza", "") is { Length: > 0 } l ? l : null);
     }
 
     //Resumen de una línea de un evento guardado.
@@ -822,27 +822,27 @@ public sealed class VigilanciaBisturi
             });
         }
 
-        List<JsonObject> detect = ResumenWu.DriftDelInforme(reporte);
-        if (detect.Count > 0)
+        List<JsonObject> conDrift = ResumenWu.DriftDelInforme(reporte);
+        if (conDrift.Count > 0)
         {
-            Log.Aviso($"Volvieron atrás {detect.Count}: {string.Join(", ", detect.Select(d => d.Cad("id", "")))}");
+            Log.Aviso($"Volvieron atrás {conDrift.Count}: {string.Join(", ", conDrift.Select(d => d.Cad("id", "")))}");
         }
         else
         {
             Log.Ok("Sin drift: todo lo que aplicó Bisturí sigue en su lugar.");
         }
 
-        JsonObject reap = Reaplicar(ctx, detect, cfg, saludAntes, dirCatalogo, copiarA);
+        JsonObject reap = Reaplicar(ctx, conDrift, cfg, saludAntes, dirCatalogo, copiarA);
         ev["reaplicacion"] = reap;
         ((JsonObject)ev["salud"]!)["regresiones"] = reap["regresiones"]!.DeepClone();
 
         List<string> reaplicados = [.. reap.Lista("items")
             .Where(i => i is not null && i.Cad("estado", "") == "aplicado")
             .Select(i => i!.Cad("id", ""))];
-        JsonArray fallas = [];
-        foreach (JsonObject d in detect)
+        JsonArray filasDrift = [];
+        foreach (JsonObject d in conDrift)
         {
-            fallas.Add(new JsonObject
+            filasDrift.Add(new JsonObject
             {
                 ["id"] = d.Cad("id", ""),
                 ["titulo"] = d.Cad("titulo", ""),
@@ -852,8 +852,8 @@ public sealed class VigilanciaBisturi
             });
         }
 
-        ev["drift"] = fallas;
-        List<string> sin = [.. fallas.Where(d => !d.Bool("reaplicado", false)).Select(d => d.Cad("id", ""))];
+        ev["drift"] = filasDrift;
+        List<string> sinReaplicar = [.. filasDrift.Where(d => !d.Bool("reaplicado", false)).Select(d => d.Cad("id", ""))];
 
         AvisoTexto av = AvisosVigilancia.Actualizacion(ev);
         ev["nivel"] = av.Nivel;
@@ -864,9 +864,9 @@ public sealed class VigilanciaBisturi
         GuardarUltimoBuild(ctx);
         // Only the drift ids that were not reapplied count as already notified; reapplied items
         // that drift again later are reported as new by Chequeo.
-        MarcarChequeo(estado, ctx, sin);
+        MarcarChequeo(estado, ctx, sinReaplicar);
         Log.Ok($"Vigilancia: evento guardado ({ev.Cad("nivel", "")}). Auditoría: {carpeta}");
-        return Resultado("actualizacion", anterior, ctx.BuildCompleto, auditoria: true, drift: [.. detect.Select(d => d.Cad("id", ""))], wu: wu, reap: reap, aviso: (JsonObject?)ev["aviso"], evento: ev);
+        return Resultado("actualizacion", anterior, ctx.BuildCompleto, auditoria: true, drift: [.. conDrift.Select(d => d.Cad("id", ""))], wu: wu, reap: reap, aviso: (JsonObject?)ev["aviso"], evento: ev);
     }
 
     private void MarcarChequeo(JsonObject estado, Contexto ctx, IEnumerable<string> driftAvisado)

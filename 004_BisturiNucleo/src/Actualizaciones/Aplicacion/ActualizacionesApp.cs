@@ -54,8 +54,8 @@ public sealed partial class ActualizacionesApp(Rutas rutas, string version)
 
         // A beta user also gets a stable release that is newer than the latest beta, so the stable
         // channel is always looked up as well.
-        var esta = FichaActualizacion.De(Bisturi.Licencia.Actualizaciones.Buscar("estable", version, segundos));
-        return ElegirLaMasNueva(elegida, esta);
+        var estable = FichaActualizacion.De(Bisturi.Licencia.Actualizaciones.Buscar("estable", version, segundos));
+        return ElegirLaMasNueva(elegida, estable);
     }
 
     /// <summary>

@@ -85,7 +85,7 @@ public sealed class ComandosActualizacion(ActualizacionesApp actualizaciones,
             if (codigo != 0)
             {
                 throw new InvalidOperationException(
-                    $"El instalador terminó con el código {codigo} (¿{"Bisturí"} estaba abierto?)");
+                    $"El instalador terminó con el código {codigo} (¿Bisturí estaba abierto?)");
             }
 
             log.Ok($"Bisturí actualizado a {ficha.Version}.");
