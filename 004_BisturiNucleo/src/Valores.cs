@@ -14,7 +14,7 @@ public static partial class Valores
     /// <summary>Texto corto para humanos: los bytes en hex, el resto tal cual (<c>(no existe)</c> si es null).</summary>
     public static string Formato(object? valor)
     {
-        if (valor is JsonNode n) valor = Json.ACLr(n); // un valor del JSON conserva su tipo
+        if (valor is JsonNode n) valor = Json.AClr(n); // un valor del JSON conserva su tipo
         return valor switch
         {
             byte[] b => string.Join(' ', b.Select(x => x.ToString("X2"))),
@@ -31,7 +31,7 @@ public static partial class Valores
     /// número negativo en un campo de 32 bits devuelve su complemento a 2 (son dos formas del mismo registro).</summary>
     public static uint? AUInt32(object? valor)
     {
-        if (valor is JsonNode n) valor = Json.ACLr(n); // un valor del JSON conserva su tipo
+        if (valor is JsonNode n) valor = Json.AClr(n); // un valor del JSON conserva su tipo
         if (valor is null) return null;
         long v = AInt64(valor);
         // A negative value is read as the two's complement of a 32-bit field: -1 becomes
@@ -44,7 +44,7 @@ public static partial class Valores
     /// <summary>Valor como QWORD sin signo (un <c>ulong</c> real, o un <c>long</c>/<c>int</c> con su complemento a 2).</summary>
     public static ulong? AUInt64(object? valor)
     {
-        if (valor is JsonNode n) valor = Json.ACLr(n); // un valor del JSON conserva su tipo
+        if (valor is JsonNode n) valor = Json.AClr(n); // un valor del JSON conserva su tipo
         if (valor is null) return null;
         if (valor is ulong u) return u;
         // A numeric string is parsed straight as ulong, so values above long.MaxValue that AInt64
@@ -89,7 +89,7 @@ public static partial class Valores
     /// (el formato en el que un manifiesto anota un REG_BINARY), y una lista lleva un byte por celda.</summary>
     public static byte[] ABytes(object? valor)
     {
-        if (valor is JsonNode n) valor = Json.ACLr(n); // un valor del JSON conserva su tipo
+        if (valor is JsonNode n) valor = Json.AClr(n); // un valor del JSON conserva su tipo
         return valor switch
         {
             byte[] b => b,
@@ -104,7 +104,7 @@ public static partial class Valores
     /// y cada celda de una lista se lee como texto.</summary>
     public static string[] ACadenas(object? valor)
     {
-        if (valor is JsonNode n) valor = Json.ACLr(n); // un valor del JSON conserva su tipo
+        if (valor is JsonNode n) valor = Json.AClr(n); // un valor del JSON conserva su tipo
         return valor switch
         {
             string s => [s],

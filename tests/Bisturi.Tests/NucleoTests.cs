@@ -21,11 +21,11 @@ public sealed class NucleoTests : IDisposable
     [Fact]
     public void Json_ConservaLosTiposYLeeLoQueFalta()
     {
-        Assert.Equal(4294967295L, Json.ACLr(Json.Parsear("4294967295")));
-        Assert.Equal(18446744073709551615UL, Json.ACLr(Json.Parsear("18446744073709551615")));
-        Assert.Equal(2.5, Json.ACLr(Json.Parsear("2.5")));
+        Assert.Equal(4294967295L, Json.AClr(Json.Parsear("4294967295")));
+        Assert.Equal(18446744073709551615UL, Json.AClr(Json.Parsear("18446744073709551615")));
+        Assert.Equal(2.5, Json.AClr(Json.Parsear("2.5")));
         Assert.Equal("0A1B", Json.DesdeClr(new byte[] { 10, 27 })!.ComoTexto());
-        Assert.Equal(new List<object?> { 1L, "a", true }, Json.ACLr(Json.DesdeClr(new object[] { 1, "a", true })));
+        Assert.Equal(new List<object?> { 1L, "a", true }, Json.AClr(Json.DesdeClr(new object[] { 1, "a", true })));
 
         var o = Json.Parsear("""{"n": 5, "t": "7", "b": "true", "l": "uno", "x": null}""");
         Assert.Equal("5", o.Cad("n"));

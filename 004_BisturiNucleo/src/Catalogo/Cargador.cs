@@ -235,10 +235,10 @@ public sealed class Cargador
             var proveedor = proveedores.ObtenerOpcional(tipo);
             if (proveedor != null)
             {
-                foreach (var pregunta in proveedor.ValidarAccion(accion))
+                foreach (var problema in proveedor.ValidarAccion(accion))
                 {
                     // Empty messages from a provider count as "no fault" and are ignored.
-                    if (pregunta.Length > 0) fallos.Add($"acción {tipo}: {pregunta}");
+                    if (problema.Length > 0) fallos.Add($"acción {tipo}: {problema}");
                 }
             }
 
@@ -450,10 +450,10 @@ public sealed class Cargador
         {
             // These are HKCU registry actions outside Software\Classes. Matching on "registro" and
             // "HKCU" is exact for the type and case-insensitive for the hive.
-            var risky = item.Acciones.Where(a => a.Tipo == "registro"
+            var accionesHkcu = item.Acciones.Where(a => a.Tipo == "registro"
                 && a.Cad("hive").Equals("HKCU", StringComparison.OrdinalIgnoreCase)
                 && !RutaClases.IsMatch(a.Cad("ruta"))).ToList();
-            if (risky.Count == 0)
+            if (accionesHkcu.Count == 0)
             {
                 expandidos.Add(item);
                 continue;
@@ -464,7 +464,7 @@ public sealed class Cargador
             var propio = (JsonObject)item.Datos.DeepClone();
             var nuevas = new JsonArray(propio.Lista("acciones").Select(x => x?.DeepClone()).ToArray());
 
-            foreach (var accion in risky)
+            foreach (var accion in accionesHkcu)
             {
                 var ampliar = (JsonObject)accion.Datos.DeepClone();
                 // Only the hive changes. The path, name and value are copied unchanged into the

@@ -6,7 +6,7 @@ namespace Bisturi.Nucleo.Catalogo;
 
 public sealed partial class Guardas
 {
-    private readonly JsonNode _p;
+    private readonly JsonNode _protegidos;
     private readonly IRegistro _registro;
     private readonly List<ReglaPermitida> _permitido;
     private readonly List<ReglaProtegida> _protegido;
@@ -14,7 +14,7 @@ public sealed partial class Guardas
 
     public Guardas(JsonNode protegidos, IRegistro registro)
     {
-        _p = protegidos;
+        _protegidos = protegidos;
         _registro = registro;
         // Rule paths and value names are normalised once here, the same way RevisarRegistro
         // normalises the action, so comparisons are plain string equality.
@@ -48,7 +48,7 @@ public sealed partial class Guardas
     public bool ExpertoPermitido(Accion a)
     {
         string t = a.Tipo;
-        foreach (JsonNode n in _p.Lista("experto_permitido"))
+        foreach (JsonNode n in _protegidos.Lista("experto_permitido"))
         {
             string tipo = n.Cad("tipo");
             // A "registro" allow rule also covers "politica" actions, since both are checked as
@@ -113,7 +113,7 @@ public sealed partial class Guardas
                 // "\Microsoft\Windows\Defrag"; the trailing backslash is trimmed to avoid a
                 // doubled one.
                 string ruta = a.Cad("ruta").TrimEnd('\\') + "\\" + a.Cad("nombre");
-                foreach (JsonNode n in _p.Lista("tareas"))
+                foreach (JsonNode n in _protegidos.Lista("tareas"))
                     if (Patron.Coincide(ruta, n.Cad("prefijo") + "*"))
                         return $"regla {n.Cad("regla")}: la tarea {ruta} está protegida ({n.Cad("motivo")})";
                 return null;
@@ -126,19 +126,19 @@ public sealed partial class Guardas
                 string paq = a.Cad("paquete");
                 // Allowed package patterns are checked before protected ones, so an allow match
                 // wins over a protection rule.
-                if (_p.Lista("appx_permitido").Any(ok => Patron.Coincide(paq, ok.Cad("patron")))) return null;
-                foreach (JsonNode n in _p.Lista("appx"))
+                if (_protegidos.Lista("appx_permitido").Any(ok => Patron.Coincide(paq, ok.Cad("patron")))) return null;
+                foreach (JsonNode n in _protegidos.Lista("appx"))
                     if (Patron.Coincide(paq, n.Cad("patron")))
                         return $"regla {n.Cad("regla")}: el paquete {paq} está protegido ({n.Cad("motivo")})";
                 return null;
             }
             case "feature":
-                foreach (JsonNode n in _p.Lista("features"))
+                foreach (JsonNode n in _protegidos.Lista("features"))
                     if (Patron.Coincide(a.Cad("nombre"), n.Cad("patron")))
                         return $"regla {n.Cad("regla")}: la característica {a.Cad("nombre")} está protegida ({n.Cad("motivo")})";
                 return null;
             case "capability":
-                foreach (JsonNode n in _p.Lista("capabilities"))
+                foreach (JsonNode n in _protegidos.Lista("capabilities"))
                     if (Patron.Coincide(a.Cad("nombre"), n.Cad("patron")))
                         return $"regla {n.Cad("regla")}: la capacidad {a.Cad("nombre")} está protegida ({n.Cad("motivo")})";
                 return null;
@@ -147,23 +147,23 @@ public sealed partial class Guardas
         }
     }
 
-    private string? RevisarServicio(string n)
+    private string? RevisarServicio(string servicio)
     {
-        foreach (JsonNode x in _p.Lista("servicios"))
-            if (Patron.Coincide(n, x.Cad("nombre")))
-                return $"regla {x.Cad("regla")}: el servicio {n} está protegido ({x.Cad("motivo")})";
+        foreach (JsonNode x in _protegidos.Lista("servicios"))
+            if (Patron.Coincide(servicio, x.Cad("nombre")))
+                return $"regla {x.Cad("regla")}: el servicio {servicio} está protegido ({x.Cad("motivo")})";
         // Without this node the image-path check is skipped and only the name rules apply.
-        JsonNode? a = _p.Nodo("rutas_imagen_protegidas");
-        if (a is null) return null;
+        JsonNode? rutasImagen = _protegidos.Nodo("rutas_imagen_protegidas");
+        if (rutasImagen is null) return null;
         string? ruta = null;
         try
         {
-            LecturaRegistro l = _registro.Leer("HKLM", @"SYSTEM\CurrentControlSet\Services\" + n, "ImagePath");
+            LecturaRegistro l = _registro.Leer("HKLM", @"SYSTEM\CurrentControlSet\Services\" + servicio, "ImagePath");
             if (l.ExisteValor) ruta = Valores.ATexto(l.Valor);
         }
-        catch (Exception x) { return $"no se pudo comprobar si el servicio es de un juego/anti-cheat: no se leyó la ruta de {n} ({x.Message}); por precaución no se toca"; }
-        if (ruta is not null && Regex.IsMatch(ruta, a.Cad("regex"), RegexOptions.IgnoreCase))
-            return $"regla {a.Cad("regla")}: {n} vive en una carpeta de anti-cheat/juego ({ruta})";
+        catch (Exception ex) { return $"no se pudo comprobar si el servicio es de un juego/anti-cheat: no se leyó la ruta de {servicio} ({ex.Message}); por precaución no se toca"; }
+        if (ruta is not null && Regex.IsMatch(ruta, rutasImagen.Cad("regex"), RegexOptions.IgnoreCase))
+            return $"regla {rutasImagen.Cad("regla")}: {servicio} vive en una carpeta de anti-cheat/juego ({ruta})";
         return null;
     }
 
@@ -195,7 +195,7 @@ public sealed partial class Guardas
         if (srv.Success)
         {
             string s = srv.Groups[1].Value;
-            foreach (JsonNode x in _p.Lista("servicios"))
+            foreach (JsonNode x in _protegidos.Lista("servicios"))
                 if (Patron.Coincide(s, x.Cad("nombre")))
                     return $"regla {x.Cad("regla")}: la clave del servicio {s} está protegida";
         }

@@ -100,7 +100,7 @@ public sealed class ComandosBisturi
     {
         // A record that is still "parcial" or "deshaciendo" is left to the partial-run flow.
         // Reporting drift on it would double-flag the same item.
-        if (registro == null || registro.Estado == "parcial" || registro.Estado == "deshaciendo")
+        if (registro == null || registro.Estado == "parcial" || registro.Estado == RegistroAplicado.Deshaciendo)
             return (false, false);                                  // sin registro o incompleto: lo cubre el flujo 'parcial'
         // Only items that still need changes, or failed to read, can show drift. Applied, blocked
         // and N/A items return no flags.
@@ -1011,8 +1011,8 @@ public sealed class ComandosBisturi
     public List<FilaCatalogo> Catalogo(string? dirCatalogo = null)
     {
         var ctx = ContextoNuevo();
-        var esc = CargarCatalogo(dirCatalogo);
-        return Motor.Plan(esc.Items, ctx)
+        var catalogo = CargarCatalogo(dirCatalogo);
+        return Motor.Plan(catalogo.Items, ctx)
             .Select(p => new FilaCatalogo(p.Id, p.Estado, p.Veredicto, p.Nivel, p.Categoria, p.Titulo, p.PorDefecto))
             .ToList();
     }

@@ -77,10 +77,10 @@ public sealed class GestorCorridas
             foreach (var f in new[] { r.Transacciones, Path.Combine(r.Log, "app-errores.log") }) {
                 var fi = new FileInfo(f);
                 if (fi.Exists && fi.Length > maxBytes) {
-                    var parado = Path.Combine(fi.DirectoryName!, Path.GetFileNameWithoutExtension(fi.Name) + ".1" + fi.Extension);
+                    var rotado = Path.Combine(fi.DirectoryName!, Path.GetFileNameWithoutExtension(fi.Name) + ".1" + fi.Extension);
                     // If the file is held open elsewhere, the move fails quietly and rotation
                     // waits for a later run.
-                    try { File.Move(f, parado, overwrite: true); } catch (IOException) { }
+                    try { File.Move(f, rotado, overwrite: true); } catch (IOException) { }
                 }
             }
         } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Sesion.Log.Aviso("No se pudieron podar los datos viejos: " + e.Message); }
@@ -183,16 +183,16 @@ public sealed class GestorCorridas
 
     public JsonObject SistemaInforme(Contexto c)
     {
-        var candado = "desconocido";
+        var bitlocker = "desconocido";
         // If BitLocker can't be read, the report keeps "desconocido" instead of failing.
-        try { candado = Dependencias.BitLocker.Leer(); }
+        try { bitlocker = Dependencias.BitLocker.Leer(); }
         catch (Exception e) when (e is not OutOfMemoryException) { Sesion.Log.Detalle("No se pudo leer el estado de BitLocker: " + e.Message); }
         return new JsonObject {
             ["equipo"] = c.Equipo, ["edicion"] = c.EditionID, ["producto"] = c.Edicion.ProductName, ["version"] = c.Edicion.DisplayVersion,
             ["build"] = c.BuildCompleto, ["esLtsc"] = c.EsLTSC, ["esEvaluacion"] = c.EsEvaluacion, ["admin"] = c.Admin,
             ["usuario"] = c.UsuarioInteractivo?.Nombre, ["elevadoConOtraCuenta"] = c.ElevadoConOtraCuenta,
             ["reinicioPendiente"] = new JsonObject { ["hay"] = c.ReinicioPendiente.Hay, ["motivos"] = Informes.Lista(c.ReinicioPendiente.Motivos) },
-            ["runtime"] = ".NET " + Environment.Version, ["bitlocker"] = candado,
+            ["runtime"] = ".NET " + Environment.Version, ["bitlocker"] = bitlocker,
         };
     }
 
@@ -261,11 +261,11 @@ public sealed class GestorCorridas
         if (!string.IsNullOrEmpty(html)) Json.EscribirTexto(Path.Combine(dir, "reporte.html"), html);
         if (copiarA != null)
             try {
-                var cn = Path.Combine(copiarA, nombre);
-                Directory.CreateDirectory(cn);
+                var dirCopia = Path.Combine(copiarA, nombre);
+                Directory.CreateDirectory(dirCopia);
                 // Only files directly in dir are copied, and any files with the same names in the
                 // target are overwritten.
-                foreach (var f in Directory.GetFiles(dir)) File.Copy(f, Path.Combine(cn, Path.GetFileName(f)), overwrite: true);
+                foreach (var f in Directory.GetFiles(dir)) File.Copy(f, Path.Combine(dirCopia, Path.GetFileName(f)), overwrite: true);
                 // ultimo-reporte.html sits at the copy root and is replaced on every copy, so it
                 // always holds the latest HTML.
                 if (!string.IsNullOrEmpty(html)) Json.EscribirTexto(Path.Combine(copiarA, "ultimo-reporte.html"), html);

@@ -91,7 +91,7 @@ public sealed partial class MotorBisturi
         // "deshaciendo" so CerrarDeshaceresTerminados or a new Undo can pick it up. Results
         // "compartido" and "sin-original" do not count as failures.
         if (fallos == 0) { if (aplicados.Items.Remove(itemId)) Almacen.GuardarAplicados(aplicados, inmediato: false); }
-        else if (aplicados.Items.TryGetValue(itemId, out var rest)) { rest.Estado = "deshaciendo"; Almacen.GuardarAplicados(aplicados, inmediato: false); }
+        else if (aplicados.Items.TryGetValue(itemId, out var registro)) { registro.Estado = RegistroAplicado.Deshaciendo; Almacen.GuardarAplicados(aplicados, inmediato: false); }
         var final = fallos == 0 ? "revertido" : fallos < lista.Count ? "parcial" : "error";
         return new ResultadoReversion(itemId, final, lista);
     }
@@ -102,7 +102,7 @@ public sealed partial class MotorBisturi
     public IReadOnlyList<string> CerrarDeshaceresTerminados(Contexto c)
     {
         var aplicados = Almacen.LeerAplicados();
-        var pendientes = aplicados.Items.Where(kv => kv.Value.Estado == "deshaciendo").Select(kv => kv.Key).ToList();
+        var pendientes = aplicados.Items.Where(kv => kv.Value.Estado == RegistroAplicado.Deshaciendo).Select(kv => kv.Key).ToList();
         if (pendientes.Count == 0) return [];
         var originales = Almacen.LeerOriginales();
         var cerrados = new List<string>();

@@ -320,12 +320,12 @@ public sealed partial class MotorBisturi(Sesion sesion)
                     sesion.Log.Aviso(destino + ": no se sabe si SYSTEM llegó a cambiarlo; se conserva el original para poder deshacer.");
                 else if (capturadoEnTanda)
                 {
-                    var heQuedadoCambiado = false;
-                    try { heQuedadoCambiado = p.Restaurado(a, orig.Original, p.LeerEstado(a, c)); }
+                    var sigueComoOriginal = false;
+                    try { sigueComoOriginal = p.Restaurado(a, orig.Original, p.LeerEstado(a, c)); }
                     catch (Exception ex) { sesion.Log.Detalle("No se pudo comparar el estado actual con el original: " + ex.Message); }
                     // The batch-captured original is dropped only when the destination provably
                     // still matches it; a failed comparison keeps it.
-                    if (heQuedadoCambiado) { originales.Destinos.Remove(destino); Almacen.GuardarOriginales(originales, inmediato: false); }
+                    if (sigueComoOriginal) { originales.Destinos.Remove(destino); Almacen.GuardarOriginales(originales, inmediato: false); }
                 }
             }
             Almacen.AgregarTransaccion(new JsonObject { ["corrida"] = corrida, ["fase"] = "aplicar", ["paso"] = "fin", ["item"] = item.Id, ["destino"] = destino, ["ok"] = cad.Ok, ["estrategia"] = cad.Estrategia, ["despues"] = actualStr, ["intentos"] = new JsonArray([.. cad.Intentos.Select(x => (JsonNode)JsonValue.Create(x)!)]) });
@@ -340,9 +340,9 @@ public sealed partial class MotorBisturi(Sesion sesion)
         {
             // Los destinos de registros anteriores que siguen con original guardado no se
             // olvidan: siguen ligados a este item y así se pueden deshacer.
-            var del = aplicados.Items.TryGetValue(item.Id, out var viejo)
+            var anteriores = aplicados.Items.TryGetValue(item.Id, out var viejo)
                 ? [.. viejo.Destinos.Where(originales.Destinos.ContainsKey)] : new List<string>();
-            aplicados.Items[item.Id] = new RegistroAplicado { Aplicado = Reloj.Ahora(), Corrida = corrida, Destinos = [.. destinos.Concat(del).Distinct(StringComparer.OrdinalIgnoreCase)], Estado = final, Opcion = item.Opcion.Length > 0 ? item.Opcion : null };
+            aplicados.Items[item.Id] = new RegistroAplicado { Aplicado = Reloj.Ahora(), Corrida = corrida, Destinos = [.. destinos.Concat(anteriores).Distinct(StringComparer.OrdinalIgnoreCase)], Estado = final, Opcion = item.Opcion.Length > 0 ? item.Opcion : null };
             Almacen.GuardarAplicados(aplicados, inmediato: false);
         }
         // A restart is reported only when an action actually changed something, not for

@@ -103,13 +103,13 @@ public sealed class Almacen(Sesion sesion)
 
     private static List<string> SinRepetir(IEnumerable<string> ids)
     {
-        var viejos = new HashSet<string>(StringComparer.OrdinalIgnoreCase); var salida = new List<string>();
+        var vistos = new HashSet<string>(StringComparer.OrdinalIgnoreCase); var salida = new List<string>();
         foreach (var id in ids)
         {
             // Old ids are mapped to their new names before deduplicating, so an old and a new id
             // for the same category collapse into one entry.
             var nuevo = Renombrados.GetValueOrDefault(id, id);
-            if (viejos.Add(nuevo)) salida.Add(nuevo);
+            if (vistos.Add(nuevo)) salida.Add(nuevo);
         }
         return salida;
     }
@@ -145,14 +145,14 @@ public sealed class Almacen(Sesion sesion)
         // The deserializer builds a default dictionary, so it is rebuilt here to keep lookups
         // case-insensitive.
         o.Destinos = new Dictionary<string, RegistroOriginal>(o.Destinos, StringComparer.OrdinalIgnoreCase);
-        foreach (var (viejo, rec) in o.Destinos)
+        foreach (var (destino, rec) in o.Destinos)
         {
             rec.Items = SinRepetir(rec.Items);
             // Un destino de una categoría dividida pasa a la categoría nueva que lo contiene.
             foreach (var (alias, separados) in Divididos)
                 if (rec.Items.Contains(alias, StringComparer.OrdinalIgnoreCase))
                     foreach (var (id, suyos) in separados)
-                        if (suyos.Contains(viejo, StringComparer.OrdinalIgnoreCase))
+                        if (suyos.Contains(destino, StringComparer.OrdinalIgnoreCase))
                             rec.Items = rec.Items.Where(x => !x.Equals(alias, StringComparison.OrdinalIgnoreCase)).Append(id).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
         return o;
@@ -168,15 +168,15 @@ public sealed class Almacen(Sesion sesion)
         a.Items = new Dictionary<string, RegistroAplicado>(a.Items, StringComparer.OrdinalIgnoreCase);
         foreach (var (viejo, nuevo) in Renombrados)
         {
-            if (!a.Items.TryGetValue(viejo, out var derecha)) continue;
-            if (a.Items.TryGetValue(nuevo, out var izquierda))
+            if (!a.Items.TryGetValue(viejo, out var regViejo)) continue;
+            if (a.Items.TryGetValue(nuevo, out var regNuevo))
             {   // las dos versiones llegaron a registrar el mismo destino: se juntan los aplicados
-                izquierda.Destinos = SinRepetir([.. izquierda.Destinos, .. derecha.Destinos]);
+                regNuevo.Destinos = SinRepetir([.. regNuevo.Destinos, .. regViejo.Destinos]);
                 // When the two registrations are merged, "parcial" on either side wins, so a
                 // partial apply is never reported as complete.
-                if (derecha.Estado == "parcial") izquierda.Estado = "parcial";
+                if (regViejo.Estado == "parcial") regNuevo.Estado = "parcial";
             }
-            else a.Items[nuevo] = derecha;
+            else a.Items[nuevo] = regViejo;
             a.Items.Remove(viejo);
         }
         // Lo aplicado bajo una categoría que ahora se divide pasa a la categoría nueva que le corresponde.

@@ -19,7 +19,7 @@ public sealed class ListasDism
     private readonly LecturasServicing _lecturas = new();
     private readonly Lock _candado = new();
     private List<ComponenteRaw>? _capacidades, _caracteristicas;
-    private List<(string Nombre, string Salida)>? _provisionados;
+    private List<(string Nombre, string PackageName)>? _provisionados;
     private Task<List<ComponenteRaw>>? _precarga;
     private readonly Dictionary<string, ComponenteRaw?> _fueraDeLaTabla = new(StringComparer.OrdinalIgnoreCase);
 
@@ -59,7 +59,7 @@ public sealed class ListasDism
         if (r.TiempoAgotado) throw new TimeoutException($"Windows no respondió en {SegundosDism} s");
         if (r.ExitCode != 0) throw new InvalidOperationException($"DISM devolvió 0x{r.ExitCode:X8}");
         return r.Salida;
-    }, 180);
+    }, LecturasServicing.SegundosPorDefecto);
 
     public ComponenteRaw? Capacidad(string nombre)
     {
@@ -97,14 +97,14 @@ public sealed class ListasDism
             if (r.ExitCode != 0) throw new InvalidOperationException($"DISM devolvió 0x{r.ExitCode:X8}");
             var estado = SalidaDism.EstadoDeFicha(r.Salida);
             return estado != null ? new ComponenteRaw(nombre, estado) : null;
-        }, 180);
+        }, LecturasServicing.SegundosPorDefecto);
         // A null result is stored too, so a name DISM does not know is looked up only once per
         // process.
         using (_candado.EnterScope()) _fueraDeLaTabla[nombre] = leido;
         return leido;
     }
 
-    public IReadOnlyList<(string Nombre, string Salida)> Provisionados()
+    public IReadOnlyList<(string Nombre, string PackageName)> Provisionados()
     {
         using (_candado.EnterScope())
             return _provisionados ??= SalidaDism.Provisionados(Dism("las apps aprovisionadas", "/Get-ProvisionedAppxPackages"));

@@ -9,7 +9,7 @@ using Bisturi.Nucleo.Sistema;
 /// </summary>
 public sealed class ProveedorAppx(Sesion sesion) : ProveedorComponenteBase<EstadoAppx>(sesion)
 {
-    private readonly ReinstalarApps _ids = new ReinstalarApps(sesion.Raiz, sesion.Log);
+    private readonly ReinstalarApps _reinstalar = new ReinstalarApps(sesion.Raiz, sesion.Log);
     public override string Tipo => "appx";
     /// <summary>
     /// Lowercased so two actions naming the same package with different casing map to the same
@@ -72,7 +72,7 @@ public sealed class ProveedorAppx(Sesion sesion) : ProveedorComponenteBase<Estad
             throw new InvalidOperationException($"para devolver {paquete} hace falta winget, y esta PC no lo tiene (en Windows LTSC no viene): instalalo desde «Instalar programas» (botón «Instalar winget») y tocá Deshacer otra vez");
         // Reaching here means winget exists but the install from the store already failed or had
         // no entry.
-        var info = _ids.Buscar(paquete);
+        var info = _reinstalar.Buscar(paquete);
         if (info is null)
             throw new InvalidOperationException($"los archivos de {paquete} ya no están en disco y Bisturí no sabe de dónde bajarlo de nuevo: buscalo en la Microsoft Store");
         var store = info.Cad("store");
@@ -90,7 +90,7 @@ public sealed class ProveedorAppx(Sesion sesion) : ProveedorComponenteBase<Estad
     // Una app de la Store se reinstala por su Product ID; una de escritorio, por su Id de winget. Si el Product ID empieza con "XP" y hay Id de winget, se prueba primero winget; si una fuente falla, se prueba con la otra.
     private bool InstalarDesdeTienda(string paquete)
     {
-        var info = _ids.Buscar(paquete);
+        var info = _reinstalar.Buscar(paquete);
         if (info is null || Componentes.RutaWinget() is null) return false;
         var store = info.Cad("store");
         var wg = info.Cad("winget");

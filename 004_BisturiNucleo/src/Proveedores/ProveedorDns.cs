@@ -20,16 +20,16 @@ public sealed partial class ProveedorDns : ProveedorBase<EstadoDns>
     /// <summary>
     /// Shared session; the system DNS calls and the log both go through it.
     /// </summary>
-    Sesion s;
+    Sesion _sesion;
     readonly DnsBisturi _dns;
 
     public ProveedorDns(Sesion sesion)
     {
-        s = sesion;
-        _dns = new(s);
+        _sesion = sesion;
+        _dns = new(_sesion);
     }
 
-    IDnsSistema D => s.Sistema.Dns;
+    IDnsSistema D => _sesion.Sistema.Dns;
 
     public override string Tipo => "dns";
     public override string Destino(Accion a) => "dns|adaptadores";
@@ -97,27 +97,27 @@ public sealed partial class ProveedorDns : ProveedorBase<EstadoDns>
     /// The auto flags mean return to automatic for that family; the list is used only when its flag
     /// is false.
     /// </summary>
-    void FijarAdaptadorConApi(AdaptadorDns a, bool auto4, IReadOnlyList<string> ipv4, bool auto6, IReadOnlyList<string> ipv6)
+    void FijarAdaptadorConApi(AdaptadorDns adaptador, bool auto4, IReadOnlyList<string> ipv4, bool auto6, IReadOnlyList<string> ipv6)
     {
-        bool auto6Real = auto6 || !a.Tiene6;   // un adaptador sin IPv6 ligado no admite set explícito
-        if (auto4 && auto6Real) { D.ReiniciarConApi(a.Indice); return; }    // todo automático: el reset ya es el estado
+        bool auto6Real = auto6 || !adaptador.Tiene6;   // un adaptador sin IPv6 ligado no admite set explícito
+        if (auto4 && auto6Real) { D.ReiniciarConApi(adaptador.Indice); return; }    // todo automático: el reset ya es el estado
         // Resetting first puts one family back on automatic while the other is then set with the
         // combined list.
-        if (auto4 || (a.Tiene6 && auto6))
-            D.ReiniciarConApi(a.Indice);    // limpiar antes de fijar; si se fija ambas, no hay paso intermedio
+        if (auto4 || (adaptador.Tiene6 && auto6))
+            D.ReiniciarConApi(adaptador.Indice);    // limpiar antes de fijar; si se fija ambas, no hay paso intermedio
         var todos = new List<string>();
         if (!auto4) todos.AddRange(ipv4);
-        if (a.Tiene6 && !auto6) todos.AddRange(ipv6);
+        if (adaptador.Tiene6 && !auto6) todos.AddRange(ipv6);
         // Both families go in a single call, so setting IPv6 does not overwrite IPv4 or the other
         // way round.
-        if (todos.Count > 0) D.FijarConApi(a.Indice, todos);
+        if (todos.Count > 0) D.FijarConApi(adaptador.Indice, todos);
     }
 
-    void FijarAdaptadorConNetsh(AdaptadorDns a, bool auto4, IReadOnlyList<string> ipv4, bool auto6, IReadOnlyList<string> ipv6)
+    void FijarAdaptadorConNetsh(AdaptadorDns adaptador, bool auto4, IReadOnlyList<string> ipv4, bool auto6, IReadOnlyList<string> ipv6)
     {
         // netsh v6 sobre una consola sin IPv6 deja fuera toda la escritura (no solo IPv6): se saltea sin ese soporte.
-        D.FijarConNetsh(a.Alias, "v4", auto4 ? [] : ipv4);
-        if (a.Tiene6) D.FijarConNetsh(a.Alias, "v6", auto6 ? [] : ipv6);
+        D.FijarConNetsh(adaptador.Alias, "v4", auto4 ? [] : ipv4);
+        if (adaptador.Tiene6) D.FijarConNetsh(adaptador.Alias, "v6", auto6 ? [] : ipv6);
     }
 
     void FijarTodos(Accion a, bool conApi)
@@ -136,7 +136,7 @@ public sealed partial class ProveedorDns : ProveedorBase<EstadoDns>
     void VaciarCache()
     {
         try { D.VaciarCacheCliente(); }
-        catch (Exception x) when (x is not OutOfMemoryException) { s.Log.Detalle($"No se pudo vaciar la caché DNS: {x.Message}"); }
+        catch (Exception x) when (x is not OutOfMemoryException) { _sesion.Log.Detalle($"No se pudo vaciar la caché DNS: {x.Message}"); }
     }
 
     public override IReadOnlyList<Estrategia> Estrategias(Accion a) =>

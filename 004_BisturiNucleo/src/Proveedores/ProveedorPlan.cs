@@ -10,12 +10,12 @@ namespace Bisturi.Nucleo.Proveedores;
 /// </summary>
 public sealed class ProveedorPlan : ProveedorBase<EstadoPlan>
 {
-    private Sesion aoi;
+    private Sesion _sesion;
     public ProveedorPlan(Sesion sesion)
     {
-        aoi = sesion;
+        _sesion = sesion;
     }
-    private IEnergia E => aoi.Sistema.Energia;
+    private IEnergia E => _sesion.Sistema.Energia;
 
     public override string Tipo => "plan";
 
@@ -75,10 +75,10 @@ public sealed class ProveedorPlan : ProveedorBase<EstadoPlan>
         if (Bisturi.Nucleo.Energia.PlanesEnergia.EsDeBisturi(activo))
         {
             var prev = "";
-            try { if (new Motor.Almacen(aoi).LeerOriginales().Destinos.TryGetValue($"plan|{activo}", out var d)) prev = d.Original.Cad("Activo", ""); }
-            catch (Exception ex) { aoi.Log.Detalle("No se pudo leer el plan de energía original: " + ex.Message); }
+            try { if (new Motor.Almacen(_sesion).LeerOriginales().Destinos.TryGetValue($"plan|{activo}", out var d)) prev = d.Original.Cad("Activo", ""); }
+            catch (Exception ex) { _sesion.Log.Detalle("No se pudo leer el plan de energía original: " + ex.Message); }
             // Lo que hubiera antes del primero nuestro; si no se sabe, el Equilibrado de Windows.
-            activo = prev.Length > 0 && !Bisturi.Nucleo.Energia.PlanesEnergia.EsDeBisturi(prev) ? prev : "381b4222-f694-41f0-9685-ff5bb260df2e";
+            activo = prev.Length > 0 && !Bisturi.Nucleo.Energia.PlanesEnergia.EsDeBisturi(prev) ? prev : Bisturi.Nucleo.Energia.PlanesEnergia.Equilibrado;
         }
         return new JsonObject { ["Existia"] = e.Existe, ["Activo"] = activo };
     }
@@ -117,8 +117,8 @@ public sealed class ProveedorPlan : ProveedorBase<EstadoPlan>
             // that case the fallback is the same fixed plan, then the first plan not created by
             // this tool.
             if (volver.Length == 0 || Bisturi.Nucleo.Energia.PlanesEnergia.EsDeBisturi(volver) || !E.PlanExiste(volver))
-                volver = E.PlanExiste("381b4222-f694-41f0-9685-ff5bb260df2e")
-                    ? "381b4222-f694-41f0-9685-ff5bb260df2e"
+                volver = E.PlanExiste(Bisturi.Nucleo.Energia.PlanesEnergia.Equilibrado)
+                    ? Bisturi.Nucleo.Energia.PlanesEnergia.Equilibrado
                     : (E.Planes().FirstOrDefault(p => !Bisturi.Nucleo.Energia.PlanesEnergia.EsDeBisturi(p)) ?? "");
             if (volver.Length == 0)
                 throw new InvalidOperationException("no hay ningún plan de Windows para volver");

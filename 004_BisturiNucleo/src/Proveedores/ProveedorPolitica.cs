@@ -249,15 +249,15 @@ public sealed class ProveedorPolitica : ProveedorBase<EstadoPolitica>
             if (archivo != null || entradasOriginales.Count > 0)
             {
                 IReadOnlyList<EntradaPol> todas = PolPReg.Leer(archivo);
-                List<EntradaPol> ganadoras = PolPReg.QuitarValor(todas, a.Cad("ruta", ""), nombre);
+                List<EntradaPol> nuevas = PolPReg.QuitarValor(todas, a.Cad("ruta", ""), nombre);
                 // Every current entry for this value is removed, then the saved entries are
                 // appended. With no saved entries, this just removes the value.
-                ganadoras.AddRange(PolPReg.DesdeGuardable(entradasOriginales));
+                nuevas.AddRange(PolPReg.DesdeGuardable(entradasOriginales));
                 // The file is rewritten only if removing changed the count or there are saved
                 // entries to put back.
-                if (ganadoras.Count != todas.Count || entradasOriginales.Count > 0)
+                if (nuevas.Count != todas.Count || entradasOriginales.Count > 0)
                 {
-                    _locales.EscribirArchivo(ambito, PolPReg.Serializar(ganadoras));
+                    _locales.EscribirArchivo(ambito, PolPReg.Serializar(nuevas));
                 }
             }
         }
@@ -310,12 +310,12 @@ public sealed class ProveedorPolitica : ProveedorBase<EstadoPolitica>
     protected override bool EstaRestaurado(Accion a, JsonObject original, EstadoPolitica estado)
     {
         // Se compara el registro con ExisteValor, Tipo y Valor del original.
-        JsonNode original2 = original.Nodo("Registro")!;
+        JsonNode registroOriginal = original.Nodo("Registro")!;
         JsonObject sobreOriginal = new()
         {
-            ["ExisteValor"] = original2.Bool("ExisteValor", false),
-            ["Tipo"] = original2.Nodo("Tipo")?.DeepClone(),
-            ["Valor"] = original2.Nodo("Valor")?.DeepClone()
+            ["ExisteValor"] = registroOriginal.Bool("ExisteValor", false),
+            ["Tipo"] = registroOriginal.Nodo("Tipo")?.DeepClone(),
+            ["Valor"] = registroOriginal.Nodo("Valor")?.DeepClone()
         };
         return Registro.Restaurado(a, sobreOriginal, estado.Registro);
     }

@@ -52,7 +52,7 @@ public sealed partial class ProveedorRegistro : ProveedorBase<LecturaRegistro>
         return ValorIgual(a.Cad("tipo_valor", ""), e.Valor, a.Nodo("valor"));
     }
 
-    // Comparación tipada — DWord es número (RN-26); binarios se comparan como bytes.
+    // Comparación tipada — DWord es número; binarios se comparan como bytes.
     public static bool ValorIgual(string tipo, object? actual, object? deseado)
     {
         switch (tipo)
@@ -119,7 +119,7 @@ public sealed partial class ProveedorRegistro : ProveedorBase<LecturaRegistro>
     {
         // The system account strategy is added only for HKLM, so HKCU and DEFAULT actions get two
         // strategies and HKLM actions get three.
-        bool hklm = a.Cad("hive", "").Equals("HKLM", StringComparison.OrdinalIgnoreCase); // RN-11
+        bool hklm = a.Cad("hive", "").Equals("HKLM", StringComparison.OrdinalIgnoreCase);
         List<Estrategia> estrategias = [];
 
         if (a.Bool("borrar", false))
@@ -147,7 +147,7 @@ public sealed partial class ProveedorRegistro : ProveedorBase<LecturaRegistro>
         _sesion.ComoSistemaUna(op, c.ModoExperto);
     }
 
-    // RN-12: la ruta puede faltar parcialmente; se crea la parte que falta.
+    // La ruta puede faltar parcialmente; se crea la parte que falta.
     public override IReadOnlyList<string> ClavesFaltantes(Accion a)
     {
         return a.Bool("borrar", false) ? [] : R.ClavesFaltantes(a.Cad("hive", ""), a.Cad("ruta", ""));
@@ -186,7 +186,7 @@ public sealed partial class ProveedorRegistro : ProveedorBase<LecturaRegistro>
             _sesion.ComoSistemaUna(new OperacionSistema("reg-del", "HKLM", ruta, nombre), c.ModoExperto);
         }
 
-        // Las claves que la corrida tuvo que crear solo se borran si quedaron vacías (D40).
+        // Las claves que la corrida tuvo que crear solo se borran si quedaron vacías.
         var creadas = original.ListaCad("ClavesCreadas");
         // Keys are listed from general to specific, so the walk runs backwards, and it stops at
         // the first key that is not empty, because its parents cannot be empty either.
@@ -196,7 +196,7 @@ public sealed partial class ProveedorRegistro : ProveedorBase<LecturaRegistro>
         }
     }
 
-    // RN-13: clasificación por texto porque las APIs de registro reportan el permiso denegado de varias maneras.
+    // Clasificación por texto porque las APIs de registro reportan el permiso denegado de varias maneras.
     public static bool EsDenegado(Exception e)
     {
         // The type checks come first; other exceptions are classified by their type name and

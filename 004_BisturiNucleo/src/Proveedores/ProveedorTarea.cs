@@ -87,7 +87,7 @@ public sealed partial class ProveedorTarea : ProveedorBase<EstadoTarea>
         var ruta = a.Cad("ruta");
         var nombre = a.Cad("nombre");
         // Collects the message of each failed attempt so the final error lists all of them.
-        var obstinado = new List<string>();
+        var fallas = new List<string>();
 
         foreach (Action<string, string, bool> intenta in new Action<string, string, bool>[]
         {
@@ -98,14 +98,14 @@ public sealed partial class ProveedorTarea : ProveedorBase<EstadoTarea>
             // The first method that does not throw ends the restore. Failures fall through to the
             // next method.
             try { intenta(ruta, nombre, volver); return; }
-            catch (Exception ex) when (ex is not OutOfMemoryException) { obstinado.Add(ex.Message); }
+            catch (Exception ex) when (ex is not OutOfMemoryException) { fallas.Add(ex.Message); }
         }
 
         // The SYSTEM route is the last attempt, after COM and schtasks.exe have both thrown.
         try { sesion.ComoSistemaUna(new Sistema.OperacionSistema("tarea", null, ruta, nombre, null, null, volver), c.ModoExperto); return; }
-        catch (Exception ex) when (ex is not OutOfMemoryException) { obstinado.Add(ex.Message); }
+        catch (Exception ex) when (ex is not OutOfMemoryException) { fallas.Add(ex.Message); }
 
-        throw new InvalidOperationException("no se pudo restaurar la tarea: " + string.Join(" | ", obstinado));
+        throw new InvalidOperationException("no se pudo restaurar la tarea: " + string.Join(" | ", fallas));
     }
 
     /// <summary>
@@ -116,16 +116,16 @@ public sealed partial class ProveedorTarea : ProveedorBase<EstadoTarea>
 
     public override IReadOnlyList<string> ValidarAccion(Accion a)
     {
-        var obstinadas = new List<string>();
+        var problemas = new List<string>();
         var ruta = a.Cad("ruta");
         // The path must be a folder, such as "\" or "\Folder\", because it is joined directly to
         // the name.
         if (!ruta.StartsWith('\\') || !ruta.EndsWith('\\'))
-                 obstinadas.Add($"ruta de tarea debe empezar y terminar con '\\': '{ruta}'");
-        if (a.Cad("nombre").Length == 0) obstinadas.Add("falta 'nombre'");
+                 problemas.Add($"ruta de tarea debe empezar y terminar con '\\': '{ruta}'");
+        if (a.Cad("nombre").Length == 0) problemas.Add("falta 'nombre'");
         var estado = a.Cad("estado", "Deshabilitada");
-        if (estado is not ("Deshabilitada" or "Habilitada")) obstinadas.Add($"estado inválido: {estado}");
-        return obstinadas;
+        if (estado is not ("Deshabilitada" or "Habilitada")) problemas.Add($"estado inválido: {estado}");
+        return problemas;
     }
 
     [GeneratedRegex(@"[\\/:*?""<>| ]")]

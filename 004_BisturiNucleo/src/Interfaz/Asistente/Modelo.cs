@@ -28,7 +28,7 @@ public sealed class HechosEquipo
 	/// JSON nodes are converted to CLR values on entry so lookups by type pattern work.
 	/// </summary>
 	private static object? Normalizar(object? v) =>
-		v is JsonNode nodo ? Json.ACLr(nodo) : v;
+		v is JsonNode nodo ? Json.AClr(nodo) : v;
 
 	public object? Hecho(string nombre) => _hechos.GetValueOrDefault(Limpiar(nombre));
 
@@ -89,7 +89,7 @@ public sealed class HechosEquipo
 	{
 		HechosEquipo hechos = new();
 		foreach ((string clave, JsonNode? valor) in o)
-			hechos._hechos[clave] = Json.ACLr(valor);
+			hechos._hechos[clave] = Json.AClr(valor);
 		return hechos;
 	}
 
@@ -186,7 +186,7 @@ public static class Condiciones
 	public static bool ValorCumple(object? valor, JsonNode? esperado)
 	{
 		if (valor is null) return false;
-		foreach (object? e in Elementos(Json.ACLr(esperado)))
+		foreach (object? e in Elementos(Json.AClr(esperado)))
 			foreach (object? v in Elementos(valor))
 			{
 				if (v is null) continue;
