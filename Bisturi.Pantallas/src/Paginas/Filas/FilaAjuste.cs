@@ -17,7 +17,7 @@ namespace Bisturi.Pantallas.Paginas.Filas;
 /// que la propia vista provoca en un control al dibujarlo, que no son del usuario).</summary>
 internal sealed class FilaAjuste
 {
-    private readonly ControlFilas _c;
+    private readonly ControlFilas _control;
     private readonly ToggleSwitch? _interruptor;
     private readonly ComboBox? _selector;
     private readonly Border _nativo;
@@ -30,7 +30,7 @@ internal sealed class FilaAjuste
 
     public FilaAjuste(ControlFilas control, VistaItem vista)
     {
-        _c = control;
+        _control = control;
         Vista = vista;
         var tx = control.Tx;
         var item = vista.Item;
@@ -133,8 +133,8 @@ internal sealed class FilaAjuste
             {
                 // The handler ignores redraws and items without a string Tag, so only a real user
                 // choice starts ElegirOpcionAsync.
-                if (_c.Sincronizando || _selector.SelectedItem is not ComboBoxItem { Tag: string op }) return;
-                _c.Lanzar(() => _c.ElegirOpcionAsync(Vista, op), "ElegirOpcion " + Vista.Id);
+                if (_control.Sincronizando || _selector.SelectedItem is not ComboBoxItem { Tag: string op }) return;
+                _control.Lanzar(() => _control.ElegirOpcionAsync(Vista, op), "ElegirOpcion " + Vista.Id);
             };
         }
         else
@@ -144,11 +144,11 @@ internal sealed class FilaAjuste
             AutomationProperties.SetName(_interruptor, control.Modelo.TextoItem(item, "titulo"));
             _interruptor.Toggled += (_, _) =>
             {
-                if (_c.Sincronizando) return;
+                if (_control.Sincronizando) return;
                 // IsOn is read now, before the async work starts, so a later redraw cannot change
                 // the value that gets sent.
                 var deseado = _interruptor.IsOn;
-                _c.Lanzar(() => _c.MoverAsync(Vista, deseado), "Mover " + Vista.Id);
+                _control.Lanzar(() => _control.MoverAsync(Vista, deseado), "Mover " + Vista.Id);
             };
         }
 
@@ -176,8 +176,8 @@ internal sealed class FilaAjuste
     /// <summary>Vuelve a dibujar el control con el estado actual sin reconstruir la fila.</summary>
     public void Actualizar()
     {
-        var estado = _c.Modelo.Interruptor(Vista, false);
-        var cambio = _c.Estado.CambioDeFila(Vista);
+        var estado = _control.Modelo.Interruptor(Vista, false);
+        var cambio = _control.Estado.CambioDeFila(Vista);
         // A pending change outranks the system's current state: the switch shows what will happen
         // once changes are applied, not what is in place now.
         var encendido = cambio switch
@@ -188,17 +188,17 @@ internal sealed class FilaAjuste
         };
         // While the state is busy, the control is disabled so no second change can start before
         // the current one finishes.
-        var habilitado = estado.Habilitado && !_c.Estado.Ocupado;
-        var sinc = _c.Sincronizando;
+        var habilitado = estado.Habilitado && !_control.Estado.Ocupado;
+        var sinc = _control.Sincronizando;
         // The flag is raised so the Toggled and SelectionChanged handlers ignore the changes made
         // here. It is then restored to its earlier value rather than to false, so a call made
         // while a sync is already running leaves that sync still flagged.
-        _c.Sincronizando = true;
+        _control.Sincronizando = true;
         try
         {
             if (_selector is not null)
             {
-                var mostrado = _c.Estado.OpcionMostrada(Vista);
+                var mostrado = _control.Estado.OpcionMostrada(Vista);
                 foreach (var o in _selector.Items.OfType<ComboBoxItem>())
                     if ((string?)o.Tag == mostrado) { _selector.SelectedItem = o; break; }
                 _selector.IsEnabled = habilitado;
@@ -215,9 +215,9 @@ internal sealed class FilaAjuste
                 _nativo.Visibility = tic ? Visibility.Visible : Visibility.Collapsed;
             }
         }
-        finally { _c.Sincronizando = sinc; }
+        finally { _control.Sincronizando = sinc; }
 
-        var tx = _c.Tx;
+        var tx = _control.Tx;
         if (cambio is TipoCambio tipoCambio)
         {
             _nota.Text = tipoCambio switch
@@ -282,7 +282,7 @@ internal sealed class FilaAjuste
         }
         // The details panel is built on first open only and kept afterwards, so toggling it again
         // reuses the same content.
-        _panelDetalle.Child ??= DetalleAjuste.Construir(_c, Vista);
+        _panelDetalle.Child ??= DetalleAjuste.Construir(_control, Vista);
         _panelDetalle.Visibility = Visibility.Visible;
     }
 }

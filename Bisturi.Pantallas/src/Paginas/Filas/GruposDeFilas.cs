@@ -191,14 +191,14 @@ namespace Bisturi.Pantallas.Paginas.Filas
             public Expander Expander { get; }
             public TextBlock Contador { get; }
             private readonly StackPanel _cuerpo = new StackPanel();
-            private readonly GruposDeFilas _p;
+            private readonly GruposDeFilas _padre;
             private readonly List<(FilaAjuste fila, VistaItem vista)> _construidas = new List<(FilaAjuste, VistaItem)>();
             private TextBlock? _separador;
             private bool _construido;
 
             public TarjetaGrupo(GruposDeFilas p, GrupoFilas datos, bool abierto)
             {
-                _p = p;
+                _padre = p;
                 Datos = datos;
                 var tx = p.Tx;
                 var grupo = datos.Grupo;
@@ -258,7 +258,7 @@ namespace Bisturi.Pantallas.Paginas.Filas
                 // constructor, from AplicarFiltro and from IrAFila.
                 if (_construido) return;
                 _construido = true;
-                var tx = _p.Tx;
+                var tx = _padre.Tx;
                 // Los grupos de riesgo NUNCA llevan "Activar lo recomendado": ahí lo recomendado es
                 // no tocar nada o elegir a mano; un botón de activar todo contradice el aviso. Los
                 // esenciales tampoco lo llevan.
@@ -268,8 +268,8 @@ namespace Bisturi.Pantallas.Paginas.Filas
                     // that existed at that moment.
                     var recomendados = Datos.Filas.Where(v => v.Item.PorDefecto).ToList();
                     var atajo = Ui.Id(new HyperlinkButton { Content = tx.T("grupo.recomendados", "Activar los recomendados de este grupo"), Margin = new Thickness(5, 2, 0, 6) },
-                                      "Recomendados-" + _p._pagina.Id + "-" + Datos.Grupo.Id);
-                    atajo.Click += (_, _) => _p._lanzar(() => _p.Filas.PrepararGrupoAsync(recomendados, true,
+                                      "Recomendados-" + _padre._pagina.Id + "-" + Datos.Grupo.Id);
+                    atajo.Click += (_, _) => _padre._lanzar(() => _padre.Filas.PrepararGrupoAsync(recomendados, true,
                         tx.T("grupo.yarecomendado", "Lo recomendado de este grupo ya está activado.")), "RecomendadosGrupo " + Datos.Grupo.Id);
                     _cuerpo.Children.Add(atajo);
                 }
@@ -291,7 +291,7 @@ namespace Bisturi.Pantallas.Paginas.Filas
                         };
                         _cuerpo.Children.Add(_separador);
                     }
-                    var fila = new FilaAjuste(_p.Filas, vista);
+                    var fila = new FilaAjuste(_padre.Filas, vista);
                     // The first row has no border, so no line appears between the header area and
                     // the first setting.
                     if (primero) fila.Raiz.BorderThickness = new Thickness(0);
