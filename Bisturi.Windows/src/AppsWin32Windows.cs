@@ -15,10 +15,10 @@ public sealed class AppsWin32Windows : IAppsWin32
 {
     private const string RutaUninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
     private const string RutaUninstall32 = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall";
-    private readonly Sesiones _c;
-    public AppsWin32Windows(Sesiones contexto) => _c = contexto;
-    public Sesiones Contexto { get => _c; }
-    private IRegistro Registro => _c.Registro;
+    private readonly Sesiones _contexto;
+    public AppsWin32Windows(Sesiones contexto) => _contexto = contexto;
+    public Sesiones Contexto { get => _contexto; }
+    private IRegistro Registro => _contexto.Registro;
     /// <summary>
     /// Returns "" when the value is missing, so callers test for an empty string instead of null.
     /// </summary>
@@ -35,7 +35,7 @@ public sealed class AppsWin32Windows : IAppsWin32
             {
                 try { p.Kill(); }
                 catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception or NotSupportedException)
-                { _c.Log.Detalle("No se pudo cerrar " + nombre + ": " + e.Message); }
+                { _contexto.Log.Detalle("No se pudo cerrar " + nombre + ": " + e.Message); }
                 finally { p.Dispose(); }
             }
     }
@@ -85,8 +85,8 @@ public sealed class AppsWin32Windows : IAppsWin32
         if (!argv.Contains("/uninstall")) argv.Add("/uninstall");
         if (ins.TodosLosUsuarios && !argv.Contains("/allusers")) argv.Add("/allusers");
         // A nonzero exit code is only logged; the removal is not read back here.
-        var r = _c.Procesos.Ejecutar(exe, argv, 300, false, 5000);
-        if (r.ExitCode != 0) _c.Log.Aviso($"El desinstalador de OneDrive devolvió {r.ExitCode}");
+        var r = _contexto.Procesos.Ejecutar(exe, argv, 300, false, 5000);
+        if (r.ExitCode != 0) _contexto.Log.Aviso($"El desinstalador de OneDrive devolvió {r.ExitCode}");
     }
 
     public bool InstalarOneDrive(bool todosLosUsuarios)
@@ -99,16 +99,16 @@ public sealed class AppsWin32Windows : IAppsWin32
             if (!File.Exists(exe)) continue;
             var a = new List<string> { "/silent" };
             if (todosLosUsuarios) a.Add("/allusers");
-            var r = _c.Procesos.Ejecutar(exe, a, 300, false, 5000);
+            var r = _contexto.Procesos.Ejecutar(exe, a, 300, false, 5000);
             if (LeerOneDrive().Instalado) return true;
-            _c.Log.Aviso($"OneDriveSetup.exe devolvió {r.ExitCode}");
+            _contexto.Log.Aviso($"OneDriveSetup.exe devolvió {r.ExitCode}");
         }
         // winget is reached only when no setup copy left OneDrive installed.
         if (WingetWindows.Ruta() != null)
         {
-            var r = WingetWindows.Instalar(_c.Procesos, "Microsoft.OneDrive", "winget", 600);
+            var r = WingetWindows.Instalar(_contexto.Procesos, "Microsoft.OneDrive", "winget", 600);
             if (LeerOneDrive().Instalado) return true;
-            _c.Log.Aviso("winget Microsoft.OneDrive: " + r.Texto);
+            _contexto.Log.Aviso("winget Microsoft.OneDrive: " + r.Texto);
         }
         return false;
     }
@@ -171,7 +171,7 @@ public sealed class AppsWin32Windows : IAppsWin32
             if (sw.ElapsedMilliseconds >= esperaMs) break;
             Thread.Sleep(250);
         }
-        _c.Log.Error($@"Quedó el valor AllowUninstall en HKLM\{ruta}: borralo a mano. No se cumplió: borrar AllowUninstall (esperé {esperaMs} ms; último error: {ultimo})");
+        _contexto.Log.Error($@"Quedó el valor AllowUninstall en HKLM\{ruta}: borralo a mano. No se cumplió: borrar AllowUninstall (esperé {esperaMs} ms; último error: {ultimo})");
         return false;
     }
     public void DesinstalarEdge()
@@ -220,8 +220,8 @@ public sealed class AppsWin32Windows : IAppsWin32
             var argv = args.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Where(x => x != "--delete-profile").ToList();
             if (!argv.Contains("--force-uninstall")) argv.Add("--force-uninstall");
             if (!argv.Contains("--system-level")) argv.Add("--system-level");
-            var r = _c.Procesos.Ejecutar(exe, argv, 300, false, 5000);
-            _c.Log.Info($"Desinstalador de Edge: código {r.ExitCode}");
+            var r = _contexto.Procesos.Ejecutar(exe, argv, 300, false, 5000);
+            _contexto.Log.Info($"Desinstalador de Edge: código {r.ExitCode}");
         }
         finally
         {
@@ -239,14 +239,14 @@ public sealed class AppsWin32Windows : IAppsWin32
             }
         }
         // Sin Edge, WebView2 tiene que seguir: si falta, sólo se avisa.
-        if (!LeerEdge().WebView2) _c.Log.Error("Después de quitar Edge falta WebView2: reinstalalo (winget install Microsoft.EdgeWebView2Runtime).");
+        if (!LeerEdge().WebView2) _contexto.Log.Error("Después de quitar Edge falta WebView2: reinstalalo (winget install Microsoft.EdgeWebView2Runtime).");
     }
 
     private void BorrarSiExiste(string ruta, bool directorio)
     {
         try { if (directorio) Directory.Delete(ruta, true); else File.Delete(ruta); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
-        { _c.Log.Detalle("No se pudo borrar " + ruta + ": " + e.Message); }
+        { _contexto.Log.Detalle("No se pudo borrar " + ruta + ": " + e.Message); }
     }
 
     public bool InstalarEdge()
@@ -257,9 +257,9 @@ public sealed class AppsWin32Windows : IAppsWin32
         // Edge installed.
         foreach (var (id, source) in new[] { ("Microsoft.Edge", "winget"), ("XPFFTQ037JWMHS", "msstore") })
         {
-            var r = WingetWindows.Instalar(_c.Procesos, id, source, 600);
+            var r = WingetWindows.Instalar(_contexto.Procesos, id, source, 600);
             if (LeerEdge().Instalado) return true;
-            _c.Log.Aviso(id + ": " + r.Texto);
+            _contexto.Log.Aviso(id + ": " + r.Texto);
         }
         return false;
     }

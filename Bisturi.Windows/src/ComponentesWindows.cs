@@ -18,7 +18,7 @@ public sealed class ComponentesWindows : IComponentes
 {
     private const int SegundosServicing = 900;
     private const int SegundosPaquete = 300;
-    private readonly Sesiones _c;
+    private readonly Sesiones _contexto;
     private readonly string _dism = Path.Combine(Environment.SystemDirectory, "dism.exe");
     private readonly ListasDism _listas;
     private readonly EnCursoCapacidades _enCurso = new();
@@ -26,11 +26,11 @@ public sealed class ComponentesWindows : IComponentes
 
     public ComponentesWindows(Sesiones contexto)
     {
-        _c = contexto;
+        _contexto = contexto;
         _listas = new ListasDism(contexto.Procesos, _dism, contexto.Log);
     }
 
-    public Sesiones Contexto => _c;
+    public Sesiones Contexto => _contexto;
 
     public void LimpiarCache() { _listas.Limpiar(); _indice = null; }
 
@@ -49,7 +49,7 @@ public sealed class ComponentesWindows : IComponentes
         IReadOnlyList<(string, string)> provisionados = [];
         // DISM needs administrator rights; without them the provisioned side reads as empty.
         try { provisionados = _listas.Provisionados(); }
-        catch (InvalidOperationException e) { _c.Log.Detalle("No se pudieron leer las apps aprovisionadas: " + e.Message); }
+        catch (InvalidOperationException e) { _contexto.Log.Detalle("No se pudieron leer las apps aprovisionadas: " + e.Message); }
         return _indice = new IndiceAppx(instalados, provisionados);
     }
 
@@ -132,7 +132,7 @@ public sealed class ComponentesWindows : IComponentes
         }
         catch (Exception e) when (e is InvalidOperationException or TimeoutException or COMException)
         {
-            _c.Log.Detalle("No se pudo volver a registrar la app: " + e.Message);
+            _contexto.Log.Detalle("No se pudo volver a registrar la app: " + e.Message);
             return false;
         }
         finally { LimpiarCache(); }
@@ -142,7 +142,7 @@ public sealed class ComponentesWindows : IComponentes
     public string RutaWinget() => WingetWindows.Ruta()!;
 
     public ResultadoWinget InstalarConWinget(string id, string fuente, int tiempoSeg)
-        => WingetWindows.Instalar(_c.Procesos, id, fuente, tiempoSeg);
+        => WingetWindows.Instalar(_contexto.Procesos, id, fuente, tiempoSeg);
 
     public void AbrirEnTienda(string productId)
         => Process.Start(new ProcessStartInfo("ms-windows-store://pdp/?ProductId=" + Uri.EscapeDataString(productId)) { UseShellExecute = true })?.Dispose();
@@ -156,7 +156,7 @@ public sealed class ComponentesWindows : IComponentes
                 p.Id.Publisher, p.SignatureKind.ToString(), p.SignatureKind == PackageSignatureKind.System)).ToList();
             IReadOnlyList<string> aprovisionadas = [];
             try { aprovisionadas = _listas.Provisionados().Select(x => x.Nombre).ToList(); }
-            catch (InvalidOperationException e) { _c.Log.Detalle("No se pudieron leer las apps aprovisionadas: " + e.Message); }
+            catch (InvalidOperationException e) { _contexto.Log.Detalle("No se pudieron leer las apps aprovisionadas: " + e.Message); }
             return new LecturaApps(apps, aprovisionadas, "");
         }
         catch (Exception e) when (e is COMException or UnauthorizedAccessException or InvalidOperationException)
@@ -173,7 +173,7 @@ public sealed class ComponentesWindows : IComponentes
         string nombre = argumentos.Last().Split(':', 2)[^1];
         _enCurso.ExigirLibre(nombre);
         // Cutting DISM short leaves servicing stuck, so on timeout it is left running and tracked.
-        var r = _c.Procesos.Ejecutar(_dism, ["/Online", "/English", "/NoRestart", .. argumentos], SegundosServicing, noMatar: true);
+        var r = _contexto.Procesos.Ejecutar(_dism, ["/Online", "/English", "/NoRestart", .. argumentos], SegundosServicing, noMatar: true);
         if (r.TiempoAgotado)
         {
             _enCurso.Anotar(nombre, () => Process.GetProcessesByName("dism").Length > 0);
@@ -234,7 +234,7 @@ public sealed class ComponentesWindows : IComponentes
         }
         catch (Exception e) when (e is ManagementException or COMException or UnauthorizedAccessException)
         {
-            _c.Log.Detalle("No se pudo leer Defender: " + e.Message);
+            _contexto.Log.Detalle("No se pudo leer Defender: " + e.Message);
             return new DefenderRaw(false, null);
         }
     }

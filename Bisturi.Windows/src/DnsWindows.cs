@@ -8,9 +8,9 @@ namespace Bisturi.Windows;
 
 public sealed class DnsWindows : IDnsSistema
 {
-    private readonly Sesiones _c;
-    public DnsWindows(Sesiones contexto) { _c = contexto; }
-    public Sesiones Contexto => _c;
+    private readonly Sesiones _contexto;
+    public DnsWindows(Sesiones contexto) { _contexto = contexto; }
+    public Sesiones Contexto => _contexto;
 
     /// <summary>
     /// Only adapters reported as up are listed; a failed server query yields an empty list instead
@@ -46,7 +46,7 @@ public sealed class DnsWindows : IDnsSistema
                 }
                 catch (System.Management.ManagementException e)
                 {
-                    _c.Log.Detalle("No se pudo ver si la placa tiene IPv6: " + e.Message);
+                    _contexto.Log.Detalle("No se pudo ver si la placa tiene IPv6: " + e.Message);
                 }
                 // An empty or missing NameServer value is taken as DHCP-provided, separately for
                 // IPv4 and IPv6.
@@ -79,7 +79,7 @@ public sealed class DnsWindows : IDnsSistema
 
     private string NameServer(string ruta)
     {
-        var lectura = _c.Registro.Leer("HKLM", ruta, "NameServer");
+        var lectura = _contexto.Registro.Leer("HKLM", ruta, "NameServer");
         return lectura.ExisteValor ? Valores.ATexto(lectura.Valor) : "";
     }
 
@@ -100,7 +100,7 @@ public sealed class DnsWindows : IDnsSistema
         }
         catch (System.Management.ManagementException e)
         {
-            _c.Log.Detalle("No se pudo leer " + que + " de la placa: " + e.Message);
+            _contexto.Log.Detalle("No se pudo leer " + que + " de la placa: " + e.Message);
             return [];
         }
     }
@@ -178,7 +178,7 @@ public sealed class DnsWindows : IDnsSistema
         var netsh = System.IO.Path.Combine(Environment.SystemDirectory, "netsh.exe");
         if (lista.Count == 0)
         {
-            var r = _c.Procesos.Ejecutar(netsh, ["interface", palabra, "set", "dns", "name=" + alias, "source=dhcp"], 30, false, 5000);
+            var r = _contexto.Procesos.Ejecutar(netsh, ["interface", palabra, "set", "dns", "name=" + alias, "source=dhcp"], 30, false, 5000);
             if (r.ExitCode != 0)
             {
                 throw new InvalidOperationException("netsh no pudo volver a DHCP en " + alias + ": " + r.Salida);
@@ -187,7 +187,7 @@ public sealed class DnsWindows : IDnsSistema
         }
         // The static form replaces the whole list; the following add calls append at positions 2,
         // 3 and so on, so with three servers the indexes are 2 and 3.
-        var primero = _c.Procesos.Ejecutar(netsh, ["interface", palabra, "set", "dns", "name=" + alias, "static", lista[0], "validate=no"], 30, false, 5000);
+        var primero = _contexto.Procesos.Ejecutar(netsh, ["interface", palabra, "set", "dns", "name=" + alias, "static", lista[0], "validate=no"], 30, false, 5000);
         if (primero.ExitCode != 0)
         {
             throw new InvalidOperationException("netsh no pudo fijar el DNS en " + alias + ": " + primero.Salida);
@@ -195,7 +195,7 @@ public sealed class DnsWindows : IDnsSistema
         for (var i = 1; i < lista.Count; i++)
         {
             // A failure partway leaves the servers added so far in place.
-            var extra = _c.Procesos.Ejecutar(netsh, ["interface", palabra, "add", "dns", "name=" + alias, "addr=" + lista[i], "index=" + (i + 1), "validate=no"], 30, false, 5000);
+            var extra = _contexto.Procesos.Ejecutar(netsh, ["interface", palabra, "add", "dns", "name=" + alias, "addr=" + lista[i], "index=" + (i + 1), "validate=no"], 30, false, 5000);
             if (extra.ExitCode != 0)
             {
                 throw new InvalidOperationException($"netsh no pudo agregar el DNS {lista[i]} en {alias}: {extra.Salida}");
@@ -205,7 +205,7 @@ public sealed class DnsWindows : IDnsSistema
 
     public void VaciarCacheCliente()
     {
-        var r = _c.Procesos.Ejecutar(System.IO.Path.Combine(Environment.SystemDirectory, "ipconfig.exe"), ["/flushdns"], 15, false, 5000);
+        var r = _contexto.Procesos.Ejecutar(System.IO.Path.Combine(Environment.SystemDirectory, "ipconfig.exe"), ["/flushdns"], 15, false, 5000);
         if (r.ExitCode != 0)
         {
             throw new InvalidOperationException($"ipconfig /flushdns devolvió {r.ExitCode}");
