@@ -24,7 +24,7 @@ public sealed class CatalogoApp
         var sub = Json.LeerArchivo(Path.Combine(dirApp, "subgrupos.json"))
             ?? throw new InvalidDataException("subgrupos.json está vacío.");
 
-        var por = new Dictionary<string, IReadOnlyList<Subgrupo>>(StringComparer.Ordinal);
+        var porPagina = new Dictionary<string, IReadOnlyList<Subgrupo>>(StringComparer.Ordinal);
         if (sub.Nodo("paginas") is JsonObject bloque)
         {
             foreach (var (id, nodo) in bloque)
@@ -34,7 +34,7 @@ public sealed class CatalogoApp
                 var nodos = nodo is JsonArray arr ? arr.ToList() : [nodo!];
                 var grupos = nodos.Select(g => new Subgrupo(
                     g.Cad("id"), g, g.ListaCad("items"), g.Bool("riesgo"), g.Bool("esencial"))).ToList();
-                por[id!] = grupos;
+                porPagina[id!] = grupos;
                 foreach (var g in grupos)
                     foreach (var itemId in g.Items)
                     {
@@ -44,7 +44,7 @@ public sealed class CatalogoApp
                     }
             }
         }
-        SubgruposPorPagina = por;
+        SubgruposPorPagina = porPagina;
 
         var pq = new Dictionary<string, IReadOnlyList<string>>(StringComparer.Ordinal);
         if (sub.Nodo("paquetes") is JsonObject bloquePq)

@@ -42,12 +42,12 @@ public static class MensajesError
     {
         var cabeza = tx.T("err.arranque", "Bisturí no pudo abrirse.");
         var cadena = Cadena(e);
-        bool datos(Exception x) => x is UnauthorizedAccessException
+        bool EsFalloDeDatos(Exception x) => x is UnauthorizedAccessException
                                 || x is System.IO.IOException
                                 || x is SecurityException;
         // Any data-folder-type failure anywhere in the chain, even deeply nested, takes priority
         // over the generic translation.
-        var detalle = cadena.Any(datos)
+        var detalle = cadena.Any(EsFalloDeDatos)
             ? tx.T("err.arranque.datos", "No pudo usar su carpeta de datos ({0}). Revisá que el disco tenga espacio libre y que tu usuario sea administrador; si sigue igual, reinstalá Bisturí. No se tocó nada de Windows.", carpetaDatos)
             : Traducir(e, tx);
         return cabeza + Environment.NewLine + Environment.NewLine + detalle;

@@ -40,7 +40,7 @@ public sealed class Navegacion
         JsonNode doc = Json.LeerArchivo(Path.Combine(dirApp, "paginas.json")) ?? throw new InvalidDataException("paginas.json está vacío.");
         // Same fallback rule as Novedades.TextoIdioma, but here languages are key suffixes
         // ("desc_pt") on one object rather than nested keys.
-        string Textillo(JsonNode n, string prefijo)
+        string TextoEnIdioma(JsonNode n, string prefijo)
         {
             string segun = n.Cad(prefijo + idioma);
             return segun.Length > 0 ? segun : n.Cad(prefijo + "es");
@@ -52,8 +52,8 @@ public sealed class Navegacion
             p.Cad("id"),
             p.Cad("tipo"),
             int.Parse(p.Cad("icono"), NumberStyles.HexNumber, CultureInfo.InvariantCulture),
-            Textillo(p, ""),
-            Textillo(p, "desc_"),
+            TextoEnIdioma(p, ""),
+            TextoEnIdioma(p, "desc_"),
             p.Cad("nav")))];
 
         List<GrupoNavegacion> grupos = [.. doc.Lista("grupos_nav").Select(g =>
@@ -69,7 +69,7 @@ public sealed class Navegacion
                 enEste = [.. enEste.OrderBy(p => { int i = orden.IndexOf(p.Id); return i >= 0 ? i : int.MaxValue; })];
             }
 
-            return new GrupoNavegacion(id, Textillo(g, ""), enEste);
+            return new GrupoNavegacion(id, TextoEnIdioma(g, ""), enEste);
         })];
         // The footer is not a group in grupos_nav; its pages are picked by the reserved "pie"
         // value.
