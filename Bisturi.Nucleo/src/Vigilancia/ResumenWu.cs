@@ -63,7 +63,7 @@ public static class ResumenWu
 
         // Example: with no "desde" and ahora at 10 March 12:00, the window starts 3 March 12:00.
         var inicioVentana = desde ?? ahora.AddDays(-7);
-        resumen["desde"] = (JsonNode)inicioVentana.ToString("o", CultureInfo.InvariantCulture);
+        resumen["desde"] = inicioVentana.ToString("o", CultureInfo.InvariantCulture);
 
         IReadOnlyList<EntradaHistorialWu> historial;
         try
@@ -74,8 +74,8 @@ public static class ResumenWu
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            resumen["estado"] = (JsonNode)"error";
-            resumen["error"] = (JsonNode)ex.Message;
+            resumen["estado"] = "error";
+            resumen["error"] = ex.Message;
             return resumen;
         }
 
@@ -90,7 +90,7 @@ public static class ResumenWu
             // Codes 0 and 1, and any unknown code, are listed but not counted in any total.
             if (Claves.TryGetValue(entrada.ResultCode, out var clave))
             {
-                resumen[clave] = (JsonNode)((JsonExtensiones.Entero(resumen, clave) ?? 0) + 1);
+                resumen[clave] = (JsonExtensiones.Entero(resumen, clave) ?? 0) + 1;
             }
             entradas.Add(new JsonObject
             {
@@ -102,21 +102,21 @@ public static class ResumenWu
                 ["operacion"] = entrada.Operacion switch { 1 => "instalación", 2 => "desinstalación", _ => null },
             });
         }
-        resumen["entradas"] = (JsonNode)entradas;
+        resumen["entradas"] = entradas;
 
         // Status priority is failed or aborted, then with-errors, then ok; a window holding only
         // uncounted codes stays "sin-datos".
         if ((JsonExtensiones.Entero(resumen, "fallidas") ?? 0) + (JsonExtensiones.Entero(resumen, "abortadas") ?? 0) > 0)
         {
-            resumen["estado"] = (JsonNode)"fallo";
+            resumen["estado"] = "fallo";
         }
         else if ((JsonExtensiones.Entero(resumen, "conErrores") ?? 0) > 0)
         {
-            resumen["estado"] = (JsonNode)"con-errores";
+            resumen["estado"] = "con-errores";
         }
         else if ((JsonExtensiones.Entero(resumen, "ok") ?? 0) > 0)
         {
-            resumen["estado"] = (JsonNode)"ok";
+            resumen["estado"] = "ok";
         }
 
         return resumen;

@@ -214,11 +214,11 @@ public sealed class ServicioTareasUsuario
 
             foreach (System.Text.Json.Nodes.JsonNode jsonNode in jsonArray)
             {
-                string text = jsonNode.ComoTexto();
+                string id = jsonNode.ComoTexto();
                 // Entries that read back as empty text are dropped.
-                if (text.Length > 0)
+                if (id.Length > 0)
                 {
-                    propias.Add(text);
+                    propias.Add(id);
                 }
             }
         }
