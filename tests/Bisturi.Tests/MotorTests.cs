@@ -185,7 +185,13 @@ public sealed class MotorTests : IDisposable
     public void ApplyYRevert_UnItemDeCadaTipoDeAccion()
     {
         var antes = Plataforma();
+        // Un gpt.ini que ya tiene otra herramienta en el grupo del CSE de Registry: la del ámbito entra en orden.
+        var gptIni = Path.Combine(_dir, "equipo.GroupPolicy", "gpt.ini");
+        Directory.CreateDirectory(Path.GetDirectoryName(gptIni)!);
+        File.WriteAllText(gptIni, "[General]\r\ngPCUserExtensionNames=[{35378EAC-683F-11D2-A89A-00C04FBBCFA2}{D02B1F73-3407-48AE-BA88-E8213C6761F1}]\r\n");
         Assert.Equal(0, Correr("apply", "--ids", string.Join(',', Ids), "--si").Codigo);
+        Assert.Contains("=[{35378EAC-683F-11D2-A89A-00C04FBBCFA2}{0F6B957E-509E-11D1-A7CC-0000F87571E3}{D02B1F73-3407-48AE-BA88-E8213C6761F1}]",
+            File.ReadAllText(gptIni));
         var aplicado = Plataforma();
         Assert.All(Enumerable.Range(0, Ids.Length), i => Assert.True(!Equals(antes[i], aplicado[i]), Ids[i] + " no cambió"));
 

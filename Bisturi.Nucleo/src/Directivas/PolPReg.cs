@@ -396,10 +396,13 @@ public static partial class PolPReg
         for (int i = 0; i < grupos.Count; i++)
             if (grupos[i].ToUpperInvariant().StartsWith(CseRegistro, StringComparison.Ordinal)) icse = i;
         // With no Registry CSE group, a new one is added as CSE followed by the scope's tool. An
-        // existing group only gets the tool appended if it lacks it, so repeated calls never
-        // duplicate it.
+        // existing group only gets the tool if it lacks it, so repeated calls never duplicate it;
+        // the tools after the CSE stay sorted, as Group Policy expects.
         if (icse < 0) grupos.Add(CseRegistro + tool);
-        else if (!grupos[icse].ToUpperInvariant().Contains(tool, StringComparison.Ordinal)) grupos[icse] += tool;
+        else if (!grupos[icse].ToUpperInvariant().Contains(tool, StringComparison.Ordinal))
+            grupos[icse] = grupos[icse][..CseRegistro.Length] + string.Concat(grupos[icse][CseRegistro.Length..]
+                .Split('}', StringSplitOptions.RemoveEmptyEntries).Select(g => g + "}").Append(tool)
+                .OrderBy(g => g.ToUpperInvariant(), StringComparer.Ordinal));
 
         // The list is sorted again because a group may have been added or extended after the first
         // sort.
